@@ -484,7 +484,7 @@ namespace ImmersiveMusic.Core
                     string tk = Json.Str(info, "token") ?? Json.Str(d, "token");
                     string nick = Json.Str(info, "nickname") ?? Json.Str(d, "nickname") ?? "";
                     if (String.IsNullOrEmpty(uid) || String.IsNullOrEmpty(tk)) { Log("kugou login: no token in the answer"); return QrState.Failed; }
-                    try { return Exchange(uid, tk, nick) ? QrState.Done : QrState.Failed; }
+                    try { return Exchange(uid, tk, nick) ? QrState.Success : QrState.Failed; }
                     catch (Exception e) { Log("kugou login failed: " + e.Message); return QrState.Failed; }
                 }
                 default: return QrState.Failed;

@@ -5,17 +5,6 @@ using System.Threading.Tasks;
 namespace ImmersiveMusic.Core
 {
     /// <summary>
-    /// The NetEase path of QrStart leaves Png null and fills Key and Url instead.
-    /// </summary>
-    public sealed class QrTicket
-    {
-        public byte[] Png;          // the code as a picture
-        public string Key = "";     // netease only, its login key
-        public string Url = "";
-        public Dictionary<string, string> Jar = new Dictionary<string, string>();
-    }
-
-    /// <summary>
     /// Where the music comes from, behind one interface: ids, names, a merged
     /// search, the home page, and the logins.
     /// </summary>

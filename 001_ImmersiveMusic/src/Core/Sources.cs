@@ -75,4 +75,15 @@ namespace ImmersiveMusic.Core
         public int VipType;
         public string Nickname = "";
     }
+
+    /// <summary>
+    /// The NetEase path of QrStart leaves Png null and fills Key and Url instead.
+    /// </summary>
+    public sealed class QrTicket
+    {
+        public byte[] Png;          // the code as a picture
+        public string Key = "";     // netease only, its login key
+        public string Url = "";
+        public Dictionary<string, string> Jar = new Dictionary<string, string>();
+    }
 }
