@@ -430,7 +430,7 @@ namespace ImmersiveMusic.UnityLayer
                         // Turned along the walk, slanted toward its side (SPEC 7).
                         var away = at - o; away.y = 0;
                         var rot = Quaternion.AngleAxis(w * rowSlant, Vector3.up) * Quaternion.LookRotation(away, Vector3.up);
-                        var e = Placer.FloatAt(at, rot, live.Text.LocalSize, live.Text.LocalLineHeight, walkRow: true);
+                        var e = Placer.FloatAt(at, rot, live.Text.LocalSize, live.Text.LocalLineHeight, walking: true);
                         // The reject text is capped so that a long miss log stays bounded.
                         if (!e.Valid) { if (rejects.Length < 900) rejects.Append(" | ").Append(w > 0 ? "R" : "L").Append(d.ToString("0")).Append(": ").Append(e.Why); continue; }
                         // Recording the side makes the next row line take the opposite side.
