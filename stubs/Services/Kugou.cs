@@ -142,15 +142,15 @@ static class Kugou
         };
     }
 
-    static Account Signed(Req r)
+    static User Signed(Req r)
     {
-        Account a = Logins.Account(r.Q("token"));
+        User a = Logins.ByToken(r.Q("token"));
         return a != null && a.Service == "kg" && a.Id.ToString() == r.Q("userid") ? a : null;
     }
 
     static Reply Gateway(Req r)
     {
-        Account a = Signed(r);
+        User a = Signed(r);
         if (a == null) return Reply.Json(new { status = 0, error_code = 20017 });
         if (r.Path == "/v5/url")
         {
@@ -191,7 +191,7 @@ static class Kugou
         if (r.Path != "/v2/get_userinfo_qrcode" || k == null || k.Service != "kg") return Reply.Json(new { status = 0, error_code = 20001, data = new { } });
         if (k.Expired) return Reply.Json(new { status = 1, error_code = 0, data = new { status = 0 } });
         if (k.State != Pending.Confirmed) return Reply.Json(new { status = 1, error_code = 0, data = new { status = k.State == Pending.Waiting ? 1 : 2 } });
-        return Reply.Json(new { status = 1, error_code = 0, data = new { status = 4, userid = k.Account.Id, token = k.Account.Token, nickname = k.Account.Nickname } });
+        return Reply.Json(new { status = 1, error_code = 0, data = new { status = 4, userid = k.User.Id, token = k.User.Token, nickname = k.User.Nickname } });
     }
 
     // The token travels encrypted under the service's own key, which is not had here: the user id of a
@@ -199,7 +199,7 @@ static class Kugou
     static Reply Exchange(Req r)
     {
         long id;
-        Account a = long.TryParse(r.Q("userid"), out id) ? Logins.ById("kg", id) : null;
+        User a = long.TryParse(r.Q("userid"), out id) ? Logins.ById("kg", id) : null;
         if (r.Path != "/v1/login_by_token_get" || a == null) return Reply.Json(new { status = 0, error_code = 20018 });
         Reply ok = Reply.Json(new { status = 1, error_code = 0, data = new { userid = a.Id, token = a.Token, nickname = a.Nickname, is_vip = 0, vip_type = 0 } });
         ok.SetCookies.Add("KuGoo=KugooID=" + a.Id + "&NickName=" + Uri.EscapeDataString(a.Nickname) + "&t=" + a.Token + "&a_id=1014; path=/; domain=.kugou.com");

@@ -2,8 +2,8 @@
 // pending keys and accounts here:
 //   Logins.New(service)        a pending key, waiting; Logins.Find(key) gives it back (null when unknown)
 //   pending.Expired            left unconfirmed longer than Logins.KeyLife
-//   Logins.Account(token)      the signed-in account of a token, null when the token is unknown
-//   Logins.ById(service, id)   the account with that user id
+//   Logins.ByToken(token)      the signed-in user of a token, null when the token is unknown
+//   Logins.ById(service, id)   the user with that user id
 //   Logins.Qr(text)            a PNG of a real QR code of text
 // The phone: GET /phone/scan?key=K marks the key scanned, /phone/confirm?key=K confirms it and makes the
 // account. Accounts are never VIP.
@@ -15,7 +15,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 
-public sealed class Account
+public sealed class User
 {
     public long Id;
     public string Service, Token, Nickname;
@@ -27,7 +27,7 @@ public sealed class Pending
     public string Key, Service;
     public DateTime Created = DateTime.UtcNow;
     public int State;
-    public Account Account;
+    public User User;
     public bool Expired { get { return State != Confirmed && DateTime.UtcNow - Created > Logins.KeyLife; } }
 }
 
@@ -35,7 +35,7 @@ public static class Logins
 {
     public static TimeSpan KeyLife = TimeSpan.FromMinutes(2);
     static readonly Dictionary<string, Pending> pending = new Dictionary<string, Pending>();
-    static readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
+    static readonly Dictionary<string, User> accounts = new Dictionary<string, User>();
     static long lastId = 10000000;
 
     [ModuleInitializer]
@@ -56,15 +56,15 @@ public static class Logins
         lock (pending) return key != null && pending.TryGetValue(key, out p) ? p : null;
     }
 
-    public static Account Account(string token)
+    public static User ByToken(string token)
     {
-        Account a;
+        User a;
         lock (accounts) return token != null && accounts.TryGetValue(token, out a) ? a : null;
     }
 
-    public static Account ById(string service, long id)
+    public static User ById(string service, long id)
     {
-        lock (accounts) foreach (Account a in accounts.Values) if (a.Service == service && a.Id == id) return a;
+        lock (accounts) foreach (User a in accounts.Values) if (a.Service == service && a.Id == id) return a;
         return null;
     }
 
@@ -77,10 +77,10 @@ public static class Logins
             if (r.Path == "/scan" && p.State == Pending.Waiting) p.State = Pending.Scanned;
             else if (r.Path == "/confirm" && p.State != Pending.Confirmed)
             {
-                Account a = new Account { Service = p.Service, Token = NewToken() };
+                User a = new User { Service = p.Service, Token = NewToken() };
                 lock (accounts) { a.Id = ++lastId; accounts[a.Token] = a; }
                 a.Nickname = "Listener " + a.Id % 1000;
-                p.Account = a;
+                p.User = a;
                 p.State = Pending.Confirmed;
             }
             else if (r.Path != "/scan" && r.Path != "/confirm") return Reply.NotFound(r.Path);
