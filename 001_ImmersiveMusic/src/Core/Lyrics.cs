@@ -22,6 +22,15 @@ namespace ImmersiveMusic.Core
         public string Text;
         public List<LyricWord> Words;     // word-timed lines (YRC); null for line-timed
         public string Translation;        // translated line
+
+        public LyricLine() { }
+
+        /// <summary>A line for showing a look: sung from 0 at a plain pace of 250 ms a character.</summary>
+        public LyricLine(string text, string translation = null)
+        {
+            Text = text; Translation = translation;
+            EndMs = Math.Max(1, text.Length) * 250L;
+        }
     }
 
     /// <summary>Parsed lyrics: one entry per line.</summary>

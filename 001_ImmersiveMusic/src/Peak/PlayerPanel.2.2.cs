@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using ImmersiveMusic.Core;
-using ImmersiveMusic.Lyrics;
 using ImmersiveMusic.Peak;
 using ImmersiveMusic.UnityLayer;
 using TMPro;

@@ -83,7 +83,7 @@ namespace ImmersiveMusic.Peak
             // && binds tighter than ||, so a Time bar shows the time row even when collapsed.
             bool timeLine = Plugin.CardTime.Value && k > 0.5f || bar == CardProgress.Time;
             bool barLine = bar == CardProgress.Bar || (!rec && look != CardLook.Pill
-                        && (bar == CardProgress.Auto || bar == CardProgress.Arm));
+                        && (bar == CardProgress.Ring || bar == CardProgress.Arm));
             if (look == CardLook.Pill || bar == CardProgress.None || bar == CardProgress.Time) barLine = false;
 
             // media
@@ -101,7 +101,7 @@ namespace ImmersiveMusic.Peak
             if (rec)
             {
                 float base_ = 92f * s;
-                float ring = bar == CardProgress.Auto ? 8f * s : 0f;
+                float ring = bar == CardProgress.Ring ? 8f * s : 0f;
                 // The Auto ring adds 8*s on every side: 108 at s 1.
                 mediaH = base_ + 2f * ring;
                 At(cDisc, ring, ring, base_, base_);
@@ -128,7 +128,7 @@ namespace ImmersiveMusic.Peak
                 if (spinning) cardSpinDeg -= dt * 60f * Plugin.CardSpin.Value;
                 cSpin.localEulerAngles = new Vector3(0f, 0f, cardSpinDeg);
                 // This reads as (Vinyl without the Auto ring) or an explicit Arm.
-                bool needsArm = look == CardLook.Vinyl && bar != CardProgress.Auto
+                bool needsArm = look == CardLook.Vinyl && bar != CardProgress.Ring
                              || bar == CardProgress.Arm;
                 cArm.gameObject.SetActive(needsArm);
                 if (needsArm)

@@ -98,7 +98,7 @@ namespace ImmersiveMusic.Peak
                         PlayFrom(new List<Track>(shown), k);
                     });
                 RowRef r = Row(y, (i + 1).ToString(), title, sub,
-                              t.DurationMs > 0 ? Time(t.DurationMs) : "",
+                              t.DurationMs > 0 ? Clock(t.DurationMs) : "",
                               () => play(),
                               () => TrackMenu(t, queue ? k : -1), 330f, ThumbH, 124f);
                 r.Id = t.Uid;
@@ -176,13 +176,6 @@ namespace ImmersiveMusic.Peak
             lastCurrentId = cur;
             foreach (RowRef r in rows)
                 if (r.B != null && r.Id.Length > 0) Tint(r, r.Id == cur);
-        }
-
-        private static string Time(long ms)
-        {
-            // Negative times show as 0:00. For example, 125000 ms becomes "2:05".
-            long s = Math.Max(0, ms) / 1000;
-            return (s / 60) + ":" + (s % 60).ToString("00");
         }
 
         // ----- 登录 -----
@@ -515,8 +508,8 @@ namespace ImmersiveMusic.Peak
             float frac = seekBar.Dragging ? seekBar.Value
                        : dur > 0 ? Mathf.Clamp01((float)pos / dur) : 0;
             if (seekBar.Dragging) pos = (long)(frac * dur);
-            npTime.text = Time(pos);
-            npDur.text = Time(dur);
+            npTime.text = Clock(pos);
+            npDur.text = Clock(dur);
             npTime.color = seekBar.Dragging ? White : Faded;
             SetBar(npFill, npKnob, frac);
 

@@ -370,11 +370,11 @@ internal partial class PlayerPanel : MonoBehaviour
                         Plugin.CardStyle.Value = st;
                         // Keeps progress matching the look. Disc turns Arm into Ring, Vinyl turns
                         // Ring into Arm, and any other look turns either into Bar.
-                        if (st == CardLook.Disc && Plugin.CardBar.Value == CardProgress.Arm)
+                        if (st == CardLook.Cd && Plugin.CardBar.Value == CardProgress.Arm)
                             Plugin.CardBar.Value = CardProgress.Ring;
                         if (st == CardLook.Vinyl && Plugin.CardBar.Value == CardProgress.Ring)
                             Plugin.CardBar.Value = CardProgress.Arm;
-                        if (st != CardLook.Disc && st != CardLook.Vinyl && (Plugin.CardBar.Value == CardProgress.Ring || Plugin.CardBar.Value == CardProgress.Arm))
+                        if (st != CardLook.Cd && st != CardLook.Vinyl && (Plugin.CardBar.Value == CardProgress.Ring || Plugin.CardBar.Value == CardProgress.Arm))
                             Plugin.CardBar.Value = CardProgress.Bar;
                         ShowSettings(true);
                     }, 20f);
@@ -388,7 +388,7 @@ internal partial class PlayerPanel : MonoBehaviour
         var nextX = () => n % 2 * (colW + 40f);
         var nextY = () => y + n / 2 * RowStep;
         // Read once per build. Changing the look rebuilds, which re-evaluates which rows appear.
-        var circ = Plugin.CardStyle.Value == CardLook.Disc || Plugin.CardStyle.Value == CardLook.Vinyl;
+        var circ = Plugin.CardStyle.Value == CardLook.Cd || Plugin.CardStyle.Value == CardLook.Vinyl;
 
         Action<string, ConfigEntry<float>, float, float, Func<float, string>> slider =
             (name, cfg, mn, mx, show) =>

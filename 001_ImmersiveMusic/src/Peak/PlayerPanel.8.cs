@@ -14,6 +14,9 @@ namespace ImmersiveMusic.Peak
 {
     internal partial class PlayerPanel : MonoBehaviour
     {
+        // Rows' labels sit left, in the middle of their height.
+        private const TextAlignmentOptions Mid = TextAlignmentOptions.MidlineLeft;
+
         private void BuildSettings()
         {
             settings = new List<Setting>();

@@ -256,7 +256,7 @@ namespace ImmersiveMusic.Peak
         private static readonly Track LookDemoTrack = new Track
         {
             Name = "追追Zhuī-Zhuī",
-            Artists = new[] { "Mira Solen" },
+            Artists = "Mira Solen",
         };
 
         private static readonly LyricLine DemoLyric = new LyricLine(
