@@ -167,16 +167,6 @@ namespace UnityEngine
         public static bool pause { get; set; }
         public static float volume { get; set; } = 1f;
     }
-
-    public static class Resources
-    {
-        // Assets (not components) that exist without a scene: mixer groups, font assets.
-        internal static readonly List<Object> assets = new List<Object>();
-
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object
-            => assets.OfType<T>().Where(a => a != null).Concat(Engine.AllComponents(true).OfType<T>()).ToArray();
-        public static T Load<T>(string path) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == path);
-    }
 }
 
 namespace UnityEngine.Audio
@@ -186,7 +176,7 @@ namespace UnityEngine.Audio
         public AudioMixerGroup(string name)
         {
             this.name = name;
-            Resources.assets.Add(this);
+            Resources.Register(this);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace TMPro
             material.SetFloat(ShaderUtilities.ID_GradientScale, 10f);
             material.SetFloat(ShaderUtilities.ID_FaceDilate, 0f);
             material.SetColor(ShaderUtilities.ID_FaceColor, Color.white);
-            Resources.assets.Add(this);
+            Resources.Register(this);
         }
     }
 

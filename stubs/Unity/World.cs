@@ -261,12 +261,6 @@ namespace UnityEngine
         public Color color { get => GetColor(Shader.PropertyToID("_Color")); set => SetColor("_Color", value); }
     }
 
-    public class Texture : Object
-    {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-    }
-
     public class Mesh : Object
     {
         private Vector3[] verts = new Vector3[0];
