@@ -1,9 +1,11 @@
 // A stand-in for the game's own classes that the plugin uses: the characters, the HUD manager
 // with its window status, the main camera, the layer masks, the language and the pause menu.
+// The local character carries the voice chat's recorder, transmitting while its player talks.
 // The host builds the scene out of them.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
+using Photon.Voice.Unity;
 using UnityEngine;
 
 public class CharacterData
@@ -24,6 +26,14 @@ public class Character : MonoBehaviour
     public Vector3 Head { get { return transform.position + Vector3.up * 0.6f; } }
 
     void Awake() { AllCharacters.Add(this); }
+
+    void Start()
+    {
+        if (this != localCharacter || GetComponent<Recorder>() != null) return;
+        var voice = gameObject.AddComponent<Recorder>();
+        voice.TransmitEnabled = true;
+        voice.VoiceDetection = true;
+    }
 
     void OnDestroy()
     {

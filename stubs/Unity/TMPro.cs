@@ -28,7 +28,7 @@ namespace TMPro
         public Material material;
     }
 
-    public class TMP_FontAsset : TMP_Asset
+    public partial class TMP_FontAsset : TMP_Asset
     {
         public TMP_FontAsset()
         {
@@ -125,7 +125,7 @@ namespace TMPro
         }).ToArray();
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract partial class TMP_Text : MaskableGraphic
     {
         private static readonly Regex Tag = new Regex(@"<(/?[a-zA-Z\-]+(=[^<>]*)?|#[0-9a-fA-F]{3,8}|/)>");
         private string content = "";

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
