@@ -66,17 +66,21 @@ static class PeakScene
 
     internal static bool Until(Func<bool> done, float seconds = 15f) { return UnityEngine.Engine.RunUntil(done, seconds); }
 
-    /// <summary>A catalogue song playing through the plugin's own player, KuGou signed in by the phone.</summary>
-    internal static Track Play(Plugin p, string query)
+    /// <summary>KuGou signed in through the stand-in phone.</summary>
+    internal static KugouClient LogIn(Plugin p)
     {
         var kg = p.Sources.Kugou;
-        if (!kg.LoggedIn)
-        {
-            var t = kg.QrStart();
-            Http.Get("https://phone/confirm?key=" + t.Key, null);
-            kg.QrPoll(t);
-        }
-        var song = kg.Search(query).First();
+        if (kg.LoggedIn) return kg;
+        var t = kg.QrStart();
+        Http.Get("https://phone/confirm?key=" + t.Key, null);
+        kg.QrPoll(t);
+        return kg;
+    }
+
+    /// <summary>A catalogue song playing through the plugin's own player, KuGou signed in.</summary>
+    internal static Track Play(Plugin p, string query)
+    {
+        var song = LogIn(p).Search(query).First();
         p.Player.PlayList(new System.Collections.Generic.List<Track> { song }, 0);
         if (!Until(() => p.Player.State == ImmersiveMusic.UnityLayer.PlayState.Playing, 20f)) throw new Exception("not playing: " + p.Player.State);
         return song;
