@@ -105,4 +105,80 @@ public class PeakTests : IDisposable
         Assert.False(GUIManager.instance.windowBlockingInput);
         Assert.False(Cursor.visible);
     }
+
+    [Fact]
+    public void TheGameMusicIsLoweredWhileThePlayerPlaysAndRestoredAfter()
+    {
+        var p = PeakScene.Start(folder);
+        PeakScene.Play(p, "two roads");
+        Assert.True(PeakScene.Until(() => Mathf.Approximately(PeakScene.GameMusic.volume, 0.8f * 0.15f), 3f));
+        Assert.Equal(1, p.Host.GetComponent<Ducker>().Ducked);
+        Assert.Equal(0.8f, p.Player.GetComponent<AudioSource>().volume);   // its own source is not ducked
+
+        p.Player.TogglePause();
+        Assert.True(PeakScene.Until(() => PeakScene.GameMusic.volume == 0.8f, 3f));
+        Assert.Equal(0, p.Host.GetComponent<Ducker>().Ducked);
+    }
+
+    static bool Near(Rect r, float xMin, float yMin, float xMax, float yMax)
+    {
+        return Mathf.Abs(r.xMin - xMin) < 0.005f && Mathf.Abs(r.yMin - yMin) < 0.005f && Mathf.Abs(r.xMax - xMax) < 0.005f && Mathf.Abs(r.yMax - yMax) < 0.005f;
+    }
+
+    [Fact]
+    public void TheHudTheCardAndTeammatesAreAreasToAvoid()
+    {
+        var p = PeakScene.Start(folder);
+        var mate = new GameObject("Teammate");
+        mate.transform.position = new Vector3(1f, 1f, 6f);
+        mate.AddComponent<Character>();
+        PeakScene.Play(p, "two roads");
+        Assert.True(PeakScene.Until(() => PeakWorld.NowPlayingCard != null, 3f));
+
+        var hud = new System.Collections.Generic.List<Rect>();
+        var people = new System.Collections.Generic.List<Rect>();
+        p.World.CollectAvoid(hud, people);
+        // The bar: 600 x 40 centred 60 px above the bottom of a 1920 x 1080 screen, padded by 1%.
+        Assert.Contains(hud, r => Near(r, 660f / 1920 - 0.01f, 40f / 1080 - 0.01f, 1260f / 1920 + 0.01f, 80f / 1080 + 0.01f));
+        Assert.Contains(hud, r => r.xMin < 0.05f && r.yMax > 0.95f);          // the card in the top left
+        var body = Assert.Single(people);
+        Assert.True(body.xMin > 0.5f && body.yMin < 0.5f && body.yMax > 0.5f, body.ToString());
+    }
+
+    static LyricText Shown(Plugin p)
+    {
+        if (p.Player.CurrentLyrics == null) return null;
+        var lines = p.Player.CurrentLyrics.Lines.Select(l => l.Text).ToList();
+        return UnityEngine.Object.FindObjectsByType<LyricText>(FindObjectsSortMode.None)
+            .FirstOrDefault(t => t.isActiveAndEnabled && t.Line != null && lines.Contains(t.Line.Text));
+    }
+
+    [Fact]
+    public void TheLyricsOfAPlayingSongFloatInFrontOfTheCamera()
+    {
+        var p = PeakScene.Start(folder);
+        PeakScene.Play(p, "two roads");
+        Assert.True(PeakScene.Until(() => Shown(p) != null, 10f));
+        var v = PeakScene.Cam.WorldToViewportPoint(Shown(p).transform.position);
+        Assert.True(v.z > 2f && v.x > 0f && v.x < 1f && v.y > 0f && v.y < 1f, v.ToString());
+        Assert.False(p.Director.LastPlacement.Surface);
+    }
+
+    [Fact]
+    public void TheLyricsGoOnTheRockWallInFrontWhileLyricsOnRockIsOn()
+    {
+        var p = PeakScene.Start(folder);
+        var wall = new GameObject("Rock Wall");
+        wall.transform.position = new Vector3(0f, 1.6f, 4f);
+        wall.AddComponent<BoxCollider>().size = new Vector3(12f, 8f, 1f);
+        PeakScene.Play(p, "two roads");
+        Assert.True(PeakScene.Until(() => p.Director.Spawned > 0, 10f));
+        Assert.True(p.Director.LastPlacement.Surface);
+        Assert.InRange(p.Director.LastPlacement.Position.z, 3.3f, 3.6f);
+
+        Plugin.SurfaceLyrics.Value = false;
+        int spawned = p.Director.Spawned;
+        Assert.True(PeakScene.Until(() => p.Director.Spawned > spawned, 10f));
+        Assert.False(p.Director.LastPlacement.Surface);
+    }
 }
