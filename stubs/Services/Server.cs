@@ -36,6 +36,7 @@ public sealed class Reply
     public string Type = "application/json; charset=utf-8";
     public byte[] Body = new byte[0];
     public List<string> SetCookies = new List<string>();
+    public string Location;
 
     static readonly JsonSerializerOptions Options = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
@@ -118,6 +119,7 @@ public sealed class Server : IDisposable
             c.Response.StatusCode = reply.Status;
             c.Response.ContentType = reply.Type;
             foreach (string k in reply.SetCookies) c.Response.Headers.Add("Set-Cookie", k);
+            if (reply.Location != null) c.Response.RedirectLocation = reply.Location;
             c.Response.ContentLength64 = reply.Body.Length;
             c.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
             c.Response.Close();

@@ -63,8 +63,9 @@ namespace ImmersiveMusic.Core
         }
 
         // One module call on musicu.fcg; the answer's data. Code 1000 is the service refusing
-        // the login: a held login is marked expired and the call throws.
-        object Call(string module, string method, Dictionary<string, object> param)
+        // the login: a held login is marked expired and the call throws. With login set, a good
+        // answer shows the login was taken and clears the flag.
+        object Call(string module, string method, Dictionary<string, object> param, bool login = false)
         {
             string u;
             lock (gate) u = uin;
@@ -77,12 +78,12 @@ namespace ImmersiveMusic.Core
             object req = Json.Get(j, "req");
             long code = Json.Long(j, "code", 0);
             if (code == 0) code = Json.Long(req, "code", 0);
-            Refused(code);
+            Refused(code, login);
             if (code != 0) throw new Exception("QQ音乐没有返回内容（错误 " + code + "）");
             return Json.Get(req, "data");
         }
 
-        void Refused(long code)
+        void Refused(long code, bool login)
         {
             bool held = LoggedIn;
             if (code == 1000)
@@ -90,7 +91,7 @@ namespace ImmersiveMusic.Core
                 if (held) Expired = true;
                 throw new Exception(held ? "QQ音乐登录过期了，请重新扫码" : "QQ音乐要先登录");
             }
-            if (code == 0 && held) Expired = false;
+            if (code == 0 && login) Expired = false;
         }
 
         // --- songs ---
@@ -109,9 +110,8 @@ namespace ImmersiveMusic.Core
             {
                 Source = Track.Qq,
                 Key = mid,
-                // The audio file's own mid, which the play link names; the album mid gives the cover.
+                // The audio file's own mid, which the play link names.
                 Key2 = Json.Str(f, "media_mid") ?? "",
-                Key3 = album,
                 Id = Json.Long(s, "id", 0),
                 Name = (Json.Str(s, "name") ?? Json.Str(s, "title") ?? "").Trim(),
                 Artists = String.Join(" / ", names.ToArray()),
@@ -156,7 +156,7 @@ namespace ImmersiveMusic.Core
                 }), "songInfoList"));
             object j = Json.Parse(Http.Get("https://c.y.qq.com/qzone/fcg-bin/fcg_ucc_getcdinfo_byids_cp.fcg?type=1&json=1&utf8=1&onlysong=0&new_format=1&format=json&disstid=" +
                 p.Id, Referer, Cookie()));
-            Refused(Json.Long(j, "code", 0));
+            Refused(Json.Long(j, "code", 0), false);
             List<object> cd = Json.Arr(j, "cdlist");
             return Songs(cd != null && cd.Count > 0 ? Json.Arr(cd[0], "songlist") : null);
         }
@@ -202,7 +202,7 @@ namespace ImmersiveMusic.Core
             if (u.Length == 0) return ok;
             object j = Json.Parse(Http.Get("https://c.y.qq.com/rsc/fcgi-bin/fcg_user_created_diss?sin=0&size=200&format=json&hostuin=" + u,
                 Referer, Cookie()));
-            Refused(Json.Long(j, "code", 0));
+            Refused(Json.Long(j, "code", 0), true);
             List<object> list = Json.Path(j, "data.disslist") as List<object>;
             if (list != null) foreach (object x in list)
             {
@@ -244,7 +244,7 @@ namespace ImmersiveMusic.Core
                 { "guid", guid }, { "songmid", new[] { t.Key, t.Key } }, { "songtype", new[] { 0, 0 } },
                 { "filename", new[] { "M500" + t.Key + media + ".mp3", "RS02" + t.Key + media + ".mp3" } },
                 { "uin", u.Length > 0 ? u : "0" }, { "loginflag", 1 }, { "platform", "20" },
-            });
+            }, true);
             List<object> sip = Json.Arr(d, "sip");
             List<object> info = Json.Arr(d, "midurlinfo");
             string host = sip != null && sip.Count > 0 ? sip[0] as string : null;
