@@ -175,7 +175,7 @@ internal static class Program
 		while (true)
 		{
 			// The parent is checked only on every eighth pass, about every two seconds.
-			if (parent != 0 && ++tick % 8 == 0 && !Alive(parent)) return;
+			if (++tick % 8 == 0 && parent != 0 && !Alive(parent)) return;
 
 			List<Found> found = new List<Found>();
 			have.Clear();
