@@ -76,12 +76,13 @@ public class BridgeTests : IDisposable
 
 		public void Send(string line) { Process.StandardInput.WriteLine(line); Process.StandardInput.Flush(); }
 
-		// The first line from now on that starts with the prefix; fails after five seconds.
-		public string[] Next(string prefix)
+		// The first line from now on that starts with the prefix (and passes `when`); fails after five
+		// seconds.
+		public string[] Next(string prefix, Func<string[], bool> when = null)
 		{
 			DateTime end = DateTime.UtcNow.AddSeconds(5);
 			while (lines.TryTake(out string line, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
-				if (line.StartsWith(prefix)) return line.Split('\t');
+				if (line.StartsWith(prefix) && (when == null || when(line.Split('\t')))) return line.Split('\t');
 			throw new TimeoutException("no line " + prefix.Replace("\t", "\\t"));
 		}
 	}
@@ -161,5 +162,19 @@ public class BridgeTests : IDisposable
 		b.Next("R");
 		parent.Kill();
 		Assert.True(b.Process.WaitForExit(5000));
+	}
+
+	[Fact]
+	public void LxMusicTakesItsPositionFromTheStatusStream()
+	{
+		// The session's own timeline says 10 s, taken a minute ago; the stream counts on from there.
+		Write(Sessions, Session("lx-music.exe", "playing", "Lx", 10000, Now - 60000));
+		Environment.SetEnvironmentVariable("MEDIA_SESSIONS", Sessions);
+		using (Server.Start(0))
+		{
+			string[] p = Start().Next("P", f => long.Parse(f[2]) > 10000);
+			Assert.InRange(long.Parse(p[2]), 69000, 75000);
+			Assert.InRange(long.Parse(p[3]), 0, 1500);
+		}
 	}
 }
