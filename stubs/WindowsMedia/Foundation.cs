@@ -1,5 +1,5 @@
-// Stand-in for Windows.Foundation.IAsyncOperation and its System.WindowsRuntimeSystemExtensions
-// (await and AsTask), as far as the bridge uses them.
+// Stand-in for Windows.Foundation.IAsyncOperation, as far as the bridge uses it: awaited, or turned
+// into a Task with AsTask() (on Windows an extension in System.WindowsRuntimeSystemExtensions).
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
