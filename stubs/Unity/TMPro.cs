@@ -28,8 +28,22 @@ namespace TMPro
         public Material material;
     }
 
+    public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
+
+    public class TMP_Character
+    {
+        public uint unicode;
+    }
+
+    // A font: the characters it holds, and the fonts it falls back to. A dynamic font made from a
+    // file takes any character it is asked to add (the file is not read); a static one holds only
+    // what it was made with.
     public class TMP_FontAsset : TMP_Asset
     {
+        public AtlasPopulationMode atlasPopulationMode { get; set; }
+        public List<TMP_FontAsset> fallbackFontAssetTable { get; set; }
+        public Dictionary<uint, TMP_Character> characterLookupTable { get; } = new Dictionary<uint, TMP_Character>();
+
         public TMP_FontAsset()
         {
             material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "Font Material" };
@@ -40,6 +54,59 @@ namespace TMPro
             material.SetColor(ShaderUtilities.ID_FaceColor, Color.white);
             Resources.Register(this);
         }
+
+        // A static font holding the given characters.
+        public TMP_FontAsset(string name, string characters) : this()
+        {
+            this.name = name;
+            foreach (var c in characters) characterLookupTable[c] = new TMP_Character { unicode = c };
+        }
+
+        public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding,
+            UnityEngine.TextCore.LowLevel.GlyphRenderMode renderMode, int atlasWidth, int atlasHeight)
+        {
+            if (!System.IO.File.Exists(fontFilePath)) return null;
+            var f = new TMP_FontAsset { name = System.IO.Path.GetFileNameWithoutExtension(fontFilePath), atlasPopulationMode = AtlasPopulationMode.Dynamic };
+            f.material.SetFloat(ShaderUtilities.ID_GradientScale, atlasPadding + 1);
+            f.material.SetFloat(ShaderUtilities.ID_TextureWidth, atlasWidth);
+            f.material.SetFloat(ShaderUtilities.ID_TextureHeight, atlasHeight);
+            f.material.SetTexture(ShaderUtilities.ID_MainTex, new Texture2D(atlasWidth, atlasHeight, TextureFormat.Alpha8, false));
+            return f;
+        }
+
+        public bool TryAddCharacters(uint[] unicodes, out uint[] missing, bool includeFontFeatures = false)
+        {
+            if (atlasPopulationMode != AtlasPopulationMode.Static)
+                foreach (var u in unicodes) characterLookupTable[u] = new TMP_Character { unicode = u };
+            missing = unicodes.Where(u => !characterLookupTable.ContainsKey(u)).ToArray();
+            return missing.Length == 0;
+        }
+
+        public bool HasCharacters(string text, out uint[] missing, bool searchFallbacks = false, bool tryAddCharacter = false)
+        {
+            var lack = new List<uint>();
+            foreach (var c in text.Distinct())
+                if (!Has(c, searchFallbacks, tryAddCharacter, new HashSet<TMP_FontAsset>())) lack.Add(c);
+            missing = lack.ToArray();
+            return lack.Count == 0;
+        }
+
+        private bool Has(uint c, bool fallbacks, bool add, HashSet<TMP_FontAsset> seen)
+        {
+            if (!seen.Add(this)) return false;
+            if (characterLookupTable.ContainsKey(c) || add && TryAddCharacters(new[] { c }, out _)) return true;
+            if (!fallbacks) return false;
+            var chain = (fallbackFontAssetTable ?? new List<TMP_FontAsset>()).Concat(TMP_Settings.fallbackFontAssets ?? new List<TMP_FontAsset>());
+            return chain.Any(f => f != null && f.Has(c, true, add, seen));
+        }
+    }
+
+    public static class TMP_Settings
+    {
+        // The host may replace it with the game's own; the built-in default holds printable ASCII.
+        public static TMP_FontAsset defaultFontAsset { get; set; } = new TMP_FontAsset("LiberationSans SDF",
+            new string(Enumerable.Range(32, 95).Select(i => (char)i).ToArray()));
+        public static List<TMP_FontAsset> fallbackFontAssets { get; set; } = new List<TMP_FontAsset>();
     }
 
     public static class ShaderUtilities
@@ -155,10 +222,13 @@ namespace TMPro
         public FontStyles fontStyle { get; set; }
         public float characterSpacing { get => spacing; set { spacing = value; dirty = true; } }
         private float spacing;
+        public float lineSpacing { get => lineGap; set { lineGap = value; dirty = true; } }
+        private float lineGap;
         public abstract bool isOrthographic { get; }
 
         // One em in local units: the font size in a canvas, a tenth of it in the world.
         private float Em(float pt) => pt * (isOrthographic ? 1f : 0.1f);
+        private float LineHeight(float pt) => Em(pt) * (1.2f + lineGap * 0.01f);
         private static bool Wide(char c) => c >= 0x1100;
 
         public override Color color { get => base.color; set { base.color = value; dirty = true; } }
@@ -172,7 +242,7 @@ namespace TMPro
         {
             var lines = Lines(Glyphs(s ?? ""), wrap == TextWrappingModes.NoWrap || wrap == TextWrappingModes.PreserveWhitespaceNoWrap ? float.PositiveInfinity : width, out var adv, size);
             float w = lines.Count == 0 ? 0f : lines.Max(l => Width(l, adv));
-            return new Vector2(w, lines.Count * Em(size) * 1.2f);
+            return new Vector2(w, lines.Count * LineHeight(size));
         }
 
         // The characters that show, with their index in the source (rich-text tags left out).
@@ -245,9 +315,9 @@ namespace TMPro
                 for (pt = fontSizeMax; pt > fontSizeMin; pt -= 1f)
                 {
                     lines = Lines(g, wraps ? r.width : float.PositiveInfinity, out adv, pt);
-                    if (lines.Count * Em(pt) * 1.2f <= r.height && lines.All(l => Width(l, adv) <= r.width)) break;
+                    if (lines.Count * LineHeight(pt) <= r.height && lines.All(l => Width(l, adv) <= r.width)) break;
                 }
-            float em = Em(pt), lh = em * 1.2f, asc = em * 0.8f, desc = -em * 0.2f;
+            float em = Em(pt), lh = LineHeight(pt), asc = em * 0.8f, desc = -em * 0.2f;
             int h = (int)align & 0xFF, v = (int)align & 0xFF00;
             float total = lines.Count * lh;
             float top = v == 0x100 ? r.yMax : v == 0x400 ? r.yMin + total : r.center.y + total / 2f;
@@ -328,4 +398,9 @@ namespace TMPro
     {
         public override bool isOrthographic => true;
     }
+}
+
+namespace UnityEngine.TextCore.LowLevel
+{
+    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4169, RASTER = 4165, SDF = 4118, SDFAA_HINTED = 4136, SDFAA = 4132 }
 }

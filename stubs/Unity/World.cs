@@ -12,11 +12,17 @@ namespace UnityEngine
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
+        public float depth;
+        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
+        public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public bool allowHDR = true;
+        public bool useOcclusionCulling = true;
+        public RenderTexture targetTexture;
         private float aspectSet = -1f;
 
         public float aspect { get => aspectSet > 0f ? aspectSet : (float)pixelWidth / pixelHeight; set => aspectSet = value; }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
         // The camera tagged MainCamera, else the first enabled camera.
         public static Camera main
@@ -57,6 +63,8 @@ namespace UnityEngine
         }
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3(p.x / pixelWidth, p.y / pixelHeight, 0f));
     }
+
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
