@@ -166,6 +166,8 @@ namespace UnityEngine
             Engine.gameObjects.Remove(this);
         }
 
+        private static bool IsEvent(Type t) => t != null && (t.Namespace == "UnityEngine.Events" || IsEvent(t.BaseType));
+
         // A deep copy of a game object and its children; references between the copied objects are
         // pointed at the copies (map: original -> copy).
         internal static GameObject Clone(GameObject src, Dictionary<object, object> map)
@@ -194,6 +196,8 @@ namespace UnityEngine
                         {
                             var v = f.GetValue(comp);
                             if (v is Object && map.TryGetValue(v, out var nv)) f.SetValue(comp, nv);
+                            // Listeners added at run time stay with the original, as in Unity.
+                            else if (v != null && IsEvent(v.GetType())) f.SetValue(comp, Activator.CreateInstance(v.GetType()));
                             else if (v is ICollection && !(v is Array) && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
                                 f.SetValue(comp, Activator.CreateInstance(f.FieldType, v));
                         }

@@ -200,7 +200,15 @@ namespace TMPro
         private Bounds bounds;
         private bool dirty = true;
         private Rect laidIn;
-        private readonly Mesh ownMesh = new Mesh();
+        private Mesh ownMesh = new Mesh();
+
+        internal override Component Copy()
+        {
+            var t = (TMP_Text)base.Copy();
+            t.ownMesh = new Mesh();
+            t.dirty = true;
+            return t;
+        }
 
         public string text { get => content; set { if (content != (value ?? "")) { content = value ?? ""; dirty = true; } } }
         public TMP_FontAsset font { get; set; }
