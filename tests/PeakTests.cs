@@ -13,10 +13,15 @@ using Xunit;
 public class PeakTests : IDisposable
 {
     readonly string folder = PeakScene.NewFolder();
+    readonly Func<string, string, string> texts = MusicPlayer.T;   // the plugin points the player's texts at its own
 
     public PeakTests(ServicesFixture f) { }
 
-    public void Dispose() { UnityEngine.Engine.Reset(); }
+    public void Dispose()
+    {
+        UnityEngine.Engine.Reset();
+        MusicPlayer.T = texts;
+    }
 
     string Cfg { get { return File.ReadAllText(Path.Combine(folder, "config", Plugin.Guid + ".cfg")); } }
 
