@@ -186,4 +186,29 @@ public class PeakTests : IDisposable
         Assert.True(PeakScene.Until(() => p.Director.Spawned > spawned, 10f));
         Assert.False(p.Director.LastPlacement.Surface);
     }
+
+    [Fact]
+    public void VoiceChatCarriesTheMusicWhileOnAndOnlyTheTalkingMicrophoneWhileOff()
+    {
+        var p = PeakScene.Start(folder);
+        UnityEngine.Engine.RunFrames(2);
+        var rec = Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
+        Plugin.VoiceShare.Value = true;
+        Assert.False(p.Party.Share);                   // teammates with the mod would hear it twice
+        PeakScene.Play(p, "two roads");
+        UnityEngine.Engine.RunUntil(() => false, 1f);
+        Assert.True(rec.TransmitEnabled && !rec.VoiceDetection);
+        Assert.Contains(rec.Sent, f => f.Any(x => Mathf.Abs(x) > 0.02f));   // the silent microphone carries the music
+
+        Plugin.VoiceShare.Value = false;
+        UnityEngine.Engine.Frame();
+        Assert.True(rec.TransmitEnabled && rec.VoiceDetection);             // as the game left it
+        rec.Sent.Clear();
+        UnityEngine.Engine.RunUntil(() => false, 0.5f);
+        Assert.Empty(rec.Sent);                                             // not talking: nothing goes out
+        rec.Microphone = f => { for (int i = 0; i < f.Length; i++) f[i] = 0.2f; };
+        UnityEngine.Engine.RunUntil(() => false, 0.5f);
+        Assert.NotEmpty(rec.Sent);
+        Assert.All(rec.Sent, f => Assert.All(f, x => Assert.Equal(0.2f, x)));
+    }
 }
