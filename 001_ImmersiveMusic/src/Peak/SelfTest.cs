@@ -10,7 +10,8 @@ namespace ImmersiveMusic.Peak
     /// <summary>
     /// A walk through the plugin's own jobs for test runs: started with the game's command-line
     /// argument --im-selftest, it opens the panel, the home page, a list, plays a row, opens a
-    /// menu and the wheel, shows the card demo, climbs, and walks a body through the lyrics. Each
+    /// menu, closes the panel, opens the wheel, shows the card demo, climbs, and walks a body
+    /// through the lyrics. Each
     /// step's result and the counters go out through Plugin.TestLog, then a summary line. A
     /// normal start does nothing.
     /// </summary>
@@ -81,12 +82,19 @@ namespace ImmersiveMusic.Peak
 
             yield return Until(() => p.Director.Spawned > 0, 15f);
             Step("lyrics", p.Director.Spawned > 0, "spawned " + p.Director.Spawned + ", moves " + p.Director.Moves
-                + ", cross-fades " + p.Director.CrossFades + ", last " + p.Director.LastPlacement);
+                + ", cross-fades " + p.Director.CrossFades + ", last at " + p.Director.LastPlacement.Position + (p.Director.LastPlacement.Surface ? " on a surface" : ""));
 
             if (Do("menu", () => panel.TestMenu(1)))
             {
                 yield return null;
                 Step("menu", Do("menu", () => panel.TestMenu(-1)), "");
+            }
+
+            // The wheel and the card show only with the panel closed.
+            if (Do("close", () => { if (panel.Open) panel.Toggle(); }))
+            {
+                yield return Until(() => !panel.Open, 2f);
+                Step("close", !panel.Open, "");
             }
 
             if (Do("wheel", () => panel.ShowWheel()))
