@@ -21,6 +21,7 @@ public class PeakTests : IDisposable
     {
         UnityEngine.Engine.Reset();
         MusicPlayer.T = texts;
+        Directory.Delete(folder, true);
     }
 
     string Cfg { get { return File.ReadAllText(Path.Combine(folder, "config", Plugin.Guid + ".cfg")); } }
