@@ -1,0 +1,234 @@
+// A stand-in for the game's player: the typed commands are the hands (keys, mouse, typing) and the
+// eyes (what the screen and the world show). Main reads them from stdin, one a line, and runs
+// frames between them.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using ImmersiveMusic.Core;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public static class Commands
+    {
+        static void Main(string[] args)
+        {
+            if (args.Length == 0) { Console.WriteLine("usage: Host <folder> [game arguments]"); return; }
+            Probe.Sink = (name, data) => Console.WriteLine("[probe] " + name + (data == null ? "" : " " + string.Join(" ", data.Select(kv => kv.Key + "=" + kv.Value))));
+            Game.Start(args[0]);
+            var lines = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string l;
+                while ((l = Console.ReadLine()) != null) lines.Add(l);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            while (!lines.IsCompleted)
+            {
+                if (!lines.TryTake(out var line)) { Game.Step(); continue; }
+                if (line.Trim() == "quit") break;
+                try { Do(line); }
+                catch (Exception e) { Console.WriteLine("! " + e.Message); }
+            }
+            Engine.Quit();
+            Environment.Exit(0);
+        }
+
+        public static void Do(string line)
+        {
+            var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return;
+            var arg = words.Length > 1 ? words[1].Trim() : "";
+            switch (words[0].ToLowerInvariant())
+            {
+                case "tap": Key(arg, 0f); break;
+                case "hold":
+                    var k = arg.Split(' ');
+                    Key(k[0], k.Length > 1 ? Num(k[1]) : 1f);
+                    break;
+                case "click": Click(arg, KeyCode.Mouse0); break;
+                case "rclick": Click(arg, KeyCode.Mouse1); break;
+                case "drag": Drag(arg); break;
+                case "type": Input.inputString = arg; Game.Step(); break;
+                case "clip":
+                    if (arg.Length > 0) GUIUtility.systemCopyBuffer = arg;
+                    else Console.WriteLine("clipboard: " + GUIUtility.systemCopyBuffer);
+                    break;
+                case "wait": Game.Run(Num(arg)); break;
+                case "turn": Game.Camera.transform.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up) * Game.Camera.transform.rotation; break;
+                case "wall": Game.Wall.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up); break;
+                case "teammate": Game.AddTeammate(); break;
+                case "screen": foreach (var s in ScreenText()) Console.WriteLine(s); break;
+                case "world": foreach (var s in WorldText()) Console.WriteLine(s); break;
+                case "status": Console.WriteLine("status: " + string.Join(" ", Probe.StatusNow().Select(kv => kv.Key + "=" + kv.Value))); break;
+                case "notice":
+                    // notice [url] text
+                    var n = arg.Split(' ', 2);
+                    bool link = n[0].StartsWith("http", StringComparison.OrdinalIgnoreCase);
+                    Probe.NoticeUrl = link ? n[0] : null;
+                    Probe.Notice = link ? (n.Length > 1 ? n[1] : n[0]) : arg;
+                    break;
+                default: Console.WriteLine("? " + line); break;
+            }
+        }
+
+        static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        static KeyCode KeyOf(string name)
+        {
+            switch (name.ToLowerInvariant())
+            {
+                case "esc": return KeyCode.Escape;
+                case "enter": return KeyCode.Return;
+            }
+            if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
+            return Enum.Parse<KeyCode>(name, true);
+        }
+
+        /// <summary>Presses a key for a frame (a tap) or for some seconds, then lets go.</summary>
+        static void Key(string name, float seconds)
+        {
+            var k = KeyOf(name);
+            Input.SetKey(k, true);
+            Game.Run(seconds);
+            Input.SetKey(k, false);
+            Game.Step();
+        }
+
+        static void Click(string what, KeyCode button)
+        {
+            Input.mousePosition = Center(Find(what));
+            Game.Step();
+            Input.SetKey(button, true);
+            Game.Step();
+            Input.SetKey(button, false);
+            Game.Step();
+        }
+
+        /// <summary>
+        /// drag WHAT FRACTION: the bar nearest to WHAT, to that fraction of its width;
+        /// drag WHAT onto OTHER: the drag handle nearest to WHAT (a row's grip), onto OTHER.
+        /// </summary>
+        static void Drag(string arg)
+        {
+            int onto = arg.IndexOf(" onto ", StringComparison.Ordinal);
+            var words = arg.Split(' ');
+            var from = Find(onto >= 0 ? arg.Substring(0, onto) : string.Join(" ", words.Take(words.Length - 1)));
+            Vector2 near = Center(from);
+            var handle = Shown<Graphic>().Where(g => g.raycastTarget && Up<IDragHandler>(g.transform))
+                .OrderBy(g => (Center(g.rectTransform) - near).magnitude).First().rectTransform;
+            Vector2 start = Center(handle), end;
+            if (onto >= 0) end = Center(Find(arg.Substring(onto + 6)));
+            else
+            {
+                var c = Corners(handle);
+                end = new Vector2(Mathf.Lerp(c[0].x, c[2].x, Num(words[words.Length - 1])), start.y);
+            }
+            Input.mousePosition = start;
+            Game.Step();
+            Input.SetKey(KeyCode.Mouse0, true);
+            Game.Step();
+            for (int i = 1; i <= 10; i++)
+            {
+                Input.mousePosition = Vector2.Lerp(start, end, i / 10f);
+                Game.Step();
+            }
+            Input.SetKey(KeyCode.Mouse0, false);
+            Game.Step();
+        }
+
+        static bool Up<T>(Transform t)
+        {
+            for (; t != null; t = t.parent) if (t.GetComponent<T>() != null) return true;
+            return false;
+        }
+
+        /// <summary>The shown element whose text or icon name is WHAT, else the first that contains it, top to bottom.</summary>
+        static RectTransform Find(string what)
+        {
+            var texts = Shown<TMP_Text>().OrderBy(Order).ToList();
+            var icons = Shown<Image>().Where(i => i.sprite != null && i.sprite.name != null).OrderBy(Order).ToList();
+            Graphic g = texts.FirstOrDefault(t => string.Equals(t.text.Trim(), what, StringComparison.OrdinalIgnoreCase))
+                ?? icons.FirstOrDefault(i => string.Equals(i.sprite.name, what, StringComparison.OrdinalIgnoreCase))
+                ?? texts.FirstOrDefault(t => t.text.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0)
+                ?? (Graphic)icons.FirstOrDefault(i => i.sprite.name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0);
+            if (g == null) throw new InvalidOperationException("nothing on screen reads \"" + what + "\"");
+            return g.rectTransform;
+        }
+
+        static float Order(Graphic g) { var c = Center(g.rectTransform); return -c.y * 10000f + c.x; }
+
+        static Vector3[] Corners(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            return c;
+        }
+
+        // On an overlay canvas, world units are screen pixels.
+        static Vector2 Center(RectTransform rt)
+        {
+            var c = Corners(rt);
+            return (c[0] + c[2]) / 2f;
+        }
+
+        /// <summary>The graphics on screen: active, not see-through, inside the screen and their masks.</summary>
+        static IEnumerable<T> Shown<T>() where T : Graphic
+        {
+            foreach (var g in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None))
+            {
+                var canvas = g.canvas;
+                if (!g.isActiveAndEnabled || g.color.a < 0.01f || canvas == null || !canvas.isActiveAndEnabled
+                    || canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) continue;
+                var c = Center(g.rectTransform);
+                if (c.x < 0 || c.y < 0 || c.x > Screen.width || c.y > Screen.height) continue;
+                bool seen = true;
+                for (var t = g.transform; t != null && seen; t = t.parent)
+                {
+                    var grp = t.GetComponent<CanvasGroup>();
+                    if (grp != null && grp.alpha < 0.01f) seen = false;
+                    if (t != g.transform && (t.GetComponent<RectMask2D>() != null || t.GetComponent<Mask>() != null)
+                        && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, c, null)) seen = false;
+                }
+                if (seen) yield return g;
+            }
+        }
+
+        /// <summary>
+        /// The visible UI texts, top to bottom, each with its screen point; first the open page,
+        /// the lit entry of the panel's side list.
+        /// </summary>
+        public static List<string> ScreenText()
+        {
+            var texts = Shown<TMP_Text>().Where(t => t.text.Trim().Length > 0).OrderBy(Order).ToList();
+            var page = texts.Where(t => t.transform.parent != null && t.transform.parent.name == "Nav")
+                .OrderByDescending(t => (t.color.r + t.color.g + t.color.b) * t.color.a).FirstOrDefault();
+            var lines = new List<string> { "page: " + (page == null ? "-" : page.text) };
+            foreach (var t in texts)
+            {
+                var c = Center(t.rectTransform);
+                lines.Add("  " + (int)c.x + "," + (int)c.y + "  " + t.text.Trim().Replace("\n", " / "));
+            }
+            return lines;
+        }
+
+        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state and volume.</summary>
+        public static List<string> WorldText()
+        {
+            var lines = new List<string>();
+            foreach (var t in UnityEngine.Object.FindObjectsByType<TextMeshPro>(FindObjectsSortMode.None))
+                if (t.isActiveAndEnabled && t.text.Length > 0)
+                    lines.Add("lyric \"" + t.text.Replace("\n", " / ") + "\" at " + t.transform.position.ToString("F2") + " scale " + t.transform.lossyScale.x.ToString("F3", CultureInfo.InvariantCulture));
+            foreach (var a in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+                lines.Add("audio " + a.gameObject.name + ": clip " + (a.clip == null ? "-" : a.clip.name) + " time " + a.time.ToString("F1", CultureInfo.InvariantCulture)
+                    + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture));
+            return lines;
+        }
+    }
+}
