@@ -7,7 +7,9 @@ using System.Threading;
 using Xunit;
 
 // The bridge as a process, as the plugin starts it, fed through stdin and the stand-in files
-// (MEDIA_SESSIONS for the media sessions, USER32_WINDOWS for the window titles).
+// (MEDIA_SESSIONS for the media sessions, USER32_WINDOWS for the window titles). In the services
+// collection, whose server also serves lx-music's status stream.
+[Collection("services")]
 public class BridgeTests : IDisposable
 {
 	readonly string dir = Directory.CreateTempSubdirectory("bridge").FullName;
@@ -170,11 +172,8 @@ public class BridgeTests : IDisposable
 		// The session's own timeline says 10 s, taken a minute ago; the stream counts on from there.
 		Write(Sessions, Session("lx-music.exe", "playing", "Lx", 10000, Now - 60000));
 		Environment.SetEnvironmentVariable("MEDIA_SESSIONS", Sessions);
-		using (Server.Start(0))
-		{
-			string[] p = Start().Next("P", f => long.Parse(f[2]) > 10000);
-			Assert.InRange(long.Parse(p[2]), 69000, 75000);
-			Assert.InRange(long.Parse(p[3]), 0, 1500);
-		}
+		string[] p = Start().Next("P", f => long.Parse(f[2]) > 10000);
+		Assert.InRange(long.Parse(p[2]), 69000, 75000);
+		Assert.InRange(long.Parse(p[3]), 0, 1500);
 	}
 }
