@@ -33,6 +33,7 @@ namespace Host
             {
                 if (!lines.TryTake(out var line)) { Game.Step(); continue; }
                 if (line.Trim() == "quit") break;
+                Console.WriteLine("> " + line.Trim());
                 try { Do(line); }
                 catch (Exception e) { Console.WriteLine("! " + e.Message); }
             }
