@@ -50,9 +50,12 @@ namespace Host
             {
                 case "tap": Key(arg, 0f); break;
                 case "hold":
+                    // hold KEY SECONDS; without seconds the key stays down until "release KEY".
                     var k = arg.Split(' ');
-                    Key(k[0], k.Length > 1 ? Num(k[1]) : 1f);
+                    if (k.Length > 1) Key(k[0], Num(k[1]));
+                    else { Input.SetKey(KeyOf(k[0]), true); Game.Step(); }
                     break;
+                case "release": Input.SetKey(KeyOf(arg), false); Game.Step(); break;
                 case "click": Click(arg, KeyCode.Mouse0); break;
                 case "rclick": Click(arg, KeyCode.Mouse1); break;
                 case "drag": Drag(arg); break;

@@ -35,8 +35,9 @@ namespace Host
         {
             folder = Path.GetFullPath(folder);
             Paths.ConfigPath = Path.Combine(folder, "BepInEx", "config");
-            // Where .NET finds the local app data folder off Windows.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "LocalAppData"));
+            // Where .NET finds the local app data folder off Windows; like the user's, it exists.
+            var appData = Directory.CreateDirectory(Path.Combine(folder, "LocalAppData")).FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData);
             Scene();
             // BepInEx's chainloader: every BepInPlugin class in the dll, on one object.
             var manager = new GameObject("BepInEx_Manager");
@@ -125,6 +126,8 @@ namespace Host
         {
             var start = clock.Elapsed.TotalMilliseconds;
             while (outbox.TryDequeue(out var send)) send();
+            // A locked cursor stays in the middle of the view.
+            if (Cursor.lockState == CursorLockMode.Locked) Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
             Engine.Frame();
             var left = 1000.0 / 60 - (clock.Elapsed.TotalMilliseconds - start);
             if (left > 0) Thread.Sleep((int)left);

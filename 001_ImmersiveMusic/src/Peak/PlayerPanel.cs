@@ -344,10 +344,19 @@ namespace ImmersiveMusic.Peak
 
         private int pendingIndex;
 
-        private static readonly Dictionary<string, string[]> Gains = new Dictionary<string, string[]>
+        // What a login gives on each source ('+') and what it doesn't ('-'), by source id.
+        private static Dictionary<string, string[]> Gains
         {
-            { "SQ", new[] { "sq", "sqa" } }, { "HQ", new[] { "standard", "hq" } }, { "LQ", new[] { "low", "lq" } }
-        };
+            get
+            {
+                string mine = "+" + T("你的歌单", "Your playlists"), vip = "+" + T("会员歌曲听完整版（会员账号）", "Full VIP songs (VIP account)");
+                string noDaily = "-" + T("没有每日推荐", "No daily picks");
+                return new Dictionary<string, string[]>
+                {
+                    { "", new[] { mine, "+" + T("每日推荐", "Daily picks"), vip } }, { "qq", new[] { mine, vip, noDaily } }, { "kg", new[] { mine, vip, noDaily } }
+                };
+            }
+        }
 
         // ---------------------------------------------------------- the wheel
 
