@@ -16,7 +16,7 @@ public class HostTests : IDisposable
         Assert.Equal("page: -", Host.Commands.ScreenText()[0]);
         Host.Commands.Do("tap M");
         Host.Game.Run(0.5f);
-        Assert.Equal("page: Search", Host.Commands.ScreenText()[0]);
+        Assert.Equal("page: Now playing", Host.Commands.ScreenText()[0]);
         Host.Commands.Do("tap M");
         Host.Game.Run(0.5f);
         Assert.Equal("page: -", Host.Commands.ScreenText()[0]);
