@@ -119,11 +119,7 @@ namespace ImmersiveMusic.Peak
         private RectTransform chipRow;
         private RectTransform headRight;
 
-        private static readonly string[] ChipIds =
-        {
-            "songs", "albums", "singers", "lists", "people", "djs",
-            "cloud", "mv", "articles"
-        };
+        private static readonly string[] ChipIds = { AllId, "", "qq", "kg" };
 
         // What the search box is showing right now.
         private List<Track> shownSearch;
@@ -140,7 +136,7 @@ namespace ImmersiveMusic.Peak
 
         private static readonly int[] TabOrder =
         {
-            TabSearch, TabMine, TabHome, TabQueue, TabSettings, TabNow
+            TabSearch, TabMine, TabHome, TabQueue, TabNow, TabSettings
         };
 
         private Playlist openList;
@@ -210,11 +206,11 @@ namespace ImmersiveMusic.Peak
 
         private bool listenShown;
 
-        private static readonly Color RowIdle;
-        private static readonly Color RowHover;
-        private static readonly Color RowPress;
-        private static readonly Color RowNow;
-        private static readonly Color RowNowHover;
+        private static readonly Color RowIdle = new Color(1f, 1f, 1f, 0f);
+        private static readonly Color RowHover = new Color(1f, 1f, 1f, 0.06f);
+        private static readonly Color RowPress = new Color(1f, 1f, 1f, 0.12f);
+        private static readonly Color RowNow = new Color(0.99f, 0.84f, 0.32f, 0.1f);
+        private static readonly Color RowNowHover = new Color(0.99f, 0.84f, 0.32f, 0.16f);
 
         private float headerAt;
         private string noticeFor;
@@ -353,7 +349,7 @@ namespace ImmersiveMusic.Peak
                 string noDaily = "-" + T("没有每日推荐", "No daily picks");
                 return new Dictionary<string, string[]>
                 {
-                    { "", new[] { mine, "+" + T("每日推荐", "Daily picks"), vip } }, { "qq", new[] { mine, vip, noDaily } }, { "kg", new[] { mine, vip, noDaily } }
+                    { "", new[] { mine, "+" + T("每日推荐", "Daily picks"), vip } }, { "qq", new[] { "+" + T("能放 QQ 音乐的歌", "QQ Music songs play"), mine, vip } }, { "kg", new[] { mine, vip, noDaily } }
                 };
             }
         }
@@ -378,7 +374,7 @@ namespace ImmersiveMusic.Peak
             "/IM/carousel/角色.png", "/IM/carousel/未知.png"
         };
 
-        private float wheelVolume = 255f;
+        private float wheelVolume;
 
         // ------------------------------------------------------------ shapes
 
