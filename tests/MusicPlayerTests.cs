@@ -17,6 +17,7 @@ public class MusicPlayerTests : IDisposable
     public MusicPlayerTests(ServicesFixture f)
     {
         UnityEngine.Engine.Reset();
+        MusicPlayer.T = (zh, en) => zh;     // another test's plugin may have left its own texts
         QrTicket t = kg.QrStart();
         Http.Get("https://phone/confirm?key=" + t.Key, null);
         kg.QrPoll(t);

@@ -46,7 +46,7 @@ static class PeakScene
         new GameObject("EventSystem").AddComponent<EventSystem>();
 
         GameMusic = new GameObject("Game Music").AddComponent<AudioSource>();
-        GameMusic.outputAudioMixerGroup = Music;
+        GameMusic.outputAudioMixerGroup = Plugin.FindMusicGroup() ?? Music;   // the plugin keeps the first group it found
         GameMusic.volume = 0.8f;
 
         return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
