@@ -119,11 +119,8 @@ namespace ImmersiveMusic.Peak
         private RectTransform chipRow;
         private RectTransform headRight;
 
-        private static readonly string[] ChipIds =
-        {
-            "songs", "albums", "singers", "lists", "people", "djs",
-            "cloud", "mv", "articles"
-        };
+        // The source chips: "All" (search only), then each source.
+        private static readonly string[] ChipIds = { AllId, "", "qq", "kg" };
 
         // What the search box is showing right now.
         private List<Track> shownSearch;
