@@ -119,6 +119,7 @@ namespace ImmersiveMusic.Peak
         private RectTransform chipRow;
         private RectTransform headRight;
 
+        // The source chips: "All" (search only), then each source.
         private static readonly string[] ChipIds = { AllId, "", "qq", "kg" };
 
         // What the search box is showing right now.
