@@ -25,7 +25,7 @@ namespace ImmersiveMusic.Peak
             for (int i = 0; i < 3; i++)
             {
                 string id = Sources.Ids[i];
-                bool ok = s.LoggedIn(id), expired = s.Expired(id);
+                bool expired = s.Expired(id), ok = s.LoggedIn(id) && !expired;
                 // 圆点：绿 = 已登录，橙 = 过期，灰 = 没登
                 acctDot[i].color = ok ? Hex("7BD86B") : expired ? Hex("FF9A3C") : A(Faded, .6f);
                 // For the empty id with no Me, this falls through to the plain "logged in" text.
@@ -45,7 +45,7 @@ namespace ImmersiveMusic.Peak
                 for (int i = 0; i < 3; i++)
                 {
                     string id = Sources.Ids[i];
-                    bool ok = s.LoggedIn(id), expired = s.Expired(id);
+                    bool expired = s.Expired(id), ok = s.LoggedIn(id) && !expired;
                     Label(root, Sources.Name(id, Chinese), 16f, y, 200, 17, Cream);
                     string state = ok ? (id == "" && Plugin.Instance.Me != null ? Plugin.Instance.Me.Nickname + (Plugin.Instance.Me.VipType > 0 ? " · VIP" : "") : T("已登录", "logged in")) : expired ? T("登录过期了", "login expired") : id == "qq" ? T("不登录：只能搜歌看歌词", "not logged in: search only") : T("不登录：只能听免费歌", "not logged in: free songs only");
                     Label(root, state, 16f, y + 24, 200, 13, expired ? Hex("FF9A3C") : Faded);
