@@ -183,8 +183,8 @@ public class PanelTests : IDisposable
         Assert.Equal(new[] { "Two Roads", "Golden Hour", "Paper Boats" }, Queue());
         // The playing row wears its own tint; every row lights up under the pointer.
         Button now = RowOf("Two Roads"), other = RowOf("Paper Boats");
-        Assert.NotEqual(other.colors.normalColor, now.colors.normalColor);
-        Assert.NotEqual(other.colors.normalColor, other.colors.highlightedColor);
+        Assert.True(now.colors.normalColor.a > 0f && now.colors.highlightedColor.a > now.colors.normalColor.a);
+        Assert.True(other.colors.highlightedColor.a > other.colors.normalColor.a && other.colors.pressedColor.a > other.colors.highlightedColor.a);
         Do("click Clear");
         Assert.Equal(new[] { "Two Roads" }, Queue());
         Do("click Undo");
