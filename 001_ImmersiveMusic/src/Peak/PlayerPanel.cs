@@ -228,8 +228,8 @@ namespace ImmersiveMusic.Peak
         private RectTransform lookBar;
         private bool lookDirty;
 
-        private static readonly Vector3 StageAt;
-        private static readonly Color StageSky;
+        private static readonly Vector3 StageAt = new Vector3(0f, -2000f, 0f);             // far under the map, out of every game view
+        private static readonly Color StageSky = new Color(0.08f, 0.075f, 0.065f, 1f);    // the preview box's own backing
 
         private const float LiveH = 124f;
 

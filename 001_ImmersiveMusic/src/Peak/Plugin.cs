@@ -608,6 +608,7 @@ namespace ImmersiveMusic.Peak
             st.Version++;
             Director.Show = ShowLyrics.Value;
             Director.Preview = SingAlong.Value;
+            Director.Dots = WaitingDots.Value;
             Director.FollowView = FollowView.Value;
             // Panel is created after the first ApplySettings call in Awake. So during that call
             // this is always false, and listening starts only on a later apply.

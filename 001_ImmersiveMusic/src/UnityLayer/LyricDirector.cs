@@ -15,6 +15,8 @@ namespace ImmersiveMusic.UnityLayer
         public float PreviewLeadMs = 1500f;
         public float PulseAmount = 1f;
         public bool Show = true;
+        /// <summary>The waiting dots before the first line and through long breaks.</summary>
+        public bool Dots = true;
         public bool FacePlayer = true;
         /// <summary>While following the player around, lines ride in floating beside them and stay where they put them.</summary>
         public bool FollowView;
@@ -126,7 +128,7 @@ namespace ImmersiveMusic.UnityLayer
                         hold = j; holdStart = j > 0 ? lyrics.Lines[j - 1].EndMs + 300 : 0;
                         break;
                     }
-            index = hold >= 0 && lyrics.Lines[hold].TimeMs - holdStart >= 3000 && lyrics.Lines[hold].TimeMs - pos > 120
+            index = Dots && hold >= 0 && lyrics.Lines[hold].TimeMs - holdStart >= 3000 && lyrics.Lines[hold].TimeMs - pos > 120
                 ? -2 - hold : at;
 
             // After a pause everything has faded, so resuming forces a respawn even at the same
