@@ -107,7 +107,12 @@ namespace Host
 
         static void Click(string what, KeyCode button)
         {
-            Input.mousePosition = Center(Find(what));
+            var rt = Find(what);
+            // A label that takes no click stands for the control beside it on its row (a switch has no text).
+            if (!Up<IPointerClickHandler>(rt)) rt = Shown<Graphic>().Where(g => g.raycastTarget && Up<IPointerClickHandler>(g.transform)
+                    && Mathf.Abs(Center(g.rectTransform).y - Center(rt).y) < 24f && Center(g.rectTransform).x > Center(rt).x)
+                .OrderBy(g => Center(g.rectTransform).x).Select(g => g.rectTransform).FirstOrDefault() ?? rt;
+            Input.mousePosition = Center(rt);
             Game.Step();
             Input.SetKey(button, true);
             Game.Step();
@@ -126,12 +131,12 @@ namespace Host
             var from = Find(onto >= 0 ? arg.Substring(0, onto) : string.Join(" ", words.Take(words.Length - 1)));
             Vector2 near = Center(from);
             var handle = Shown<Graphic>().Where(g => g.raycastTarget && Up<IDragHandler>(g.transform))
-                .OrderBy(g => (Center(g.rectTransform) - near).magnitude).First().rectTransform;
+                .OrderBy(g => (Center(Holder(g.rectTransform)) - near).magnitude).First().rectTransform;
             Vector2 start = Center(handle), end;
             if (onto >= 0) end = Center(Find(arg.Substring(onto + 6)));
             else
             {
-                var c = Corners(handle);
+                var c = Corners(Holder(handle));   // the whole bar or slider, not just its knob
                 end = new Vector2(Mathf.Lerp(c[0].x, c[2].x, Num(words[words.Length - 1])), start.y);
             }
             Input.mousePosition = start;
@@ -145,6 +150,13 @@ namespace Host
             }
             Input.SetKey(KeyCode.Mouse0, false);
             Game.Step();
+        }
+
+        /// <summary>The bar or slider that takes the drag of this graphic.</summary>
+        static RectTransform Holder(RectTransform t)
+        {
+            while (t.GetComponent<IDragHandler>() == null) t = (RectTransform)t.parent;
+            return t;
         }
 
         static bool Up<T>(Transform t)
@@ -228,7 +240,8 @@ namespace Host
             var lines = new List<string>();
             foreach (var t in UnityEngine.Object.FindObjectsByType<TextMeshPro>(FindObjectsSortMode.None))
                 if (t.isActiveAndEnabled && t.text.Length > 0)
-                    lines.Add("lyric \"" + t.text.Replace("\n", " / ") + "\" at " + t.transform.position.ToString("F2") + " scale " + t.transform.lossyScale.x.ToString("F3", CultureInfo.InvariantCulture));
+                    lines.Add("lyric \"" + t.text.Replace("\n", " / ") + "\" at " + t.transform.position.ToString("F2") + " scale " + t.transform.lossyScale.x.ToString("F3", CultureInfo.InvariantCulture)
+                        + (t.textInfo.meshInfo[0].colors32.Length > 0 ? " colour #" + ColorUtility.ToHtmlStringRGB(t.textInfo.meshInfo[0].colors32[0]) : ""));
             foreach (var a in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 lines.Add("audio " + a.gameObject.name + ": clip " + (a.clip == null ? "-" : a.clip.name) + " time " + a.time.ToString("F1", CultureInfo.InvariantCulture)
                     + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture));

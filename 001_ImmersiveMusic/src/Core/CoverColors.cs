@@ -4,6 +4,7 @@ namespace ImmersiveMusic.Core
     {
         public float R, G, B;
         public Rgb(float r, float g, float b) { R = r; G = g; B = b; }
+        public override string ToString() { return "(" + R.ToString("0.00") + ", " + G.ToString("0.00") + ", " + B.ToString("0.00") + ")"; }
     }
 
     /// <summary>

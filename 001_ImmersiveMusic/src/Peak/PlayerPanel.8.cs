@@ -21,6 +21,11 @@ namespace ImmersiveMusic.Peak
         {
             settings = new List<Setting>();
 
+            Group(T("通用", "General"));
+            // The panel's words are written when it is built, so a new language builds it again.
+            AddChoice(T("语言", "Language"), T("自动 = 跟随游戏语言", "Auto follows the game"), Plugin.Language,
+                () => { Destroy(panel.gameObject); built = false; Show(true); SetTab(TabSettings); }, T("自动", "Auto"), "中文", "English");
+
             Group(T("歌词", "Lyrics"));
             AddSetting(T("显示歌词", "Show lyrics"), T("歌词漂浮在世界里", "Lyrics float in the world"),
                 Plugin.ShowLyrics);
