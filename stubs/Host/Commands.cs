@@ -65,6 +65,7 @@ namespace Host
                     else Console.WriteLine("clipboard: " + GUIUtility.systemCopyBuffer);
                     break;
                 case "wait": Game.Run(Num(arg)); break;
+                case "walk": Game.Walk(Num(arg)); break;
                 case "turn": Game.Camera.transform.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up) * Game.Camera.transform.rotation; break;
                 case "wall": Game.Wall.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up); break;
                 case "teammate": Game.AddTeammate(); break;
@@ -241,7 +242,8 @@ namespace Host
             foreach (var t in UnityEngine.Object.FindObjectsByType<TextMeshPro>(FindObjectsSortMode.None))
                 if (t.isActiveAndEnabled && t.text.Length > 0)
                     lines.Add("lyric \"" + t.text.Replace("\n", " / ") + "\" at " + t.transform.position.ToString("F2") + " scale " + t.transform.lossyScale.x.ToString("F3", CultureInfo.InvariantCulture)
-                        + (t.textInfo.meshInfo[0].colors32.Length > 0 ? " colour #" + ColorUtility.ToHtmlStringRGB(t.textInfo.meshInfo[0].colors32[0]) : ""));
+                        + (t.textInfo.meshInfo[0].colors32.Length > 0 ? " colour #" + ColorUtility.ToHtmlStringRGB(t.textInfo.meshInfo[0].colors32[0]) : "")
+                        + (t.GetComponentInParent<ImmersiveMusic.UnityLayer.LyricText>() is { Scatter: > 0.01f } lt ? " smoke " + lt.Scatter.ToString("F2", CultureInfo.InvariantCulture) : ""));
             foreach (var a in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 lines.Add("audio " + a.gameObject.name + ": clip " + (a.clip == null ? "-" : a.clip.name) + " time " + a.time.ToString("F1", CultureInfo.InvariantCulture)
                     + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture));

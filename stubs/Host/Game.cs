@@ -133,6 +133,23 @@ namespace Host
             if (left > 0) Thread.Sleep((int)left);
         }
 
+        /// <summary>The local player walks ahead on level ground at 3 m/s, the camera with them.</summary>
+        public static void Walk(float seconds)
+        {
+            var me = Character.localCharacter.transform;
+            Vector3 from = me.position, eye = Camera.transform.position, ahead = Camera.transform.forward;
+            ahead.y = 0f;
+            ahead = ahead.normalized;
+            var start = clock.Elapsed.TotalSeconds;
+            do
+            {
+                var along = ahead * (3f * (float)(clock.Elapsed.TotalSeconds - start));
+                me.position = from + along;
+                Camera.transform.position = eye + along;
+                Step();
+            } while (clock.Elapsed.TotalSeconds < start + seconds);
+        }
+
         public static void Run(float seconds)
         {
             var end = clock.Elapsed.TotalSeconds + seconds;
