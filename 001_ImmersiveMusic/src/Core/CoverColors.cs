@@ -1,9 +1,12 @@
+using System;
+
 namespace ImmersiveMusic.Core
 {
     public struct Rgb
     {
         public float R, G, B;
         public Rgb(float r, float g, float b) { R = r; G = g; B = b; }
+        public override string ToString() { return FormattableString.Invariant($"({R:0.00}, {G:0.00}, {B:0.00})"); }
     }
 
     /// <summary>
