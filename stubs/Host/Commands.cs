@@ -125,7 +125,7 @@ namespace Host
             var words = arg.Split(' ');
             var from = Find(onto >= 0 ? arg.Substring(0, onto) : string.Join(" ", words.Take(words.Length - 1)));
             Vector2 near = Center(from);
-            var handle = Shown<Graphic>().Where(g => g.raycastTarget && Up<IDragHandler>(g.transform))
+            var handle = Shown<Graphic>(true).Where(g => g.raycastTarget && Up<IDragHandler>(g.transform))
                 .OrderBy(g => (Center(g.rectTransform) - near).magnitude).First().rectTransform;
             Vector2 start = Center(handle), end;
             if (onto >= 0) end = Center(Find(arg.Substring(onto + 6)));
@@ -182,13 +182,14 @@ namespace Host
             return (c[0] + c[2]) / 2f;
         }
 
-        /// <summary>The graphics on screen: active, not see-through, inside the screen and their masks.</summary>
-        static IEnumerable<T> Shown<T>() where T : Graphic
+        /// <summary>The graphics on screen: active, inside the screen and their masks, and not see-through
+        /// (unless faint ones are asked for: the hit areas of bars and grips).</summary>
+        static IEnumerable<T> Shown<T>(bool faint = false) where T : Graphic
         {
             foreach (var g in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None))
             {
                 var canvas = g.canvas;
-                if (!g.isActiveAndEnabled || g.color.a < 0.01f || canvas == null || !canvas.isActiveAndEnabled
+                if (!g.isActiveAndEnabled || (!faint && g.color.a < 0.01f) || canvas == null || !canvas.isActiveAndEnabled
                     || canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) continue;
                 var c = Center(g.rectTransform);
                 if (c.x < 0 || c.y < 0 || c.x > Screen.width || c.y > Screen.height) continue;
