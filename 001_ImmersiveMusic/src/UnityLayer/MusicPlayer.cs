@@ -378,7 +378,7 @@ namespace ImmersiveMusic.UnityLayer
         {
             if (Queue.Count == 0) return;
             // Leaving follow mode pauses the external player so two songs don't play at once.
-            if (Following) { Following = false; FollowApp = ""; if (extPlaying) FollowCommand("pause"); }
+            if (Following) { Following = false; FollowApp = ""; FollowSearching = false; if (extPlaying) FollowCommand("pause"); }
             // Wraps both ways. Example: -1 with 5 songs gives 4, and 5 gives 0, so Previous on the
             // first song goes to the last.
             Index = ((index % Queue.Count) + Queue.Count) % Queue.Count;
@@ -502,7 +502,7 @@ namespace ImmersiveMusic.UnityLayer
 
         public void Stop()
         {
-            Following = false; FollowApp = "";
+            Following = false; FollowApp = ""; FollowSearching = false;
             token++;
             StopAllCoroutines();
             if (src != null) { src.Stop(); DropClip(); }

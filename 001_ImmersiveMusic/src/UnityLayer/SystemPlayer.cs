@@ -70,9 +70,9 @@ namespace ImmersiveMusic.UnityLayer
             {
                 if (proc != null) StopBridge();
                 if (Player.Following) Player.StopFollowing();
-                // The key is cleared too, so that after re-enabling, the first report counts as a
-                // new song.
-                if (Title.Length > 0 || Apps.Count > 0) { Title = key = AppId = ""; Apps.Clear(); Version++; }
+                // The keys are cleared too, so that after re-enabling, the first report counts as a
+                // new song and is followed again.
+                if (Title.Length > 0 || Apps.Count > 0) { Title = key = followedKey = AppId = ""; Apps.Clear(); Version++; }
                 return;
             }
             if (proc != null && procAny != AnyApp) StopBridge();   // the scope changed, so restart with the right one
@@ -268,7 +268,8 @@ namespace ImmersiveMusic.UnityLayer
         /// </summary>
         void StartBridge()
         {
-            // Every attempt sets when the next one may happen, growing with each successful start.
+            // Every attempt sets when the next one may happen, growing with each successful start
+            // that was not stopped on purpose.
             retryAt = Time.unscaledTime + 5 + 10 * Math.Min(starts, 6);
             if (string.IsNullOrEmpty(BridgePath) || !File.Exists(BridgePath))
             {
@@ -338,6 +339,8 @@ namespace ImmersiveMusic.UnityLayer
             {
                 if (!p.HasExited)
                 {
+                    // Stopped on purpose: the next start may come at once, and this one leaves the back-off.
+                    retryAt = 0; starts--;
                     p.StandardInput.WriteLine("quit");
                     p.StandardInput.Flush();
                     // The helper gets 300ms to quit on its own before it is killed; this blocks
