@@ -222,7 +222,7 @@ internal partial class PlayerPanel : MonoBehaviour
         nowStamp = NowStamp();
         // Drop all references to the old rows before rebuilding, so updates never reach destroyed
         // labels.
-        Clear(nowRoot); nowLines.Clear(); nowLyrics = null; nowLine = -1;
+        Clear(nowRoot); Clear(headRight); nowLines.Clear(); nowLyrics = null; nowLine = -1;
         nowLyrView = null; nowCover = null;
         status.text = "";
         var p = Plugin.Instance; var mp = p.Player; var sys = p.System;

@@ -60,14 +60,14 @@ namespace ImmersiveMusic.Peak
             ty += 48f;
             // The all-apps offset is stored divided by ListW, and its setter divides by the same
             // factor, so each step round-trips.
-            long one = Plugin.AppOffsetOf(mp.FollowApp), all = (long)Mathf.Round(Plugin.FollowOffset.Value * ListW);
+            long one = Plugin.AppOffsetOf(app), all = (long)Mathf.Round(Plugin.FollowOffset.Value * ListW);
             Label(nowRoot, T("歌词比声音慢就点 +", "Lyrics late? press +"), x, ty + 6f, 140f, 12f, Faded, TextAlignmentOptions.Left);
             float tx = x + 146f;
-            tx = Stepper(nowRoot, tx, ty, app, one, ms => Plugin.SetAppOffset(mp.FollowApp, ms));
+            tx = Stepper(nowRoot, tx, ty, app, one, ms => Plugin.SetAppOffset(app, ms));
             tx = Stepper(nowRoot, tx + 14f, ty, T("所有播放器", "All apps"), all, ms => Plugin.FollowOffset.Value = ms / ListW);
             if (one != 0 || all != 0)
                 Pill(nowRoot, T("归零", "Reset"), tx + 10f, ty + 2f, ThumbH, 32f, false,
-                    () => { Plugin.SetAppOffset(mp.FollowApp, 0); Plugin.FollowOffset.Value = 0f; }, 13f);
+                    () => { Plugin.SetAppOffset(app, 0); Plugin.FollowOffset.Value = 0f; }, 13f);
 
             if (stamped)
                 Label(nowRoot, "<color=#F1C100>" + T("这个播放器不报告进度：歌词从切歌那一刻开始计时，中途开始监听的这首可能对不上，下一首就准了",
@@ -156,10 +156,10 @@ namespace ImmersiveMusic.Peak
             var mp = Plugin.Instance.Player;
             if (!mp.Following) { Toast(T("游戏内放歌，歌词和声音本来就对齐，不用调", "In-game songs are already in time")); return; }
             // Same ±5000 ms range and 100 ms step as the on-screen steppers.
-            long ms = Math.Max(-5000L, Math.Min(5000L, Plugin.AppOffsetOf(mp.FollowApp) + (long)dir * 100));
-            Plugin.SetAppOffset(mp.FollowApp, ms);
             string name = SystemPlayer.AppName(mp.FollowApp);
-            Toast(name + T(" 的歌词：", ": lyrics ") + Shift(ms), T("撤回", "Undo"), () => Plugin.SetAppOffset(mp.FollowApp, ms - dir * 100));
+            long ms = Math.Max(-5000L, Math.Min(5000L, Plugin.AppOffsetOf(name) + (long)dir * 100));
+            Plugin.SetAppOffset(name, ms);
+            Toast(name + T(" 的歌词：", ": lyrics ") + Shift(ms), T("撤回", "Undo"), () => Plugin.SetAppOffset(name, ms - dir * 100));
         }
 
         Vector2 MousePanel()

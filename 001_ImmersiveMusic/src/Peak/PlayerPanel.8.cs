@@ -115,8 +115,8 @@ namespace ImmersiveMusic.Peak
             // id once. An app keeps its row after it stops being detected.
             var ids = new List<string>();
             foreach (var a in Plugin.Instance.System.Apps)
-                if (!ids.Contains(a.Id)) ids.Add(a.Id);
-            // Offsets are stored as "id:value" pairs joined by '|'. A null setting reads as empty.
+                if (!ids.Contains(SystemPlayer.AppName(a.Id))) ids.Add(SystemPlayer.AppName(a.Id));
+            // Offsets are stored as "app name:value" pairs joined by '|'. A null setting reads as empty.
             foreach (var pair in (Plugin.AppOffsets.Value ?? "").Split('|'))
             {
                 // LastIndexOf lets an id contain ':' itself. c > 0 skips empty pairs and pairs
