@@ -117,4 +117,24 @@ public class FollowTests : IDisposable
         Assert.False(mp.FollowSearching);
         Assert.True(Until(() => Line[6] == "paused", 3f));
     }
+
+    // The panel's nudge keys store the offset for the followed app where the lyric clock reads it.
+    [Fact]
+    public void ThePanelsNudgeMovesTheFollowedLyrics()
+    {
+        var texts = MusicPlayer.T;
+        string folder = PeakScene.NewFolder();
+        try
+        {
+            var p = PeakScene.Start(folder);
+            p.Panel.SetFollow(true);
+            App("playing", 1000);
+            Assert.True(Until(() => p.Player.Following && !p.Player.FollowSearching, 8f));
+            App("paused", 8000);
+            Assert.True(Until(() => p.Player.State == PlayState.Paused, 3f));
+            for (int i = 0; i < 5; i++) p.Panel.NudgeFollow(1);
+            Assert.Equal(8500, p.Player.PositionMs);
+        }
+        finally { UnityEngine.Engine.Reset(); MusicPlayer.T = texts; Directory.Delete(folder, true); }
+    }
 }
