@@ -132,12 +132,12 @@ namespace Host
             var from = Find(onto >= 0 ? arg.Substring(0, onto) : string.Join(" ", words.Take(words.Length - 1)));
             Vector2 near = Center(from);
             var handle = Shown<Graphic>(true).Where(g => g.raycastTarget && Up<IDragHandler>(g.transform))
-                .OrderBy(g => (Center(g.rectTransform) - near).magnitude).First().rectTransform;
+                .OrderBy(g => (Center(Holder(g.rectTransform)) - near).magnitude).First().rectTransform;
             Vector2 start = Center(handle), end;
             if (onto >= 0) end = Center(Find(arg.Substring(onto + 6)));
             else
             {
-                var c = Corners(handle);
+                var c = Corners(Holder(handle));   // the whole bar or slider, not its fill or knob
                 end = new Vector2(Mathf.Lerp(c[0].x, c[2].x, Num(words[words.Length - 1])), start.y);
             }
             Input.mousePosition = start;
@@ -151,6 +151,13 @@ namespace Host
             }
             Input.SetKey(KeyCode.Mouse0, false);
             Game.Step();
+        }
+
+        /// <summary>The bar or slider that takes the drag of this graphic.</summary>
+        static RectTransform Holder(RectTransform t)
+        {
+            while (t.GetComponent<IDragHandler>() == null) t = (RectTransform)t.parent;
+            return t;
         }
 
         static bool Up<T>(Transform t)
