@@ -566,7 +566,7 @@ namespace ImmersiveMusic.Peak
                     addRow(T("　提前 0.1 秒", "  0.1 s earlier"), T("歌词比声音慢就点", "When the lyrics lag the sound"), math, () => Plugin.SetAppOffset(app, Math.Min(5000, off + 100)));
                     // The result is kept at -5000 ms or more.
                     addRow(T("　延后 0.1 秒", "  0.1 s later"), T("歌词比声音快就点", "When the lyrics run ahead of the sound"), math, () => Plugin.SetAppOffset(app, Math.Max(-5000, off - 100)));
-                    if (off != def) addRow(T("　恢复默认", "  Back to default"), app + T(" 回到 ", " back to ") + Secs(def), "", () => Plugin.SetAppOffset(app, def));
+                    if (off != 0) addRow(T("　恢复默认", "  Back to default"), app + T(" 回到 ", " back to ") + Secs(def), "", () => Plugin.SetAppOffset(app, 0));
                     var every = (long)(Plugin.FollowOffset.Value * ListW);
                     addRow(T("所有播放器一起提前", "All apps earlier"), T("点击输入秒数；和上面的叠加，实际提前 ", "Click to type; adds to the above, in total ") + Secs(every + off), Yel(Secs(every)) + T("  输入", "  type"), AskAllOffset);
                     if (!sys.HasTimeline) addRow(T("这个播放器不报告进度", "This player reports no position"), T("歌词从切歌那一刻开始计时：中途开始监听的那首可能对不上，下一首就准了", "The clock starts when the song changes: a song joined midway may be off, the next one is right"), "", null);
