@@ -493,9 +493,9 @@ namespace ImmersiveMusic.Peak
                        : mp.LyricsSource.EndsWith("-yrc") ? T("逐字歌词", "word timing")
                        : mp.LyricsSource.EndsWith("-lrc") ? T("整行歌词", "line timing") : "";
             string whose = mp.Following ? T("跟随 ", "Following ") + SystemPlayer.AppName(mp.FollowApp)
-                          + (how.Length > 0 ? " · " : "")
+                          + (how.Length + mp.Message.Length > 0 ? " · " : "")
                          : t != null ? T("来自 ", "From ")
-                           + Sources.Name(t.Source, Chinese) + (how.Length > 0 ? " · " : "") : "";
+                           + Sources.Name(t.Source, Chinese) + (how.Length + mp.Message.Length > 0 ? " · " : "") : "";
             npMsg.text = mp.State == PlayState.Loading ? T("加载中… ", "Loading… ") + Mathf.RoundToInt(mp.LoadProgress * 100) + "%"
                        : mp.Message.Length > 0 ? whose + mp.Message : whose + how;
             // 音量 / 单曲重复：跟随别家的时候整组藏起来
