@@ -9,7 +9,7 @@ namespace ImmersiveMusic.Peak
 {
     /// <summary>
     /// A walk through the plugin's own jobs for test runs: started with the game's command-line
-    /// argument --im-selftest, it opens the panel, the home page, a list, plays a row, opens a
+    /// argument --im-selftest, it opens the panel, each source's home page, a list, plays a row, opens a
     /// menu, closes the panel, opens the wheel, shows the card demo, climbs, and walks a body
     /// through the lyrics. Each
     /// step's result and the counters go out through Plugin.TestLog, then a summary line. A
@@ -59,12 +59,14 @@ namespace ImmersiveMusic.Peak
                 Step("panel", panel.Open, "tab " + panel.Tab);
             }
 
-            if (Do("home", () => panel.SetTab(2)))
-            {
-                yield return Until(() => panel.RowCount > 0, 20f);
-                var cached = panel.HomeLoaded(panel.Source);
-                Step("home", panel.RowCount > 0, panel.RowCount + " rows, " + (cached == null ? 0 : cached.Count) + " lists kept; " + panel.StatusText);
-            }
+            // Each source's home lists, NetEase last, whose list is opened next.
+            foreach (var id in new[] { Track.Qq, Track.Kugou, Track.Netease })
+                if (Do("home", () => { panel.SetTab(2); panel.SetSource(id); }))
+                {
+                    yield return Until(() => panel.RowCount > 0, 20f);
+                    var cached = panel.HomeLoaded(id);
+                    Step("home " + Sources.Name(id, false), panel.RowCount > 0, panel.RowCount + " rows, " + (cached == null ? 0 : cached.Count) + " lists kept; " + panel.StatusText);
+                }
 
             var lists = panel.HomeLoaded(panel.Source);
             if (lists != null && lists.Count > 0 && Do("list", () => panel.OpenList(lists[0])))
@@ -127,13 +129,25 @@ namespace ImmersiveMusic.Peak
             Plugin.TestLog("summary: " + passed + " passed, " + failed + " failed");
         }
 
-        /// <summary>A body walks through the line being sung, which scatters like smoke.</summary>
-        private static IEnumerator Walk(Plugin p)
+        /// <summary>A shown lyric line, a floating one if there is one.</summary>
+        private static LyricText Shown()
         {
             LyricText line = null;
             foreach (var t in UnityEngine.Object.FindObjectsByType<LyricText>(FindObjectsSortMode.None))
-                if (t != null && t.isActiveAndEnabled) { line = t; break; }
+                if (t != null && t.isActiveAndEnabled && (line == null || line.Solid)) line = t;
+            return line;
+        }
+
+        /// <summary>
+        /// A body walks through the line being sung, which scatters like smoke; a line on a surface
+        /// stays solid. A floating line is waited for a while.
+        /// </summary>
+        private static IEnumerator Walk(Plugin p)
+        {
+            LyricText line = null;
+            yield return Until(() => (line = Shown()) != null && !line.Solid, 8f);
             if (line == null) { Step("walk", false, "no lyric line to walk through"); yield break; }
+            bool solid = line.Solid;
             var at = line.transform.position;
             var across = line.transform.right;
             float most = 0f;
@@ -147,7 +161,7 @@ namespace ImmersiveMusic.Peak
                 most = Mathf.Max(most, line.Scatter);
             }
             PeakWorld.TestBodies.Clear();
-            Step("walk", !Plugin.Smoke.Value || most > 0f, "scatter up to " + most.ToString("0.00"));
+            Step("walk", !Plugin.Smoke.Value || solid || most > 0f, "scatter up to " + most.ToString("0.00") + (solid ? ", on a surface" : ""));
         }
     }
 }
