@@ -67,7 +67,7 @@ namespace Host
                 case "wait": Game.Run(Num(arg)); break;
                 case "turn": Game.Camera.transform.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up) * Game.Camera.transform.rotation; break;
                 case "wall": Game.Wall.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up); break;
-                case "teammate": Game.AddTeammate(); break;
+                case "teammate": if (arg == "leaves") Game.TeammateLeaves(); else Game.AddTeammate(); break;
                 case "screen": foreach (var s in ScreenText()) Console.WriteLine(s); break;
                 case "world": foreach (var s in WorldText()) Console.WriteLine(s); break;
                 case "status": Console.WriteLine("status: " + string.Join(" ", Probe.StatusNow().Select(kv => kv.Key + "=" + kv.Value))); break;
@@ -107,7 +107,12 @@ namespace Host
 
         static void Click(string what, KeyCode button)
         {
-            Input.mousePosition = Center(Find(what));
+            var at = Find(what);
+            // A label that takes no clicks (a setting's name): the control nearest to it on its line.
+            if (!Up<IPointerClickHandler>(at) && !Up<IPointerDownHandler>(at))
+                at = Shown<Graphic>().Where(g => g.raycastTarget && Up<IPointerClickHandler>(g.transform) && Mathf.Abs(Center(g.rectTransform).y - Center(at).y) < 30f)
+                    .OrderBy(g => (Center(g.rectTransform) - Center(at)).magnitude).Select(g => g.rectTransform).FirstOrDefault() ?? at;
+            Input.mousePosition = Center(at);
             Game.Step();
             Input.SetKey(button, true);
             Game.Step();
@@ -222,7 +227,7 @@ namespace Host
             return lines;
         }
 
-        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state and volume.</summary>
+        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state, volume and place.</summary>
         public static List<string> WorldText()
         {
             var lines = new List<string>();
@@ -231,7 +236,7 @@ namespace Host
                     lines.Add("lyric \"" + t.text.Replace("\n", " / ") + "\" at " + t.transform.position.ToString("F2") + " scale " + t.transform.lossyScale.x.ToString("F3", CultureInfo.InvariantCulture));
             foreach (var a in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 lines.Add("audio " + a.gameObject.name + ": clip " + (a.clip == null ? "-" : a.clip.name) + " time " + a.time.ToString("F1", CultureInfo.InvariantCulture)
-                    + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture));
+                    + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture) + " at " + a.transform.position.ToString("F2"));
             return lines;
         }
     }

@@ -23,6 +23,8 @@ namespace Host
         public static Camera Camera;
         public static Transform Wall;
         static Room room;
+        static LoadBalancingClient lastMate;
+        static Character lastBody;
         static readonly Stopwatch clock = Stopwatch.StartNew();
         // What teammates send, sent on the next frame rather than inside the sender's own call.
         static readonly ConcurrentQueue<Action> outbox = new ConcurrentQueue<Action>();
@@ -113,12 +115,22 @@ namespace Host
             var mate = new LoadBalancingClient();
             mate.OpJoinRoom(room);
             var me = Character.localCharacter.transform;
-            Body("Teammate " + mate.LocalPlayer.ActorNumber, mate.LocalPlayer.ActorNumber, me.position + me.right * 2f);
+            lastMate = mate;
+            lastBody = Body("Teammate " + mate.LocalPlayer.ActorNumber, mate.LocalPlayer.ActorNumber, me.position + me.right * 2f);
             mate.EventReceived += e =>
             {
                 if (e.Sender == PhotonNetwork.LocalPlayer.ActorNumber)
                     outbox.Enqueue(() => mate.OpRaiseEvent(e.Code, e.CustomData, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable));
             };
+        }
+
+        /// <summary>The last teammate leaves the room, and its body goes with it.</summary>
+        public static void TeammateLeaves()
+        {
+            if (lastMate == null) return;
+            lastMate.OpLeaveRoom();
+            UnityEngine.Object.Destroy(lastBody.gameObject);
+            lastMate = null;
         }
 
         /// <summary>One frame, then the rest of its sixtieth of a second.</summary>

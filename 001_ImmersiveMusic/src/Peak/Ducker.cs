@@ -37,7 +37,8 @@ internal class Ducker : MonoBehaviour {
         AudioSource own = player != null ? player.GetComponent<AudioSource>() : null;
 
         foreach (var src in sources) {
-            if (src == null || src == own || musicGroup == null) continue;
+            // The teammates' copies (PartyMusic) are lowered under your own song by their own rule.
+            if (src == null || src == own || musicGroup == null || src.name.StartsWith(Plugin.Name + " Teammate")) continue;
             if (src.outputAudioMixerGroup != musicGroup) continue;
             // An untracked source, or one whose volume the game changed, gets its current volume
             // as the new base.
