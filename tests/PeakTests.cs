@@ -5,6 +5,8 @@ using BepInEx.Configuration;
 using ImmersiveMusic.Core;
 using ImmersiveMusic.Peak;
 using ImmersiveMusic.UnityLayer;
+using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +22,7 @@ public class PeakTests : IDisposable
     public void Dispose()
     {
         UnityEngine.Engine.Reset();
+        PhotonNetwork.NetworkingClient.OpLeaveRoom();
         MusicPlayer.T = texts;
         Directory.Delete(folder, true);
     }
@@ -188,6 +191,65 @@ public class PeakTests : IDisposable
         Assert.False(p.Director.LastPlacement.Surface);
     }
 
+    /// <summary>This player and a teammate in one room; the teammate's body stands at the given place.</summary>
+    static LoadBalancingClient Teammate(Vector3 at)
+    {
+        var room = new Room("test");
+        PhotonNetwork.NetworkingClient.OpJoinRoom(room);
+        var mate = new LoadBalancingClient();
+        mate.OpJoinRoom(room);
+        var body = new GameObject("Teammate");
+        body.transform.position = at;
+        body.AddComponent<PhotonView>().OwnerActorNr = mate.LocalPlayer.ActorNumber;
+        body.AddComponent<Character>();
+        return mate;
+    }
+
+    [Fact]
+    public void ATeammatesSongPlaysFromTheirHeadInTimeWithTheirs()
+    {
+        var p = PeakScene.Start(folder);
+        var mate = Teammate(new Vector3(3f, 1f, 2f));
+        UnityEngine.Engine.RunFrames(2);
+        var t = PeakScene.LogIn(p).Search("two roads").First();
+        double at = PhotonNetwork.Time;
+        mate.OpRaiseEvent(177, new object[] { "IM1", 1, t.Source, t.Id, t.Key, t.Key2, t.Key3, t.Name, t.Artists, t.Album, t.CoverUrl, t.DurationMs,
+            "", 0L, true, 3000L, at }, new RaiseEventOptions(), ExitGames.Client.Photon.SendOptions.SendReliable);
+        AudioSource copy = null;
+        Assert.True(PeakScene.Until(() => (copy = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
+            .FirstOrDefault(a => a.name.EndsWith("Teammate " + mate.LocalPlayer.ActorNumber) && a.isPlaying)) != null, 20f));
+        Assert.Equal(t.DurationMs / 1000f, copy.clip.length, 0);
+        Assert.Equal(new Vector3(3f, 1.6f, 2f), copy.transform.position);
+        UnityEngine.Engine.Frame();
+        Assert.Equal(3f + (float)(PhotonNetwork.Time - at), copy.time, 0.3f);
+        Assert.Equal(0.7f, copy.volume);                // nothing of your own playing
+        PeakScene.Play(p, "blue harbor");
+        UnityEngine.Engine.RunFrames(2);
+        Assert.Equal(0.7f * 0.35f, copy.volume, 3);     // lower under your own song, by that much only
+    }
+
+    [Fact]
+    public void TheSongsStateGoesOutOnChangesAndEveryFourSecondsAndAStopWhenSharingEnds()
+    {
+        var p = PeakScene.Start(folder);
+        var mate = Teammate(Vector3.zero);
+        var got = new System.Collections.Generic.List<(float at, object[] d)>();
+        mate.EventReceived += e => { if (e.Code == 177) got.Add((Time.realtimeSinceStartup, (object[])e.CustomData)); };
+        var t = PeakScene.Play(p, "two roads");
+        UnityEngine.Engine.RunUntil(() => false, 4.5f);
+        Assert.Equal(2, got.Count);
+        Assert.Equal(new object[] { t.Source, t.Id, t.Key }, got[0].d.Skip(2).Take(3));
+        Assert.Equal(4f, got[1].at - got[0].at, 0.3f);
+        p.Player.TogglePause();
+        UnityEngine.Engine.Frame();
+        Assert.Equal(3, got.Count);
+        Assert.False((bool)got[2].d[14]);               // a pause goes out at once
+        Plugin.ShareMusic.Value = false;
+        UnityEngine.Engine.RunUntil(() => false, 0.5f);
+        Assert.Equal(new object[] { "IM1", 0 }, got.Last().d);
+        Assert.Equal(4, got.Count);                     // once
+    }
+
     [Fact]
     public void VoiceChatCarriesTheMusicWhileOnAndOnlyTheTalkingMicrophoneWhileOff()
     {
@@ -195,11 +257,16 @@ public class PeakTests : IDisposable
         UnityEngine.Engine.RunFrames(2);
         var rec = Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
         Plugin.VoiceShare.Value = true;
+        Plugin.VoiceShareVolume.Value = 1.2f;
         Assert.False(p.Party.Share);                   // teammates with the mod would hear it twice
         PeakScene.Play(p, "two roads");
         UnityEngine.Engine.RunUntil(() => false, 1f);
         Assert.True(rec.TransmitEnabled && !rec.VoiceDetection);
         Assert.Contains(rec.Sent, f => f.Any(x => Mathf.Abs(x) > 0.02f));   // the silent microphone carries the music
+        var clip = p.Player.GetComponent<AudioSource>().clip;
+        var all = new float[clip.samples * clip.channels];
+        clip.GetData(all, 0);
+        Assert.Equal(1.2f * all.Max(Mathf.Abs), rec.Sent.SelectMany(f => f).Max(Mathf.Abs), 0.03f);   // at the set volume
 
         Plugin.VoiceShare.Value = false;
         UnityEngine.Engine.Frame();

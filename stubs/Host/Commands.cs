@@ -67,6 +67,7 @@ namespace Host
                 case "wait": Game.Run(Num(arg)); break;
                 case "turn": Game.Camera.transform.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up) * Game.Camera.transform.rotation; break;
                 case "wall": Game.Wall.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up); break;
+                case "talk": Game.Talk(Num(arg)); break;
                 case "teammate": if (arg == "leaves") Game.TeammateLeaves(); else Game.AddTeammate(); break;
                 case "screen": foreach (var s in ScreenText()) Console.WriteLine(s); break;
                 case "world": foreach (var s in WorldText()) Console.WriteLine(s); break;
@@ -227,7 +228,7 @@ namespace Host
             return lines;
         }
 
-        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state, volume and place.</summary>
+        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state, volume and place; what the voice chat sent.</summary>
         public static List<string> WorldText()
         {
             var lines = new List<string>();
@@ -237,6 +238,14 @@ namespace Host
             foreach (var a in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 lines.Add("audio " + a.gameObject.name + ": clip " + (a.clip == null ? "-" : a.clip.name) + " time " + a.time.ToString("F1", CultureInfo.InvariantCulture)
                     + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture) + " at " + a.transform.position.ToString("F2"));
+            var rec = Character.localCharacter == null ? null : Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
+            if (rec != null)
+            {
+                // What the voice chat sent since the last look (at most its last five seconds).
+                float peak = rec.Sent.SelectMany(f => f).Select(Mathf.Abs).DefaultIfEmpty(0f).Max();
+                lines.Add("voice: " + rec.Sent.Count + " frames sent, peak " + peak.ToString("F2", CultureInfo.InvariantCulture));
+                rec.Sent.Clear();
+            }
             return lines;
         }
     }

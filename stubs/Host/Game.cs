@@ -133,6 +133,14 @@ namespace Host
             lastMate = null;
         }
 
+        /// <summary>The player talks: the microphone hears a steady tone at this level; 0 is silence.</summary>
+        public static void Talk(float level)
+        {
+            var rec = Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
+            long n = 0;
+            rec.Microphone = level <= 0f ? null : f => { for (int i = 0; i < f.Length; i++) f[i] = level * Mathf.Sin(n++ * 2f * Mathf.PI * 220f / rec.SamplingRate); };
+        }
+
         /// <summary>One frame, then the rest of its sixtieth of a second.</summary>
         public static void Step()
         {
