@@ -210,6 +210,7 @@ public class PeakTests : IDisposable
     {
         var p = PeakScene.Start(folder);
         var mate = Teammate(new Vector3(3f, 1f, 2f));
+        Plugin.TeammateVolume.Value = 0.5f;
         UnityEngine.Engine.RunFrames(2);
         var t = PeakScene.LogIn(p).Search("two roads").First();
         double at = PhotonNetwork.Time;
@@ -222,10 +223,10 @@ public class PeakTests : IDisposable
         Assert.Equal(new Vector3(3f, 1.6f, 2f), copy.transform.position);
         UnityEngine.Engine.Frame();
         Assert.Equal(3f + (float)(PhotonNetwork.Time - at), copy.time, 0.3f);
-        Assert.Equal(0.7f, copy.volume);                // nothing of your own playing
+        Assert.Equal(0.5f, copy.volume);                // nothing of your own playing
         PeakScene.Play(p, "blue harbor");
         UnityEngine.Engine.RunFrames(2);
-        Assert.Equal(0.7f * 0.35f, copy.volume, 3);     // lower under your own song, by that much only
+        Assert.Equal(0.5f * 0.35f, copy.volume, 3);     // lower under your own song, by that much only
     }
 
     [Fact]
@@ -262,11 +263,10 @@ public class PeakTests : IDisposable
         PeakScene.Play(p, "two roads");
         UnityEngine.Engine.RunUntil(() => false, 1f);
         Assert.True(rec.TransmitEnabled && !rec.VoiceDetection);
-        Assert.Contains(rec.Sent, f => f.Any(x => Mathf.Abs(x) > 0.02f));   // the silent microphone carries the music
         var clip = p.Player.GetComponent<AudioSource>().clip;
         var all = new float[clip.samples * clip.channels];
         clip.GetData(all, 0);
-        Assert.Equal(1.2f * all.Max(Mathf.Abs), rec.Sent.SelectMany(f => f).Max(Mathf.Abs), 0.03f);   // at the set volume
+        Assert.Equal(1.2f * all.Max(Mathf.Abs), rec.Sent.SelectMany(f => f).Max(Mathf.Abs), 0.03f);   // the silent microphone carries the music, at the set volume
 
         Plugin.VoiceShare.Value = false;
         UnityEngine.Engine.Frame();
