@@ -23,6 +23,8 @@ namespace Host
         public static Camera Camera;
         public static Transform Wall;
         static Room room;
+        static LoadBalancingClient lastMate;
+        static Character lastBody;
         static readonly Stopwatch clock = Stopwatch.StartNew();
         // What teammates send, sent on the next frame rather than inside the sender's own call.
         static readonly ConcurrentQueue<Action> outbox = new ConcurrentQueue<Action>();
@@ -113,12 +115,30 @@ namespace Host
             var mate = new LoadBalancingClient();
             mate.OpJoinRoom(room);
             var me = Character.localCharacter.transform;
-            Body("Teammate " + mate.LocalPlayer.ActorNumber, mate.LocalPlayer.ActorNumber, me.position + me.right * 2f);
+            lastMate = mate;
+            lastBody = Body("Teammate " + mate.LocalPlayer.ActorNumber, mate.LocalPlayer.ActorNumber, me.position + me.right * 2f);
             mate.EventReceived += e =>
             {
                 if (e.Sender == PhotonNetwork.LocalPlayer.ActorNumber)
                     outbox.Enqueue(() => mate.OpRaiseEvent(e.Code, e.CustomData, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable));
             };
+        }
+
+        /// <summary>The last teammate leaves the room, and its body goes with it.</summary>
+        public static void TeammateLeaves()
+        {
+            if (lastMate == null) return;
+            lastMate.OpLeaveRoom();
+            UnityEngine.Object.Destroy(lastBody.gameObject);
+            lastMate = null;
+        }
+
+        /// <summary>The player talks: the microphone hears a steady tone at this level; 0 is silence.</summary>
+        public static void Talk(float level)
+        {
+            var rec = Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
+            long n = 0;
+            rec.Microphone = level <= 0f ? null : f => { for (int i = 0; i < f.Length; i++) f[i] = level * Mathf.Sin(n++ * 2f * Mathf.PI * 220f / rec.SamplingRate); };
         }
 
         /// <summary>One frame, then the rest of its sixtieth of a second.</summary>
