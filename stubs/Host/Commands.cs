@@ -68,7 +68,8 @@ namespace Host
                 case "walk": Game.Walk(Num(arg)); break;
                 case "turn": Game.Camera.transform.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up) * Game.Camera.transform.rotation; break;
                 case "wall": Game.Wall.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up); break;
-                case "teammate": Game.AddTeammate(); break;
+                case "talk": Game.Talk(Num(arg)); break;
+                case "teammate": if (arg == "leaves") Game.TeammateLeaves(); else Game.AddTeammate(); break;
                 case "screen": foreach (var s in ScreenText()) Console.WriteLine(s); break;
                 case "world": foreach (var s in WorldText()) Console.WriteLine(s); break;
                 case "status": Console.WriteLine("status: " + string.Join(" ", Probe.StatusNow().Select(kv => kv.Key + "=" + kv.Value))); break;
@@ -108,12 +109,12 @@ namespace Host
 
         static void Click(string what, KeyCode button)
         {
-            var rt = Find(what);
-            // A label that takes no click stands for the control beside it on its row (a switch has no text).
-            if (!Up<IPointerClickHandler>(rt)) rt = Shown<Graphic>().Where(g => g.raycastTarget && Up<IPointerClickHandler>(g.transform)
-                    && Mathf.Abs(Center(g.rectTransform).y - Center(rt).y) < 24f && Center(g.rectTransform).x > Center(rt).x)
-                .OrderBy(g => Center(g.rectTransform).x).Select(g => g.rectTransform).FirstOrDefault() ?? rt;
-            Input.mousePosition = Center(rt);
+            var at = Find(what);
+            // A label that takes no clicks (a setting's name): the control nearest to it on its line.
+            if (!Up<IPointerClickHandler>(at) && !Up<IPointerDownHandler>(at))
+                at = Shown<Graphic>().Where(g => g.raycastTarget && Up<IPointerClickHandler>(g.transform) && Mathf.Abs(Center(g.rectTransform).y - Center(at).y) < 30f)
+                    .OrderBy(g => (Center(g.rectTransform) - Center(at)).magnitude).Select(g => g.rectTransform).FirstOrDefault() ?? at;
+            Input.mousePosition = Center(at);
             Game.Step();
             Input.SetKey(button, true);
             Game.Step();
@@ -236,7 +237,7 @@ namespace Host
             return lines;
         }
 
-        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state and volume.</summary>
+        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state, volume and place; what the voice chat sent.</summary>
         public static List<string> WorldText()
         {
             var lines = new List<string>();
@@ -247,7 +248,15 @@ namespace Host
                         + (t.GetComponentInParent<ImmersiveMusic.UnityLayer.LyricText>() is { Scatter: > 0.01f } lt ? " smoke " + lt.Scatter.ToString("F2", CultureInfo.InvariantCulture) : ""));
             foreach (var a in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 lines.Add("audio " + a.gameObject.name + ": clip " + (a.clip == null ? "-" : a.clip.name) + " time " + a.time.ToString("F1", CultureInfo.InvariantCulture)
-                    + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture));
+                    + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture) + " at " + a.transform.position.ToString("F2"));
+            var rec = Character.localCharacter == null ? null : Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
+            if (rec != null)
+            {
+                // What the voice chat sent since the last look (at most its last five seconds).
+                float peak = rec.Sent.SelectMany(f => f).Select(Mathf.Abs).DefaultIfEmpty(0f).Max();
+                lines.Add("voice: " + rec.Sent.Count + " frames sent, peak " + peak.ToString("F2", CultureInfo.InvariantCulture));
+                rec.Sent.Clear();
+            }
             return lines;
         }
     }
