@@ -65,9 +65,11 @@ namespace Host
                     else Console.WriteLine("clipboard: " + GUIUtility.systemCopyBuffer);
                     break;
                 case "wait": Game.Run(Num(arg)); break;
+                case "walk": Game.Walk(Num(arg)); break;
                 case "turn": Game.Camera.transform.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up) * Game.Camera.transform.rotation; break;
                 case "wall": Game.Wall.rotation = Quaternion.AngleAxis(Num(arg), Vector3.up); break;
-                case "teammate": Game.AddTeammate(); break;
+                case "talk": Game.Talk(Num(arg)); break;
+                case "teammate": if (arg == "leaves") Game.TeammateLeaves(); else Game.AddTeammate(); break;
                 case "screen": foreach (var s in ScreenText()) Console.WriteLine(s); break;
                 case "world": foreach (var s in WorldText()) Console.WriteLine(s); break;
                 case "status": Console.WriteLine("status: " + string.Join(" ", Probe.StatusNow().Select(kv => kv.Key + "=" + kv.Value))); break;
@@ -107,7 +109,12 @@ namespace Host
 
         static void Click(string what, KeyCode button)
         {
-            Input.mousePosition = Center(Find(what));
+            var at = Find(what);
+            // A label that takes no clicks (a setting's name): the control nearest to it on its line.
+            if (!Up<IPointerClickHandler>(at) && !Up<IPointerDownHandler>(at))
+                at = Shown<Graphic>().Where(g => g.raycastTarget && Up<IPointerClickHandler>(g.transform) && Mathf.Abs(Center(g.rectTransform).y - Center(at).y) < 30f)
+                    .OrderBy(g => (Center(g.rectTransform) - Center(at)).magnitude).Select(g => g.rectTransform).FirstOrDefault() ?? at;
+            Input.mousePosition = Center(at);
             Game.Step();
             Input.SetKey(button, true);
             Game.Step();
@@ -126,12 +133,12 @@ namespace Host
             var from = Find(onto >= 0 ? arg.Substring(0, onto) : string.Join(" ", words.Take(words.Length - 1)));
             Vector2 near = Center(from);
             var handle = Shown<Graphic>(true).Where(g => g.raycastTarget && Up<IDragHandler>(g.transform))
-                .OrderBy(g => (Center(g.rectTransform) - near).magnitude).First().rectTransform;
+                .OrderBy(g => (Center(Holder(g.rectTransform)) - near).magnitude).First().rectTransform;
             Vector2 start = Center(handle), end;
             if (onto >= 0) end = Center(Find(arg.Substring(onto + 6)));
             else
             {
-                var c = Corners(handle);
+                var c = Corners(Holder(handle));   // the whole bar or slider, not its fill or knob
                 end = new Vector2(Mathf.Lerp(c[0].x, c[2].x, Num(words[words.Length - 1])), start.y);
             }
             Input.mousePosition = start;
@@ -145,6 +152,13 @@ namespace Host
             }
             Input.SetKey(KeyCode.Mouse0, false);
             Game.Step();
+        }
+
+        /// <summary>The bar or slider that takes the drag of this graphic.</summary>
+        static RectTransform Holder(RectTransform t)
+        {
+            while (t.GetComponent<IDragHandler>() == null) t = (RectTransform)t.parent;
+            return t;
         }
 
         static bool Up<T>(Transform t)
@@ -182,13 +196,14 @@ namespace Host
             return (c[0] + c[2]) / 2f;
         }
 
-        /// <summary>The graphics on screen: active, not see-through (unless hit areas are asked for), inside the screen and their masks.</summary>
-        static IEnumerable<T> Shown<T>(bool hits = false) where T : Graphic
+        /// <summary>The graphics on screen: active, inside the screen and their masks, and not see-through
+        /// (unless faint ones are asked for: the hit areas of bars and grips).</summary>
+        static IEnumerable<T> Shown<T>(bool faint = false) where T : Graphic
         {
             foreach (var g in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None))
             {
                 var canvas = g.canvas;
-                if (!g.isActiveAndEnabled || (!hits && g.color.a < 0.01f) || canvas == null || !canvas.isActiveAndEnabled
+                if (!g.isActiveAndEnabled || (!faint && g.color.a < 0.01f) || canvas == null || !canvas.isActiveAndEnabled
                     || canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) continue;
                 var c = Center(g.rectTransform);
                 if (c.x < 0 || c.y < 0 || c.x > Screen.width || c.y > Screen.height) continue;
@@ -222,16 +237,26 @@ namespace Host
             return lines;
         }
 
-        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state and volume.</summary>
+        /// <summary>Each lyric line's text, place and scale; each audio source's clip, time, state, volume and place; what the voice chat sent.</summary>
         public static List<string> WorldText()
         {
             var lines = new List<string>();
             foreach (var t in UnityEngine.Object.FindObjectsByType<TextMeshPro>(FindObjectsSortMode.None))
                 if (t.isActiveAndEnabled && t.text.Length > 0)
-                    lines.Add("lyric \"" + t.text.Replace("\n", " / ") + "\" at " + t.transform.position.ToString("F2") + " scale " + t.transform.lossyScale.x.ToString("F3", CultureInfo.InvariantCulture));
+                    lines.Add("lyric \"" + t.text.Replace("\n", " / ") + "\" at " + t.transform.position.ToString("F2") + " scale " + t.transform.lossyScale.x.ToString("F3", CultureInfo.InvariantCulture)
+                        + (t.textInfo.meshInfo[0].colors32.Length > 0 ? " colour #" + ColorUtility.ToHtmlStringRGB(t.textInfo.meshInfo[0].colors32[0]) : "")
+                        + (t.GetComponentInParent<ImmersiveMusic.UnityLayer.LyricText>() is { Scatter: > 0.01f } lt ? " smoke " + lt.Scatter.ToString("F2", CultureInfo.InvariantCulture) : ""));
             foreach (var a in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 lines.Add("audio " + a.gameObject.name + ": clip " + (a.clip == null ? "-" : a.clip.name) + " time " + a.time.ToString("F1", CultureInfo.InvariantCulture)
-                    + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture));
+                    + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("F2", CultureInfo.InvariantCulture) + " at " + a.transform.position.ToString("F2"));
+            var rec = Character.localCharacter == null ? null : Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
+            if (rec != null)
+            {
+                // What the voice chat sent since the last look (at most its last five seconds).
+                float peak = rec.Sent.SelectMany(f => f).Select(Mathf.Abs).DefaultIfEmpty(0f).Max();
+                lines.Add("voice: " + rec.Sent.Count + " frames sent, peak " + peak.ToString("F2", CultureInfo.InvariantCulture));
+                rec.Sent.Clear();
+            }
             return lines;
         }
     }

@@ -23,6 +23,8 @@ namespace Host
         public static Camera Camera;
         public static Transform Wall;
         static Room room;
+        static LoadBalancingClient lastMate;
+        static Character lastBody;
         static readonly Stopwatch clock = Stopwatch.StartNew();
         // What teammates send, sent on the next frame rather than inside the sender's own call.
         static readonly ConcurrentQueue<Action> outbox = new ConcurrentQueue<Action>();
@@ -113,12 +115,30 @@ namespace Host
             var mate = new LoadBalancingClient();
             mate.OpJoinRoom(room);
             var me = Character.localCharacter.transform;
-            Body("Teammate " + mate.LocalPlayer.ActorNumber, mate.LocalPlayer.ActorNumber, me.position + me.right * 2f);
+            lastMate = mate;
+            lastBody = Body("Teammate " + mate.LocalPlayer.ActorNumber, mate.LocalPlayer.ActorNumber, me.position + me.right * 2f);
             mate.EventReceived += e =>
             {
                 if (e.Sender == PhotonNetwork.LocalPlayer.ActorNumber)
                     outbox.Enqueue(() => mate.OpRaiseEvent(e.Code, e.CustomData, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable));
             };
+        }
+
+        /// <summary>The last teammate leaves the room, and its body goes with it.</summary>
+        public static void TeammateLeaves()
+        {
+            if (lastMate == null) return;
+            lastMate.OpLeaveRoom();
+            UnityEngine.Object.Destroy(lastBody.gameObject);
+            lastMate = null;
+        }
+
+        /// <summary>The player talks: the microphone hears a steady tone at this level; 0 is silence.</summary>
+        public static void Talk(float level)
+        {
+            var rec = Character.localCharacter.GetComponent<Photon.Voice.Unity.Recorder>();
+            long n = 0;
+            rec.Microphone = level <= 0f ? null : f => { for (int i = 0; i < f.Length; i++) f[i] = level * Mathf.Sin(n++ * 2f * Mathf.PI * 220f / rec.SamplingRate); };
         }
 
         /// <summary>One frame, then the rest of its sixtieth of a second.</summary>
@@ -131,6 +151,23 @@ namespace Host
             Engine.Frame();
             var left = 1000.0 / 60 - (clock.Elapsed.TotalMilliseconds - start);
             if (left > 0) Thread.Sleep((int)left);
+        }
+
+        /// <summary>The local player walks ahead on level ground at 3 m/s, the camera with them.</summary>
+        public static void Walk(float seconds)
+        {
+            var me = Character.localCharacter.transform;
+            Vector3 from = me.position, eye = Camera.transform.position, ahead = Camera.transform.forward;
+            ahead.y = 0f;
+            ahead = ahead.normalized;
+            var start = clock.Elapsed.TotalSeconds;
+            do
+            {
+                var along = ahead * (3f * (float)(clock.Elapsed.TotalSeconds - start));
+                me.position = from + along;
+                Camera.transform.position = eye + along;
+                Step();
+            } while (clock.Elapsed.TotalSeconds < start + seconds);
         }
 
         public static void Run(float seconds)

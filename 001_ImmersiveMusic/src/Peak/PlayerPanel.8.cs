@@ -21,6 +21,11 @@ namespace ImmersiveMusic.Peak
         {
             settings = new List<Setting>();
 
+            Group(T("通用", "General"));
+            // The panel's words are written when it is built, so a new language builds it again.
+            AddChoice(T("语言", "Language"), T("自动 = 跟随游戏语言", "Auto follows the game"), Plugin.Language,
+                () => { Destroy(panel.gameObject); built = false; Show(true); SetTab(TabSettings); }, T("自动", "Auto"), "中文", "English");
+
             Group(T("歌词", "Lyrics"));
             AddSetting(T("显示歌词", "Show lyrics"), T("歌词漂浮在世界里", "Lyrics float in the world"),
                 Plugin.ShowLyrics);
@@ -115,8 +120,8 @@ namespace ImmersiveMusic.Peak
             // id once. An app keeps its row after it stops being detected.
             var ids = new List<string>();
             foreach (var a in Plugin.Instance.System.Apps)
-                if (!ids.Contains(a.Id)) ids.Add(a.Id);
-            // Offsets are stored as "id:value" pairs joined by '|'. A null setting reads as empty.
+                if (!ids.Contains(SystemPlayer.AppName(a.Id))) ids.Add(SystemPlayer.AppName(a.Id));
+            // Offsets are stored as "app name:value" pairs joined by '|'. A null setting reads as empty.
             foreach (var pair in (Plugin.AppOffsets.Value ?? "").Split('|'))
             {
                 // LastIndexOf lets an id contain ':' itself. c > 0 skips empty pairs and pairs
