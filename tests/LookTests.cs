@@ -45,7 +45,7 @@ public class LookTests : IDisposable
     public void StylesArePickedEditedRenamedSharedDeletedAndPreviewed()
     {
         var p = StartHost();
-        Do("tap M", "tap 5", "click Looks", "click Open", "wait 1.5");
+        Do("tap M", "click Settings", "click Looks", "click Open", "wait 1.5");
         Assert.All(All<RawImage>().Where(i => i.name == "Thumb"), i => Assert.NotNull(i.texture));
         // The live preview is filmed under the map, on the preview box's own backing, out of the game's view.
         var live = All<LyricText>().Single(t => t.name == "IM live preview").transform.position;
@@ -110,7 +110,7 @@ public class LookTests : IDisposable
         var p = StartHost();
         Do("tap M", "tap Slash", "wait 0.2", "type 月光河", "tap enter", "wait 2", "click 周小雨");
         Assert.True(PeakScene.Until(() => p.Player.State == PlayState.Playing, 10f));
-        Do("tap 5", "click Find a setting", "type card", "click Open", "click Record", "drag Size 1");
+        Do("click Settings", "click Find a setting", "type card", "click Open", "click Record", "drag Size 1");
         Assert.Equal(CardLook.Vinyl, Plugin.CardStyle.Value);
         Assert.Equal(CardProgress.Arm, Plugin.CardBar.Value);                 // a record's progress is its arm
         Assert.InRange(Plugin.CardSize.Value, 1.59f, 1.61f);
@@ -126,7 +126,7 @@ public class LookTests : IDisposable
     public void SettingsSwitchLanguageFindToggleAndBindKeys()
     {
         var p = StartHost();
-        Do("tap M", "tap 5", "click 中文");
+        Do("tap M", "click Settings", "click 中文");
         Assert.StartsWith("page: 设置", Screen());
         Assert.Contains("通用", Screen());
         Do("click English", "click Find a setting", "type zzz");
