@@ -37,6 +37,7 @@ public static class Logins
     static readonly Dictionary<string, Pending> pending = new Dictionary<string, Pending>();
     static readonly Dictionary<string, User> accounts = new Dictionary<string, User>();
     static long lastId = 10000000;
+    public static Action<string> Log = delegate { };
 
     [ModuleInitializer]
     internal static void Register() { Server.Hosts["phone"] = Phone; }
@@ -47,6 +48,7 @@ public static class Logins
     {
         Pending p = new Pending { Key = NewToken(), Service = service };
         lock (pending) pending[p.Key] = p;
+        Log(service + " QR login waiting, key " + p.Key + ": the phone is /phone/scan?key=" + p.Key + ", then /phone/confirm?key=" + p.Key);
         return p;
     }
 

@@ -161,6 +161,7 @@ public sealed class Server : IDisposable
         using (Server s = Start(port))
         {
             s.Log = Console.WriteLine;
+            Logins.Log = Console.WriteLine;
             Console.WriteLine("music services stand-in on " + s.Url + " (set MUSIC_SERVER=" + s.Url + ")");
             Thread.Sleep(Timeout.Infinite);
         }
