@@ -139,14 +139,6 @@ public class LookTests : IDisposable
         Assert.Equal(KeyCode.P, Plugin.PlayPauseKey.Value);
     }
 
-    static void Tap(KeyCode k)
-    {
-        Input.SetKey(k, true);
-        UnityEngine.Engine.Frame();
-        Input.SetKey(k, false);
-        UnityEngine.Engine.RunFrames(2);
-    }
-
     [Fact]
     public void HotkeysPlayPauseSkipAndHideTheLyrics()
     {
@@ -155,19 +147,19 @@ public class LookTests : IDisposable
         var songs = PeakScene.LogIn(p).Search("o").Take(2).ToList();
         p.Player.PlayList(songs, 0);
         Assert.True(PeakScene.Until(() => p.Player.State == PlayState.Playing, 10f));
-        Tap(KeyCode.P);
+        PeakScene.Tap(KeyCode.P);
         Assert.Equal(PlayState.Paused, p.Player.State);
-        Tap(KeyCode.P);
+        PeakScene.Tap(KeyCode.P);
         Assert.Equal(PlayState.Playing, p.Player.State);
-        Tap(KeyCode.N);
+        PeakScene.Tap(KeyCode.N);
         Assert.True(PeakScene.Until(() => p.Player.Current.Name == songs[1].Name, 5f));
-        Tap(KeyCode.B);
+        PeakScene.Tap(KeyCode.B);
         Assert.True(PeakScene.Until(() => p.Player.Current.Name == songs[0].Name, 5f));
         Assert.True(PeakScene.Until(() => p.Director.Spawned > 0, 5f));
-        Tap(KeyCode.L);
+        PeakScene.Tap(KeyCode.L);
         Assert.False(p.Director.Show);
         Assert.True(PeakScene.Until(() => p.Director.Lives.Count == 0, 2f));
-        Tap(KeyCode.L);
+        PeakScene.Tap(KeyCode.L);
         Assert.True(PeakScene.Until(() => p.Director.Lives.Count > 0, 4f));
     }
 

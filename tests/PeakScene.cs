@@ -64,6 +64,14 @@ static class PeakScene
         return go;
     }
 
+    internal static void Tap(KeyCode k)
+    {
+        Input.SetKey(k, true);
+        UnityEngine.Engine.Frame();
+        Input.SetKey(k, false);
+        UnityEngine.Engine.RunFrames(2);
+    }
+
     internal static bool Until(Func<bool> done, float seconds = 15f) { return UnityEngine.Engine.RunUntil(done, seconds); }
 
     /// <summary>KuGou signed in through the stand-in phone.</summary>

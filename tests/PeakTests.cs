@@ -86,14 +86,6 @@ public class PeakTests : IDisposable
         Assert.Single(p.Styles.User);
     }
 
-    static void Tap(KeyCode k)
-    {
-        Input.SetKey(k, true);
-        UnityEngine.Engine.Frame();
-        Input.SetKey(k, false);
-        UnityEngine.Engine.RunFrames(2);
-    }
-
     [Fact]
     public void TheOpenPanelShowsTheCursorAndBlocksGameInput()
     {
@@ -103,13 +95,13 @@ public class PeakTests : IDisposable
         Assert.False(GUIManager.instance.windowBlockingInput);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
 
-        Tap(KeyCode.M);
+        PeakScene.Tap(KeyCode.M);
         Assert.True(p.Panel.Open);
         Assert.True(GUIManager.instance.windowBlockingInput);
         Assert.True(Cursor.visible);
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
 
-        Tap(KeyCode.M);
+        PeakScene.Tap(KeyCode.M);
         Assert.False(p.Panel.Open);
         Assert.False(GUIManager.instance.windowBlockingInput);
         Assert.False(Cursor.visible);
