@@ -102,7 +102,7 @@ namespace ImmersiveMusic.Peak
             {
                 float base_ = 92f * s;
                 float ring = bar == CardProgress.Ring ? 8f * s : 0f;
-                // The Auto ring adds 8*s on every side: 108 at s 1.
+                // The Ring progress adds 8*s on every side: 108 at s 1.
                 mediaH = base_ + 2f * ring;
                 At(cDisc, ring, ring, base_, base_);
                 float box = base_ + 2f * ring;
@@ -127,7 +127,7 @@ namespace ImmersiveMusic.Peak
                 // shared with the pill dot, so switching style keeps the rotation.
                 if (spinning) cardSpinDeg -= dt * 60f * Plugin.CardSpin.Value;
                 cSpin.localEulerAngles = new Vector3(0f, 0f, cardSpinDeg);
-                // This reads as (Vinyl without the Auto ring) or an explicit Arm.
+                // This reads as (Vinyl without the Ring progress) or an explicit Arm.
                 bool needsArm = look == CardLook.Vinyl && bar != CardProgress.Ring
                              || bar == CardProgress.Arm;
                 cArm.gameObject.SetActive(needsArm);
