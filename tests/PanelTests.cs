@@ -57,6 +57,18 @@ public class PanelTests : IDisposable
 
     void Playing(string name) { Until(() => p.Player.State == PlayState.Playing && p.Player.Current.Name == name, 20f); }
 
+    // A fresh start, then a song of the Discover page's Quiet Evening list played from its row.
+    void PlayFromDiscover(string song)
+    {
+        Start();
+        Do("tap 3");
+        See("Quiet Evening");
+        Do("click Quiet Evening");
+        See(song);
+        Do("click " + song);
+        Playing(song);
+    }
+
     List<string> Queue() { return p.Player.Queue.Select(t => t.Name).ToList(); }
 
     // The phone: reads the code on screen (textures run bottom up) and confirms the key it holds.
@@ -139,13 +151,7 @@ public class PanelTests : IDisposable
     [Fact]
     public void FooterPlaysPausesSkipsSeeksMutesAndSetsThePlayMode()
     {
-        Start();
-        Do("tap 3");
-        See("Quiet Evening");
-        Do("click Quiet Evening");
-        See("月光河");
-        Do("click 月光河");
-        Playing("月光河");
+        PlayFromDiscover("月光河");
         Do("tap 5", "tap Space");
         Assert.Equal(PlayState.Paused, p.Player.State);
         Do("click play");
@@ -210,13 +216,8 @@ public class PanelTests : IDisposable
     [Fact]
     public void TheNowPageKeepsOneSetOfHeaderPillsAcrossSongs()
     {
-        Start();
-        Do("tap 3");
-        See("Quiet Evening");
-        Do("click Quiet Evening");
-        See("月光河");
-        Do("click 月光河", "tap 5");
-        Playing("月光河");
+        PlayFromDiscover("月光河");
+        Do("tap 5");
         Do("click next");
         Playing("Paper Boats");
         Host.Game.Run(0.5f);
@@ -226,13 +227,7 @@ public class PanelTests : IDisposable
     [Fact]
     public void TheSongWheelsSixChoices()
     {
-        Start();
-        Do("tap 3");
-        See("Quiet Evening");
-        Do("click Quiet Evening");
-        See("月光河");
-        Do("click 月光河");
-        Playing("月光河");
+        PlayFromDiscover("月光河");
         Do("click vol", "tap M");
         Action<string> wheel = what => Do("hold M", "wait 0.4", "click " + what, "release M");
         wheel("Mute");                                          // nothing remembered: back at 0.7
