@@ -280,7 +280,7 @@ namespace ImmersiveMusic.Core
                 using (HttpResponseMessage res = raw.GetAsync(Http.Map(url), HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
                 {
                     res.EnsureSuccessStatusCode();
-                    using (Stream s = res.Content.ReadAsStream())
+                    using (Stream s = res.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
                     using (MemoryStream m = new MemoryStream())
                     {
                         byte[] buf = new byte[16384];
