@@ -84,6 +84,7 @@ public class MusicPlayerTests : IDisposable
         Assert.True(Playing("月光河"));
         Assert.True(RunsOut(() => mp.State == PlayState.Stopped));
         Assert.Null(mp.Current);
+        Assert.Equal("", mp.LyricsSource);
     }
 
     [Fact]

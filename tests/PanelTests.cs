@@ -136,6 +136,7 @@ public class PanelTests : IDisposable
         Phone();
         Until(() => p.Me != null);
         See(p.Me.Nickname);
+        See("Pick a playlist in Discover");                     // the Now page drops its welcome
         Do("tap 4", "click " + p.Me.Nickname, "click Log in");           // the account menu: QQ Music's row
         Assert.Equal("qq", p.Panel.LoginSource);
         Do("click KuGou");                                      // the sheet's tab
@@ -275,6 +276,8 @@ public class PanelTests : IDisposable
         File.WriteAllText(Path.Combine(folder, "LocalAppData", "ImmersiveMusic", "account.txt"), "MUSIC_U=gone\n");
         Start();
         See("NetEase login expired — scan again");
+        Do("tap 3");
+        See("login expired — click to scan again");
         Do("tap 4", "click <color=#FF9A3C>expired</color>");
         See("login expired");
         Do("click Scan again");

@@ -352,9 +352,9 @@ namespace ImmersiveMusic.Peak
             // Preload the glyphs the rows will use.
             var glyphs = new System.Text.StringBuilder("0123456789·");
             foreach (var p in lists) glyphs.Append(ListName(p)).Append(ListNote(p)).Append(T(" 首", " songs"));
-            // Logged out on the home page, a sign-in prompt takes the first row and pushes the
-            // lists down one row.
-            if (tab == 2 && !Plugin.Instance.Sources.LoggedIn(source))
+            // Logged out or expired on the home page, a sign-in prompt takes the first row and pushes
+            // the lists down one row.
+            if (tab == 2 && (!Plugin.Instance.Sources.LoggedIn(source) || Plugin.Instance.Sources.Expired(source)))
             {
                 var from = source;
                 var dead = Plugin.Instance.Sources.Expired(from);

@@ -207,12 +207,13 @@ internal partial class PlayerPanel : MonoBehaviour
     {
         var p = Plugin.Instance; var mp = p.Player; var sys = p.System;
         // Everything ShowNow's layout depends on goes into this stamp. Lyrics enter only through
-        // their hash code, and the queue only through its count and index.
+        // their hash code, the queue only through its count and index, and the logins only through
+        // whether any is logged in.
         return $"{follow}/{mp.Following}/{mp.Current?.Uid}{mp.Current?.Name}/{mp.CurrentLyrics?.GetHashCode() ?? 0}"
              + $"/{mp.FollowPick}/{mp.FollowHits.Count}/{mp.FollowSearching}/{mp.FollowApp}"
              + $"/{sys.Version}/{sys.Problem}/{sys.HasTimeline}"
              + $"/{Plugin.AppOffsets.Value}/{Plugin.FollowOffset.Value}/{Plugin.PreferredApp.Value}/{Plugin.FollowAnyApp.Value}"
-             + $"/{mp.Queue.Count}/{mp.Index}";
+             + $"/{mp.Queue.Count}/{mp.Index}/{AnyLoggedIn()}";
     }
 
 

@@ -65,7 +65,7 @@ namespace ImmersiveMusic.Peak
                 {
                     yield return Until(() => panel.RowCount > 0, 20f);
                     var cached = panel.HomeLoaded(id);
-                    Step("home " + Sources.Name(id, false), panel.RowCount > 0, panel.RowCount + " rows, " + (cached == null ? 0 : cached.Count) + " lists kept; " + panel.StatusText);
+                    Step("home " + Sources.Name(id, false), cached != null, panel.RowCount + " rows, " + (cached == null ? 0 : cached.Count) + " lists kept; " + panel.StatusText);
                 }
 
             var lists = panel.HomeLoaded(panel.Source);

@@ -506,7 +506,7 @@ namespace ImmersiveMusic.UnityLayer
             token++;
             StopAllCoroutines();
             if (src != null) { src.Stop(); DropClip(); }
-            State = PlayState.Stopped; Current = null; CurrentLyrics = null; CurrentUrl = null;
+            State = PlayState.Stopped; Current = null; CurrentLyrics = null; CurrentUrl = null; LyricsSource = "";
             TrackChanged(null);
         }
 
