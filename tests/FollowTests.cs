@@ -55,25 +55,36 @@ public class FollowTests : IDisposable
     static bool Until(Func<bool> c, float s = 15f) { return UnityEngine.Engine.RunUntil(c, s); }
     bool Followed() { return Until(() => mp.Following && !mp.FollowSearching && mp.State == PlayState.Playing, 8f); }
 
+    // A bridge line read late leaves the clock behind the app, never ahead of it by more than the
+    // drift the plugin lets pass, and never before the position the app reported.
+    void Behind(long reported) { Assert.InRange(mp.PositionMs, reported, AppPos + mp.FollowSyncMs); }
+
     [Fact]
     public void FollowsAPlayingAppWithItsLyricsOnItsClock()
     {
-        App("playing", 2000);
+        App("playing", 6000);
         Assert.True(Followed());
         Assert.Equal("Spotify.exe", mp.FollowApp);
         Assert.Equal("月光河", mp.Current.Name);
         Assert.Equal("月光照着河", mp.CurrentLyrics.Lines[0].Text);
         Assert.True(mp.CurrentLyrics.WordTimed);
-        Assert.InRange(mp.PositionMs - AppPos, -400, 400);
+        Behind(6000);
 
-        App("playing", 9000);
-        Assert.True(Until(() => Math.Abs(mp.PositionMs - AppPos) < 400, 3f));
+        // Back to 2500: the clock jumps with the app, then runs on the game's clock.
+        App("playing", 2500);
+        Assert.True(Until(() => mp.PositionMs < 6000, 3f));
+        Behind(2500);
+        long p = mp.PositionMs; float t = Time.unscaledTime;
+        UnityEngine.Engine.RunUntil(() => false, 0.5f);
+        Assert.InRange(mp.PositionMs - p - (long)((Time.unscaledTime - t) * 1000f), -2, 2);
+
+        // Paused, it holds, within the drift the plugin lets pass of where the app stopped.
         App("paused", AppPos);
         Assert.True(Until(() => mp.State == PlayState.Paused, 3f));
-        long p = mp.PositionMs;
+        p = mp.PositionMs;
         UnityEngine.Engine.RunUntil(() => false, 0.5f);
         Assert.Equal(p, mp.PositionMs);
-        Assert.InRange(p - AppPos, -400, 400);
+        Assert.InRange(p - AppPos, -mp.FollowSyncMs, mp.FollowSyncMs);
     }
 
     // Listening off and on while the same song plays follows it again at once, each time.

@@ -121,12 +121,4 @@ public class KugouTests
         Assert.Contains("过期", e.Message);
         File.Delete(file);
     }
-
-    [Fact]
-    public void LrclibAnswersTheLyricsSearch()
-    {
-        var all = LyricsSearch.FindAll(New(), "Paper Boats", "Nora Fields", "Small Rivers", 10058, null);
-        LyricsHit hit = all.Single(h => h.Source == LyricsSearch.LrcLib);
-        Assert.Equal("Down to where you are", hit.Lyrics.Lines[2].Text);
-    }
 }

@@ -117,6 +117,7 @@ public class QqTests
         var all = LyricsSearch.FindAll(New(), "月光河", "周小雨", "夜航", 14055, null);
         Assert.Equal(new[] { "", "kg", "lrclib", "qq" }, all.Select(h => h.Source).OrderBy(s => s, StringComparer.Ordinal));
         Assert.All(all, h => Assert.Equal("月光照着河", h.Lyrics.Lines[0].Text));
+        Assert.Equal("我在岸边等", all.Single(h => h.Source == LyricsSearch.LrcLib).Lyrics.Lines[2].Text);
         // The word-timed answer ranks first and keeps its translation.
         Assert.True(all[0].Lyrics.WordTimed);
         Assert.Equal("Moonlight on the river", all[0].Lyrics.Lines[0].Translation);
