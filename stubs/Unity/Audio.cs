@@ -7,10 +7,10 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded }
+    public enum AudioType { MPEG = 13 }
+    public enum AudioRolloffMode { Logarithmic, Linear }
+    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning }
 
     public class AudioClip : Object
     {
@@ -50,11 +50,6 @@ namespace UnityEngine
             Array.Copy(data, offsetSamples * channels, into, 0, Math.Min(into.Length, data.Length - offsetSamples * channels));
             return true;
         }
-        public bool SetData(float[] from, int offsetSamples)
-        {
-            Array.Copy(from, 0, data, offsetSamples * channels, Math.Min(from.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -66,7 +61,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public bool ignoreListenerPause { get; set; }
@@ -130,7 +124,6 @@ namespace UnityEngine
             paused = false;
             since = Now;
         }
-        public void PlayOneShot(AudioClip c) { }
 
         // Magnitudes of the clip's spectrum at the play head: a window of 2 * samples.Length samples of
         // the channel, weighted, as DFT bins 0 .. samples.Length - 1.
@@ -162,11 +155,7 @@ namespace UnityEngine
         }
     }
 
-    public class AudioListener : Behaviour
-    {
-        public static bool pause { get; set; }
-        public static float volume { get; set; } = 1f;
-    }
+    public class AudioListener : Behaviour { }
 }
 
 namespace UnityEngine.Audio

@@ -100,7 +100,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float timeSinceLevelLoad => time;
 
         internal static void Advance()
         {
@@ -143,9 +142,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
 
         internal static void EndFrame()
@@ -191,8 +187,6 @@ namespace UnityEngine
         public static Action<string> Sink = Console.WriteLine;
 
         public static void Log(object message) => Sink?.Invoke(message?.ToString() ?? "Null");
-        public static void LogWarning(object message) => Log(message);
-        public static void LogError(object message) => Log(message);
         public static void LogException(Exception e) => Log(e);
     }
 
@@ -208,11 +202,9 @@ namespace UnityEngine
         private int mask;
         public int value { get => mask; set => mask = value; }
 
-        public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
 
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] names)
         {
             int m = 0;
@@ -229,8 +221,6 @@ namespace UnityEngine
     {
         public static string version { get; set; } = "1.0";
         public static string unityVersion => "6000.0.0f1";
-        public static string productName { get; set; } = "Game";
-        public static bool isPlaying => true;
 
         // No browser here: the URL is logged.
         public static void OpenURL(string url) => Debug.Log("OpenURL " + url);

@@ -13,12 +13,11 @@ namespace UnityEngine.Networking
     {
         public UnityWebRequest webRequest { get; internal set; }
         public override bool isDone => webRequest.isDone;
-        public override float progress => webRequest.downloadProgress;
     }
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
@@ -48,8 +47,6 @@ namespace UnityEngine.Networking
             this.downloadHandler = downloadHandler;
         }
 
-        public static UnityWebRequest Get(string url) => new UnityWebRequest(url, "GET", new DownloadHandlerBuffer(), null);
-
         // The same mapping as the project's Http.Map: scheme://host/path -> MUSIC_SERVER/host/path.
         internal static string Map(string url)
         {
@@ -59,7 +56,6 @@ namespace UnityEngine.Networking
             return s < 0 ? url : server.TrimEnd('/') + "/" + url.Substring(s + 3);
         }
 
-        public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
         public string GetResponseHeader(string name) => responseHeaders.TryGetValue(name, out var v) ? v : null;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -132,14 +128,10 @@ namespace UnityEngine.Networking
     public class DownloadHandler
     {
         public byte[] data { get; private set; }
-        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
-        public bool isDone => data != null;
 
         // Runs on the download thread, once the whole body is in.
         internal virtual void Receive(byte[] body) => data = body;
     }
-
-    public class DownloadHandlerBuffer : DownloadHandler { }
 
     public class DownloadHandlerAudioClip : DownloadHandler
     {

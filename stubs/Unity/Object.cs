@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -18,7 +18,6 @@ namespace UnityEngine
         internal bool destroyed;
 
         public virtual string name { get => objName; set => objName = value; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
@@ -30,7 +29,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
 
         public static void Destroy(Object o) => Destroy(o, 0f);
         public static void Destroy(Object o, float t)
@@ -49,7 +47,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
             => Engine.AllComponents(false).OfType<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object => Engine.AllComponents(false).OfType<T>().FirstOrDefault();
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -59,7 +56,6 @@ namespace UnityEngine
             copy.transform.SetParent(parent, worldPositionStays);
             return (T)map[original];
         }
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
     }
 
     public class GameObject : Object
@@ -67,7 +63,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -81,7 +76,6 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -129,7 +123,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => components.FirstOrDefault(t.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
@@ -226,9 +219,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class HideInInspector : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SerializeField : Attribute { }
-
     public class Component : Object
     {
         internal GameObject go;
@@ -236,11 +226,8 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type t) => go.GetComponent(t);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
@@ -338,18 +325,7 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public Coroutine StartCoroutine(string method) => StartCoroutine((IEnumerator)GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
 
-        public void StopCoroutine(Coroutine c)
-        {
-            if (c == null) return;
-            c.done = true;
-            routines.Remove(c);
-        }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in routines.Where(c => c.Runs(routine)).ToList()) StopCoroutine(c);
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in routines) c.done = true;
@@ -357,10 +333,6 @@ namespace UnityEngine
         }
 
         public void Invoke(string method, float time) => invokes.Add((method, Time.time + time, -1f));
-        public void InvokeRepeating(string method, float time, float repeatRate) => invokes.Add((method, Time.time + time, repeatRate));
-        public void CancelInvoke() => invokes.Clear();
-        public void CancelInvoke(string method) => invokes.RemoveAll(i => i.name == method);
-        public bool IsInvoking(string method) => invokes.Any(i => i.name == method);
 
         // Runs the due Invoke calls.
         internal void RunInvokes()
@@ -374,8 +346,6 @@ namespace UnityEngine
                 Send(inv.name);
             }
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -413,23 +383,9 @@ namespace UnityEngine
         }
     }
 
-    public class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
-        public virtual float progress => isDone ? 1f : 0f;
-        public event Action<AsyncOperation> completed;
-        internal void Complete()
-        {
-            isDone = true;
-            completed?.Invoke(this);
-        }
     }
 
     // A running coroutine: a stack of enumerators (nested routines run inside their parent) and what
@@ -448,8 +404,6 @@ namespace UnityEngine
             this.owner = owner;
             stack.Push(routine);
         }
-
-        internal bool Runs(IEnumerator e) => stack.Contains(e);
 
         private bool Waiting()
         {

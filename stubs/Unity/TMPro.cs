@@ -12,23 +12,20 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032,
-        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
+        TopLeft = 257,
+        Left = 513, Center = 514, Right = 516,
         MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
     }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum TextOverflowModes { Overflow, Ellipsis }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 
     public class TMP_Asset : UnityEngine.Object
     {
         public Material material;
     }
 
-    public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
+    public enum AtlasPopulationMode { Static, Dynamic }
 
     public class TMP_Character
     {
@@ -179,7 +176,7 @@ namespace TMPro
 
     public class TMP_TextInfo
     {
-        public int characterCount, lineCount, spaceCount, wordCount;
+        public int characterCount, lineCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
         public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
         public TMP_MeshInfo[] meshInfo = { new TMP_MeshInfo { vertices = new Vector3[0], uvs0 = new Vector4[0], colors32 = new Color32[0] } };
@@ -244,7 +241,6 @@ namespace TMPro
         public TMP_TextInfo textInfo { get { if (Stale) ForceMeshUpdate(); return info; } }
         public Bounds textBounds { get { if (Stale) ForceMeshUpdate(); return bounds; } }
         public float preferredWidth => GetPreferredValues(content).x;
-        public float preferredHeight => GetPreferredValues(content, rectTransform.rect.width, 0f).y;
         public Vector2 GetPreferredValues(string s) => GetPreferredValues(s, float.PositiveInfinity, float.PositiveInfinity);
         public Vector2 GetPreferredValues(string s, float width, float height)
         {
@@ -410,5 +406,5 @@ namespace TMPro
 
 namespace UnityEngine.TextCore.LowLevel
 {
-    public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4169, RASTER = 4165, SDF = 4118, SDFAA_HINTED = 4136, SDFAA = 4132 }
+    public enum GlyphRenderMode { SDFAA = 4132 }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root => parentT == null ? this : parentT.root;
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
@@ -52,7 +51,6 @@ namespace UnityEngine
             get => parentT == null ? localRot : parentT.rotation * localRot;
             set => localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentT == null ? localScl : Vector3.Scale(parentT.lossyScale, localScl);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
@@ -69,30 +67,18 @@ namespace UnityEngine
             var v = parentT == null ? p : parentT.InverseTransformPoint(p);
             return Unscale(Quaternion.Inverse(localRot) * (v - localPosition));
         }
-        public Vector3 TransformVector(Vector3 v)
-        {
-            v = localRot * Vector3.Scale(localScl, v);
-            return parentT == null ? v : parentT.TransformVector(v);
-        }
         public Vector3 InverseTransformVector(Vector3 v)
         {
             if (parentT != null) v = parentT.InverseTransformVector(v);
             return Unscale(Quaternion.Inverse(localRot) * v);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         private Vector3 Unscale(Vector3 v) => new Vector3(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 worldUp) => rotation = Quaternion.LookRotation(target - position, worldUp);
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 euler) => localRotation = localRot * Quaternion.Euler(euler);
-        public void Translate(Vector3 v) => position += TransformDirection(v);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this || ReferenceEquals(p, parentT)) return;
@@ -127,7 +113,6 @@ namespace UnityEngine
             for (var t = this; t != null; t = t.parentT) if (t == p) return true;
             return false;
         }
-        public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
             if (parentT == null) return;
@@ -135,7 +120,6 @@ namespace UnityEngine
             parentT.children.Insert(Mathf.Clamp(i, 0, parentT.children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
     }
 
     // A UI transform: its rect comes from the parent's rect, the anchors, the size delta and the pivot.
@@ -150,11 +134,6 @@ namespace UnityEngine
         public Vector2 pivot { get => pivotV; set => pivotV = value; }
         public Vector2 anchoredPosition { get => anchoredPos; set => anchoredPos = value; }
         public Vector2 sizeDelta { get => size; set => size = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPos.x, anchoredPos.y, localPos.z);
-            set { anchoredPos = value; localPos.z = value.z; }
-        }
 
         public Vector2 offsetMin
         {
@@ -212,14 +191,6 @@ namespace UnityEngine
                 localPos.z = value.z;
             }
         }
-
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float s)
-        {
-            Anchors(out var min, out var max);
-            if (axis == Axis.Horizontal) size.x = s - (max.x - min.x);
-            else size.y = s - (max.y - min.y);
-        }
-        public enum Axis { Horizontal, Vertical }
 
         public void GetLocalCorners(Vector3[] corners)
         {

@@ -24,16 +24,6 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
-        // The camera tagged MainCamera, else the first enabled camera.
-        public static Camera main
-        {
-            get
-            {
-                var all = FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled).ToList();
-                return all.FirstOrDefault(c => c.tag == "MainCamera") ?? all.FirstOrDefault();
-            }
-        }
-
         private float TanHalf => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         public Vector3 WorldToViewportPoint(Vector3 p)
@@ -53,7 +43,6 @@ namespace UnityEngine
             var d = new Vector3((v.x - 0.5f) * 2f * TanHalf * aspect, (v.y - 0.5f) * 2f * TanHalf, 1f) * v.z;
             return transform.position + transform.rotation * d;
         }
-        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
 
         // A ray from the near plane through the viewport point.
         public Ray ViewportPointToRay(Vector3 v)
@@ -64,7 +53,7 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(new Vector3(p.x / pixelWidth, p.y / pixelHeight, 0f));
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
@@ -73,7 +62,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider { get; internal set; }
-        public Transform transform => collider?.transform;
     }
 
     public class Collider : Component
@@ -246,27 +234,17 @@ namespace UnityEngine
         public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new HashSet<string>(value ?? new string[0]); }
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
 
         public bool HasProperty(int id) => props.ContainsKey(id);
-        public bool HasProperty(string n) => HasProperty(Shader.PropertyToID(n));
         private T Get<T>(int id) => props.TryGetValue(id, out var v) && v is T t ? t : default;
 
         public void SetFloat(int id, float v) => props[id] = v;
         public void SetFloat(string n, float v) => SetFloat(Shader.PropertyToID(n), v);
         public float GetFloat(int id) => Get<float>(id);
-        public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
-        public void SetInt(int id, int v) => SetFloat(id, v);
         public void SetColor(int id, Color c) => props[id] = c;
-        public void SetColor(string n, Color c) => SetColor(Shader.PropertyToID(n), c);
         public Color GetColor(int id) => Get<Color>(id);
-        public void SetVector(int id, Vector4 v) => props[id] = v;
-        public Vector4 GetVector(int id) => Get<Vector4>(id);
         public void SetTexture(int id, Texture t) => props[id] = t;
-        public void SetTexture(string n, Texture t) => SetTexture(Shader.PropertyToID(n), t);
         public Texture GetTexture(int id) => Get<Texture>(id);
-        public Texture mainTexture { get => GetTexture(Shader.PropertyToID("_MainTex")); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor(Shader.PropertyToID("_Color")); set => SetColor("_Color", value); }
     }
 
     public class Mesh : Object
@@ -289,7 +267,6 @@ namespace UnityEngine
             uvs.Clear();
         }
         public void SetUVs(int channel, Vector4[] v) => uvs[channel] = v;
-        public void SetUVs(int channel, List<Vector4> v) => uvs[channel] = v.ToArray();
         public void GetUVs(int channel, List<Vector4> into)
         {
             into.Clear();
@@ -307,7 +284,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh ?? (sharedMesh = new Mesh()); set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -320,13 +296,11 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
         }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public int sortingOrder { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
     }
 
     public class MeshRenderer : Renderer { }
@@ -335,7 +309,7 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }

@@ -89,7 +89,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
 
         public ScaleMode uiScaleMode { get; set; }

@@ -9,14 +9,11 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData
-    {
-        public GameObject selectedObject => EventSystem.current?.currentSelectedGameObject;
-    }
+    public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0, Right = 1 }
 
         public InputButton button;
         public Vector2 position;

@@ -11,16 +11,13 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum Origin360 { Bottom, Right, Top }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -37,7 +34,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     /// <summary>Clips its children's hits to its rect.</summary>

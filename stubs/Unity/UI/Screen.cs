@@ -7,7 +7,7 @@ using StbImageSharp;
 
 namespace UnityEngine
 {
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -42,11 +42,11 @@ namespace UnityEngine
         }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum RenderTextureReadWrite { Default }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -132,7 +132,6 @@ namespace UnityEngine
 
         public bool Create() => created = true;
         public bool IsCreated() => created;
-        public void Release() => created = false;
     }
 
     public class Sprite : Object
