@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public interface ILogSource { string SourceName { get; } }
 
@@ -42,7 +42,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogError(object data) { Log(LogLevel.Error, data); }
     }
 
     public static class Logger

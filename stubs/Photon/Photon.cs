@@ -21,13 +21,12 @@ namespace ExitGames.Client.Photon
     {
         public bool Reliability;
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions();
     }
 }
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, All }
 
     public class RaiseEventOptions
     {
@@ -37,7 +36,6 @@ namespace Photon.Realtime
     public class Player
     {
         public int ActorNumber { get; internal set; }
-        public string NickName;
     }
 
     public class Room
