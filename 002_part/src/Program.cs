@@ -234,10 +234,9 @@ internal static class Program
 				if (best == null || f.Score > best.Score) best = f;
 			}
 
-			string cmd = command;
 			// A command is taken even when it can't be carried out, so it is dropped rather than
-			// kept for a later pass.
-			command = null;
+			// kept for a later pass. Taken and cleared in one step, so one written meanwhile waits.
+			string cmd = Interlocked.Exchange(ref command, null);
 			if (cmd != null && best != null && best.Session != null) await Do(best.Session, cmd);
 
 			string song = "S\t\t\t\t\t0\t\t";
