@@ -52,4 +52,13 @@ public class LyricsTests
         Assert.Equal(1, l.IndexAt(99000));
         Assert.Equal(-1, new Lyrics(new List<LyricLine>(), false).IndexAt(0));
     }
+
+    [Fact]
+    public void MatchingKeepsTheWholeTitleAndTellsAnEnglishVersion()
+    {
+        // "with" inside a title is part of the name, not a credit cut from it.
+        Assert.True(LyricsMatcher.Score("Walk with Me", "Mia Hart", "", 0,
+            new Track { Name = "Walk", Artists = "Mia Hart" }) < LyricsMatcher.MinScore);
+        Assert.Equal("english", LyricsMatcher.VersionOf("月光河 (English Version)"));
+    }
 }

@@ -125,6 +125,16 @@ public class PanelTests : IDisposable
         Phone();
         See("Liked songs");
         Assert.InRange(At("Liked songs"), 0, At("Quiet Evening"));
+        // Another account takes the session: the account refresh shows that account's own lists.
+        long was = p.Me.UserId;
+        var t = p.Sources.QrStart("");
+        Http.Get("https://phone/confirm?key=" + t.Key, null);
+        Assert.Equal(QrState.Success, p.Sources.QrPoll("", t));
+        p.RefreshAccount();
+        Until(() => p.Me.UserId != was);
+        See("Liked songs");
+        Do("click Liked songs");
+        See("Golden Hour");
     }
 
     [Fact]
@@ -196,6 +206,11 @@ public class PanelTests : IDisposable
         Assert.Equal(new[] { "Two Roads" }, Queue());
         Do("click Undo");
         Assert.Equal(new[] { "Two Roads", "Golden Hour", "Paper Boats" }, Queue());
+        // A song that names no artist opens its menu too.
+        p.Player.RestoreQueue(new List<Track> { new Track { Name = "Untitled", Artists = "" } }, 0);
+        See("Untitled");
+        Do("rclick Untitled");
+        See("Add to the end");
     }
 
     [Fact]

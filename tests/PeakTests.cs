@@ -206,8 +206,9 @@ public class PeakTests : IDisposable
         UnityEngine.Engine.RunFrames(2);
         var t = PeakScene.LogIn(p).Search("two roads").First();
         double at = PhotonNetwork.Time;
-        mate.OpRaiseEvent(177, new object[] { "IM1", 1, t.Source, t.Id, t.Key, t.Key2, t.Key3, t.Name, t.Artists, t.Album, t.CoverUrl, t.DurationMs,
-            "", 0L, true, 3000L, at }, new RaiseEventOptions(), ExitGames.Client.Photon.SendOptions.SendReliable);
+        Action<Track, long> send = (s, pos) => mate.OpRaiseEvent(177, new object[] { "IM1", 1, s.Source, s.Id, s.Key, s.Key2, s.Key3, s.Name, s.Artists, s.Album,
+            s.CoverUrl, s.DurationMs, "", 0L, true, pos, at = PhotonNetwork.Time }, new RaiseEventOptions(), ExitGames.Client.Photon.SendOptions.SendReliable);
+        send(t, 3000L);
         AudioSource copy = null;
         Assert.True(PeakScene.Until(() => (copy = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
             .FirstOrDefault(a => a.name.EndsWith("Teammate " + mate.LocalPlayer.ActorNumber) && a.isPlaying)) != null, 20f));
@@ -219,6 +220,19 @@ public class PeakTests : IDisposable
         PeakScene.Play(p, "blue harbor");
         UnityEngine.Engine.RunFrames(2);
         Assert.Equal(0.5f * 0.35f, copy.volume, 3);     // lower under your own song, by that much only
+        // A preview (Golden Hour's, from 4 s of the song) stays silent until their song reaches it.
+        var g = p.Sources.Search("", "golden hour", 10).First();
+        send(g, 1000L);
+        UnityEngine.Engine.Frame();
+        Assert.True(PeakScene.Until(() => (copy = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
+            .FirstOrDefault(a => a.name.EndsWith("Teammate " + mate.LocalPlayer.ActorNumber) && a.clip != null)) != null, 20f));
+        Assert.Equal(6f, copy.clip.length, 0);
+        send(g, 1000L);
+        UnityEngine.Engine.RunFrames(3);
+        Assert.False(copy.isPlaying);
+        Assert.True(PeakScene.Until(() => copy.isPlaying, 5f));
+        Assert.InRange(copy.time, 0f, 0.3f);
+        Assert.InRange(PhotonNetwork.Time - at, 2.8, 3.3);
     }
 
     [Fact]

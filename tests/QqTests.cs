@@ -121,5 +121,7 @@ public class QqTests
         // The word-timed answer ranks first and keeps its translation.
         Assert.True(all[0].Lyrics.WordTimed);
         Assert.Equal("Moonlight on the river", all[0].Lyrics.Lines[0].Translation);
+        // A track with nothing to search for finds nothing.
+        Assert.Empty(LyricsSearch.FindAll(New(), "", "", "", 0, null));
     }
 }

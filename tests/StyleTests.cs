@@ -64,6 +64,13 @@ public class StyleTests
             Assert.True(again.Find("夜").Bold);
             again.Remove(again.Find("夜 2"));
             Assert.Equal(3, new StyleStore(file).User.Count);
+            // A file that is there but can't be read is not overwritten by the next change.
+            string kept = File.ReadAllText(file);
+            StyleStore locked;
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                locked = new StyleStore(file);
+            locked.Add(new StyleProfile { Name = "新" });
+            Assert.Equal(kept, File.ReadAllText(file));
         }
         finally { Directory.Delete(Path.GetDirectoryName(file), true); }
     }

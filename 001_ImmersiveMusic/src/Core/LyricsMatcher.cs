@@ -25,7 +25,7 @@ namespace ImmersiveMusic.Core
         /// Whitespace is required around the dash, so hyphenated words inside a title survive.
         /// </summary>
         private static readonly Regex DashSuffix = new Regex(@"\s+[-–—]\s+.*$", RegexOptions.Compiled);
-        private static readonly Regex FeatSuffix = new Regex(@"\s+(feat|ft|featuring|with)\b\.?\s.*$",
+        private static readonly Regex FeatSuffix = new Regex(@"\s+(feat|ft|featuring)\b\.?\s.*$",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>Alternation for one version family: a standalone-word regex for latin words,
@@ -71,7 +71,7 @@ namespace ImmersiveMusic.Core
             "cantonese", @"粤语",
             "mandarin", @"国语",
             "japanese", @"日语|日文版",
-            "english",  @"英文版|english ver",
+            "english",  @"英文版|english ver(sion)?",
             "korean",   @"韩语|韩文版",
             "clip",     @"片段|铃声|剪辑版");
 

@@ -143,7 +143,7 @@ namespace ImmersiveMusic.Core
                     Monitor.Wait(gate, 100);
                 }
             }
-            var first = Collect(hits, gate, log, queries[0]);
+            var first = Collect(hits, gate, log, queries.Count > 0 ? queries[0] : "");
             // Threads still running go on writing into hits after this method returns. Only the
             // late thread reads those answers.
             if (pending > 0 && onLate != null)
@@ -165,7 +165,7 @@ namespace ImmersiveMusic.Core
                     }
                     // A null log keeps the per-source lines from being logged twice. Borrowing
                     // still runs again on the shared Lyrics objects.
-                    var better = Collect(hits, gate, null, queries[0]);
+                    var better = Collect(hits, gate, null, queries.Count > 0 ? queries[0] : "");
                     if (better.Count > had)
                     {
                         log?.Invoke("lyrics search: " + (better.Count - had) + " slow source(s) answered"

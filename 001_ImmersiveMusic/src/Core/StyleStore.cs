@@ -9,6 +9,8 @@ namespace ImmersiveMusic.Core
     public sealed class StyleStore
     {
         private readonly string file;
+        // Set when the file is there but could not be read, so Save does not overwrite it.
+        private bool unread;
         /// <summary>
         /// Changing this list directly does not save; Add, Remove and Rename do.
         /// </summary>
@@ -27,8 +29,8 @@ namespace ImmersiveMusic.Core
         public void Load()
         {
             // Cleared first so a reload replaces rather than appends. If reading the file fails,
-            // the list stays empty.
-            User.Clear();
+            // the list stays empty and the file is left as it is.
+            User.Clear(); unread = false;
             try {
                 if (string.IsNullOrEmpty(file) || !File.Exists(file)) return;
                 foreach (string line in File.ReadAllLines(file, Encoding.UTF8)) {
@@ -42,13 +44,14 @@ namespace ImmersiveMusic.Core
                     User.Add(p);
                 }
             } catch (Exception e) {
+                unread = true;
                 Log("styles: could not read " + file + ": " + e.Message);
             }
         }
 
         public void Save()
         {
-            if (string.IsNullOrEmpty(file)) return;
+            if (string.IsNullOrEmpty(file) || unread) return;
             try {
                 string folder = Path.GetDirectoryName(file);
                 if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);

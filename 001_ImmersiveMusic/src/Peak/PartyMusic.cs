@@ -282,8 +282,9 @@ namespace ImmersiveMusic.Peak
                 // Seconds into the clip, not the song. This uses the offset this machine resolved,
                 // because the trial window depends on the local account.
                 float want = (r.Now - r.ClipOffset) / 1000f;
-                // A song that ended is over. It must not start again from the top.
-                if (want >= r.Src.clip.length - 0.1f)
+                // A song that ended is over. It must not start again from the top, nor a trial
+                // clip before its window.
+                if (want < 0 || want >= r.Src.clip.length - 0.1f)
                 {
                     if (r.Src.isPlaying) r.Src.Stop();
                     continue;

@@ -261,7 +261,7 @@ namespace ImmersiveMusic.Peak
             // open.
             if (built && source == "" && (tab == 1 || tab == 2) && openList == null)
             {
-                homeCache.Remove("");
+                homeCache.Remove(""); mineCache.Remove("");
                 SetTab(tab);
             }
         }
@@ -416,7 +416,7 @@ namespace ImmersiveMusic.Peak
             Fill(new List<Track>(), T("搜索中…", "Searching…"));
             // Incremented before the job starts so a slower earlier search cannot overwrite this
             // one.
-            var v = ++listVersion;
+            var v = ++listVersion; var sv = ++searchVersion;
             var from = searchSrc;
             // Searching all sources asks for 40 results, a single source for 60.
             Jobs.Run(() => from == AllId ? Plugin.Instance.Sources.SearchAll(q, 40)
@@ -424,8 +424,8 @@ namespace ImmersiveMusic.Peak
                 list =>
                 {
                     // Kept even when the page has moved on, so coming back to search shows the
-                    // last results.
-                    shownSearch = list;
+                    // last results, unless a newer search has been started since.
+                    if (sv == searchVersion) shownSearch = list;
                     if (v == listVersion && tab == 0) Fill(list, T("没有找到", "Nothing found"));
                 },
                 e => { if (v == listVersion) Error(e); });
@@ -567,7 +567,7 @@ namespace ImmersiveMusic.Peak
                     // The result is kept at -5000 ms or more.
                     addRow(T("　延后 0.1 秒", "  0.1 s later"), T("歌词比声音快就点", "When the lyrics run ahead of the sound"), math, () => Plugin.SetAppOffset(app, Math.Max(-5000, off - 100)));
                     if (off != 0) addRow(T("　恢复默认", "  Back to default"), app + T(" 回到 ", " back to ") + Secs(def), "", () => Plugin.SetAppOffset(app, 0));
-                    var every = (long)(Plugin.FollowOffset.Value * ListW);
+                    var every = (long)(Plugin.FollowOffset.Value * 1000f);
                     addRow(T("所有播放器一起提前", "All apps earlier"), T("点击输入秒数；和上面的叠加，实际提前 ", "Click to type; adds to the above, in total ") + Secs(every + off), Yel(Secs(every)) + T("  输入", "  type"), AskAllOffset);
                     if (!sys.HasTimeline) addRow(T("这个播放器不报告进度", "This player reports no position"), T("歌词从切歌那一刻开始计时：中途开始监听的那首可能对不上，下一首就准了", "The clock starts when the song changes: a song joined midway may be off, the next one is right"), "", null);
                 }

@@ -206,6 +206,7 @@ namespace ImmersiveMusic.Peak
             loginTitle.text = T("用" + app + "扫码登录", "Scan with " + app);
             if (loginGain != null) loginGain.text = GainsText(from);
 
+            if (qrImage.texture != null) UnityEngine.Object.Destroy(qrImage.texture);
             qrImage.texture = null;
             qrImage.color = new Color(1, 1, 1, 0.06f);
             ticket = null;

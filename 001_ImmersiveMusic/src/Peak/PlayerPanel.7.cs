@@ -58,13 +58,13 @@ namespace ImmersiveMusic.Peak
             Pill(nowRoot, T("重新匹配", "Match again"), LyrX + w - 124f, ty, 108f, 34f, false, () => mp.Rematch(), 14f);
 
             ty += 48f;
-            // The all-apps offset is stored divided by ListW, and its setter divides by the same
-            // factor, so each step round-trips.
-            long one = Plugin.AppOffsetOf(app), all = (long)Mathf.Round(Plugin.FollowOffset.Value * ListW);
+            // The all-apps offset is stored in seconds, and its setter divides by the same 1000, so
+            // each step round-trips.
+            long one = Plugin.AppOffsetOf(app), all = (long)Mathf.Round(Plugin.FollowOffset.Value * 1000f);
             Label(nowRoot, T("歌词比声音慢就点 +", "Lyrics late? press +"), x, ty + 6f, 140f, 12f, Faded, TextAlignmentOptions.Left);
             float tx = x + 146f;
             tx = Stepper(nowRoot, tx, ty, app, one, ms => Plugin.SetAppOffset(app, ms));
-            tx = Stepper(nowRoot, tx + 14f, ty, T("所有播放器", "All apps"), all, ms => Plugin.FollowOffset.Value = ms / ListW);
+            tx = Stepper(nowRoot, tx + 14f, ty, T("所有播放器", "All apps"), all, ms => Plugin.FollowOffset.Value = ms / 1000f);
             if (one != 0 || all != 0)
                 Pill(nowRoot, T("归零", "Reset"), tx + 10f, ty + 2f, ThumbH, 32f, false,
                     () => { Plugin.SetAppOffset(app, 0); Plugin.FollowOffset.Value = 0f; }, 13f);
@@ -157,9 +157,9 @@ namespace ImmersiveMusic.Peak
             if (!mp.Following) { Toast(T("游戏内放歌，歌词和声音本来就对齐，不用调", "In-game songs are already in time")); return; }
             // Same ±5000 ms range and 100 ms step as the on-screen steppers.
             string name = SystemPlayer.AppName(mp.FollowApp);
-            long ms = Math.Max(-5000L, Math.Min(5000L, Plugin.AppOffsetOf(name) + (long)dir * 100));
+            long was = Plugin.AppOffsetOf(name), ms = Math.Max(-5000L, Math.Min(5000L, was + (long)dir * 100));
             Plugin.SetAppOffset(name, ms);
-            Toast(name + T(" 的歌词：", ": lyrics ") + Shift(ms), T("撤回", "Undo"), () => Plugin.SetAppOffset(name, ms - dir * 100));
+            Toast(name + T(" 的歌词：", ": lyrics ") + Shift(ms), T("撤回", "Undo"), () => Plugin.SetAppOffset(name, was));
         }
 
         Vector2 MousePanel()
@@ -197,7 +197,8 @@ namespace ImmersiveMusic.Peak
         {
             var m = MousePanel();
             // Search uses only the first artist listed before any '/', '、' or ','.
-            string artist = t.Artists.Split(new[] { '/', '、', ',' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+            string[] names = t.Artists.Split(new[] { '/', '、', ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string artist = names.Length > 0 ? names[0].Trim() : "";
             ShowPop(m.x, m.y, 280f, false, r =>
             {
                 float yy = 6f;

@@ -124,6 +124,7 @@ namespace ImmersiveMusic.Peak
 
         // What the search box is showing right now.
         private List<Track> shownSearch;
+        private int searchVersion;
 
         // The tabs, in the order the sidebar lists them. Index 0 is the one that
         // searches; the constants are how the rest of this file says which tab it

@@ -64,6 +64,8 @@ namespace ImmersiveMusic.UnityLayer
         private const float FadeOut = 0.5f;
 
         private readonly System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+        // Tick's own, since placing a line inside it restarts the other one.
+        private readonly System.Diagnostics.Stopwatch tickWatch = new System.Diagnostics.Stopwatch();
         public double SetupMs, SolveMs;
         public int Spawned, Moves, CrossFades, GhostFrames;
         public double TickMs, TickMaxMs;
@@ -469,9 +471,9 @@ namespace ImmersiveMusic.UnityLayer
 
         private void Tick(Camera cam)
         {
-            watch.Restart();
+            tickWatch.Restart();
             TickLines(cam);
-            double ms = watch.Elapsed.TotalMilliseconds;
+            double ms = tickWatch.Elapsed.TotalMilliseconds;
             if (Lives.Count > 0) { TickMs += ms; TickFrames++; if (ms > TickMaxMs) TickMaxMs = ms; }
         }
 
@@ -634,7 +636,7 @@ namespace ImmersiveMusic.UnityLayer
                 var t = l.Text.transform;
                 l.GlideFrom = l.Pos; l.RotFrom = t.rotation;
                 // Scale changes at once, and only position and rotation glide.
-                l.P = p; l.Scale = p.WorldLineHeight / Mathf.Max(0.0001f, l.Text.LocalLineHeight);
+                l.P = p; l.Scale = p.WorldLineHeight / Mathf.Max(0.0001f, l.Text.LocalLineHeight) * (l.Index == -2 ? 1.6f : 1f);
                 t.localScale = Vector3.one * l.Scale;
                 l.GlideTo = p.Position; l.RotTo = p.Rotation; l.FaceRot = p.Rotation;
                 l.Text.Solid = p.Surface;

@@ -273,7 +273,7 @@ namespace ImmersiveMusic.UnityLayer
             retryAt = Time.unscaledTime + 5 + 10 * Math.Min(starts, 6);
             if (string.IsNullOrEmpty(BridgePath) || !File.Exists(BridgePath))
             {
-                Problem = "missing " + (Path.GetFileName(BridgePath) ?? "bridge");
+                Problem = "missing " + (string.IsNullOrEmpty(BridgePath) ? "bridge" : Path.GetFileName(BridgePath));
                 return;
             }
             try
@@ -285,6 +285,8 @@ namespace ImmersiveMusic.UnityLayer
                     RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                     StandardOutputEncoding = new UTF8Encoding(false)
                 };
+                // The helper that left by itself is let go before the new one takes its place.
+                if (proc != null) try { proc.Dispose(); } catch { }
                 proc = Process.Start(psi);
                 procAny = AnyApp;
                 // Cleared so that the preferred app is sent again to every new helper.

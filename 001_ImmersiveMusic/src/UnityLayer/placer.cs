@@ -262,8 +262,9 @@ public class LyricPlacer
 		float f = p.WorldLineHeight / lh;
 		Vector2 half = size * f / 2f;
 
-		// The hang test: sample across the whole canvas and measure how far the surface falls away
-		// behind it, and how many samples land on something facing another way.
+		// The hang test: sample across the whole canvas and measure how far the surface stands out
+		// in front of it, where it falls away behind it, and how many samples land on something
+		// facing another way.
 		Vector3 right = rot * Vector3.right;
 		Vector3 from = cam.transform.position;
 		float reach = 0f;
@@ -287,16 +288,16 @@ public class LyricPlacer
 
 				if (Vector3.Dot(b.normal, n) < 0.55f)
 					off++;
-				// Measured along the normal, so a point behind the surface scores positive.
+				// Measured along the normal, so a point in front of the surface scores positive.
 				float depth = Vector3.Dot(b.point - w, n);
 				if (depth > reach)
 					reach = depth;
 				if (depth < -0.8f)
-					outside++; // something well in front of the plane
+					outside++; // the surface falls away well behind the plane
 			}
 
-		// Rejects a surface that drops more than 0.6 behind the canvas, or with more than 5 of 15
-		// samples on nothing or well in front.
+		// Rejects a surface that stands out more than 0.6 in front of the canvas, or with more than
+		// 5 of 15 samples on nothing or well behind.
 		if (reach > 0.6f || outside > 5)
 			return p;
 
@@ -608,7 +609,7 @@ public class LyricPlacer
 		float az = ((float)r.NextDouble() * 2f - 1f) * 30f;
 		float elev = 3f + (float)r.NextDouble() * 10f;
 		Vector3 dir = Quaternion.AngleAxis(az, Vector3.up) *
-			Quaternion.AngleAxis(-elev, ct.right) * ct.forward;
+			Quaternion.AngleAxis(elev, ct.right) * ct.forward;
 		pos = ct.position + dir.normalized * 10f;
 		rot = Quaternion.LookRotation(pos - ct.position, Vector3.up);
 	}
