@@ -149,7 +149,7 @@ internal static class Program
 		}
 		catch (Exception e) { Console.WriteLine("sessions: " + e.Message); }
 		foreach (WindowSong w in WindowSongs(new HashSet<string>()))
-			Console.WriteLine("window " + w.App + " | " + w.Title2 + " | " + w.Artist2);
+			Console.WriteLine("window " + w.App + " | " + w.Title + " | " + w.Artist);
 		return 0;
 	}
 
@@ -217,7 +217,7 @@ internal static class Program
 				if (have.Contains(w.App)) continue;
 				found.Add(new Found
 				{
-					App = w.App + ".exe", Title = w.Title2, Artist = w.Artist2,
+					App = w.App + ".exe", Title = w.Title, Artist = w.Artist,
 					Flags = "w", Playing = true, Score = 3,
 				});
 			}
@@ -314,7 +314,7 @@ internal static class Program
 	// A song read from a player's window title.
 	sealed class WindowSong
 	{
-		public string App, Title2, Artist2;
+		public string App, Title, Artist;
 	}
 
 	// The process name of an app id: its last path segment without ".exe".
@@ -376,8 +376,8 @@ internal static class Program
 			result.Add(new WindowSong()
 			{
 				App = TitleApps[idx].Key,
-				Title2 = t.Substring(0, sep).Trim(),
-				Artist2 = t.Substring(sep + sepLen).Trim(),
+				Title = t.Substring(0, sep).Trim(),
+				Artist = t.Substring(sep + sepLen).Trim(),
 			});
 			// Returning true keeps the enumeration going over the remaining windows.
 			return true;
