@@ -164,9 +164,9 @@ internal static class Program
 		catch (Exception e) { Send("E\t" + Clean("media sessions unavailable (" + e.Message + "): window titles only")); }
 		Send("R\tready");
 
-		// lastPos holds the last L line sent, lastSig the play flag and position of the last P
+		// lastList holds the last L line sent, lastSig the play flag and position of the last P
 		// line.
-		string lastSong = null, lastPos = null, lastSig = null;
+		string lastSong = null, lastList = null, lastSig = null;
 		int tick = 0;
 		List<WindowSong> titles = new List<WindowSong>();
 		// Filled with the process name of every session, music or not, so that title-only players
@@ -262,7 +262,7 @@ internal static class Program
 			foreach (Found f in found)
 				list.Append('\t').Append(Field(f.App)).Append('|').Append(f.Playing ? '1' : '0').Append('|').Append(Field(f.Title)).Append('|').Append(Field(f.Artist));
 			string l = list.ToString();
-			if (l != lastPos) { lastPos = l; Send(l); }
+			if (l != lastList) { lastList = l; Send(l); }
 
 			await Task.Delay(250);
 		}
