@@ -112,8 +112,7 @@ internal static class Program
 					{
 						// Substring(7) skips "prefer" and the following space, so "prefer a.exe"
 						// gives "a.exe"; a bare "prefer" clears the preference.
-						string value = line.Length > 7 ? line.Substring(7).Trim() : "";
-						prefer = value;
+						prefer = line.Length > 7 ? line.Substring(7).Trim() : "";
 						continue;
 					}
 					command = line;
