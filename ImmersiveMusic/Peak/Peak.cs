@@ -3,9 +3,9 @@ namespace ImmersiveMusic.Peak
     #region Settings
 
     /// <summary>
-    /// default(Level3) is Low, the zero member, not Normal.
+    /// default(Level) is Low, the zero member, not Normal.
     /// </summary>
-    public enum Level3 { Low, Normal, High }
+    public enum Level { Low, Normal, High }
     public enum ChineseScript { Original, Simplified, Traditional }        // 汉字 style: as downloaded, 简化, or 繁體字
     /// <summary>
     /// default(TextLanguage) is Auto.
