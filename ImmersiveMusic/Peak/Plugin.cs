@@ -1050,12 +1050,12 @@ namespace ImmersiveMusic.Peak
                     // Pixels are flattened to RGBA bytes, 4 per pixel. For example, a 160×160
                     // cover gives 25,600 pixels and 102,400 bytes.
                     var px = tex.GetPixels32();
-                    var bytes2 = new byte[px.Length * 4];
+                    var rgba = new byte[px.Length * 4];
                     for (int i = 0; i < px.Length; i++)
                     {
-                        bytes2[i * 4 + 0] = px[i].r; bytes2[i * 4 + 1] = px[i].g; bytes2[i * 4 + 2] = px[i].b; bytes2[i * 4 + 3] = px[i].a;
+                        rgba[i * 4 + 0] = px[i].r; rgba[i * 4 + 1] = px[i].g; rgba[i * 4 + 2] = px[i].b; rgba[i * 4 + 3] = px[i].a;
                     }
-                    Colors = Palette.FromPixels(bytes2);
+                    Colors = Palette.FromPixels(rgba);
                     Logger.LogInfo("cover colours: accent " + Colors.Accent + " text " + Colors.Text + (Colors.FromCover ? "" : " (default)"));
                     ApplySettings();
                 },
