@@ -929,12 +929,12 @@ namespace ImmersiveMusic.Peak
             // Before the game font is found, TMP's default font stands in.
             var main = gameFont != null ? gameFont : TMP_Settings.defaultFontAsset;
 
-            var view = Instance != null && Instance.Styles != null ? Instance.CurrentStyle() : null;
-            var syspath = gameFont != null ? FontPath(view) : null;
+            var style = Instance != null && Instance.Styles != null ? Instance.CurrentStyle() : null;
+            var syspath = gameFont != null ? FontPath(style) : null;
             var target = main;
             if (syspath != null)
             {
-                var f = SystemFont(view.Font, syspath);
+                var f = SystemFont(style.Font, syspath);
                 if (f != null) target = f;
             }
             // The font is assigned only when it differs.
