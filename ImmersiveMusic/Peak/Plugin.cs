@@ -813,10 +813,10 @@ namespace ImmersiveMusic.Peak
                 if (string.IsNullOrEmpty(name)) continue;
                 try
                 {
-                    var project = Path.Combine(FontsDir, name);
+                    var own = Path.Combine(FontsDir, name);
                     // The fonts folder is checked first, so a file dropped there overrides a
                     // Windows font of the same name.
-                    if (File.Exists(project)) return project;
+                    if (File.Exists(own)) return own;
                     if (custom) continue;
                     var win = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), name);
                     if (File.Exists(win)) return win;
