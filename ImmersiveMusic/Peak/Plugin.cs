@@ -209,8 +209,7 @@ namespace ImmersiveMusic.Peak
             // changed Unity data path can never lose them; move any old ones there.
             var accountDir = AccountDir();
 
-            var account = Path.Combine(accountDir, "account.txt");
-            Client = new NeteaseClient(account) { Log = s => Logger.LogInfo(s) };
+            Client = new NeteaseClient(Path.Combine(accountDir, "account.txt")) { Log = s => Logger.LogInfo(s) };
             MusicPlayer.T = T;
             Player = Host.AddComponent<MusicPlayer>();
             Player.Client = Client;
