@@ -136,7 +136,6 @@ namespace ImmersiveMusic.Peak
         internal static object[] Payload(MusicPlayer mp, double now)
         {
             var t = mp.Current;
-            var url = mp.CurrentUrl;
             return new object[] {
                 Magic, 1,
                 t.Source, t.Id, t.Key, t.Key2, t.Key3,
