@@ -61,7 +61,7 @@ namespace ImmersiveMusic.Peak
 
             // Each source's home lists, NetEase last, whose list is opened next.
             foreach (var id in new[] { Track.Qq, Track.Kugou, Track.Netease })
-                if (Do("home", () => { panel.SetTab(2); panel.SetSource(id); }))
+                if (Do("home", () => { panel.SetTab(PlayerPanel.TabHome); panel.SetSource(id); }))
                 {
                     yield return Until(() => panel.RowCount > 0, 20f);
                     var cached = panel.HomeLoaded(id);
