@@ -209,8 +209,7 @@ namespace ImmersiveMusic.Peak
             // changed Unity data path can never lose them; move any old ones there.
             var accountDir = AccountDir();
 
-            var account = Path.Combine(accountDir, "account.txt");
-            Client = new NeteaseClient(account) { Log = s => Logger.LogInfo(s) };
+            Client = new NeteaseClient(Path.Combine(accountDir, "account.txt")) { Log = s => Logger.LogInfo(s) };
             MusicPlayer.T = T;
             Player = Host.AddComponent<MusicPlayer>();
             Player.Client = Client;
@@ -813,10 +812,10 @@ namespace ImmersiveMusic.Peak
                 if (string.IsNullOrEmpty(name)) continue;
                 try
                 {
-                    var project = Path.Combine(FontsDir, name);
+                    var own = Path.Combine(FontsDir, name);
                     // The fonts folder is checked first, so a file dropped there overrides a
                     // Windows font of the same name.
-                    if (File.Exists(project)) return project;
+                    if (File.Exists(own)) return own;
                     if (custom) continue;
                     var win = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), name);
                     if (File.Exists(win)) return win;
@@ -929,12 +928,12 @@ namespace ImmersiveMusic.Peak
             // Before the game font is found, TMP's default font stands in.
             var main = gameFont != null ? gameFont : TMP_Settings.defaultFontAsset;
 
-            var view = Instance != null && Instance.Styles != null ? Instance.CurrentStyle() : null;
-            var syspath = gameFont != null ? FontPath(view) : null;
+            var style = Instance != null && Instance.Styles != null ? Instance.CurrentStyle() : null;
+            var syspath = gameFont != null ? FontPath(style) : null;
             var target = main;
             if (syspath != null)
             {
-                var f = SystemFont(view.Font, syspath);
+                var f = SystemFont(style.Font, syspath);
                 if (f != null) target = f;
             }
             // The font is assigned only when it differs.
@@ -1050,12 +1049,12 @@ namespace ImmersiveMusic.Peak
                     // Pixels are flattened to RGBA bytes, 4 per pixel. For example, a 160×160
                     // cover gives 25,600 pixels and 102,400 bytes.
                     var px = tex.GetPixels32();
-                    var bytes2 = new byte[px.Length * 4];
+                    var rgba = new byte[px.Length * 4];
                     for (int i = 0; i < px.Length; i++)
                     {
-                        bytes2[i * 4 + 0] = px[i].r; bytes2[i * 4 + 1] = px[i].g; bytes2[i * 4 + 2] = px[i].b; bytes2[i * 4 + 3] = px[i].a;
+                        rgba[i * 4 + 0] = px[i].r; rgba[i * 4 + 1] = px[i].g; rgba[i * 4 + 2] = px[i].b; rgba[i * 4 + 3] = px[i].a;
                     }
-                    Colors = Palette.FromPixels(bytes2);
+                    Colors = Palette.FromPixels(rgba);
                     Logger.LogInfo("cover colours: accent " + Colors.Accent + " text " + Colors.Text + (Colors.FromCover ? "" : " (default)"));
                     ApplySettings();
                 },
