@@ -218,7 +218,7 @@ namespace ImmersiveMusic.Core
             if (String.IsNullOrWhiteSpace(krc)) return null;
 
             // The language block, one base64 JSON, may carry a second text for each line.
-            List<object> roma = null;
+            List<object> translated = null;
             Match lm = KrcLanguage.Match(krc);
             if (lm.Success)
             {
@@ -227,13 +227,13 @@ namespace ImmersiveMusic.Core
                     List<object> blocks = Json.Arr(Json.Parse(
                         Encoding.UTF8.GetString(Convert.FromBase64String(lm.Groups[1].Value))), "content");
                     if (blocks != null) foreach (object b in blocks)
-                        if (Json.Long(b, "type", -1) == 1) roma = Json.Arr(b, "lyricContent");
+                        if (Json.Long(b, "type", -1) == 1) translated = Json.Arr(b, "lyricContent");
                 }
                 catch { }
             }
 
-            StringBuilder ttml = new StringBuilder();
             StringBuilder yrc = new StringBuilder();
+            StringBuilder translation = new StringBuilder();
             int row = 0;
             foreach (string raw in krc.Split('\n'))
             {
@@ -243,29 +243,29 @@ namespace ImmersiveMusic.Core
                 if (!m.Success) continue;
 
                 long start = long.Parse(m.Groups[1].Value);
-                ttml.Append('[').Append(start).Append(',').Append(m.Groups[2].Value).Append(']');
+                yrc.Append('[').Append(start).Append(',').Append(m.Groups[2].Value).Append(']');
                 // Word offsets are relative to the line start and are made absolute here. For
                 // example, line [12000,3000] with <500,300,0>Hi becomes (12500,300,0)Hi.
                 foreach (Match w in KrcWord.Matches(m.Groups[3].Value))
-                    ttml.Append('(').Append(start + long.Parse(w.Groups[1].Value)).Append(',')
+                    yrc.Append('(').Append(start + long.Parse(w.Groups[1].Value)).Append(',')
                         .Append(w.Groups[2].Value).Append(",0)")
                         .Append(w.Groups[3].Value.Replace('(', '（').Replace(')', '）'));
-                ttml.Append('\n');
+                yrc.Append('\n');
 
                 // The second text follows the structure, one entry per lyric line.
-                if (roma != null && row < roma.Count)
+                if (translated != null && row < translated.Count)
                 {
-                    List<object> parts = roma[row] as List<object>;
+                    List<object> parts = translated[row] as List<object>;
                     string text = parts == null || parts.Count == 0 ? "" :
                         String.Concat(parts.ToArray()).Trim();
                     if (text.Length > 0)
-                        yrc.Append('[').Append((start / 60000).ToString("00")).Append(':')
+                        translation.Append('[').Append((start / 60000).ToString("00")).Append(':')
                            .Append((start % 60000 / 1000.0).ToString("00.000", CultureInfo.InvariantCulture))
                            .Append(']').Append(text).Append('\n');
                 }
                 row++;
             }
-            return Lyrics.Build(null, ttml.ToString(), yrc.ToString(), title);
+            return Lyrics.Build(null, yrc.ToString(), translation.ToString(), title);
         }
 
         // --- play urls ---
