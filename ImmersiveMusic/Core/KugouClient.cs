@@ -162,20 +162,20 @@ namespace ImmersiveMusic.Core
             string acc = Json.Str(c[0], "accesskey");
             if (String.IsNullOrEmpty(cid) || String.IsNullOrEmpty(acc)) return null;
 
-            string por = "https://lyrics.kugou.com/download?ver=1&client=pc&charset=utf8&id=" +
+            string download = "https://lyrics.kugou.com/download?ver=1&client=pc&charset=utf8&id=" +
                 Uri.EscapeDataString(cid) + "&accesskey=" + Uri.EscapeDataString(acc) + "&fmt=";
 
             try
             {
                 Lyrics k = FromKrc(DecodeKrc(Convert.FromBase64String(
-                    Json.Str(Json.Parse(Http.Get(por + "krc", Referer)), "content") ?? "")), t.Name);
+                    Json.Str(Json.Parse(Http.Get(download + "krc", Referer)), "content") ?? "")), t.Name);
                 // An empty or failed KRC falls back to plain LRC. Errors on the LRC path reach the
                 // caller.
                 if (k != null && k.Lines.Count > 0) return k;
             }
             catch (Exception e) { Log("kugou krc failed: " + e.Message); }
 
-            string lrc = Json.Str(Json.Parse(Http.Get(por + "lrc", Referer)), "content");
+            string lrc = Json.Str(Json.Parse(Http.Get(download + "lrc", Referer)), "content");
             if (String.IsNullOrEmpty(lrc)) return null;
             return Lyrics.Build(Encoding.UTF8.GetString(Convert.FromBase64String(lrc)), null, null, t.Name);
         }
