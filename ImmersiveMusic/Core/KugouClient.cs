@@ -508,14 +508,14 @@ namespace ImmersiveMusic.Core
             string query = Signed("clientver", "20000", "clienttime", (now / 1000).ToString(), "dev", "web",
                 "userid", id, "plat", "4", "clienttime_ms", now.ToString(), "pk", enc[0], "params", enc[1]);
 
-            HttpResult r2 = Http.Send("https://loginservice.kugou.com/v1/login_by_token_get?" + query,
+            HttpResult res = Http.Send("https://loginservice.kugou.com/v1/login_by_token_get?" + query,
                 new byte[0], null, Referer, "kg_mid=" + device, true, null, null);
-            object j = Json.Parse(r2.Text);
+            object j = Json.Parse(res.Text);
             if (Json.Long(j, "status", 0) != 1)
                 { Log("kugou session exchange refused: error " + Json.Long(j, "error_code", 0)); return false; }
 
             Dictionary<string, string> jar = new Dictionary<string, string>();
-            Http.Collect(jar, r2.SetCookies);
+            Http.Collect(jar, res.SetCookies);
             object d = Json.Get(j, "data");
             // Cookie values take precedence over the JSON body.
             string tk = CookiePart(jar, "t"), uid = CookiePart(jar, "KugooID");
