@@ -132,13 +132,13 @@ namespace ImmersiveMusic.Core
                     if (pending == 0) break;
                     // The last stragglers are usually no better: once something has answered and
                     // the room has been quiet a moment, take what we have.
-                    double quietMs = (DateTime.UtcNow - start).TotalMilliseconds;
+                    double elapsedMs = (DateTime.UtcNow - start).TotalMilliseconds;
                     double quiet = firstHit == DateTime.MaxValue
                         ? 0 : (DateTime.UtcNow - firstHit).TotalMilliseconds;
                     // The wait ends either waitMs after start or 1200 ms after a finished hit was
                     // first seen. With the default 8000, an early hit at 500 ms ends the wait near
                     // 1700 ms.
-                    if (quietMs >= waitMs || quiet >= 1200) break;
+                    if (elapsedMs >= waitMs || quiet >= 1200) break;
                     // The timeout makes the time limits get checked even when no thread pulses.
                     Monitor.Wait(gate, 100);
                 }
