@@ -148,7 +148,7 @@ namespace ImmersiveMusic.Core
             // late thread reads those answers.
             if (pending > 0 && onLate != null)
             {
-                int had = first.Count; var first0 = had > 0 ? first[0] : null;
+                int had = first.Count; var best = had > 0 ? first[0] : null;
                 var tt = new System.Threading.Thread(() =>
                 {
                     // The 45 s count starts when the late thread starts.
@@ -169,7 +169,7 @@ namespace ImmersiveMusic.Core
                     if (better.Count > had)
                     {
                         log?.Invoke("lyrics search: " + (better.Count - had) + " slow source(s) answered"
-                            + (better[0] != first0 ? ", better: "
+                            + (better[0] != best ? ", better: "
                                 + LyricsSearch.SourceName(better[0].Source, false) + " (score "
                                 + better[0].Score.ToString("0") + ")" : ""));
                         // A throwing callback is kept from escaping the background thread.
