@@ -149,7 +149,7 @@ namespace ImmersiveMusic.Core
             if (pending > 0 && onLate != null)
             {
                 int had = first.Count; var best = had > 0 ? first[0] : null;
-                var tt = new System.Threading.Thread(() =>
+                var late = new System.Threading.Thread(() =>
                 {
                     // The 45 s count starts when the late thread starts.
                     var deadline = DateTime.UtcNow.AddSeconds(45);
@@ -176,7 +176,7 @@ namespace ImmersiveMusic.Core
                         try { onLate(better); } catch { }
                     }
                 }) { IsBackground = true, Name = "ImmersiveMusic lyrics (late)" };
-                tt.Start();
+                late.Start();
             }
             return first;
         }
