@@ -34,9 +34,9 @@ namespace ImmersiveMusic.Core
             // "Song - 2011 Remaster" becomes "Song", and "Song (Live)" becomes "Song" at the next
             // step.
             string t = Suffix.Replace(title ?? "", "");
-            string short_ = Brackets.Replace(t, " ").Trim();
+            string unbracketed = Brackets.Replace(t, " ").Trim();
             // A title made only of brackets, like "(Intro)", is kept as it was.
-            if (short_.Length > 0) t = short_;   // only when stripping leaves something
+            if (unbracketed.Length > 0) t = unbracketed;   // only when stripping leaves something
             string[] names = LyricsMatcher.SplitArtists(artists);
             return (t + " " + (names.Length > 0 ? names[0] : "")).Trim();
         }
@@ -49,7 +49,7 @@ namespace ImmersiveMusic.Core
             var qs = new List<string>();
             string[] names = LyricsMatcher.SplitArtists(artists);
             string first = names.Length > 0 ? names[0] : "";
-            string short_ = Query(title, artists);
+            string trimmed = Query(title, artists);
             if (LyricsMatcher.VersionOf(title).Length > 0)
             {
                 // The feat part is cut to the end of the title, then bracket marks become spaces.
@@ -58,7 +58,7 @@ namespace ImmersiveMusic.Core
                 t = Regex.Replace(t, @"\s+", " ").Trim();
                 Add(qs, (t + " " + first).Trim());
             }
-            Add(qs, short_);
+            Add(qs, trimmed);
             string titleOnly = Query(title, "");
             // Without an artist this would equal the trimmed query anyway.
             if (first.Length > 0) Add(qs, titleOnly);
