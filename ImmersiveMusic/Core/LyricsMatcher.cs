@@ -193,19 +193,19 @@ namespace ImmersiveMusic.Core
                     if (!matchedB[j] && a[i] == b[j]) { matchedA[i] = matchedB[j] = true; matches++; break; }
             }
             if (matches == 0) return 0f;
-            // half counts matched characters out of order; each transposition counts twice, hence
-            // half/2.
-            int half = 0, k = 0;
+            // outOfOrder counts matched characters out of order; each transposition counts twice, hence
+            // outOfOrder/2.
+            int outOfOrder = 0, k = 0;
             for (int i = 0; i < n; i++)
             {
                 if (!matchedA[i]) continue;
                 while (!matchedB[k]) k++;
-                if (a[i] != b[k]) half++;
+                if (a[i] != b[k]) outOfOrder++;
                 k++;
             }
-            // Example: MARTHA/MARHTA has 6 matches and half=2, so jaro ≈ 0.944. A 3-character
+            // Example: MARTHA/MARHTA has 6 matches and outOfOrder=2, so jaro ≈ 0.944. A 3-character
             // prefix lifts it to ≈ 0.961.
-            float jaro = ((float)matches / n + (float)matches / m + (matches - half / 2f) / matches) / 3f;
+            float jaro = ((float)matches / n + (float)matches / m + (matches - outOfOrder / 2f) / matches) / 3f;
             int pf = 0;
             for (; pf < 4 && pf < n && pf < m && a[pf] == b[pf]; pf++) { }
             return jaro + pf * 0.1f * (1 - jaro);
