@@ -52,7 +52,7 @@ namespace ImmersiveMusic.Core
 
             float best = float.MinValue;
             float hue = 0f;
-            float maxS = 0f, maxV = 0f;
+            float sat = 0f, val = 0f;
             float[] score = new float[4096], hues = new float[4096], sats = new float[4096], vals = new float[4096];
             for (int b = 0; b < 4096; b++)
             {
@@ -69,13 +69,13 @@ namespace ImmersiveMusic.Core
                 // Favours common, chromatic bins and penalises brightness far from 0.7.
                 score[b] = pop * 3f + contrast * 1.6f - Math.Abs(v - 0.7f) * 0.8f;
                 hues[b] = h; sats[b] = s; vals[b] = v;
-                if (score[b] > best) { best = score[b]; hue = h; maxS = s; maxV = v; }
+                if (score[b] > best) { best = score[b]; hue = h; sat = s; val = v; }
             }
             // A winning bin that is nearly grey or nearly black means the cover has no usable hue.
-            if (maxS < 0.15f || maxV < 0.12f) return Default();
+            if (sat < 0.15f || val < 0.12f) return Default();
 
             List<float> palHues = new List<float> { hue };
-            List<float> palSats = new List<float> { maxS };
+            List<float> palSats = new List<float> { sat };
             while (palHues.Count < 3)
             {
                 int found = -1;
@@ -108,9 +108,9 @@ namespace ImmersiveMusic.Core
             {
                 // With one hue, the gradient is three saturation steps of that hue, all at full
                 // value.
-                gradient[0] = FromHsv(hue, Clamp(maxS * 0.6f, 0.36f, 0.5f), 1f);
-                gradient[1] = FromHsv(hue, Clamp(maxS * 0.8f, 0.5f, 0.64f), 1f);
-                gradient[2] = FromHsv(hue, Clamp(maxS, 0.62f, 0.8f), 1f);
+                gradient[0] = FromHsv(hue, Clamp(sat * 0.6f, 0.36f, 0.5f), 1f);
+                gradient[1] = FromHsv(hue, Clamp(sat * 0.8f, 0.5f, 0.64f), 1f);
+                gradient[2] = FromHsv(hue, Clamp(sat, 0.62f, 0.8f), 1f);
             }
             else
             {
@@ -131,11 +131,11 @@ namespace ImmersiveMusic.Core
 
             return new CoverColors
             {
-                Accent = FromHsv(hue, maxS, Math.Max(maxV, 0.6f)),
-                Text = FromHsv(hue, Math.Min(maxS, 0.22f), 1f),
-                Highlight = FromHsv(hue, Math.Min(maxS, 0.08f), 1f),
-                Glow = FromHsv(hue, Clamp(maxS, 0.55f, 0.9f), 1f),
-                Translation = FromHsv(hue, Math.Min(maxS, 0.15f), 0.88f),
+                Accent = FromHsv(hue, sat, Math.Max(val, 0.6f)),
+                Text = FromHsv(hue, Math.Min(sat, 0.22f), 1f),
+                Highlight = FromHsv(hue, Math.Min(sat, 0.08f), 1f),
+                Glow = FromHsv(hue, Clamp(sat, 0.55f, 0.9f), 1f),
+                Translation = FromHsv(hue, Math.Min(sat, 0.15f), 0.88f),
                 Gradient = gradient,
                 FromCover = true
             };
