@@ -37,16 +37,16 @@ namespace ImmersiveMusic.Core
         private static StyleField[] Build()
         {
             List<StyleField> list = new List<StyleField>();
-            string gz = "", ge = "";
+            string groupZh = "", groupEn = "";
             // Every Add after this call takes the group it sets, so a Group call must come before
             // its settings.
-            Action<string, string> Group = (zh, en) => { gz = zh; ge = en; };
+            Action<string, string> Group = (zh, en) => { groupZh = zh; groupEn = en; };
             Func<string, string, string, string, string, string, StyleField> Add =
                 (key, field, nameZh, nameEn, hintZh, hintEn) =>
                 {
                     // The key is the name shared codes write. Renaming a key turns it into an
                     // unknown name in every code already out there.
-                    StyleField f = new StyleField { Key = key, GroupZh = gz, GroupEn = ge,
+                    StyleField f = new StyleField { Key = key, GroupZh = groupZh, GroupEn = groupEn,
                         NameZh = nameZh, NameEn = nameEn, HintZh = hintZh, HintEn = hintEn,
                         Info = typeof(StyleProfile).GetField(field) };
                     // GetField is case-sensitive and sees only public fields. A misspelt name
