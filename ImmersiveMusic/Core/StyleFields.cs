@@ -139,12 +139,12 @@ namespace ImmersiveMusic.Core
                 0.08f, 0.8f, 0.02f, FieldUnit.Em);
             Labels(Add("halocolor", "HaloColor", "光的颜色", "Light colour", "", ""),
                 L("跟随配色", "白", "自选"), L("Theme", "White", "Own"));
-            StyleField halo = Add("halocustom", "HaloCustom", "自选光色", "Own light colour",
+            StyleField haloCustom = Add("halocustom", "HaloCustom", "自选光色", "Own light colour",
                 "点一下，输入六位色号，例如 FFD27A", "Click and type six hex digits, e.g. FFD27A");
-            halo.Hex = true;
+            haloCustom.Hex = true;
             // Needs only the Own light colour, with no amount to wait on as the outline colour
             // has.
-            halo.When = p => p.HaloColor == HaloColor.Custom;
+            haloCustom.When = p => p.HaloColor == HaloColor.Custom;
             Add("flicker", "Flicker", "通电闪烁", "Flicker", "字被唱到的瞬间闪两下", "A letter stutters as it lights up");
 
             Group("动作", "Motion");
