@@ -16,8 +16,7 @@ namespace ImmersiveMusic.Core
         {
             if (s == null) return null;
             int i = 0;
-            object v = Value(s, ref i);
-            return v;
+            return Value(s, ref i);
         }
 
         public static object Get(object o, string key)
