@@ -140,7 +140,7 @@ namespace ImmersiveMusic.Core
                 if (!int.TryParse(s, System.Globalization.NumberStyles.Integer,
                         System.Globalization.CultureInfo.InvariantCulture, out int i)) return false;
                 // Clamped as a float because Min and Max are floats, then cast back to int.
-                v = (int)System.Math.Max(Min, System.Math.Min(Max, (float)i)); return true;
+                v = (int)System.Math.Max(Min, System.Math.Min(Max, i)); return true;
             }
             if (Type == typeof(bool))
             {
@@ -184,7 +184,7 @@ namespace ImmersiveMusic.Core
                 return;
             }
             // Ints move by dir, not by Step.
-            if (v is int i) { Set(p, (int)System.Math.Max(Min, System.Math.Min(Max, (float)(i + dir)))); return; }
+            if (v is int i) { Set(p, (int)System.Math.Max(Min, System.Math.Min(Max, i + dir))); return; }
             if (Type.IsEnum)
             {
                 var values = System.Enum.GetValues(Type);
@@ -207,7 +207,7 @@ namespace ImmersiveMusic.Core
                 {
                     FieldUnit.Percent => System.Math.Round(f * 100f).ToString(System.Globalization.CultureInfo.InvariantCulture) + "%",
                     FieldUnit.Em      => f.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + (zh ? " 字高" : " em"),
-                    FieldUnit.Spacing => (f > 0 ? "+" : "") + System.Math.Round((double)f).ToString(System.Globalization.CultureInfo.InvariantCulture) + "%",
+                    FieldUnit.Spacing => (f > 0 ? "+" : "") + System.Math.Round(f).ToString(System.Globalization.CultureInfo.InvariantCulture) + "%",
                     _                 => f.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
                 };
             // A zero count of Layers reads as off, matching Depth, where 0 is off.
