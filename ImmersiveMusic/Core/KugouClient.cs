@@ -162,20 +162,20 @@ namespace ImmersiveMusic.Core
             string acc = Json.Str(c[0], "accesskey");
             if (String.IsNullOrEmpty(cid) || String.IsNullOrEmpty(acc)) return null;
 
-            string por = "https://lyrics.kugou.com/download?ver=1&client=pc&charset=utf8&id=" +
+            string download = "https://lyrics.kugou.com/download?ver=1&client=pc&charset=utf8&id=" +
                 Uri.EscapeDataString(cid) + "&accesskey=" + Uri.EscapeDataString(acc) + "&fmt=";
 
             try
             {
                 Lyrics k = FromKrc(DecodeKrc(Convert.FromBase64String(
-                    Json.Str(Json.Parse(Http.Get(por + "krc", Referer)), "content") ?? "")), t.Name);
+                    Json.Str(Json.Parse(Http.Get(download + "krc", Referer)), "content") ?? "")), t.Name);
                 // An empty or failed KRC falls back to plain LRC. Errors on the LRC path reach the
                 // caller.
                 if (k != null && k.Lines.Count > 0) return k;
             }
             catch (Exception e) { Log("kugou krc failed: " + e.Message); }
 
-            string lrc = Json.Str(Json.Parse(Http.Get(por + "lrc", Referer)), "content");
+            string lrc = Json.Str(Json.Parse(Http.Get(download + "lrc", Referer)), "content");
             if (String.IsNullOrEmpty(lrc)) return null;
             return Lyrics.Build(Encoding.UTF8.GetString(Convert.FromBase64String(lrc)), null, null, t.Name);
         }
@@ -218,7 +218,7 @@ namespace ImmersiveMusic.Core
             if (String.IsNullOrWhiteSpace(krc)) return null;
 
             // The language block, one base64 JSON, may carry a second text for each line.
-            List<object> roma = null;
+            List<object> translated = null;
             Match lm = KrcLanguage.Match(krc);
             if (lm.Success)
             {
@@ -227,13 +227,13 @@ namespace ImmersiveMusic.Core
                     List<object> blocks = Json.Arr(Json.Parse(
                         Encoding.UTF8.GetString(Convert.FromBase64String(lm.Groups[1].Value))), "content");
                     if (blocks != null) foreach (object b in blocks)
-                        if (Json.Long(b, "type", -1) == 1) roma = Json.Arr(b, "lyricContent");
+                        if (Json.Long(b, "type", -1) == 1) translated = Json.Arr(b, "lyricContent");
                 }
                 catch { }
             }
 
-            StringBuilder ttml = new StringBuilder();
             StringBuilder yrc = new StringBuilder();
+            StringBuilder translation = new StringBuilder();
             int row = 0;
             foreach (string raw in krc.Split('\n'))
             {
@@ -243,29 +243,29 @@ namespace ImmersiveMusic.Core
                 if (!m.Success) continue;
 
                 long start = long.Parse(m.Groups[1].Value);
-                ttml.Append('[').Append(start).Append(',').Append(m.Groups[2].Value).Append(']');
+                yrc.Append('[').Append(start).Append(',').Append(m.Groups[2].Value).Append(']');
                 // Word offsets are relative to the line start and are made absolute here. For
                 // example, line [12000,3000] with <500,300,0>Hi becomes (12500,300,0)Hi.
                 foreach (Match w in KrcWord.Matches(m.Groups[3].Value))
-                    ttml.Append('(').Append(start + long.Parse(w.Groups[1].Value)).Append(',')
+                    yrc.Append('(').Append(start + long.Parse(w.Groups[1].Value)).Append(',')
                         .Append(w.Groups[2].Value).Append(",0)")
                         .Append(w.Groups[3].Value.Replace('(', '（').Replace(')', '）'));
-                ttml.Append('\n');
+                yrc.Append('\n');
 
                 // The second text follows the structure, one entry per lyric line.
-                if (roma != null && row < roma.Count)
+                if (translated != null && row < translated.Count)
                 {
-                    List<object> parts = roma[row] as List<object>;
+                    List<object> parts = translated[row] as List<object>;
                     string text = parts == null || parts.Count == 0 ? "" :
                         String.Concat(parts.ToArray()).Trim();
                     if (text.Length > 0)
-                        yrc.Append('[').Append((start / 60000).ToString("00")).Append(':')
+                        translation.Append('[').Append((start / 60000).ToString("00")).Append(':')
                            .Append((start % 60000 / 1000.0).ToString("00.000", CultureInfo.InvariantCulture))
                            .Append(']').Append(text).Append('\n');
                 }
                 row++;
             }
-            return Lyrics.Build(null, ttml.ToString(), yrc.ToString(), title);
+            return Lyrics.Build(null, yrc.ToString(), translation.ToString(), title);
         }
 
         // --- play urls ---
@@ -508,14 +508,14 @@ namespace ImmersiveMusic.Core
             string query = Signed("clientver", "20000", "clienttime", (now / 1000).ToString(), "dev", "web",
                 "userid", id, "plat", "4", "clienttime_ms", now.ToString(), "pk", enc[0], "params", enc[1]);
 
-            HttpResult r2 = Http.Send("https://loginservice.kugou.com/v1/login_by_token_get?" + query,
+            HttpResult res = Http.Send("https://loginservice.kugou.com/v1/login_by_token_get?" + query,
                 new byte[0], null, Referer, "kg_mid=" + device, true, null, null);
-            object j = Json.Parse(r2.Text);
+            object j = Json.Parse(res.Text);
             if (Json.Long(j, "status", 0) != 1)
                 { Log("kugou session exchange refused: error " + Json.Long(j, "error_code", 0)); return false; }
 
             Dictionary<string, string> jar = new Dictionary<string, string>();
-            Http.Collect(jar, r2.SetCookies);
+            Http.Collect(jar, res.SetCookies);
             object d = Json.Get(j, "data");
             // Cookie values take precedence over the JSON body.
             string tk = CookiePart(jar, "t"), uid = CookiePart(jar, "KugooID");

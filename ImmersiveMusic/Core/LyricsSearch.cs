@@ -34,9 +34,9 @@ namespace ImmersiveMusic.Core
             // "Song - 2011 Remaster" becomes "Song", and "Song (Live)" becomes "Song" at the next
             // step.
             string t = Suffix.Replace(title ?? "", "");
-            string short_ = Brackets.Replace(t, " ").Trim();
+            string unbracketed = Brackets.Replace(t, " ").Trim();
             // A title made only of brackets, like "(Intro)", is kept as it was.
-            if (short_.Length > 0) t = short_;   // only when stripping leaves something
+            if (unbracketed.Length > 0) t = unbracketed;   // only when stripping leaves something
             string[] names = LyricsMatcher.SplitArtists(artists);
             return (t + " " + (names.Length > 0 ? names[0] : "")).Trim();
         }
@@ -49,7 +49,7 @@ namespace ImmersiveMusic.Core
             var qs = new List<string>();
             string[] names = LyricsMatcher.SplitArtists(artists);
             string first = names.Length > 0 ? names[0] : "";
-            string short_ = Query(title, artists);
+            string trimmed = Query(title, artists);
             if (LyricsMatcher.VersionOf(title).Length > 0)
             {
                 // The feat part is cut to the end of the title, then bracket marks become spaces.
@@ -58,7 +58,7 @@ namespace ImmersiveMusic.Core
                 t = Regex.Replace(t, @"\s+", " ").Trim();
                 Add(qs, (t + " " + first).Trim());
             }
-            Add(qs, short_);
+            Add(qs, trimmed);
             string titleOnly = Query(title, "");
             // Without an artist this would equal the trimmed query anyway.
             if (first.Length > 0) Add(qs, titleOnly);
@@ -132,13 +132,13 @@ namespace ImmersiveMusic.Core
                     if (pending == 0) break;
                     // The last stragglers are usually no better: once something has answered and
                     // the room has been quiet a moment, take what we have.
-                    double quietMs = (DateTime.UtcNow - start).TotalMilliseconds;
+                    double elapsedMs = (DateTime.UtcNow - start).TotalMilliseconds;
                     double quiet = firstHit == DateTime.MaxValue
                         ? 0 : (DateTime.UtcNow - firstHit).TotalMilliseconds;
                     // The wait ends either waitMs after start or 1200 ms after a finished hit was
                     // first seen. With the default 8000, an early hit at 500 ms ends the wait near
                     // 1700 ms.
-                    if (quietMs >= waitMs || quiet >= 1200) break;
+                    if (elapsedMs >= waitMs || quiet >= 1200) break;
                     // The timeout makes the time limits get checked even when no thread pulses.
                     Monitor.Wait(gate, 100);
                 }
@@ -148,8 +148,8 @@ namespace ImmersiveMusic.Core
             // late thread reads those answers.
             if (pending > 0 && onLate != null)
             {
-                int had = first.Count; var first0 = had > 0 ? first[0] : null;
-                var tt = new System.Threading.Thread(() =>
+                int had = first.Count; var best = had > 0 ? first[0] : null;
+                var late = new System.Threading.Thread(() =>
                 {
                     // The 45 s count starts when the late thread starts.
                     var deadline = DateTime.UtcNow.AddSeconds(45);
@@ -169,14 +169,14 @@ namespace ImmersiveMusic.Core
                     if (better.Count > had)
                     {
                         log?.Invoke("lyrics search: " + (better.Count - had) + " slow source(s) answered"
-                            + (better[0] != first0 ? ", better: "
+                            + (better[0] != best ? ", better: "
                                 + LyricsSearch.SourceName(better[0].Source, false) + " (score "
                                 + better[0].Score.ToString("0") + ")" : ""));
                         // A throwing callback is kept from escaping the background thread.
                         try { onLate(better); } catch { }
                     }
                 }) { IsBackground = true, Name = "ImmersiveMusic lyrics (late)" };
-                tt.Start();
+                late.Start();
             }
             return first;
         }
