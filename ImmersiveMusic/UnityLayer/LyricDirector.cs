@@ -23,7 +23,7 @@ namespace ImmersiveMusic.UnityLayer
         public System.Action<string> Log = s => { };
         /// <summary>How far a line may turn from where it was placed toward the player, in degrees.</summary>
         public float MaxFaceTurn = 35f;
-        /// <summary>Outdoors, the line in its moment lives low at the side and adding lines stack beside it as words flow across (SPEC 6).</summary>
+        /// <summary>Outdoors, the line in its moment lives low at the side and adding lines stack beside it as words flow across.</summary>
         public bool WalkLayout = true;
         [HideInInspector] public float RowOpenness = 0.6f;
         [HideInInspector] public float RowChance = 0.65f;
@@ -112,7 +112,7 @@ namespace ImmersiveMusic.UnityLayer
                 return;
             }
 
-            // While the words run on (and a pause or two is not a rest) the mark before the next sounds follows the line down (SPEC 18).
+            // While the words run on (and a pause or two is not a rest) the mark before the next sounds follows the line down.
             int at = lyrics.IndexAt(pos);
             int hold = -1; long holdStart = 0;
             int index;
@@ -153,7 +153,7 @@ namespace ImmersiveMusic.UnityLayer
                 }
                 else if (index <= -2)
                 {
-                    // The mark before words that have not come yet, somewhere they can be seen (SPEC 18). Not stored;
+                    // The mark before words that have not come yet, somewhere they can be seen. Not stored;
                     // rebuilt from the track whenever the song does it again.
                     var pad = new LyricLine { TimeMs = holdStart, EndMs = lyrics.Lines[hold].TimeMs, Text = "●●●" };
                     Active = Spawn(pad, -2, cam);
@@ -170,7 +170,7 @@ namespace ImmersiveMusic.UnityLayer
                 Active.DotLeftMs = nxt.TimeMs - pos;
             }
 
-            // Also while another line plays (SPEC 10 follow-up mode).
+            // Also while another line plays (follow-up mode).
             int previewIndex = index >= 0 ? index + 1 : hold;
             if (Upcoming != null && (Upcoming.Index != previewIndex || !Preview)) { StartFade(Upcoming); Upcoming = null; }
             // A preview appears from PreviewLeadMs before its line until 200 ms before it. Later
@@ -247,7 +247,7 @@ namespace ImmersiveMusic.UnityLayer
             return l;
         }
 
-        /// <summary>First placement, from entering the world (or the music) and from a walk slide (SPEC 6).</summary>
+        /// <summary>First placement, from entering the world (or the music) and from a walk slide.</summary>
         private void Place(Live live, Camera cam)
         {
             var text = live.Text;
@@ -264,7 +264,7 @@ namespace ImmersiveMusic.UnityLayer
                     if (newest == null || o.Born > newest.Born) newest = o;
                 }
 
-            // Outdoors the lyric flows upward from the line in its moment, a gap above it, like an aurora door (SPEC 6).
+            // Outdoors the lyric flows upward from the line in its moment, a gap above it, like an aurora door.
             Placer.FlowTarget = null;
             if (newest != null && newest.Eval.OnScreen > 0.3f)
             {
@@ -288,7 +288,7 @@ namespace ImmersiveMusic.UnityLayer
             if (Walking && open < RowOpenness) Log("walk row: not open enough (" + open.ToString("0.00") + ")");
             if (Walking && open >= RowOpenness && UseRow(live, cam))
             {
-                boost = 1.2f + 0.15f * open;    // placed smaller, shown bigger: SPEC 19
+                boost = 1.2f + 0.15f * open;    // placed smaller, shown bigger
                 Placer.S.LineAngle = savedAngle * boost;
                 p = WalkPlace(live, cam, open);
                 // The boost is read back from the angle actually used. With open 0.8 the boost is
@@ -333,7 +333,7 @@ namespace ImmersiveMusic.UnityLayer
 
         public float LastOpenness;
 
-        // Decided once per band of nearby words (SPEC 6).
+        // Decided once per band of nearby words.
         private bool rowStyle;
         private Live rowAnchor;
         private bool UseRow(Live live, Camera cam)
@@ -403,7 +403,7 @@ namespace ImmersiveMusic.UnityLayer
             // 0.15 gives a shrink of about 0.73.
             if (2 * halfW > avoid)
             {
-                // Too wide for the walk: shrunk toward its width (SPEC 19).
+                // Too wide for the walk: shrunk toward its width.
                 float shrink = Mathf.Max(0.7f, avoid / (2 * halfW));
                 Placer.S.LineAngle *= shrink;
                 halfW *= shrink;
@@ -427,11 +427,11 @@ namespace ImmersiveMusic.UnityLayer
                         float lh = Placer.LineHeightAt(d);
                         var at = o + fwd * d + right * (w * lat);
                         at.y = o.y + 0.35f + lh * 0.5f;
-                        // Over what it is placed on (SPEC 18): uneven ground and stairs do not hide it.
+                        // Over what it is placed on: uneven ground and stairs do not hide it.
                         if (Physics.Raycast(at + Vector3.up * 6, Vector3.down, out var hit, 14, mask, QueryTriggerInteraction.Ignore))
                             at.y = Mathf.Max(at.y, hit.point.y + 1.1f + lh * 0.5f);
                         at.y += lift;
-                        // Turned along the walk, slanted toward its side (SPEC 7).
+                        // Turned along the walk, slanted toward its side.
                         var away = at - o; away.y = 0;
                         var rot = Quaternion.AngleAxis(w * rowSlant, Vector3.up) * Quaternion.LookRotation(away, Vector3.up);
                         var e = Placer.FloatAt(at, rot, live.Text.LocalSize, live.Text.LocalLineHeight, walking: true);
@@ -455,10 +455,10 @@ namespace ImmersiveMusic.UnityLayer
             live.P = p;
             live.FaceRot = p.Rotation;
             live.Text.Solid = p.Surface;
-            // A swept line is smaller, shown bigger (SPEC 19): the placement keeps its own size,
+            // A swept line is smaller, shown bigger: the placement keeps its own size,
             // the scale carries the change.
             live.Scale = p.WorldLineHeight / Mathf.Max(0.0001f, live.Text.LocalLineHeight)
-                       * (live.Index == -2 ? 1.6f : 1f);   // the waiting dots sit a touch larger (SPEC 14)
+                       * (live.Index == -2 ? 1.6f : 1f);   // the waiting dots sit a touch larger
             live.Pos = p.Position;
             var cam = World?.Camera;
             if (cam != null) live.CamLocal = cam.transform.InverseTransformPoint(p.Position);
@@ -504,10 +504,10 @@ namespace ImmersiveMusic.UnityLayer
                     float t = (now - l.FadeStart) / FadeOut;
                     if (t >= 1f) { Object.Destroy(l.Text.gameObject); Lives.RemoveAt(i); continue; }
                     alpha = 1f - t;
-                    if (l.Index == -2) l.Drift = t * 0.5f;   // the waiting dots drift up as they leave (SPEC 14)
+                    if (l.Index == -2) l.Drift = t * 0.5f;   // the waiting dots drift up as they leave
                 }
                 else alpha = Mathf.Clamp01((now - l.Born) / 0.15f);
-                l.Text.FadeAlpha = l.Index == -2 ? alpha : 1f;   // only the dots fade here; other lines use their outro (SPEC 14)
+                l.Text.FadeAlpha = l.Index == -2 ? alpha : 1f;   // only the dots fade here; other lines use their outro
                 l.Text.IntroT = now - l.Born;
                 l.Text.OutroT = l.Fading ? now - l.FadeStart : -1;
 
@@ -515,7 +515,7 @@ namespace ImmersiveMusic.UnityLayer
                 {
                     if (l.GlideStart >= 0)
                     {
-                        // Eased glide to the new place (SPEC 15).
+                        // Eased glide to the new place.
                         float g = Mathf.Clamp01((now - l.GlideStart) / 0.35f), e = 1 - (1 - g) * (1 - g) * (1 - g);
                         l.Pos = Vector3.LerpUnclamped(l.GlideFrom, l.GlideTo, e);
                         go.rotation = Quaternion.Slerp(l.RotFrom, l.RotTo, e);
@@ -524,10 +524,10 @@ namespace ImmersiveMusic.UnityLayer
                     // A line on a wall must stay flat on it, not face the player.
                     else if (!l.P.Surface && FacePlayer)
                         // Toward where the player sits now, within what the words are leaned
-                        // for and what geometry the lines cross (SPEC 7).
+                        // for and what geometry the lines cross.
                         go.rotation = Quaternion.Slerp(go.rotation, l.FaceRot, 1 - Mathf.Exp(-Time.unscaledDeltaTime * 10f));
 
-                    // Follow mode: floats beside you as you look about, and stays where it was put (SPEC 6, 8).
+                    // Follow mode: floats beside you as you look about, and stays where it was put.
                     if (FollowView && !l.P.Surface && !l.Fading && l.GlideStart < 0 && l.P.Why != "fallback")
                         l.Pos = Vector3.Lerp(l.Pos, cam.transform.TransformPoint(l.CamLocal), 1 - Mathf.Exp(-Time.unscaledDeltaTime * 9));
 
@@ -543,7 +543,7 @@ namespace ImmersiveMusic.UnityLayer
                         l.Scale = Mathf.Lerp(l.Scale, want, 1 - Mathf.Exp(-Time.unscaledDeltaTime * 6));
                     }
                     l.PulseW = Mathf.MoveTowards(l.PulseW, l == Active && !l.Fading && l.Index >= 0 ? 1f : 0f, Time.unscaledDeltaTime / 0.35f);
-                    l.Text.Focus = l.PulseW;   // brighter, clearer, steadier: not bigger (SPEC 13)
+                    l.Text.Focus = l.PulseW;   // brighter, clearer, steadier: not bigger
                     // The bass pulse adds at most 7% and applies only to the focused line.
                     go.localScale = Vector3.one * (l.Scale * (1f + 0.07f * PulseAmount * bass * l.PulseW) * l.Text.LineScale);
                     float swell = l.P.Surface ? 0 : Mathf.Sin(now * 0.9f + l.Phase) * 0.07f;
@@ -557,7 +557,7 @@ namespace ImmersiveMusic.UnityLayer
                     }
 
                     // A line under the crosshair yields, more while climbing, and comes back
-                    // when the aim moves away (SPEC 16).
+                    // when the aim moves away.
                     float yield_ = 1 - (World.Climbing ? 0.75f : 0.5f) * Mathf.Clamp01(l.Eval.Crosshair * 1.6f);
                     l.Text.YieldAlpha = Mathf.MoveTowards(l.Text.YieldAlpha, yield_, Time.unscaledDeltaTime * 3);
 
@@ -575,7 +575,7 @@ namespace ImmersiveMusic.UnityLayer
             l.Text.ShowGhost = l.Eval.Occlusion > 0.05f || (!l.Eval.Behind && l.P.Why == "fallback");
             if (!l.P.Surface && FacePlayer && l.GlideStart < 0 && !l.WalkRow) l.FaceRot = FaceTurn(l, cam);
 
-            // Only the line being read moves (SPEC 6, 9).
+            // Only the line being read moves.
             if (l.Fading || (l != Active && l != Upcoming) || l.GlideStart >= 0 || !FollowView) return;
 
             if (l.Eval.Occlusion >= 0.4f) { if (l.OccludedSince < 0) l.OccludedSince = now; }
@@ -591,7 +591,7 @@ namespace ImmersiveMusic.UnityLayer
             // A line moved less than 0.8 s ago stays put, so it does not jump back and forth.
             if (now - l.LastMove < 0.8f) return;   // hysteresis
 
-            // A line about to end is left where it is (SPEC 9).
+            // A line about to end is left where it is.
             var player = MusicPlayer.Instance;
             // Only a line that is too close is moved in its last 1.2 s. The dots, with a negative
             // index, are never held back here.
@@ -632,7 +632,7 @@ namespace ImmersiveMusic.UnityLayer
             Log("move line " + l.Index + " (" + why + ") -> " + p.Why);
             if (glide)
             {
-                // Near enough: the line glides to its new place (SPEC 12, 15).
+                // Near enough: the line glides to its new place.
                 var t = l.Text.transform;
                 l.GlideFrom = l.Pos; l.RotFrom = t.rotation;
                 // Scale changes at once, and only position and rotation glide.
