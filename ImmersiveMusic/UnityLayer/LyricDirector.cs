@@ -377,7 +377,7 @@ namespace ImmersiveMusic.UnityLayer
             Vector3 right = Vector3.Cross(Vector3.up, fwd).normalized;
             // The distance ahead is clamped to 16–30. Walking at 2 m/s with open 0.8 gives 23.4.
             // The step past an earlier row line is clamped to 6–10.
-            float along = Mathf.Clamp(12f + speed * 2.5f + open * 8f, 16f, 30f), uen = Mathf.Clamp(speed * 1.6f, 6f, 10f);
+            float along = Mathf.Clamp(12f + speed * 2.5f + open * 8f, 16f, 30f), step = Mathf.Clamp(speed * 1.6f, 6f, 10f);
             float f = along;
             int side = -walkSide;
             Live row = null;
@@ -388,7 +388,7 @@ namespace ImmersiveMusic.UnityLayer
                 float ahead = Vector3.Dot(row.Pos - o, fwd);
                 // The new line goes one step beyond the last row line only if that line is more
                 // than 4 ahead and the result stays under 40.
-                if (ahead > 4 && ahead + uen < 40) f = ahead + uen;   // a line behind it never hides it afterwards
+                if (ahead > 4 && ahead + step < 40) f = ahead + step;   // a line behind it never hides it afterwards
                 side = -row.WalkSide;
             }
 
