@@ -393,11 +393,11 @@ namespace ImmersiveMusic.UnityLayer
             }
 
             // Lateral offset, sized to the line, so it sits clear of the middle of the view.
-            float worldLh = Mathf.Max(0.0001f, live.Text.LocalLineHeight);
+            float localLh = Mathf.Max(0.0001f, live.Text.LocalLineHeight);
             // tan is the view's horizontal half-extent per unit of depth. halfW is half the line's
             // width as a fraction of the full view width.
             float tan = Mathf.Tan(Mathf.Max(1, cam.fieldOfView) * 0.5f * Mathf.Deg2Rad) * Mathf.Max(0.1f, cam.aspect);
-            float halfW = live.Text.LocalSize.x / worldLh * Placer.LineFraction(cam) * 0.5f / Mathf.Max(0.1f, cam.aspect);
+            float halfW = live.Text.LocalSize.x / localLh * Placer.LineFraction(cam) * 0.5f / Mathf.Max(0.1f, cam.aspect);
             const float avoid = 0.22000003f, wallBack = 0.099999994f;
             // A line wider than 22% of the view width is shrunk, but never below 0.7. A halfW of
             // 0.15 gives a shrink of about 0.73.
