@@ -398,18 +398,18 @@ namespace ImmersiveMusic.UnityLayer
             // width as a fraction of the full view width.
             float tan = Mathf.Tan(Mathf.Max(1, cam.fieldOfView) * 0.5f * Mathf.Deg2Rad) * Mathf.Max(0.1f, cam.aspect);
             float halfW = live.Text.LocalSize.x / localLh * Placer.LineFraction(cam) * 0.5f / Mathf.Max(0.1f, cam.aspect);
-            const float avoid = 0.22000003f, wallBack = 0.099999994f;
+            const float maxWidth = 0.22000003f, innerGap = 0.099999994f;
             // A line wider than 22% of the view width is shrunk, but never below 0.7. A halfW of
             // 0.15 gives a shrink of about 0.73.
-            if (2 * halfW > avoid)
+            if (2 * halfW > maxWidth)
             {
                 // Too wide for the walk: shrunk toward its width.
-                float shrink = Mathf.Max(0.7f, avoid / (2 * halfW));
+                float shrink = Mathf.Max(0.7f, maxWidth / (2 * halfW));
                 Placer.S.LineAngle *= shrink;
                 halfW *= shrink;
             }
             // The inner edge of the line sits about a tenth of the view width from the centre.
-            float uOff = wallBack + halfW;
+            float uOff = innerGap + halfW;
             rejects.Length = 0;
             int mask = World.ObstacleMask;
             // The preferred side is tried first, then the other. Each side tries three distances
