@@ -558,8 +558,8 @@ namespace ImmersiveMusic.UnityLayer
 
                     // A line under the crosshair yields, more while climbing, and comes back
                     // when the aim moves away.
-                    float yield_ = 1 - (World.Climbing ? 0.75f : 0.5f) * Mathf.Clamp01(l.Eval.Crosshair * 1.6f);
-                    l.Text.YieldAlpha = Mathf.MoveTowards(l.Text.YieldAlpha, yield_, Time.unscaledDeltaTime * 3);
+                    float yieldAlpha = 1 - (World.Climbing ? 0.75f : 0.5f) * Mathf.Clamp01(l.Eval.Crosshair * 1.6f);
+                    l.Text.YieldAlpha = Mathf.MoveTowards(l.Text.YieldAlpha, yieldAlpha, Time.unscaledDeltaTime * 3);
 
                     if (l.Text.ShowGhost) GhostFrames++;
                 }
