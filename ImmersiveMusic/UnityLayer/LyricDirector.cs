@@ -497,7 +497,7 @@ namespace ImmersiveMusic.UnityLayer
                     if (cam == null || l.Fading) { Object.Destroy(l.Text.gameObject); Lives.RemoveAt(i); continue; }
                     Place(l, cam);
                 }
-                var go = l.Text.transform;
+                var tr = l.Text.transform;
                 float alpha = 1f;
                 if (l.Fading)
                 {
@@ -518,14 +518,14 @@ namespace ImmersiveMusic.UnityLayer
                         // Eased glide to the new place.
                         float g = Mathf.Clamp01((now - l.GlideStart) / 0.35f), e = 1 - (1 - g) * (1 - g) * (1 - g);
                         l.Pos = Vector3.LerpUnclamped(l.GlideFrom, l.GlideTo, e);
-                        go.rotation = Quaternion.Slerp(l.RotFrom, l.RotTo, e);
+                        tr.rotation = Quaternion.Slerp(l.RotFrom, l.RotTo, e);
                         if (g >= 1) l.GlideStart = -1;
                     }
                     // A line on a wall must stay flat on it, not face the player.
                     else if (!l.P.Surface && FacePlayer)
                         // Toward where the player sits now, within what the words are leaned
                         // for and what geometry the lines cross.
-                        go.rotation = Quaternion.Slerp(go.rotation, l.FaceRot, 1 - Mathf.Exp(-Time.unscaledDeltaTime * 10f));
+                        tr.rotation = Quaternion.Slerp(tr.rotation, l.FaceRot, 1 - Mathf.Exp(-Time.unscaledDeltaTime * 10f));
 
                     // Follow mode: floats beside you as you look about, and stays where it was put.
                     if (FollowView && !l.P.Surface && !l.Fading && l.GlideStart < 0 && l.P.Why != "fallback")
@@ -545,9 +545,9 @@ namespace ImmersiveMusic.UnityLayer
                     l.PulseW = Mathf.MoveTowards(l.PulseW, l == Active && !l.Fading && l.Index >= 0 ? 1f : 0f, Time.unscaledDeltaTime / 0.35f);
                     l.Text.Focus = l.PulseW;   // brighter, clearer, steadier: not bigger
                     // The bass pulse adds at most 7% and applies only to the focused line.
-                    go.localScale = Vector3.one * (l.Scale * (1f + 0.07f * PulseAmount * bass * l.PulseW) * l.Text.LineScale);
+                    tr.localScale = Vector3.one * (l.Scale * (1f + 0.07f * PulseAmount * bass * l.PulseW) * l.Text.LineScale);
                     float swell = l.P.Surface ? 0 : Mathf.Sin(now * 0.9f + l.Phase) * 0.07f;
-                    go.position = l.Pos + go.up * ((swell + l.Drift) * l.P.WorldLineHeight);
+                    tr.position = l.Pos + tr.up * ((swell + l.Drift) * l.P.WorldLineHeight);
 
                     // Visibility checks are throttled to about ten per second.
                     if (now - l.LastCheck > 0.1f)
