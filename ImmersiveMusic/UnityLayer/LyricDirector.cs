@@ -155,7 +155,7 @@ namespace ImmersiveMusic.UnityLayer
                 {
                     // The mark before words that have not come yet, somewhere they can be seen. Not stored;
                     // rebuilt from the track whenever the song does it again.
-                    var pad = new LyricLine { TimeMs = holdStart, EndMs = lyrics.Lines[hold].TimeMs, Text = "●●●" };
+                    var pad = new LyricLine { TimeMs = holdStart, EndMs = lyrics.Lines[hold].TimeMs, Text = LyricText.DotsText };
                     Active = Spawn(pad, -2, cam);
                 }
             }
@@ -275,7 +275,7 @@ namespace ImmersiveMusic.UnityLayer
                 var above = new Vector2(r.center.x, r.yMin - gap);
                 var below = new Vector2(r.center.x, r.yMax + gap);
                 float edge = World.Climbing ? 0.3f : 0.6f;
-                Placer.FlowTarget = above.y >= edge ? above : below.y <= 0.84f ? below : new Vector2(r.center.x, 0.71f);
+                Placer.FlowTarget = above.y >= edge ? above : below.y <= 0.84f ? below : new Vector2(r.center.x, LyricPlacer.ReadingHeight);
             }
 
             watch.Restart();
