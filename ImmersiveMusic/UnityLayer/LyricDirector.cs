@@ -166,7 +166,7 @@ namespace ImmersiveMusic.UnityLayer
                 // Dot progress runs from 0 to 1 across the hold. With a hold from 10300 and the
                 // next line at 16000, position 13150 gives 0.5. Max(1, …) guards against an empty
                 // gap.
-                Active.DotProgress = Mathf.Clamp01((pos - holdStart) / (float)Mathf.Max(1, nxt.TimeMs - holdStart));
+                Active.DotProgress = Mathf.Clamp01((pos - holdStart) / Mathf.Max(1, nxt.TimeMs - holdStart));
                 Active.DotLeftMs = nxt.TimeMs - pos;
             }
 
