@@ -940,11 +940,11 @@ namespace ImmersiveMusic.UnityLayer
         {
             if (b.WFrame == frame && b.WVersion == style.Version) return;
             b.WFrame = frame; b.WVersion = style.Version;
-            bool svg = style.Wiggle && style.WiggleAmount > 0.001f;
+            bool wiggle = style.Wiggle && style.WiggleAmount > 0.001f;
             float amount = style.WiggleAmount, unit = LocalLineHeight;
             for (int i = 0; i < b.N; i++)
             {
-                if (!svg)
+                if (!wiggle)
                 {
                     b.WRot[i] = 0; b.WX[i] = 0; b.WY[i] = 0; b.WS[i] = 1;
                     continue;
