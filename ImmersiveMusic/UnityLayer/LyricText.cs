@@ -73,7 +73,7 @@ namespace ImmersiveMusic.UnityLayer
         Flat bar, scrim;
 
         float[] appearMs, durMs, wipeAt, wipeDur;
-        float[] cP, cGlow, cSing, cSung, cTravel, cFlick, cS0, cS1, cOx, cQx0, cQx1;
+        float[] cP, cGlow, cSing, cSung, cTravel, cFlick, cSpanStart, cSpanEnd, cOx, cQx0, cQx1;
         float sEnd, wipeEndMs;
         bool softEdge, wordTimed;
         LyricStyle style;
@@ -684,7 +684,7 @@ namespace ImmersiveMusic.UnityLayer
             int n = main.N;
             cP = new float[n]; cGlow = new float[n]; cSing = new float[n]; cSung = new float[n];
             cTravel = new float[n]; cFlick = new float[n];
-            cS0 = new float[n]; cS1 = new float[n]; cOx = new float[n]; cQx0 = new float[n]; cQx1 = new float[n];
+            cSpanStart = new float[n]; cSpanEnd = new float[n]; cOx = new float[n]; cQx0 = new float[n]; cQx1 = new float[n];
             // Text drawn in perspective uses a tenth of the font size as its em. This is the unit
             // for feather, shadow offset and bar sizes.
             em = t.fontSize * (t.isOrthographic ? 1f : 0.1f);
@@ -697,7 +697,7 @@ namespace ImmersiveMusic.UnityLayer
                 cOx[i] = ch.origin;
                 // Positions along the line are measured in summed advances. A glyph with no
                 // advance still gets a span of 1e-3 so the sweep can pass it.
-                cS0[i] = acc; cS1[i] = acc + Mathf.Max(1e-3f, adv);
+                cSpanStart[i] = acc; cSpanEnd[i] = acc + Mathf.Max(1e-3f, adv);
                 if (main.Vis[i])
                 {
                     Vector3[] v = main.Cache[main.Mat[i]].vertices;
@@ -916,11 +916,11 @@ namespace ImmersiveMusic.UnityLayer
                 int k = b.Src[i];
                 if (k < 0) k = 0; else if (k >= wipeAt.Length) k = wipeAt.Length - 1;
                 float at = wipeAt[k], dur = Mathf.Max(1, wipeDur[k]);
-                // Each glyph moves the wipe front across its own span [cS0, cS1] during its wipe
+                // Each glyph moves the wipe front across its own span [cSpanStart, cSpanEnd] during its wipe
                 // time. The front is the furthest point reached by any glyph, so an early finish
                 // on a later glyph drags the front forward.
-                if (rel >= at + dur) front = Mathf.Max(front, cS1[i]);
-                else if (rel > at) front = Mathf.Max(front, Mathf.Lerp(cS0[i], cS1[i], (rel - at) / dur));
+                if (rel >= at + dur) front = Mathf.Max(front, cSpanEnd[i]);
+                else if (rel > at) front = Mathf.Max(front, Mathf.Lerp(cSpanStart[i], cSpanEnd[i], (rel - at) / dur));
             }
             // Once every glyph's wipe has ended, the front keeps moving past the end by one
             // feather width over 250 ms. This lets the last glyph fill completely instead of
@@ -933,7 +933,7 @@ namespace ImmersiveMusic.UnityLayer
             float edge = front + SweepLead * fw;
             for (int i = 0; i < n; i++)
                 cSung[i] = float.IsNegativeInfinity(front) ? 0f
-                    : Mathf.Clamp01((edge - (cS0[i] + cS1[i]) * 0.5f) / fw);
+                    : Mathf.Clamp01((edge - (cSpanStart[i] + cSpanEnd[i]) * 0.5f) / fw);
         }
 
         void Wiggles(Block b, long frame)
@@ -1587,10 +1587,10 @@ namespace ImmersiveMusic.UnityLayer
                 float solidTo, softTo, fadeL = 1f, fadeR = 1f;
                 if (split)
                 {
-                    // Puts the glyph's inked left edge on the same axis as the sweep. cS0 is its
+                    // Puts the glyph's inked left edge on the same axis as the sweep. cSpanStart is its
                     // start in summed advances, and the quad's left x minus the pen origin adds
                     // the bearing.
-                    float ink = cS0[i] + (cQx0[i] - cOx[i]);
+                    float ink = cSpanStart[i] + (cQx0[i] - cOx[i]);
                     float gw = Mathf.Max(1e-4f, cQx1[i] - cQx0[i]);
                     // Copy 0 covers the fraction already past the inner edge of the feather and is
                     // drawn fully opaque. Copy 1 covers the band up to the leading edge, with
@@ -1731,7 +1731,7 @@ namespace ImmersiveMusic.UnityLayer
                 int m = b.Mat[i], vi = b.Vi[i];
                 if (m >= l.V.Length || l.V[m] == null || vi + 3 >= l.Vc[m]) continue;
                 int verts = l.Vc[m]; Color32[] col = l.C[m];
-                float ink = cS0[i] + (cQx0[i] - cOx[i]);
+                float ink = cSpanStart[i] + (cQx0[i] - cOx[i]);
                 float gw = Mathf.Max(1e-4f, cQx1[i] - cQx0[i]);
                 float al = 0.75f * b.A[i] * overall * cSung[i];
                 // The shine is drawn as two crops of the glyph: from band start to band centre,
