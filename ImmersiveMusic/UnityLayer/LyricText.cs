@@ -73,7 +73,7 @@ namespace ImmersiveMusic.UnityLayer
         Flat bar, scrim;
 
         float[] appearMs, durMs, wipeAt, wipeDur;
-        float[] cP, cGlow, cSing, cSung, cTravel, cFlick, cSpanStart, cSpanEnd, cOx, cQx0, cQx1;
+        float[] cP, cGlow, cSing, cSung, cTravel, cFlick, cSpanStart, cSpanEnd, cOrigin, cQuadLeft, cQuadRight;
         float sEnd, wipeEndMs;
         bool softEdge, wordTimed;
         LyricStyle style;
@@ -684,7 +684,7 @@ namespace ImmersiveMusic.UnityLayer
             int n = main.N;
             cP = new float[n]; cGlow = new float[n]; cSing = new float[n]; cSung = new float[n];
             cTravel = new float[n]; cFlick = new float[n];
-            cSpanStart = new float[n]; cSpanEnd = new float[n]; cOx = new float[n]; cQx0 = new float[n]; cQx1 = new float[n];
+            cSpanStart = new float[n]; cSpanEnd = new float[n]; cOrigin = new float[n]; cQuadLeft = new float[n]; cQuadRight = new float[n];
             // Text drawn in perspective uses a tenth of the font size as its em. This is the unit
             // for feather, shadow offset and bar sizes.
             em = t.fontSize * (t.isOrthographic ? 1f : 0.1f);
@@ -694,15 +694,15 @@ namespace ImmersiveMusic.UnityLayer
                 TMP_CharacterInfo ch = t.textInfo.characterInfo[i];
                 float adv = Mathf.Max(0, ch.xAdvance - ch.origin);
                 cFlick[i] = 1f;
-                cOx[i] = ch.origin;
+                cOrigin[i] = ch.origin;
                 // Positions along the line are measured in summed advances. A glyph with no
                 // advance still gets a span of 1e-3 so the sweep can pass it.
                 cSpanStart[i] = acc; cSpanEnd[i] = acc + Mathf.Max(1e-3f, adv);
                 if (main.Vis[i])
                 {
                     Vector3[] v = main.Cache[main.Mat[i]].vertices;
-                    cQx0[i] = v[main.Vi[i]].x;
-                    cQx1[i] = v[main.Vi[i] + 2].x;
+                    cQuadLeft[i] = v[main.Vi[i]].x;
+                    cQuadRight[i] = v[main.Vi[i] + 2].x;
                 }
                 acc += adv;
             }
@@ -1590,8 +1590,8 @@ namespace ImmersiveMusic.UnityLayer
                     // Puts the glyph's inked left edge on the same axis as the sweep. cSpanStart is its
                     // start in summed advances, and the quad's left x minus the pen origin adds
                     // the bearing.
-                    float ink = cSpanStart[i] + (cQx0[i] - cOx[i]);
-                    float gw = Mathf.Max(1e-4f, cQx1[i] - cQx0[i]);
+                    float ink = cSpanStart[i] + (cQuadLeft[i] - cOrigin[i]);
+                    float gw = Mathf.Max(1e-4f, cQuadRight[i] - cQuadLeft[i]);
                     // Copy 0 covers the fraction already past the inner edge of the feather and is
                     // drawn fully opaque. Copy 1 covers the band up to the leading edge, with
                     // alpha falling to 0 at the edge. For ink at 10, width 4, edge 12 and feather
@@ -1731,8 +1731,8 @@ namespace ImmersiveMusic.UnityLayer
                 int m = b.Mat[i], vi = b.Vi[i];
                 if (m >= l.V.Length || l.V[m] == null || vi + 3 >= l.Vc[m]) continue;
                 int verts = l.Vc[m]; Color32[] col = l.C[m];
-                float ink = cSpanStart[i] + (cQx0[i] - cOx[i]);
-                float gw = Mathf.Max(1e-4f, cQx1[i] - cQx0[i]);
+                float ink = cSpanStart[i] + (cQuadLeft[i] - cOrigin[i]);
+                float gw = Mathf.Max(1e-4f, cQuadRight[i] - cQuadLeft[i]);
                 float al = 0.75f * b.A[i] * overall * cSung[i];
                 // The shine is drawn as two crops of the glyph: from band start to band centre,
                 // and from band centre to band end. Alpha peaks at the centre and falls to 0 at
