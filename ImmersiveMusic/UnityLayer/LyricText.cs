@@ -73,7 +73,7 @@ namespace ImmersiveMusic.UnityLayer
         Flat bar, scrim;
 
         float[] appearMs, durMs, wipeAt, wipeDur;
-        float[] cP, cGlow, cSing, cSung, cTravel, cFlick, cSpanStart, cSpanEnd, cOrigin, cQuadLeft, cQuadRight;
+        float[] cProgress, cGlow, cSing, cSung, cTravel, cFlick, cSpanStart, cSpanEnd, cOrigin, cQuadLeft, cQuadRight;
         float sEnd, wipeEndMs;
         bool softEdge, wordTimed;
         LyricStyle style;
@@ -682,7 +682,7 @@ namespace ImmersiveMusic.UnityLayer
             LocalSize = new Vector2(Mathf.Max(w, LocalLineHeight), Mathf.Max(h, LocalLineHeight));
             main = MakeBlock(t, 0);
             int n = main.N;
-            cP = new float[n]; cGlow = new float[n]; cSing = new float[n]; cSung = new float[n];
+            cProgress = new float[n]; cGlow = new float[n]; cSing = new float[n]; cSung = new float[n];
             cTravel = new float[n]; cFlick = new float[n];
             cSpanStart = new float[n]; cSpanEnd = new float[n]; cOrigin = new float[n]; cQuadLeft = new float[n]; cQuadRight = new float[n];
             // Text drawn in perspective uses a tenth of the font size as its em. This is the unit
@@ -751,7 +751,7 @@ namespace ImmersiveMusic.UnityLayer
             d += " soft " + softEdge + " sweep " + sweep.ToString("F2") + "/" + sEnd.ToString("F2")
                + " feather " + feather.ToString("F2") + " sung";
             for (int i = 0; i < cSung.Length; i++) d += " " + cSung[i].ToString("F2")
-                + (i < cP.Length ? "|" + cP[i].ToString("F2") : "");
+                + (i < cProgress.Length ? "|" + cProgress[i].ToString("F2") : "");
             if (fill != null) { d += " fill shown " + fill.Shown + " copies " + fill.Copies;
                 for (int i = 0; i < fill.R.Length; i++)
                 {
@@ -904,7 +904,7 @@ namespace ImmersiveMusic.UnityLayer
             Block b = main; int n = b.N;
             if (!softEdge)
             {
-                for (int i = 0; i < n; i++) cSung[i] = cP[i];
+                for (int i = 0; i < n; i++) cSung[i] = cProgress[i];
                 sweep = float.NegativeInfinity;
                 return;
             }
@@ -1080,7 +1080,7 @@ namespace ImmersiveMusic.UnityLayer
             softEdge = karaoke && style.Feather > 0.001f;
             Wiggles(main, frame);
             int shown = 0, total = 0; bool anySung = false;
-            // The order matters. ComputeMain fills cP and the per-glyph transforms, ComputeSweep
+            // The order matters. ComputeMain fills cProgress and the per-glyph transforms, ComputeSweep
             // turns those into cSung, and every later write reads both.
             ComputeMain(rel, karaoke, ref shown, ref total, ref anySung);
             Revealed = total > 0 ? (float)shown / total : 1f;
@@ -1358,7 +1358,7 @@ namespace ImmersiveMusic.UnityLayer
                         }
                     }
                     if (wave > 0f) y += Mathf.Sin(now * 5.2f - i * 0.62f) * 0.06f * wave * unit;
-                    cP[i] = p;
+                    cProgress[i] = p;
                     cGlow[i] = glow;
                     cSing[i] = since >= 0f && since <= dur ? 1f : 0f;
                     cTravel[i] = TravelCurve(since / Mathf.Max(dur, 300f));
@@ -1377,7 +1377,7 @@ namespace ImmersiveMusic.UnityLayer
                     if (pop > 0.5f) shown++;
                     if (pop > 0f) anySung = true;
                     float punch = t >= 0f && t < 1f ? 1f + 0.42f * (1f - t) * (1f - t) : 1f;
-                    cP[i] = pop;
+                    cProgress[i] = pop;
                     cGlow[i] = 0f;
                     cSing[i] = since >= 0f && since <= dur ? 1f : 0f;
                     cTravel[i] = TravelCurve(since / Mathf.Max(dur, 300f));
@@ -1411,7 +1411,7 @@ namespace ImmersiveMusic.UnityLayer
                 Quad(b, i, l.V[m], vi, Vector3.zero);
                 var cols = l.C[m];
                 float a = b.A[i] * alpha;
-                float p = cP[i];
+                float p = cProgress[i];
                 Color32 cl, cr;
                 if (karaoke)
                 {
@@ -1524,7 +1524,7 @@ namespace ImmersiveMusic.UnityLayer
                 // The main mesh carries the waiting colour; the fill layer
                 // draws the sung part over it.
                 Color32 c = karaoke
-                    ? C32(WaitingColor(i), b.A[i] * overall * Mathf.Lerp(unplayed, 1f, softEdge ? cSung[i] : cP[i]))
+                    ? C32(WaitingColor(i), b.A[i] * overall * Mathf.Lerp(unplayed, 1f, softEdge ? cSung[i] : cProgress[i]))
                     : C32(Color.Lerp(style.Color, style.Highlight, cSing[i] * 0.65f), b.A[i] * overall);
                 cols[vi] = c; cols[vi + 1] = c; cols[vi + 2] = c; cols[vi + 3] = c;
             }
@@ -1601,7 +1601,7 @@ namespace ImmersiveMusic.UnityLayer
                     fadeL = Mathf.Clamp01((edge - (ink + solidTo * gw)) / fw);
                     fadeR = Mathf.Clamp01((edge - (ink + softTo * gw)) / fw);
                 }
-                else solidTo = softTo = cP[i];
+                else solidTo = softTo = cProgress[i];
                 // Nothing of this glyph is sung yet. Both copies are hidden so that vertices left
                 // from an earlier frame do not linger.
                 if (softTo <= 0f)
@@ -1850,7 +1850,7 @@ namespace ImmersiveMusic.UnityLayer
                 int m = b.Mat[i], vi = b.Vi[i];
                 if (m >= l.V.Length || l.V[m] == null || vi + 3 >= l.Vc[m]) continue;
                 int n = l.Vc[m]; Color32[] cols = l.C[m];
-                float p = cP[i];
+                float p = cProgress[i];
                 // Glyphs not yet sung hide every depth copy by zeroing alpha only. Their positions
                 // are left as they were.
                 if (p <= 0f) { for (int k = 0; k < copies; k++) { int o = k * n + vi; cols[o].a = 0; cols[o + 1].a = 0; cols[o + 2].a = 0; cols[o + 3].a = 0; } continue; }
