@@ -502,10 +502,10 @@ namespace ImmersiveMusic.UnityLayer
                 l.Vc[m] = n;
                 // Copy k occupies vertices k·n to (k+1)·n−1, so a glyph's corners in copy k start
                 // at k·n + its vertex index.
-                int copyCount = n * copies;
+                int allVerts = n * copies;
                 // Colours start fully transparent, so copies show nothing until a write sets them.
-                var v = new Vector3[copyCount]; var col = new Color32[copyCount]; var uv = new Vector4[copyCount];
-                var nrm = new Vector3[copyCount]; var uv1c = new Vector4[copyCount];
+                var v = new Vector3[allVerts]; var col = new Color32[allVerts]; var uv = new Vector4[allVerts];
+                var nrm = new Vector3[allVerts]; var uv1c = new Vector4[allVerts];
                 uv1.Clear(); Mesh rebuiltMesh = info.meshInfo[m].mesh; if (rebuiltMesh != null) rebuiltMesh.GetUVs(1, uv1);
                 for (int copy = 0; copy < copies; copy++)
                     for (int i = 0; i < n; i++)
@@ -514,8 +514,8 @@ namespace ImmersiveMusic.UnityLayer
                         v[o] = src[i]; uv[o] = tmpUvs[i]; nrm[o] = new Vector3(0, 0, -1);
                         if (i < uv1.Count) uv1c[o] = uv1[i];
                     }
-                var tris = new int[copyCount / 4 * 6];
-                for (int q = 0; q < copyCount / 4; q++)
+                var tris = new int[allVerts / 4 * 6];
+                for (int q = 0; q < allVerts / 4; q++)
                 {
                     int t = q * 6, s = q * 4;
                     tris[t] = s; tris[t + 1] = s + 1; tris[t + 2] = s + 2;
