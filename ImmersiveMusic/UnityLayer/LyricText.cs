@@ -796,16 +796,16 @@ namespace ImmersiveMusic.UnityLayer
             t.text = text;
             t.textWrappingMode = TextWrappingModes.NoWrap;
             t.ForceMeshUpdate(true, true);
-            float lb = t.textInfo.lineCount > 0 ? t.textInfo.lineInfo[0].lineHeight : t.fontSize;
+            float lh = t.textInfo.lineCount > 0 ? t.textInfo.lineInfo[0].lineHeight : t.fontSize;
             float one = t.preferredWidth;
-            float cap = lb * widest;
+            float cap = lh * widest;
             if (one > cap)
             {
                 // Wraps into the fewest lines that fit the limit, with 1.2 line heights of slack
                 // per line. For a width of 300 and a limit of 150, that gives 2 lines in a box 162
                 // wide.
                 int lines = Mathf.CeilToInt(one / cap);
-                t.rectTransform.sizeDelta = new Vector2(one / lines + lb * 1.2f, 20);
+                t.rectTransform.sizeDelta = new Vector2(one / lines + lh * 1.2f, 20);
                 t.textWrappingMode = TextWrappingModes.Normal;
                 t.ForceMeshUpdate(true, true);
             }
