@@ -1119,7 +1119,7 @@ namespace ImmersiveMusic.UnityLayer
             bool wantSoft = style.Halo > 0.001f || style.HaloTravel > 0.001f;
             bool wantDrop = style.ShadowSize > 0.001f && style.Shadow > 0.001f;
             bool underLit = (wantSoft || wantDrop) && front > 0.001f;
-            under = Ensure(under, underLit, "Under", main, haloMat, 5, -3, 0.012f * unit);
+            under = Ensure(under, underLit, "Under", main, haloMat, UnderCopies, -3, 0.012f * unit);
             if (under != null) { under.Show(underLit); if (underLit) WriteUnder(front, wantSoft, wantDrop, rel); }
 
             // --------------------------------------------------- soft edge
