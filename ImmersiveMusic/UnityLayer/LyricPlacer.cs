@@ -356,7 +356,7 @@ public class LyricPlacer
 		float h = 0;
 		foreach (Rect a in hud)
 			h += Fraction(r, a);
-		float hud2 = 6f * Mathf.Min(1f, h);
+		float hudCost = 6f * Mathf.Min(1f, h);
 
 		float p = 0;
 		foreach (Rect a in people)
@@ -390,10 +390,10 @@ public class LyricPlacer
 		// Random, so the same inputs can score up to 0.12 apart between solves.
 		float jiggle = (float)rng.NextDouble() * 0.12f; // breaks ties, keeps it from being robotic
 
-		float s = offScreen + cross + hud2 + ppl + lines + occ + flow + down + edge + feet + jiggle;
+		float s = offScreen + cross + hudCost + ppl + lines + occ + flow + down + edge + feet + jiggle;
 		why.Append(": off ").Append(offScreen.ToString("0.00"))
 			.Append(" cross ").Append(cross.ToString("0.00"))
-			.Append(" hud ").Append(hud2.ToString("0.00"))
+			.Append(" hud ").Append(hudCost.ToString("0.00"))
 			.Append(" people ").Append(ppl.ToString("0.00"))
 			.Append(" lines ").Append(lines.ToString("0.00"))
 			.Append(" occ ").Append(occ.ToString("0.00"))
