@@ -327,17 +327,17 @@ public class LyricPlacer
 		p.Valid = true;
 		System.Text.StringBuilder why = new();
 		float s = Common(p.Viewport, p.Occlusion, climbing, cur, true, why);
-		float graze2 = 1.5f * (1f - graze);
-		float h2 = 2f * p.Overhang + 0.6f * off / 15f;
+		float grazeCost = 1.5f * (1f - graze);
+		float hangCost = 2f * p.Overhang + 0.6f * off / 15f;
 		float target = climbing ? 2.5f : 4f; // climbing stands closer to the wall it reads
 		// Capped so range can cost at most 0.6. Example: 8 m against a target of 4 gives 0.4.
 		float deviation = 0.4f * Mathf.Min(1.5f, Mathf.Abs(hit.distance - target) / target);
 		// Keep this in step with the estimate that ranks surface spots in Solve, which adds the
 		// same -0.9 or +0.1. Floor-like surfaces facing mostly up pay a further 0.6.
 		float bias = (climbing ? -0.9f : 0.1f) + (n.y > 0.7f ? 0.6f : 0f);
-		s += graze2 + h2 + deviation + bias;
-		why.Append(" graze ").Append(graze2.ToString("0.00"))
-			.Append(" hang ").Append(h2.ToString("0.00"))
+		s += grazeCost + hangCost + deviation + bias;
+		why.Append(" graze ").Append(grazeCost.ToString("0.00"))
+			.Append(" hang ").Append(hangCost.ToString("0.00"))
 			.Append(" dist ").Append(deviation.ToString("0.00"))
 			.Append(" bias ").Append(bias.ToString("0.00"));
 		p.Score = s;
