@@ -381,16 +381,16 @@ public class LyricPlacer
 		float edge = 6f * (side + vert);
 
 		// Staying near the current placement of the same kind is rewarded.
-		float feet = 0;
+		float stay = 0;
 		// Only a valid placement of the same kind, within WalkAim of this centre, earns the bonus.
 		if (cur.HasValue && cur.Value.Valid && cur.Value.Surface == surface &&
 			Vector2.Distance(cur.Value.Viewport.center, r.center) < WalkAim)
-			feet = -0.5f;
+			stay = -0.5f;
 
 		// Random, so the same inputs can score up to 0.12 apart between solves.
 		float jiggle = (float)rng.NextDouble() * 0.12f; // breaks ties, keeps it from being robotic
 
-		float s = offScreen + cross + hudCost + ppl + lines + occ + flow + down + edge + feet + jiggle;
+		float s = offScreen + cross + hudCost + ppl + lines + occ + flow + down + edge + stay + jiggle;
 		why.Append(": off ").Append(offScreen.ToString("0.00"))
 			.Append(" cross ").Append(cross.ToString("0.00"))
 			.Append(" hud ").Append(hudCost.ToString("0.00"))
