@@ -53,7 +53,7 @@ public class LyricPlacer
 	public const float ReadingHeight = 0.71f; // viewport, just above the middle as read
 
 	// How close a candidate has to stay to the current placement to count as not moving.
-	public const float WalkAim = 0.08f;
+	public const float StayRadius = 0.08f;
 	/// <summary>
 	/// World height that spans LineAngle at distance d. Example: 4.2 degrees at 6 m gives 2 * 6 *
 	/// tan(2.1°) ≈ 0.44 m.
@@ -382,9 +382,9 @@ public class LyricPlacer
 
 		// Staying near the current placement of the same kind is rewarded.
 		float stay = 0;
-		// Only a valid placement of the same kind, within WalkAim of this centre, earns the bonus.
+		// Only a valid placement of the same kind, within StayRadius of this centre, earns the bonus.
 		if (cur.HasValue && cur.Value.Valid && cur.Value.Surface == surface &&
-			Vector2.Distance(cur.Value.Viewport.center, r.center) < WalkAim)
+			Vector2.Distance(cur.Value.Viewport.center, r.center) < StayRadius)
 			stay = -0.5f;
 
 		// Random, so the same inputs can score up to 0.12 apart between solves.
@@ -427,8 +427,8 @@ public class LyricPlacer
 			return p;
 		}
 
-		// The bottom margin reuses WalkAim (0.08), and 97% of the line must fall inside.
-		if (Fraction(p.Viewport, new Rect(0.03f, WalkAim, 0.94f, 0.84f)) < 0.97f)
+		// The bottom margin reuses StayRadius (0.08), and 97% of the line must fall inside.
+		if (Fraction(p.Viewport, new Rect(0.03f, StayRadius, 0.94f, 0.84f)) < 0.97f)
 		{
 			p.Why = "off screen " + p.Viewport;
 			return p;
