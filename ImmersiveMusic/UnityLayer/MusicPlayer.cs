@@ -563,9 +563,9 @@ namespace ImmersiveMusic.UnityLayer
                 }
                 // Lyrics with no timed lines are treated as none.
                 if (l != null && l.Lines.Count == 0) l = null;
-                string src0 = t.Source == "qq" ? "qq"
+                string sourceTag = t.Source == "qq" ? "qq"
                     : t.Source == "kg" ? "kugou" : "netease";
-                string tag = l == null ? "" : src0 + (l.WordTimed ? "-yrc" : "-lrc");
+                string tag = l == null ? "" : sourceTag + (l.WordTimed ? "-yrc" : "-lrc");
                 if (MatchWordTimed && (l == null || !l.WordTimed))
                 {
                     var m = LyricsMatcher.FindWordTimed(Client, t.Name, t.Artists,
