@@ -740,9 +740,8 @@ namespace ImmersiveMusic.UnityLayer
             State = PlayState.Error; Message = T(zh, en);
             Jobs.Log("play failed: " + en + " (" + Current + ")");
             Probe.Event("play_fail", "src", SourceTag(Current), "why", en);
-            int my = token;
             // Captures the token so the delayed skip can tell whether anything happened since.
-            StartCoroutine(SkipLater(my));
+            StartCoroutine(SkipLater(token));
         }
 
         IEnumerator SkipLater(int my)
