@@ -196,15 +196,15 @@ namespace ImmersiveMusic.UnityLayer
                 }
                 else if (p[0] == "P" && p.Length >= 5)
                 {
-                    bool now = p[1] == "1";
+                    bool nowPlaying = p[1] == "1";
                     long raw; long.TryParse(p[2], out raw);
                     long elapsed; long.TryParse(p[3], out elapsed);
                     hasTimeline = (p[4] == "1");
 
                     // Only a change of position or state is worth passing on.
-                    bool changed = raw != rawPos || now != lastPlaying;
-                    if (now != lastPlaying) Version++;
-                    rawPos = raw; playing = now; lastPlaying = now;
+                    bool changed = raw != rawPos || nowPlaying != lastPlaying;
+                    if (nowPlaying != lastPlaying) Version++;
+                    rawPos = raw; playing = nowPlaying; lastPlaying = nowPlaying;
                     // Worked example: raw 30000 with elapsed 1500 while playing gives 31500.
                     // Elapsed is capped at 600000 (ten minutes), and nothing is added while
                     // paused.
