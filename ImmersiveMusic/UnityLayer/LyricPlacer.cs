@@ -53,7 +53,7 @@ public class LyricPlacer
 	public const float ReadingHeight = 0.71f; // viewport, just above the middle as read
 
 	// How close a candidate has to stay to the current placement to count as not moving.
-	public const float WalkAim = 0.08f;
+	public const float StayRadius = 0.08f;
 	/// <summary>
 	/// World height that spans LineAngle at distance d. Example: 4.2 degrees at 6 m gives 2 * 6 *
 	/// tan(2.1°) ≈ 0.44 m.
@@ -327,17 +327,17 @@ public class LyricPlacer
 		p.Valid = true;
 		System.Text.StringBuilder why = new();
 		float s = Common(p.Viewport, p.Occlusion, climbing, cur, true, why);
-		float graze2 = 1.5f * (1f - graze);
-		float h2 = 2f * p.Overhang + 0.6f * off / 15f;
+		float grazeCost = 1.5f * (1f - graze);
+		float hangCost = 2f * p.Overhang + 0.6f * off / 15f;
 		float target = climbing ? 2.5f : 4f; // climbing stands closer to the wall it reads
 		// Capped so range can cost at most 0.6. Example: 8 m against a target of 4 gives 0.4.
 		float deviation = 0.4f * Mathf.Min(1.5f, Mathf.Abs(hit.distance - target) / target);
 		// Keep this in step with the estimate that ranks surface spots in Solve, which adds the
 		// same -0.9 or +0.1. Floor-like surfaces facing mostly up pay a further 0.6.
 		float bias = (climbing ? -0.9f : 0.1f) + (n.y > 0.7f ? 0.6f : 0f);
-		s += graze2 + h2 + deviation + bias;
-		why.Append(" graze ").Append(graze2.ToString("0.00"))
-			.Append(" hang ").Append(h2.ToString("0.00"))
+		s += grazeCost + hangCost + deviation + bias;
+		why.Append(" graze ").Append(grazeCost.ToString("0.00"))
+			.Append(" hang ").Append(hangCost.ToString("0.00"))
 			.Append(" dist ").Append(deviation.ToString("0.00"))
 			.Append(" bias ").Append(bias.ToString("0.00"));
 		p.Score = s;
@@ -356,7 +356,7 @@ public class LyricPlacer
 		float h = 0;
 		foreach (Rect a in hud)
 			h += Fraction(r, a);
-		float hud2 = 6f * Mathf.Min(1f, h);
+		float hudCost = 6f * Mathf.Min(1f, h);
 
 		float p = 0;
 		foreach (Rect a in people)
@@ -381,19 +381,19 @@ public class LyricPlacer
 		float edge = 6f * (side + vert);
 
 		// Staying near the current placement of the same kind is rewarded.
-		float feet = 0;
-		// Only a valid placement of the same kind, within WalkAim of this centre, earns the bonus.
+		float stay = 0;
+		// Only a valid placement of the same kind, within StayRadius of this centre, earns the bonus.
 		if (cur.HasValue && cur.Value.Valid && cur.Value.Surface == surface &&
-			Vector2.Distance(cur.Value.Viewport.center, r.center) < WalkAim)
-			feet = -0.5f;
+			Vector2.Distance(cur.Value.Viewport.center, r.center) < StayRadius)
+			stay = -0.5f;
 
 		// Random, so the same inputs can score up to 0.12 apart between solves.
 		float jiggle = (float)rng.NextDouble() * 0.12f; // breaks ties, keeps it from being robotic
 
-		float s = offScreen + cross + hud2 + ppl + lines + occ + flow + down + edge + feet + jiggle;
+		float s = offScreen + cross + hudCost + ppl + lines + occ + flow + down + edge + stay + jiggle;
 		why.Append(": off ").Append(offScreen.ToString("0.00"))
 			.Append(" cross ").Append(cross.ToString("0.00"))
-			.Append(" hud ").Append(hud2.ToString("0.00"))
+			.Append(" hud ").Append(hudCost.ToString("0.00"))
 			.Append(" people ").Append(ppl.ToString("0.00"))
 			.Append(" lines ").Append(lines.ToString("0.00"))
 			.Append(" occ ").Append(occ.ToString("0.00"))
@@ -427,8 +427,8 @@ public class LyricPlacer
 			return p;
 		}
 
-		// The bottom margin reuses WalkAim (0.08), and 97% of the line must fall inside.
-		if (Fraction(p.Viewport, new Rect(0.03f, WalkAim, 0.94f, 0.84f)) < 0.97f)
+		// The bottom margin reuses StayRadius (0.08), and 97% of the line must fall inside.
+		if (Fraction(p.Viewport, new Rect(0.03f, StayRadius, 0.94f, 0.84f)) < 0.97f)
 		{
 			p.Why = "off screen " + p.Viewport;
 			return p;

@@ -73,7 +73,7 @@ namespace ImmersiveMusic.UnityLayer
         Flat bar, scrim;
 
         float[] appearMs, durMs, wipeAt, wipeDur;
-        float[] cP, cGlow, cSing, cSung, cTravel, cFlick, cS0, cS1, cOx, cQx0, cQx1;
+        float[] cProgress, cGlow, cSing, cSung, cTravel, cFlick, cSpanStart, cSpanEnd, cOrigin, cQuadLeft, cQuadRight;
         float sEnd, wipeEndMs;
         bool softEdge, wordTimed;
         LyricStyle style;
@@ -502,10 +502,10 @@ namespace ImmersiveMusic.UnityLayer
                 l.Vc[m] = n;
                 // Copy k occupies vertices k·n to (k+1)·n−1, so a glyph's corners in copy k start
                 // at k·n + its vertex index.
-                int copyCount = n * copies;
+                int allVerts = n * copies;
                 // Colours start fully transparent, so copies show nothing until a write sets them.
-                var v = new Vector3[copyCount]; var col = new Color32[copyCount]; var uv = new Vector4[copyCount];
-                var nrm = new Vector3[copyCount]; var uv1c = new Vector4[copyCount];
+                var v = new Vector3[allVerts]; var col = new Color32[allVerts]; var uv = new Vector4[allVerts];
+                var nrm = new Vector3[allVerts]; var uv1c = new Vector4[allVerts];
                 uv1.Clear(); Mesh rebuiltMesh = info.meshInfo[m].mesh; if (rebuiltMesh != null) rebuiltMesh.GetUVs(1, uv1);
                 for (int copy = 0; copy < copies; copy++)
                     for (int i = 0; i < n; i++)
@@ -514,8 +514,8 @@ namespace ImmersiveMusic.UnityLayer
                         v[o] = src[i]; uv[o] = tmpUvs[i]; nrm[o] = new Vector3(0, 0, -1);
                         if (i < uv1.Count) uv1c[o] = uv1[i];
                     }
-                var tris = new int[copyCount / 4 * 6];
-                for (int q = 0; q < copyCount / 4; q++)
+                var tris = new int[allVerts / 4 * 6];
+                for (int q = 0; q < allVerts / 4; q++)
                 {
                     int t = q * 6, s = q * 4;
                     tris[t] = s; tris[t + 1] = s + 1; tris[t + 2] = s + 2;
@@ -682,9 +682,9 @@ namespace ImmersiveMusic.UnityLayer
             LocalSize = new Vector2(Mathf.Max(w, LocalLineHeight), Mathf.Max(h, LocalLineHeight));
             main = MakeBlock(t, 0);
             int n = main.N;
-            cP = new float[n]; cGlow = new float[n]; cSing = new float[n]; cSung = new float[n];
+            cProgress = new float[n]; cGlow = new float[n]; cSing = new float[n]; cSung = new float[n];
             cTravel = new float[n]; cFlick = new float[n];
-            cS0 = new float[n]; cS1 = new float[n]; cOx = new float[n]; cQx0 = new float[n]; cQx1 = new float[n];
+            cSpanStart = new float[n]; cSpanEnd = new float[n]; cOrigin = new float[n]; cQuadLeft = new float[n]; cQuadRight = new float[n];
             // Text drawn in perspective uses a tenth of the font size as its em. This is the unit
             // for feather, shadow offset and bar sizes.
             em = t.fontSize * (t.isOrthographic ? 1f : 0.1f);
@@ -694,15 +694,15 @@ namespace ImmersiveMusic.UnityLayer
                 TMP_CharacterInfo ch = t.textInfo.characterInfo[i];
                 float adv = Mathf.Max(0, ch.xAdvance - ch.origin);
                 cFlick[i] = 1f;
-                cOx[i] = ch.origin;
+                cOrigin[i] = ch.origin;
                 // Positions along the line are measured in summed advances. A glyph with no
                 // advance still gets a span of 1e-3 so the sweep can pass it.
-                cS0[i] = acc; cS1[i] = acc + Mathf.Max(1e-3f, adv);
+                cSpanStart[i] = acc; cSpanEnd[i] = acc + Mathf.Max(1e-3f, adv);
                 if (main.Vis[i])
                 {
                     Vector3[] v = main.Cache[main.Mat[i]].vertices;
-                    cQx0[i] = v[main.Vi[i]].x;
-                    cQx1[i] = v[main.Vi[i] + 2].x;
+                    cQuadLeft[i] = v[main.Vi[i]].x;
+                    cQuadRight[i] = v[main.Vi[i] + 2].x;
                 }
                 acc += adv;
             }
@@ -751,7 +751,7 @@ namespace ImmersiveMusic.UnityLayer
             d += " soft " + softEdge + " sweep " + sweep.ToString("F2") + "/" + sEnd.ToString("F2")
                + " feather " + feather.ToString("F2") + " sung";
             for (int i = 0; i < cSung.Length; i++) d += " " + cSung[i].ToString("F2")
-                + (i < cP.Length ? "|" + cP[i].ToString("F2") : "");
+                + (i < cProgress.Length ? "|" + cProgress[i].ToString("F2") : "");
             if (fill != null) { d += " fill shown " + fill.Shown + " copies " + fill.Copies;
                 for (int i = 0; i < fill.R.Length; i++)
                 {
@@ -796,16 +796,16 @@ namespace ImmersiveMusic.UnityLayer
             t.text = text;
             t.textWrappingMode = TextWrappingModes.NoWrap;
             t.ForceMeshUpdate(true, true);
-            float lb = t.textInfo.lineCount > 0 ? t.textInfo.lineInfo[0].lineHeight : t.fontSize;
+            float lh = t.textInfo.lineCount > 0 ? t.textInfo.lineInfo[0].lineHeight : t.fontSize;
             float one = t.preferredWidth;
-            float cap = lb * widest;
+            float cap = lh * widest;
             if (one > cap)
             {
                 // Wraps into the fewest lines that fit the limit, with 1.2 line heights of slack
                 // per line. For a width of 300 and a limit of 150, that gives 2 lines in a box 162
                 // wide.
                 int lines = Mathf.CeilToInt(one / cap);
-                t.rectTransform.sizeDelta = new Vector2(one / lines + lb * 1.2f, 20);
+                t.rectTransform.sizeDelta = new Vector2(one / lines + lh * 1.2f, 20);
                 t.textWrappingMode = TextWrappingModes.Normal;
                 t.ForceMeshUpdate(true, true);
             }
@@ -904,7 +904,7 @@ namespace ImmersiveMusic.UnityLayer
             Block b = main; int n = b.N;
             if (!softEdge)
             {
-                for (int i = 0; i < n; i++) cSung[i] = cP[i];
+                for (int i = 0; i < n; i++) cSung[i] = cProgress[i];
                 sweep = float.NegativeInfinity;
                 return;
             }
@@ -916,11 +916,11 @@ namespace ImmersiveMusic.UnityLayer
                 int k = b.Src[i];
                 if (k < 0) k = 0; else if (k >= wipeAt.Length) k = wipeAt.Length - 1;
                 float at = wipeAt[k], dur = Mathf.Max(1, wipeDur[k]);
-                // Each glyph moves the wipe front across its own span [cS0, cS1] during its wipe
+                // Each glyph moves the wipe front across its own span [cSpanStart, cSpanEnd] during its wipe
                 // time. The front is the furthest point reached by any glyph, so an early finish
                 // on a later glyph drags the front forward.
-                if (rel >= at + dur) front = Mathf.Max(front, cS1[i]);
-                else if (rel > at) front = Mathf.Max(front, Mathf.Lerp(cS0[i], cS1[i], (rel - at) / dur));
+                if (rel >= at + dur) front = Mathf.Max(front, cSpanEnd[i]);
+                else if (rel > at) front = Mathf.Max(front, Mathf.Lerp(cSpanStart[i], cSpanEnd[i], (rel - at) / dur));
             }
             // Once every glyph's wipe has ended, the front keeps moving past the end by one
             // feather width over 250 ms. This lets the last glyph fill completely instead of
@@ -933,18 +933,18 @@ namespace ImmersiveMusic.UnityLayer
             float edge = front + SweepLead * fw;
             for (int i = 0; i < n; i++)
                 cSung[i] = float.IsNegativeInfinity(front) ? 0f
-                    : Mathf.Clamp01((edge - (cS0[i] + cS1[i]) * 0.5f) / fw);
+                    : Mathf.Clamp01((edge - (cSpanStart[i] + cSpanEnd[i]) * 0.5f) / fw);
         }
 
         void Wiggles(Block b, long frame)
         {
             if (b.WFrame == frame && b.WVersion == style.Version) return;
             b.WFrame = frame; b.WVersion = style.Version;
-            bool svg = style.Wiggle && style.WiggleAmount > 0.001f;
+            bool wiggle = style.Wiggle && style.WiggleAmount > 0.001f;
             float amount = style.WiggleAmount, unit = LocalLineHeight;
             for (int i = 0; i < b.N; i++)
             {
-                if (!svg)
+                if (!wiggle)
                 {
                     b.WRot[i] = 0; b.WX[i] = 0; b.WY[i] = 0; b.WS[i] = 1;
                     continue;
@@ -1080,7 +1080,7 @@ namespace ImmersiveMusic.UnityLayer
             softEdge = karaoke && style.Feather > 0.001f;
             Wiggles(main, frame);
             int shown = 0, total = 0; bool anySung = false;
-            // The order matters. ComputeMain fills cP and the per-glyph transforms, ComputeSweep
+            // The order matters. ComputeMain fills cProgress and the per-glyph transforms, ComputeSweep
             // turns those into cSung, and every later write reads both.
             ComputeMain(rel, karaoke, ref shown, ref total, ref anySung);
             Revealed = total > 0 ? (float)shown / total : 1f;
@@ -1119,7 +1119,7 @@ namespace ImmersiveMusic.UnityLayer
             bool wantSoft = style.Halo > 0.001f || style.HaloTravel > 0.001f;
             bool wantDrop = style.ShadowSize > 0.001f && style.Shadow > 0.001f;
             bool underLit = (wantSoft || wantDrop) && front > 0.001f;
-            under = Ensure(under, underLit, "Under", main, haloMat, 5, -3, 0.012f * unit);
+            under = Ensure(under, underLit, "Under", main, haloMat, UnderCopies, -3, 0.012f * unit);
             if (under != null) { under.Show(underLit); if (underLit) WriteUnder(front, wantSoft, wantDrop, rel); }
 
             // --------------------------------------------------- soft edge
@@ -1358,7 +1358,7 @@ namespace ImmersiveMusic.UnityLayer
                         }
                     }
                     if (wave > 0f) y += Mathf.Sin(now * 5.2f - i * 0.62f) * 0.06f * wave * unit;
-                    cP[i] = p;
+                    cProgress[i] = p;
                     cGlow[i] = glow;
                     cSing[i] = since >= 0f && since <= dur ? 1f : 0f;
                     cTravel[i] = TravelCurve(since / Mathf.Max(dur, 300f));
@@ -1377,7 +1377,7 @@ namespace ImmersiveMusic.UnityLayer
                     if (pop > 0.5f) shown++;
                     if (pop > 0f) anySung = true;
                     float punch = t >= 0f && t < 1f ? 1f + 0.42f * (1f - t) * (1f - t) : 1f;
-                    cP[i] = pop;
+                    cProgress[i] = pop;
                     cGlow[i] = 0f;
                     cSing[i] = since >= 0f && since <= dur ? 1f : 0f;
                     cTravel[i] = TravelCurve(since / Mathf.Max(dur, 300f));
@@ -1411,7 +1411,7 @@ namespace ImmersiveMusic.UnityLayer
                 Quad(b, i, l.V[m], vi, Vector3.zero);
                 var cols = l.C[m];
                 float a = b.A[i] * alpha;
-                float p = cP[i];
+                float p = cProgress[i];
                 Color32 cl, cr;
                 if (karaoke)
                 {
@@ -1524,7 +1524,7 @@ namespace ImmersiveMusic.UnityLayer
                 // The main mesh carries the waiting colour; the fill layer
                 // draws the sung part over it.
                 Color32 c = karaoke
-                    ? C32(WaitingColor(i), b.A[i] * overall * Mathf.Lerp(unplayed, 1f, softEdge ? cSung[i] : cP[i]))
+                    ? C32(WaitingColor(i), b.A[i] * overall * Mathf.Lerp(unplayed, 1f, softEdge ? cSung[i] : cProgress[i]))
                     : C32(Color.Lerp(style.Color, style.Highlight, cSing[i] * 0.65f), b.A[i] * overall);
                 cols[vi] = c; cols[vi + 1] = c; cols[vi + 2] = c; cols[vi + 3] = c;
             }
@@ -1587,11 +1587,11 @@ namespace ImmersiveMusic.UnityLayer
                 float solidTo, softTo, fadeL = 1f, fadeR = 1f;
                 if (split)
                 {
-                    // Puts the glyph's inked left edge on the same axis as the sweep. cS0 is its
+                    // Puts the glyph's inked left edge on the same axis as the sweep. cSpanStart is its
                     // start in summed advances, and the quad's left x minus the pen origin adds
                     // the bearing.
-                    float ink = cS0[i] + (cQx0[i] - cOx[i]);
-                    float gw = Mathf.Max(1e-4f, cQx1[i] - cQx0[i]);
+                    float ink = cSpanStart[i] + (cQuadLeft[i] - cOrigin[i]);
+                    float gw = Mathf.Max(1e-4f, cQuadRight[i] - cQuadLeft[i]);
                     // Copy 0 covers the fraction already past the inner edge of the feather and is
                     // drawn fully opaque. Copy 1 covers the band up to the leading edge, with
                     // alpha falling to 0 at the edge. For ink at 10, width 4, edge 12 and feather
@@ -1601,7 +1601,7 @@ namespace ImmersiveMusic.UnityLayer
                     fadeL = Mathf.Clamp01((edge - (ink + solidTo * gw)) / fw);
                     fadeR = Mathf.Clamp01((edge - (ink + softTo * gw)) / fw);
                 }
-                else solidTo = softTo = cP[i];
+                else solidTo = softTo = cProgress[i];
                 // Nothing of this glyph is sung yet. Both copies are hidden so that vertices left
                 // from an earlier frame do not linger.
                 if (softTo <= 0f)
@@ -1731,8 +1731,8 @@ namespace ImmersiveMusic.UnityLayer
                 int m = b.Mat[i], vi = b.Vi[i];
                 if (m >= l.V.Length || l.V[m] == null || vi + 3 >= l.Vc[m]) continue;
                 int verts = l.Vc[m]; Color32[] col = l.C[m];
-                float ink = cS0[i] + (cQx0[i] - cOx[i]);
-                float gw = Mathf.Max(1e-4f, cQx1[i] - cQx0[i]);
+                float ink = cSpanStart[i] + (cQuadLeft[i] - cOrigin[i]);
+                float gw = Mathf.Max(1e-4f, cQuadRight[i] - cQuadLeft[i]);
                 float al = 0.75f * b.A[i] * overall * cSung[i];
                 // The shine is drawn as two crops of the glyph: from band start to band centre,
                 // and from band centre to band end. Alpha peaks at the centre and falls to 0 at
@@ -1850,7 +1850,7 @@ namespace ImmersiveMusic.UnityLayer
                 int m = b.Mat[i], vi = b.Vi[i];
                 if (m >= l.V.Length || l.V[m] == null || vi + 3 >= l.Vc[m]) continue;
                 int n = l.Vc[m]; Color32[] cols = l.C[m];
-                float p = cP[i];
+                float p = cProgress[i];
                 // Glyphs not yet sung hide every depth copy by zeroing alpha only. Their positions
                 // are left as they were.
                 if (p <= 0f) { for (int k = 0; k < copies; k++) { int o = k * n + vi; cols[o].a = 0; cols[o + 1].a = 0; cols[o + 2].a = 0; cols[o + 3].a = 0; } continue; }

@@ -563,9 +563,9 @@ namespace ImmersiveMusic.UnityLayer
                 }
                 // Lyrics with no timed lines are treated as none.
                 if (l != null && l.Lines.Count == 0) l = null;
-                string src0 = t.Source == "qq" ? "qq"
+                string sourceTag = t.Source == "qq" ? "qq"
                     : t.Source == "kg" ? "kugou" : "netease";
-                string tag = l == null ? "" : src0 + (l.WordTimed ? "-yrc" : "-lrc");
+                string tag = l == null ? "" : sourceTag + (l.WordTimed ? "-yrc" : "-lrc");
                 if (MatchWordTimed && (l == null || !l.WordTimed))
                 {
                     var m = LyricsMatcher.FindWordTimed(Client, t.Name, t.Artists,
@@ -740,9 +740,8 @@ namespace ImmersiveMusic.UnityLayer
             State = PlayState.Error; Message = T(zh, en);
             Jobs.Log("play failed: " + en + " (" + Current + ")");
             Probe.Event("play_fail", "src", SourceTag(Current), "why", en);
-            int my = token;
             // Captures the token so the delayed skip can tell whether anything happened since.
-            StartCoroutine(SkipLater(my));
+            StartCoroutine(SkipLater(token));
         }
 
         IEnumerator SkipLater(int my)
