@@ -170,7 +170,7 @@ namespace ImmersiveMusic.UnityLayer
                     string app = p[1], title = p[2], artist = p[3], album = p[4];
                     // A length that fails to parse stays 0 and is treated as unknown, which sets
                     // off the 1.2s wait in Update.
-                    long ms; long.TryParse(p[6 - 1], out ms);
+                    long ms; long.TryParse(p[5], out ms);
 
                     // Apple Music packs the album into the artist field, separated by an EM DASH
                     // with spaces. Split it here so it matches a normal source.
