@@ -646,7 +646,7 @@ namespace ImmersiveMusic.UnityLayer
             seed = line.Text.GetHashCode();
             var t = MakeText("Line", overlay && overlayMat != null ? overlayMat : mainMat);
             if (isDots) t.characterSpacing = 40f;
-            Layout(t, glyphs, isDots ? 15f : 15f);
+            Layout(t, glyphs, 15f);
             LocalLineHeight = t.textInfo.lineCount > 0 ? t.textInfo.lineInfo[0].lineHeight : t.fontSize;
             if (LocalLineHeight <= 0) LocalLineHeight = t.fontSize;
             Vector2 lb = t.textBounds.size;
