@@ -182,12 +182,12 @@ namespace ImmersiveMusic.Peak
         /// the click did is otherwise invisible.</summary>
         private void EditStyle(Action<StyleProfile> change)
         {
-            Plugin Player = Plugin.Instance;
+            Plugin plugin = Plugin.Instance;
             // forked is non-null only when a built-in style had to be copied to take the edit. It
             // holds the copy's name.
-            StyleProfile p = Player.EditableStyle(out string forked);
+            StyleProfile p = plugin.EditableStyle(out string forked);
             change(p);
-            Player.StyleChanged();
+            plugin.StyleChanged();
             if (forked != null) Toast(T("内置风格不能改，已另存为「", "Built-in styles stay as they are: saved as \"") + forked + T("」", "\""));
         }
 
@@ -235,17 +235,17 @@ namespace ImmersiveMusic.Peak
         /// row per field the current style shows.</summary>
         private void AddStyleRows()
         {
-            Plugin Player = Plugin.Instance;
-            string id = Player.CurrentStyleId();
+            Plugin plugin = Plugin.Instance;
+            string id = plugin.CurrentStyleId();
             StylePreset preset = StylePresets.Find(id);
-            StyleProfile cur = Player.CurrentStyle();
+            StyleProfile cur = plugin.CurrentStyle();
 
             AddHeader(T("歌词风格", "Lyric style"));
             settings.Add(new Setting { Name = T("当前风格", "Style"), Hint = preset != null ? T(preset.HintZh, preset.HintEn) + T("（左键下一个，右键上一个）", " (click: next, right-click: back)") : T("你自己的风格，改动立即保存（左键下一个，右键上一个）", "Your own style; changes are kept at once (click: next, right-click: back)"),
                 State = () => Yel(Plugin.StyleName(Plugin.Instance.CurrentStyleId())), Click = () => StepStyle(1), Right = () => StepStyle(-1) });
             settings.Add(new Setting { Name = T("另存为我的风格", "Save as my style"), Hint = T("复制一份当前风格并切过去，之后随意改", "Copy this style and switch to the copy"),
                 State = () => Yel(T("复制", "copy")), Click = () => {
-                    StyleProfile c = Player.CopyStyle(Plugin.StyleName(Plugin.Instance.CurrentStyleId()));
+                    StyleProfile c = plugin.CopyStyle(Plugin.StyleName(Plugin.Instance.CurrentStyleId()));
                     Toast(T("已另存为「", "Saved as \"") + c.Name + T("」", "\""));
                 } });
             if (preset == null)
@@ -255,9 +255,9 @@ namespace ImmersiveMusic.Peak
                         // A name that cleans down to nothing is dropped. The question still closes
                         // and the style keeps its name.
                         if (StyleCode.CleanText(text, 24).Length == 0) return;
-                        Player.Styles.Rename(cur, text);
+                        plugin.Styles.Rename(cur, text);
                         // Reselects by the name the style has after renaming.
-                        Player.SelectStyle(cur.Name);
+                        plugin.SelectStyle(cur.Name);
                     }) });
             settings.Add(new Setting { Name = T("复制分享码", "Copy share code"), Hint = T("一行文字，发给别人；对方点「粘贴导入」就得到同样的风格", "One line of text: whoever pastes it gets the same style"),
                 State = () => Yel(T("复制", "copy")), Click = CopyShareCode });
