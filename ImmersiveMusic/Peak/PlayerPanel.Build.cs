@@ -415,36 +415,36 @@ namespace ImmersiveMusic.Peak
         /// <summary>The transport footer: cover, track text, playback buttons, seek bar and volume.</summary>
         private void BuildFooter()
         {
-            RectTransform ss = Cell(panel, "Footer", SideW, 688f, MainW, FootH);
-            ss.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.22f);
-            Box(ss, Line, new Vector2(0.5f, 1f), Vector2.zero, new Vector2(MainW, 1f));
+            RectTransform footer = Cell(panel, "Footer", SideW, 688f, MainW, FootH);
+            footer.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.22f);
+            Box(footer, Line, new Vector2(0.5f, 1f), Vector2.zero, new Vector2(MainW, 1f));
             // Album art tile; faint until a cover arrives.
-            RectTransform ssc = Cell(ss, "Cover", 26f, 18f, 76f, 76f);
-            npCover = ssc.gameObject.AddComponent<RawImage>();
+            RectTransform cover = Cell(footer, "Cover", 26f, 18f, 76f, 76f);
+            npCover = cover.gameObject.AddComponent<RawImage>();
             npCover.color = new Color(1f, 1f, 1f, 0.12f);
             npCover.raycastTarget = false;
-            npTitle = Label(ss, "", 118f, 18f, 280f, 22f, White, TextAlignmentOptions.Left);
-            npArtist = Label(ss, "", 118f, 48f, 280f, 14f, Faded, TextAlignmentOptions.Left);
-            npMsg = Label(ss, "", 118f, 70f, 280f, 13f, Gold, TextAlignmentOptions.Left);
+            npTitle = Label(footer, "", 118f, 18f, 280f, 22f, White, TextAlignmentOptions.Left);
+            npArtist = Label(footer, "", 118f, 48f, 280f, 14f, Faded, TextAlignmentOptions.Left);
+            npMsg = Label(footer, "", 118f, 70f, 280f, 13f, Gold, TextAlignmentOptions.Left);
 
             ImmersiveMusic.UnityLayer.MusicPlayer mp = Plugin.Instance.Player;
             float cx = 640f;
-            repeatBtn = IconBtn(ss, "repeat", cx - 124f, 12f, 42f, Cream, ModeMenu, null, 0.5f);
-            prevBtn = IconBtn(ss, "prev", cx - 74f, 12f, 42f, Cream, () => mp.Previous(), null, 0.5f);
-            playBtn = IconBtn(ss, "play", cx - 27f, 6f, 54f, Hex("2A261F"), PlayOrStart, Hex("F4E9D0"), 0.42f);
-            nextBtn = IconBtn(ss, "next", cx + 32f, 12f, 42f, Cream, () => mp.Next(false), null, 0.5f);
+            repeatBtn = IconBtn(footer, "repeat", cx - 124f, 12f, 42f, Cream, ModeMenu, null, 0.5f);
+            prevBtn = IconBtn(footer, "prev", cx - 74f, 12f, 42f, Cream, () => mp.Previous(), null, 0.5f);
+            playBtn = IconBtn(footer, "play", cx - 27f, 6f, 54f, Hex("2A261F"), PlayOrStart, Hex("F4E9D0"), 0.42f);
+            nextBtn = IconBtn(footer, "next", cx + 32f, 12f, 42f, Cream, () => mp.Next(false), null, 0.5f);
 
-            npTime = Label(ss, "0:00", cx - 290f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Right);
-            seekBar = Bar(ss, new Vector2(0f, 1f), new Vector2(cx, -82f), new Vector2(460f, Pad), 4f, out npFill, out npKnob);
+            npTime = Label(footer, "0:00", cx - 290f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Right);
+            seekBar = Bar(footer, new Vector2(0f, 1f), new Vector2(cx, -82f), new Vector2(460f, Pad), 4f, out npFill, out npKnob);
             // Seeks only once the duration is known. v runs 0 to 1, so 0.25 on a 200000 ms track
             // seeks to 50000 ms.
             seekBar.Released = (float v) => { if (mp.DurationMs > 0) mp.Seek((long)(v * mp.DurationMs)); };
-            npDur = Label(ss, "0:00", cx + 236f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Left);
+            npDur = Label(footer, "0:00", cx + 236f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Left);
             // The button mutes when there is any volume, and otherwise comes back at 0.7.
-            volBtn = IconBtn(ss, "vol", 826f, 34f, 40f, Cream, () => SetVolume(Plugin.Volume.Value > 0f ? 0f : 0.7f), null, 0.5f);
-            volBar = Bar(ss, new Vector2(0f, 1f), new Vector2(928f, -54f), new Vector2(110f, Pad), 4f, out volFill, out volKnob);
+            volBtn = IconBtn(footer, "vol", 826f, 34f, 40f, Cream, () => SetVolume(Plugin.Volume.Value > 0f ? 0f : 0.7f), null, 0.5f);
+            volBar = Bar(footer, new Vector2(0f, 1f), new Vector2(928f, -54f), new Vector2(110f, Pad), 4f, out volFill, out volKnob);
             volBar.Changed = (float v) => SetVolume(v);
-            volLabel = Label(ss, "", 988f, 42f, RowH, 13f, Faded, TextAlignmentOptions.Left);
+            volLabel = Label(footer, "", 988f, 42f, RowH, 13f, Faded, TextAlignmentOptions.Left);
         }
 
         /// <summary>The play mode: four states, one button, one pop-up.</summary>
