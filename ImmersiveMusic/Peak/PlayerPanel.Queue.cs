@@ -117,19 +117,19 @@ namespace ImmersiveMusic.Peak
             if (!Open || tab != 5 || nowRoot == null) return;
             // The show/hide signature is checked every 10 frames, not every frame.
             if (Time.frameCount % 10 == 0 && NowStamp() != nowStamp) { ShowNow(); return; }
-            var inGame = Plugin.Instance;
-            var now = inGame.Player;
+            var plugin = Plugin.Instance;
+            var player = plugin.Player;
             if (nowCover != null)
             {
                 // Shows the loaded cover only when its key matches the current song's CoverUrl, so
                 // a cover left over from the previous song is not shown.
-                var cov = inGame.Cover != null && now.Current != null && inGame.CoverKey == now.Current.CoverUrl ? inGame.Cover : null;
+                var cov = plugin.Cover != null && player.Current != null && plugin.CoverKey == player.Current.CoverUrl ? plugin.Cover : null;
                 if (nowCover.texture != cov) nowCover.texture = cov;
                 // Without a cover, the frame stays as an 8% alpha placeholder.
                 nowCover.color = cov != null ? Color.white : new Color(1f, 1f, 1f, 0.08f);
             }
             if (nowLyrics == null || nowLines.Count == 0 || nowLyrView == null) return;
-            long p = now.PositionMs;
+            long p = player.PositionMs;
             int active = -1;
             // Picks the last line whose time has passed, so the lines must be sorted by time. It
             // stays -1 before the first line. The loop runs over nowLines but reads
