@@ -33,12 +33,12 @@ internal partial class PlayerPanel : MonoBehaviour
         fillImg.rectTransform.anchorMin = Vector2.zero;
         fillImg.rectTransform.anchorMax = new Vector2(0, 1);
         fillImg.rectTransform.sizeDelta = Vector2.zero;
-        var area2 = Node(slot, "HandleArea");
-        area2.anchorMin = Vector2.zero; area2.anchorMax = Vector2.one;
+        var handleArea = Node(slot, "HandleArea");
+        handleArea.anchorMin = Vector2.zero; handleArea.anchorMax = Vector2.one;
         // The handle area is inset by 8, half the 18-pixel handle, so the handle's centre stays
         // within the ends of the track.
-        area2.offsetMin = new Vector2(8, 0); area2.offsetMax = new Vector2(-8, 0);
-        var handle = Img(area2, "Handle", sCircle, new Color(1f, .93f, .70f));
+        handleArea.offsetMin = new Vector2(8, 0); handleArea.offsetMax = new Vector2(-8, 0);
+        var handle = Img(handleArea, "Handle", sCircle, new Color(1f, .93f, .70f));
         handle.rectTransform.sizeDelta = new Vector2(18, 18);
         handle.raycastTarget = true;
         var slider = slot.gameObject.AddComponent<UnityEngine.UI.Slider>();
