@@ -19,7 +19,7 @@ internal partial class PlayerPanel : MonoBehaviour
         // The slider needs a graphic to receive presses. A near-invisible Image on the slot makes
         // the whole row, not just the 5-pixel track, respond to clicks and drags.
         var slot = Cell(parent, "Slider", x, y, w, Pad);
-        var trackImg = Img(slot, "Track", sRound, Track_);
+        var trackImg = Img(slot, "Track", sRound, SliderTrack);
         trackImg.pixelsPerUnitMultiplier = 12;
         var track = trackImg.rectTransform;
         track.anchorMin = new Vector2(0, .5f); track.anchorMax = new Vector2(1, .5f);

@@ -262,7 +262,7 @@ namespace ImmersiveMusic.Peak
 
         private static readonly Color Chip = new Color(0.14f, 0.14f, 0.18f, 0.95f);
         private static readonly Color ChipOn = new Color(0.35f, 0.42f, 0.9f, 0.95f);
-        private static readonly Color Track_ = new Color(0.72f, 0.82f, 1f, 0.8f);
+        private static readonly Color SliderTrack = new Color(0.72f, 0.82f, 1f, 0.8f);
 
         private const float LiveBoxH = 190f;
 
