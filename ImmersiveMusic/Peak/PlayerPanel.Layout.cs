@@ -56,8 +56,8 @@ namespace ImmersiveMusic.Peak
             if (sid != cardSong || st != cardState) { cardSong = sid; cardState = st; cardEventAt = now; cardTextAt = 0f; cardScrollT = 0f; }
             // The card stays expanded (artist and time rows, full size) for 7 s after a change,
             // and always while a demo plays, a track loads or playback is paused.
-            bool shown = demo || loading || paused || (now - cardEventAt) < 7f;
-            cardK = Mathf.MoveTowards(cardK, shown ? 1f : 0f, dt / 0.35f);
+            bool expanded = demo || loading || paused || (now - cardEventAt) < 7f;
+            cardK = Mathf.MoveTowards(cardK, expanded ? 1f : 0f, dt / 0.35f);
             // A cardK of 0.25 gives k 0.156, and 0.5 gives 0.5.
             float k = cardK * cardK * (3f - 2f * cardK);                          // smoothstep
 
@@ -266,9 +266,9 @@ namespace ImmersiveMusic.Peak
                     // Each bar has its own frequency and phase so the four don't move together.
                     // They sit flat at 0.25 while paused or loading.
                     float v = paused || loading ? 0.25f : 0.35f + 0.65f * Mathf.Abs(Mathf.Sin(now * (5f + i * 1.3f) + i * 1.7f)) * (0.6f + 0.4f * LyricText.Beat);
-                    var bar_ = cEqBars[i].rectTransform;
-                    bar_.anchoredPosition = new Vector2(i * (w + gap), 0f);
-                    bar_.sizeDelta = new Vector2(w, maxH * v);
+                    var eqBar = cEqBars[i].rectTransform;
+                    eqBar.anchoredPosition = new Vector2(i * (w + gap), 0f);
+                    eqBar.sizeDelta = new Vector2(w, maxH * v);
                     cEqBars[i].color = accent;
                 }
                 // At s 1 this adds a 10 px gap plus 12 px of bars and 9 px of gaps, 31 px in all.
