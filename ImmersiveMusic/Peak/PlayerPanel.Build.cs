@@ -25,23 +25,23 @@ namespace ImmersiveMusic.Peak
             track.anchorMax = new Vector2(1f, 0.5f);
             track.anchoredPosition = Vector2.zero;
             track.sizeDelta = new Vector2(0f, thickness);
-            Image trackDot = track.gameObject.AddComponent<Image>();
-            trackDot.color = A(Cream, 0.2f);
-            trackDot.raycastTarget = false;
-            RectTransform keep = Node(track, "Fill");
-            keep.anchorMin = Vector2.zero;
-            keep.anchorMax = new Vector2(0f, 1f);
-            keep.offsetMin = keep.offsetMax = Vector2.zero;
-            fill = keep.gameObject.AddComponent<Image>();
+            Image trackImg = track.gameObject.AddComponent<Image>();
+            trackImg.color = A(Cream, 0.2f);
+            trackImg.raycastTarget = false;
+            RectTransform fillRt = Node(track, "Fill");
+            fillRt.anchorMin = Vector2.zero;
+            fillRt.anchorMax = new Vector2(0f, 1f);
+            fillRt.offsetMin = fillRt.offsetMax = Vector2.zero;
+            fill = fillRt.gameObject.AddComponent<Image>();
             fill.color = Gold;
             fill.raycastTarget = false;
             knob = Node(bar, "Knob");
             knob.anchorMin = knob.anchorMax = new Vector2(0f, 0.5f);
             // The knob stands 12 units taller than the track, so it is easy to grab.
             knob.sizeDelta = new Vector2(6f, thickness + 12f);
-            Image knobDot = knob.gameObject.AddComponent<Image>();
-            knobDot.color = White;
-            knobDot.raycastTarget = false;
+            Image knobImg = knob.gameObject.AddComponent<Image>();
+            knobImg.color = White;
+            knobImg.raycastTarget = false;
             return bar.gameObject.AddComponent<DragBar>();
         }
 
