@@ -292,20 +292,20 @@ internal partial class PlayerPanel : MonoBehaviour
         // capped at 170: a 3-character name gives 100.
         var artist = artists.Length > 0 ? artists[0].Trim() : "";
         float ax = 0;
-        var sA = Pill(nowRoot, artist, ax, 406, Mathf.Min(170, 52 + artist.Length * 16), 36, false,
+        var artistPill = Pill(nowRoot, artist, ax, 406, Mathf.Min(170, 52 + artist.Length * 16), 36, false,
             () => Search(artist), 15);
         // The next pill starts after the artist pill's actual width plus an 8 px gap.
-        ax += ((RectTransform)sA.transform).sizeDelta.x + 8;
+        ax += ((RectTransform)artistPill.transform).sizeDelta.x + 8;
         Pill(nowRoot, T("歌词样式", "Lyric style"), ax, 406, 116, 36, false,
             () => { SetTab(4); SetLookMode(1); }, 15);
 
         // —— 歌词（中间）：当前行放大发光，点一句就跳到那里
-        var lty = NowTool(mp, sys, false, 0);
-        var looksAligned = mp.Following;
+        var toolH = NowTool(mp, sys, false, 0);
+        var following = mp.Following;
         // When following, the footer is only a one-line note, so it takes less height than a full
         // row of queue pills.
-        var endBtn = looksAligned ? 30f : RowH;
-        var viewH = NowH - lty - endBtn - 16;
+        var bottomH = following ? 30f : RowH;
+        var viewH = NowH - toolH - bottomH - 16;
         nowLyrView = Cell(nowRoot, "Lyrics", LyrX, 0, 666, viewH);
         // Clips rows that are scrolled outside the lyric view.
         nowLyrView.gameObject.AddComponent<RectMask2D>();
@@ -356,8 +356,8 @@ internal partial class PlayerPanel : MonoBehaviour
         NowTool(mp, sys, true, viewH + 8);
 
         // —— 脚栏
-        var fy = NowH - endBtn + 6;
-        if (looksAligned)
+        var fy = NowH - bottomH + 6;
+        if (following)
             Label(nowRoot, T("下一首由 ", "The next song is up to ") + SystemPlayer.AppName(mp.FollowApp)
                     + T(" 决定 · 在别的页点任何一首歌就回到游戏内播放", " · click any song elsewhere to play in the game"),
                 LyrX, fy, 666, 13, Faded, TextAlignmentOptions.MidlineLeft);
