@@ -560,12 +560,12 @@ namespace ImmersiveMusic.Peak
                     // kept within five seconds either way.
                     var off = Plugin.AppOffsetOf(app);
                     var def = Plugin.DefaultAppOffset(app);
-                    var math = Yel(Secs(off));
-                    addRow(app + T(" 歌词提前", " lyrics earlier"), T("点击直接输入秒数（只对 ", "Click and type the seconds (") + app + T(" 生效，会记住）", " only, remembered)") + (def != 0 ? T("；默认 ", "; default ") + Secs(def) : ""), math + T("  输入", "  type"), () => AskAppOffset(app));
+                    var offText = Yel(Secs(off));
+                    addRow(app + T(" 歌词提前", " lyrics earlier"), T("点击直接输入秒数（只对 ", "Click and type the seconds (") + app + T(" 生效，会记住）", " only, remembered)") + (def != 0 ? T("；默认 ", "; default ") + Secs(def) : ""), offText + T("  输入", "  type"), () => AskAppOffset(app));
                     // Each step moves 100 ms; the result is kept at 5000 ms or less.
-                    addRow(T("　提前 0.1 秒", "  0.1 s earlier"), T("歌词比声音慢就点", "When the lyrics lag the sound"), math, () => Plugin.SetAppOffset(app, Math.Min(5000, off + 100)));
+                    addRow(T("　提前 0.1 秒", "  0.1 s earlier"), T("歌词比声音慢就点", "When the lyrics lag the sound"), offText, () => Plugin.SetAppOffset(app, Math.Min(5000, off + 100)));
                     // The result is kept at -5000 ms or more.
-                    addRow(T("　延后 0.1 秒", "  0.1 s later"), T("歌词比声音快就点", "When the lyrics run ahead of the sound"), math, () => Plugin.SetAppOffset(app, Math.Max(-5000, off - 100)));
+                    addRow(T("　延后 0.1 秒", "  0.1 s later"), T("歌词比声音快就点", "When the lyrics run ahead of the sound"), offText, () => Plugin.SetAppOffset(app, Math.Max(-5000, off - 100)));
                     if (off != 0) addRow(T("　恢复默认", "  Back to default"), app + T(" 回到 ", " back to ") + Secs(def), "", () => Plugin.SetAppOffset(app, 0));
                     var every = (long)(Plugin.FollowOffset.Value * 1000f);
                     addRow(T("所有播放器一起提前", "All apps earlier"), T("点击输入秒数；和上面的叠加，实际提前 ", "Click to type; adds to the above, in total ") + Secs(every + off), Yel(Secs(every)) + T("  输入", "  type"), AskAllOffset);
