@@ -224,11 +224,11 @@ namespace ImmersiveMusic.Peak
             // toast.
             bool solo = pl.Queue.Count == 0 || pl.Current == null || pl.Following;
             // The snapshot is taken before the edit so the toast's undo can restore it.
-            var snapPL = new List<Track>(pl.Queue); int idxPL = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             // Detach from following when this starts playback.
             if (follow && solo) SetFollow(false);
             pl.PlayNext(t);
-            if (!solo) Toast(T("下一首播放：", "Up next: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snapPL, idxPL));
+            if (!solo) Toast(T("下一首播放：", "Up next: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
             if (tab == 3) ShowQueue(true);
         }
         void AddEnd(Track t)
@@ -237,20 +237,20 @@ namespace ImmersiveMusic.Peak
             // An idle or empty queue goes through PlayNext, so the song plays instead of waiting
             // at the end.
             if (pl.Queue.Count == 0 || pl.Current == null) { PlayNext(t); return; }   // an empty list becomes just this song
-            var snapAE = new List<Track>(pl.Queue); int idxAE = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             pl.Queue.Add(t);
-            Toast(T("已加到队列末尾：", "Added to the end: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snapAE, idxAE));
+            Toast(T("已加到队列末尾：", "Added to the end: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
             if (tab == 3) ShowQueue(true);
         }
         void RemoveQ(int i)
         {
             var pl = Plugin.Instance.Player;
             if (i < 0 || i >= pl.Queue.Count) return;
-            var snapRQ = new List<Track>(pl.Queue); int idxRQ = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             string name = pl.Queue[i].Name;
             // RemoveAt refuses the playing song, and the queue is left untouched in that case.
             if (!pl.RemoveAt(i)) { Toast(T("正在放的这首不能删，先切到别的歌", "The song playing can't be removed")); return; }
-            Toast(T("已从队列删除：", "Removed: ") + name, T("撤销", "Undo"), () => UndoQueue(snapRQ, idxRQ));
+            Toast(T("已从队列删除：", "Removed: ") + name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
             ShowQueue(true);
         }
         void ClearQueue()
@@ -259,9 +259,9 @@ namespace ImmersiveMusic.Peak
             // With one song or none there is nothing to clear, because the current song always
             // stays.
             if (pl.Queue.Count <= 1) return;
-            var snapCQ = new List<Track>(pl.Queue); int idxCQ = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             pl.KeepOnlyCurrent();
-            Toast(T("已清空队列（正在放的留着）", "Queue cleared (the song playing stays)"), T("撤销", "Undo"), () => UndoQueue(snapCQ, idxCQ));
+            Toast(T("已清空队列（正在放的留着）", "Queue cleared (the song playing stays)"), T("撤销", "Undo"), () => UndoQueue(snap, idx));
             ShowQueue(true);
         }
 
