@@ -292,13 +292,13 @@ internal partial class PlayerPanel : MonoBehaviour
             if (names != null && names.Length <= 5)
             {
                 val.gameObject.SetActive(false);
-                var tg = (w - (names.Length - 1) * 6) / names.Length;
+                var pillW = (w - (names.Length - 1) * 6) / names.Length;
                 for (var i = 0; i < names.Length; i++)
                 {
                     var v = i;
                     // The pill index is used as the enum value, so label order must match the
                     // enum's 0-based values.
-                    Pill(cell, names[i], i * (tg + 6), trackY, tg, 30f, i == cur, () => { EditStyle(sp => f.Set(sp, System.Enum.ToObject(f.Type, v))); ShowSettings(true); });
+                    Pill(cell, names[i], i * (pillW + 6), trackY, pillW, 30f, i == cur, () => { EditStyle(sp => f.Set(sp, System.Enum.ToObject(f.Type, v))); ShowSettings(true); });
                 }
             }
             else
