@@ -263,8 +263,8 @@ internal partial class PlayerPanel : MonoBehaviour
         var trackY = 30f;
         if (f.IsNumber)
         {
-            var min = f.Min; var max = f.Max; var step = f.Step;
-            Bar(cell, 0, trackY, w, min, max, Convert.ToSingle(f.Get(p)), v =>
+            var step = f.Step;
+            Bar(cell, 0, trackY, w, f.Min, f.Max, Convert.ToSingle(f.Get(p)), v =>
             {
                 // Snaps to the field's step, e.g. step .05 and v .537 give Round(10.74) = 11, so
                 // .55.

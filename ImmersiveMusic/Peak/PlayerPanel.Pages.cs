@@ -26,9 +26,8 @@ namespace ImmersiveMusic.Peak
                 // Copied into a local because the lambda would otherwise capture the shared loop
                 // variable i and every tab would read it as 3 after the loop.
                 var id = Sources.Ids[i];
-                var button = Banner(loginBox, Sources.Name(id, Chinese), GreyP, GreyB, new Vector2(0.5f, 1),
+                loginTabs[i] = Banner(loginBox, Sources.Name(id, Chinese), GreyP, GreyB, new Vector2(0.5f, 1),
                     new Vector2((i - 1) * 140f, -150), new Vector2(130, 46), 20, () => StartLogin(id));
-                loginTabs[i] = button;
             }
             loginGain = Text(loginBox, "", 18, Cream, TextAlignmentOptions.TopLeft,
                 new Vector2(0.5f, .5f), new Vector2(390, 10), new Vector2(320, 260));
