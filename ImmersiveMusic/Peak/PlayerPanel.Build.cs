@@ -83,7 +83,7 @@ namespace ImmersiveMusic.Peak
             {
                 // While a question is up, Enter answers it instead of searching.
                 if (asking != null) Answer();
-                else if (tab == 0) DoSearch();
+                else if (tab == TabSearch) DoSearch();
                 dropSelection = true;
             });
             input.onValueChanged.AddListener(OnInputChanged);
@@ -135,7 +135,7 @@ namespace ImmersiveMusic.Peak
             BuildLogin();
             BuildToast();
             built = true;
-            SetTab(5);
+            SetTab(TabNow);
             RefreshHeader();
         }
 
@@ -347,9 +347,9 @@ namespace ImmersiveMusic.Peak
             if (input.isFocused) input.DeactivateInputField();
             // Visibility goes back by tab. The box shows on tab 0 when not listening. The heading
             // shows elsewhere, except on tab 4, which shows lookBar.
-            input.gameObject.SetActive(tab == 0 && !Listening);
-            heading.gameObject.SetActive((tab != 0 || Listening) && tab != 4);
-            if (lookBar != null) lookBar.gameObject.SetActive(tab == 4);
+            input.gameObject.SetActive(tab == TabSearch && !Listening);
+            heading.gameObject.SetActive((tab != TabSearch || Listening) && tab != TabSettings);
+            if (lookBar != null) lookBar.gameObject.SetActive(tab == TabSettings);
         }
 
         /// <summary>Takes the answer, then redraws the page that asked.</summary>
@@ -362,7 +362,7 @@ namespace ImmersiveMusic.Peak
             EndAsk();
             done(text);
             // The redraw runs after done, so the rows show the value it just set.
-            if (tab == 4) ShowSettings(true);
+            if (tab == TabSettings) ShowSettings(true);
             else if (Listening && listenShown) ShowListen(true);
         }
 

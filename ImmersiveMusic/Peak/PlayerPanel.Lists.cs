@@ -61,7 +61,7 @@ namespace ImmersiveMusic.Peak
             status.text = list.Count == 0 ? empty : "";
             float y = 0f;
             MusicPlayer mp = Plugin.Instance.Player;
-            bool queue = tab == 3;
+            bool queue = tab == TabQueue;
             // At most 400 rows are built. Longer lists are cut off here, but PlayFrom still gets
             // the whole list.
             int n = Mathf.Min(list.Count, 400);
@@ -82,7 +82,7 @@ namespace ImmersiveMusic.Peak
                 int k = i;
                 Track t = list[i];
                 string sub = t.Artists + (t.Album.Length > 0 ? " · " + t.Album : "")
-                           + (queue || (t.Alts == null && !(tab == 0 && searchSrc == AllId)) ? "" : Badges(t));
+                           + (queue || (t.Alts == null && !(tab == TabSearch && searchSrc == AllId)) ? "" : Badges(t));
                 string title = t.Name + (t.Vip ? " <size=65%><color=#F1C100>VIP</color></size>" : "");
 
                 Action play = queue ? () =>
@@ -169,7 +169,7 @@ namespace ImmersiveMusic.Peak
         {
             MusicPlayer mp = Plugin.Instance.Player;
             // If the queue length changed, rebuild the queue tab and keep the scroll position.
-            if (tab == 3 && mp.Queue.Count != lastQueueCount) ShowQueue(true);
+            if (tab == TabQueue && mp.Queue.Count != lastQueueCount) ShowQueue(true);
             // "" means nothing is playing. Rows with an empty Id are never tinted.
             string cur = mp.Current != null ? mp.Current.Uid : "";
             if (cur == lastCurrentId) return;
@@ -184,7 +184,7 @@ namespace ImmersiveMusic.Peak
         {
             // On the search tab with one source picked, log in to that source. Otherwise log in to
             // the current source.
-            StartLogin(tab == 0 && searchSrc != AllId ? searchSrc : source);
+            StartLogin(tab == TabSearch && searchSrc != AllId ? searchSrc : source);
         }
         internal void StartLogin(string from)
         {
@@ -322,7 +322,7 @@ namespace ImmersiveMusic.Peak
             RefreshHeader();
             PlayPending();
             // Tabs 1 and 2 are rebuilt, since the caches for this source were dropped on success.
-            if (built && (tab == 1 || tab == 2)) SetTab(tab);
+            if (built && (tab == TabMine || tab == TabHome)) SetTab(tab);
         }
 
         // ----- 账号 / 过期（登完会刷；每秒也刷一次）-----
@@ -424,7 +424,7 @@ namespace ImmersiveMusic.Peak
             {
                 // Focus comes a frame after '/', so the slash itself is not typed into the field.
                 focusFrame = 0;                       // 按 / 之后下一帧再把焦点给搜索框
-                if (tab == 0 && !LoginShowing) input.ActivateInputField();
+                if (tab == TabSearch && !LoginShowing) input.ActivateInputField();
             }
 
             // Esc：先退最里面的东西——按键绑定（有自己的处理）→ 弹窗 → 询问 → 登录窗 → 样式预览 → 关面板
@@ -435,7 +435,7 @@ namespace ImmersiveMusic.Peak
                 if (PopShowing) { ClosePop(); return; }
                 if (asking != null) { EndAsk(); return; }
                 if (LoginShowing) { CloseLogin(); return; }
-                if (tab == 4 && lookMode != 0) { SetLookMode(0); return; }
+                if (tab == TabSettings && lookMode != 0) { SetLookMode(0); return; }
                 Show(false);
                 return;
             }
@@ -444,7 +444,7 @@ namespace ImmersiveMusic.Peak
             if (Typing || LoginShowing || keyWait != null) return;
 
             if ((Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
-                && Input.GetKeyDown(KeyCode.V) && tab == 4 && lookMode == 1)
+                && Input.GetKeyDown(KeyCode.V) && tab == TabSettings && lookMode == 1)
             { PasteStyle(); ShowSettings(true); return; }
 
             for (int i = 0; i < 5; i++)
@@ -453,7 +453,7 @@ namespace ImmersiveMusic.Peak
                 if (Input.GetKeyDown(KeyCode.Alpha1 + i) || Input.GetKeyDown(KeyCode.Keypad1 + i))
                 { SetTab(TabOrder[i]); return; }
             }
-            if (Input.GetKeyDown(KeyCode.Slash)) { SetTab(0); focusFrame = UnityEngine.Time.frameCount + 1; return; }
+            if (Input.GetKeyDown(KeyCode.Slash)) { SetTab(TabSearch); focusFrame = UnityEngine.Time.frameCount + 1; return; }
             if (Input.GetKeyDown(KeyCode.RightBracket)) NudgeFollow(1);
             if (Input.GetKeyDown(KeyCode.LeftBracket)) NudgeFollow(-1);
             // 音量：- / =，小键盘 - / + 也行
@@ -470,7 +470,7 @@ namespace ImmersiveMusic.Peak
                 if (Input.GetKeyDown(KeyCode.RightArrow)) mp.Seek(Math.Min(mp.DurationMs - 1000, mp.PositionMs + 5000));
                 if (Input.GetKeyDown(KeyCode.LeftArrow)) mp.Seek(Math.Max(0, mp.PositionMs - 5000));
             }
-            if (tab != 5 && listView.gameObject.activeSelf)
+            if (tab != TabNow && listView.gameObject.activeSelf)
             {
                 if (Input.GetKeyDown(KeyCode.DownArrow)) PickRow(1);
                 if (Input.GetKeyDown(KeyCode.UpArrow)) PickRow(-1);
@@ -530,8 +530,8 @@ namespace ImmersiveMusic.Peak
         }
 
         internal int ThumbCount => thumbs.Count;
-        internal bool LookPreview => Open && tab == 4 && lookMode != 0;
-        internal bool CardPreview => Open && tab == 4 && lookMode == 2;
+        internal bool LookPreview => Open && tab == TabSettings && lookMode != 0;
+        internal bool CardPreview => Open && tab == TabSettings && lookMode == 2;
 
         private static RectTransform Cell(UnityEngine.Transform parent, string name, float x, float y, float w, float h)
         {

@@ -80,7 +80,7 @@ internal partial class PlayerPanel : MonoBehaviour
             var t = lookModeBtn[i].GetComponentInChildren<TextMeshProUGUI>();
             if (t != null) t.color = i == m ? Gold : Cream;
         }
-        if (tab != 4) SetTab(4); else ShowSettings(false);
+        if (tab != TabSettings) SetTab(TabSettings); else ShowSettings(false);
     }
 
     private bool ShowLook()

@@ -265,7 +265,7 @@ internal partial class PlayerPanel : MonoBehaviour
         {
             Center(nowRoot, "disc", T("还没有在放歌", "Nothing playing"),
                 T("去「发现」挑个歌单，或者搜一首", "Pick a playlist in Discover, or search for a song"), 0);
-            Pill(nowRoot, T("去搜一首", "Search"), 430, NowH / 2 + 60, 140, 42, true, () => SetTab(0), 16);
+            Pill(nowRoot, T("去搜一首", "Search"), 430, NowH / 2 + 60, 140, 42, true, () => SetTab(TabSearch), 16);
             return;
         }
 
@@ -297,7 +297,7 @@ internal partial class PlayerPanel : MonoBehaviour
         // The next pill starts after the artist pill's actual width plus an 8 px gap.
         ax += ((RectTransform)artistPill.transform).sizeDelta.x + 8;
         Pill(nowRoot, T("歌词样式", "Lyric style"), ax, 406, 116, 36, false,
-            () => { SetTab(4); SetLookMode(1); }, 15);
+            () => { SetTab(TabSettings); SetLookMode(1); }, 15);
 
         // —— 歌词（中间）：当前行放大发光，点一句就跳到那里
         var toolH = NowTool(mp, sys, false, 0);
@@ -382,7 +382,7 @@ internal partial class PlayerPanel : MonoBehaviour
                 label.rectTransform.offsetMin = new Vector2(14, 0);
                 cx += fy2 + 8;
             }
-            Pill(nowRoot, T("队列 ›", "Queue ›"), LyrX + 666 - 70, fy, 70, 40, false, () => SetTab(3), 14);
+            Pill(nowRoot, T("队列 ›", "Queue ›"), LyrX + 666 - 70, fy, 70, 40, false, () => SetTab(TabQueue), 14);
         }
         nowScroll = -1;
         UpdateNow(0);

@@ -76,7 +76,7 @@ namespace ImmersiveMusic.Peak
             if (id == "") Plugin.Instance.Me = null;
             mineCache.Remove(id); homeCache.Remove(id);   // 退掉的账号数据别再显示
             RefreshHeader();
-            if (tab == 1 || tab == 2) SetTab(tab);        // 列表里还挂着上一个人的数据，切一下重建
+            if (tab == TabMine || tab == TabHome) SetTab(tab);        // 列表里还挂着上一个人的数据，切一下重建
             Toast(T("已退出 ", "Logged out of ") + Sources.Name(id, Chinese));
         }
 
@@ -177,7 +177,7 @@ namespace ImmersiveMusic.Peak
             toastText.rectTransform.sizeDelta = new Vector2(tw, toastText.rectTransform.sizeDelta.y);
             if (hasBtn) toastBtn.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(22 + tw + 14, -6);
             toastRoot.sizeDelta = new Vector2(w, 46); toastBg.rectTransform.sizeDelta = new Vector2(w, 46);
-            bool wide = tab == 4 && lookMode != 0;
+            bool wide = tab == TabSettings && lookMode != 0;
             // The toast is centred over the main area right of the sidebar. It sits 70 from the
             // bottom in tab 4's wide look mode and 170 otherwise.
             toastRoot.anchoredPosition = new Vector2(SideW + (MainW - w) / 2, -(H - (wide ? 70 : 170)));
@@ -318,7 +318,7 @@ namespace ImmersiveMusic.Peak
                 bool expired = Plugin.Instance.Sources.Expired(id);
                 Pill(nowRoot, expired ? T("登录过期了，重新扫码", "Expired — scan again") : T("扫码登录", "Log in"), x + 20, y + 194, cardW - 40, 40, true, () => StartLogin(id), 16);
             }
-            Pill(nowRoot, T("先不登录，直接去搜歌（免费歌能听）  ›", "Skip — search now (free songs play)  ›"), CoverS, 70 + CoverS, 400, 40, false, () => SetTab(0), 15);
+            Pill(nowRoot, T("先不登录，直接去搜歌（免费歌能听）  ›", "Skip — search now (free songs play)  ›"), CoverS, 70 + CoverS, 400, 40, false, () => SetTab(TabSearch), 15);
         }
 
         string GainsText(string id)

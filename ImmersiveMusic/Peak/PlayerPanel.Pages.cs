@@ -78,11 +78,11 @@ namespace ImmersiveMusic.Peak
                     // reopening.
                     lastCurrentId = null;
                     // The queue may have changed while closed, so its page is redrawn.
-                    if (tab == 3) SetTab(3);
+                    if (tab == TabQueue) SetTab(TabQueue);
                     // Typing is the whole point, so put the caret in the search
                     // box as soon as it is shown. Only when nothing has been
                     // searched yet and nothing is playing.
-                    if (tab == 0 && shownSearch == null && Plugin.Instance.Player.Current == null) focusFrame = Time.frameCount + 2;
+                    if (tab == TabSearch && shownSearch == null && Plugin.Instance.Player.Current == null) focusFrame = Time.frameCount + 2;
                 }
                 if (!Open)
                 {
@@ -108,18 +108,18 @@ namespace ImmersiveMusic.Peak
             // version and drop their results.
             listVersion++;
             MarkNav();
-            var showChips = t == 0 || t == 1 || t == 2;
-            input.gameObject.SetActive(t == 0);
+            var showChips = t == TabSearch || t == TabMine || t == TabHome;
+            input.gameObject.SetActive(t == TabSearch);
             PlaceInput(false);
             HideSetNav();
             keyWait = null;
             chipRow.gameObject.SetActive(showChips);
             MarkSource();
-            heading.gameObject.SetActive(t != 0);
+            heading.gameObject.SetActive(t != TabSearch);
             PlaceHeading(false);
             backButton.gameObject.SetActive(false);
             Clear(headRight);
-            var now = t == 5;
+            var now = t == TabNow;
             nowRoot.gameObject.SetActive(now);
             listView.gameObject.SetActive(!now);
             // The previous page's rows are cleared before the new page draws.
@@ -127,18 +127,18 @@ namespace ImmersiveMusic.Peak
             listenShown = false;
             switch (t)
             {
-                case 5:
+                case TabNow:
                     heading.text = T("正在播放", "Now playing");
                     ShowNow();
                     break;
-                case 0:
+                case TabSearch:
                     if (shownSearch != null) Fill(shownSearch, T("没有找到", "Nothing found"));
                     else status.text = T("搜一首歌开始吧", "Search for a song to start");
                     break;
-                case 1: ShowMine(); break;
-                case 2: ShowHome(); break;
-                case 3: ShowQueue(false); break;
-                case 4: ShowSettings(false); break;
+                case TabMine: ShowMine(); break;
+                case TabHome: ShowHome(); break;
+                case TabQueue: ShowQueue(false); break;
+                case TabSettings: ShowSettings(false); break;
             }
         }
 
@@ -147,7 +147,7 @@ namespace ImmersiveMusic.Peak
         {
             var r = (RectTransform)heading.transform;
             var left = SideW + (back ? 128f : 30f);
-            r.sizeDelta = new Vector2(tab == 2 || tab == 1 ? 440 : 640, RowH);
+            r.sizeDelta = new Vector2(tab == TabHome || tab == TabMine ? 440 : 640, RowH);
             // Anchored by its centre: on tab 2 with a back button the centre sits at SideW + 128 +
             // 220.
             r.anchoredPosition = new Vector2(left + r.sizeDelta.x / 2, -42);
@@ -158,7 +158,7 @@ namespace ImmersiveMusic.Peak
             // Picking the listening source switches to follow mode instead of changing a music
             // source.
             if (id == ListenId) { SetFollow(true); return; }
-            if (tab == 0)
+            if (tab == TabSearch)
             {
                 // On the search page only the search source changes, and the search reruns when
                 // there is text.
@@ -174,7 +174,7 @@ namespace ImmersiveMusic.Peak
             MarkSource();
             RefreshHeader();
             // The home and playlist pages are rebuilt for the new source.
-            if (tab == 2 || tab == 1) SetTab(tab);
+            if (tab == TabHome || tab == TabMine) SetTab(tab);
         }
 
         internal void SetFollow(bool on)
@@ -197,7 +197,7 @@ namespace ImmersiveMusic.Peak
             Plugin.Instance.System.Enabled = Plugin.Instance.ListeningWanted();
             if (!on && mp.Following) mp.StopFollowing();
             RefreshHeader();
-            if (tab == 5) ShowNow();
+            if (tab == TabNow) ShowNow();
         }
 
         private string SourceName { get { return Sources.Name(source, Chinese); } }
@@ -258,7 +258,7 @@ namespace ImmersiveMusic.Peak
             RefreshHeader();
             // Only the empty source id is refreshed, and only on a list page with no playlist
             // open.
-            if (built && source == "" && (tab == 1 || tab == 2) && openList == null)
+            if (built && source == "" && (tab == TabMine || tab == TabHome) && openList == null)
             {
                 homeCache.Remove(""); mineCache.Remove("");
                 SetTab(tab);
@@ -281,7 +281,7 @@ namespace ImmersiveMusic.Peak
                     if (lists.Count > 2) homeCache[from] = lists;
                     // The result is shown only if the version, tab and source captured at start
                     // still match; otherwise it only fills the cache.
-                    if (v == listVersion && tab == 2 && source == from) ShowLists(lists, T("这里暂时没有内容", "Nothing here right now"));
+                    if (v == listVersion && tab == TabHome && source == from) ShowLists(lists, T("这里暂时没有内容", "Nothing here right now"));
                 },
                 e => { if (v == listVersion) Error(e); });
         }
@@ -314,7 +314,7 @@ namespace ImmersiveMusic.Peak
                     // Stored even when empty, so an account with no playlists is not fetched again
                     // until the cache entry is removed.
                     mineCache[from] = lists;
-                    if (v == listVersion && tab == 1 && source == from) ShowLists(lists, T("没有歌单", "No playlists"));
+                    if (v == listVersion && tab == TabMine && source == from) ShowLists(lists, T("没有歌单", "No playlists"));
                 },
                 e => { if (v == listVersion) Error(e); });
         }
@@ -353,7 +353,7 @@ namespace ImmersiveMusic.Peak
             foreach (var p in lists) glyphs.Append(ListName(p)).Append(ListNote(p)).Append(T(" 首", " songs"));
             // Logged out or expired on the home page, a sign-in prompt takes the first row and pushes
             // the lists down one row.
-            if (tab == 2 && (!Plugin.Instance.Sources.LoggedIn(source) || Plugin.Instance.Sources.Expired(source)))
+            if (tab == TabHome && (!Plugin.Instance.Sources.LoggedIn(source) || Plugin.Instance.Sources.Expired(source)))
             {
                 var from = source;
                 var dead = Plugin.Instance.Sources.Expired(from);
@@ -425,7 +425,7 @@ namespace ImmersiveMusic.Peak
                     // Kept even when the page has moved on, so coming back to search shows the
                     // last results, unless a newer search has been started since.
                     if (sv == searchVersion) shownSearch = list;
-                    if (v == listVersion && tab == 0) Fill(list, T("没有找到", "Nothing found"));
+                    if (v == listVersion && tab == TabSearch) Fill(list, T("没有找到", "Nothing found"));
                 },
                 e => { if (v == listVersion) Error(e); });
         }
@@ -438,7 +438,7 @@ namespace ImmersiveMusic.Peak
             if (id == ListenId)
             {
                 SetFollow(true);
-                if (tab != 5) SetTab(5);
+                if (tab != TabNow) SetTab(TabNow);
                 return;
             }
             SetFollow(false);
@@ -455,14 +455,14 @@ namespace ImmersiveMusic.Peak
                 source = id;
                 MarkSource();
                 RefreshHeader();
-                if (tab == 2 || tab == 1) SetTab(tab);
+                if (tab == TabHome || tab == TabMine) SetTab(tab);
             }
             else MarkSource();
         }
 
         private void MarkSource()
         {
-            var searching = tab == 0;
+            var searching = tab == TabSearch;
             // The first chip is shown only on the search page.
             if (chipBtn[0] != null) chipBtn[0].gameObject.SetActive(searching);
             for (var i = 0; i < 4; i++)
@@ -481,7 +481,7 @@ namespace ImmersiveMusic.Peak
         {
             // Does nothing before the panel is built.
             if (!built) return;
-            SetTab(0);
+            SetTab(TabSearch);
             input.text = q;
             DoSearch();
         }

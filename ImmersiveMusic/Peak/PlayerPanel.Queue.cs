@@ -114,7 +114,7 @@ namespace ImmersiveMusic.Peak
 
         void UpdateNow(float dt)
         {
-            if (!Open || tab != 5 || nowRoot == null) return;
+            if (!Open || tab != TabNow || nowRoot == null) return;
             // The show/hide signature is checked every 10 frames, not every frame.
             if (Time.frameCount % 10 == 0 && NowStamp() != nowStamp) { ShowNow(); return; }
             var plugin = Plugin.Instance;
@@ -229,7 +229,7 @@ namespace ImmersiveMusic.Peak
             if (follow && solo) SetFollow(false);
             pl.PlayNext(t);
             if (!solo) Toast(T("下一首播放：", "Up next: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
-            if (tab == 3) ShowQueue(true);
+            if (tab == TabQueue) ShowQueue(true);
         }
         void AddEnd(Track t)
         {
@@ -240,7 +240,7 @@ namespace ImmersiveMusic.Peak
             var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             pl.Queue.Add(t);
             Toast(T("已加到队列末尾：", "Added to the end: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
-            if (tab == 3) ShowQueue(true);
+            if (tab == TabQueue) ShowQueue(true);
         }
         void RemoveQ(int i)
         {
@@ -275,7 +275,7 @@ namespace ImmersiveMusic.Peak
             if (pl.Current != null && idx >= 0 && idx < snap.Count && snap[idx].Uid == pl.Current.Uid) pl.RestoreQueue(snap, idx);
             else if (pl.Current == null) pl.RestoreQueue(snap, -1);
             else { Toast(T("已经换歌了，撤销不了", "The song has changed; can't undo")); return; }
-            if (tab == 3) ShowQueue(true);
+            if (tab == TabQueue) ShowQueue(true);
         }
 
         // ── queue reordering ─────────────────────────────────────────────────

@@ -279,8 +279,8 @@ namespace ImmersiveMusic.Peak
             if (asking != null) return;
             // On Settings, every keystroke rebuilds the list. On other pages, only the Online page
             // keeps the text.
-            if (tab == 4 && lookMode == 0) { setQuery = v; ShowSettings(false); return; }
-            if (tab == 0) songQuery = v;
+            if (tab == TabSettings && lookMode == 0) { setQuery = v; ShowSettings(false); return; }
+            if (tab == TabSearch) songQuery = v;
         }
 
         private void SettingRow(Setting st, float y, float w)
@@ -525,7 +525,7 @@ namespace ImmersiveMusic.Peak
                 int tab = TabOrder[i];
                 // Rows are LineH apart, and Settings gets an extra 14 so it sits apart from the
                 // others.
-                float ry = 92 + i * LineH + (tab == 4 ? 14 : 0);   // gap before Settings
+                float ry = 92 + i * LineH + (tab == TabSettings ? 14 : 0);   // gap before Settings
 
                 var g = Cell(side, "Nav", 0, ry, SideW, 52);
                 var bg = g.gameObject.AddComponent<Image>();
@@ -540,7 +540,7 @@ namespace ImmersiveMusic.Peak
                 navIcon[tab] = IconImg(g, NavIcons[tab], Pad, 15, 22, Faded);
                 navText[tab] = Label(g, names[tab], 60, 4, 130, 20, Faded, Mid);
                 // Shortcut number on the right; Settings has none.
-                if (tab != 4)
+                if (tab != TabSettings)
                     Label(g, (i + 1).ToString(), 192, 7, 20, 13, A(Faded, 0.6f), TextAlignmentOptions.MidlineRight);
             }
 
@@ -568,7 +568,7 @@ namespace ImmersiveMusic.Peak
 
         private void MarkNav()
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Tabs; i++)
             {
                 // Tabs not listed in TabOrder have no nav row and are skipped.
                 if (navBg[i] == null) continue;

@@ -79,8 +79,8 @@ namespace ImmersiveMusic.Peak
         /// <summary>
         /// These are parallel arrays of six, one slot per navigation index.
         /// </summary>
-        private readonly Image[] navBg = new Image[6], navIcon = new Image[6];
-        private readonly TextMeshProUGUI[] navText = new TextMeshProUGUI[6];
+        private readonly Image[] navBg = new Image[Tabs], navIcon = new Image[Tabs];
+        private readonly TextMeshProUGUI[] navText = new TextMeshProUGUI[Tabs];
 
         private string curGroup = "";
 
