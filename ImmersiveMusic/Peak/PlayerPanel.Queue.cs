@@ -368,14 +368,14 @@ namespace ImmersiveMusic.Peak
         void AddHeader(string name) => Group(name);
 
         void Add(Setting s) { s.Group = curGroup; settings.Add(s); }
-        void AddSetting(string name, string hint, ConfigEntry<bool> e) => Add(new Setting { Name = name, Hint = hint, Kind = 1, GetI = () => e.Value ? 1 : 0, SetI = v => e.Value = v != 0 });
+        void AddSetting(string name, string hint, ConfigEntry<bool> e) => Add(new Setting { Name = name, Hint = hint, Kind = KToggle, GetI = () => e.Value ? 1 : 0, SetI = v => e.Value = v != 0 });
         void AddCycle<TEnum>(string name, string hint, ConfigEntry<TEnum> e, params string[] labels) where TEnum : struct => AddChoice(name, hint, e, null, labels);
         /// <summary>
         /// The choice index is the enum's integer value, so labels must line up with those values
         /// in order.
         /// </summary>
         void AddChoice<TEnum>(string name, string hint, ConfigEntry<TEnum> e, Action after, params string[] labels) where TEnum : struct
-            => Add(new Setting { Name = name, Hint = hint, Kind = 2, Labels = labels, GetI = () => Convert.ToInt32(e.Value), SetI = i => { e.Value = (TEnum)Enum.ToObject(typeof(TEnum), i); after?.Invoke(); } });
+            => Add(new Setting { Name = name, Hint = hint, Kind = KChoice, Labels = labels, GetI = () => Convert.ToInt32(e.Value), SetI = i => { e.Value = (TEnum)Enum.ToObject(typeof(TEnum), i); after?.Invoke(); } });
         /// <summary>A value only on the listed grid points: a stepper over those,
         /// and an off-grid stored value lands on the nearest one.</summary>
         void AddSteps(string name, string hint, ConfigEntry<float> e, float[] values, string[] labels)
@@ -383,13 +383,13 @@ namespace ImmersiveMusic.Peak
             // Returns the nearest grid point, and ties keep the earlier one. For example, values
             // {0.5, 1, 2} with a stored 1.4 gives index 1.
             Func<int> idx = () => { int b = 0; for (int i = 1; i < values.Length; i++) if (Mathf.Abs(values[i] - e.Value) < Mathf.Abs(values[b] - e.Value)) b = i; return b; };
-            Add(new Setting { Name = name, Hint = hint, Kind = 2, Labels = labels, GetI = idx, SetI = i => e.Value = values[i] });
+            Add(new Setting { Name = name, Hint = hint, Kind = KChoice, Labels = labels, GetI = idx, SetI = i => e.Value = values[i] });
         }
         void AddNum(string name, string hint, ConfigEntry<float> e, float min, float max, float step, Func<float, string> show)
-            => Add(new Setting { Name = name, Hint = hint, Kind = 3, GetF = () => e.Value, SetF = v => e.Value = v, Min = min, Max = max, Step = step, Show = show });
+            => Add(new Setting { Name = name, Hint = hint, Kind = KNum, GetF = () => e.Value, SetF = v => e.Value = v, Min = min, Max = max, Step = step, Show = show });
         void AddButton(string name, string hint, string button, Action click)
-            => Add(new Setting { Name = name, Hint = hint, Kind = 4, ButtonText = button, Click = click });
-        void AddKey(string name, string hint, ConfigEntry<KeyCode> e) => Add(new Setting { Name = name, Hint = hint, Kind = 5, Key = e });
-        void AddInfo(string name, string hint) => Add(new Setting { Name = name, Hint = hint, Kind = 6 });
+            => Add(new Setting { Name = name, Hint = hint, Kind = KButton, ButtonText = button, Click = click });
+        void AddKey(string name, string hint, ConfigEntry<KeyCode> e) => Add(new Setting { Name = name, Hint = hint, Kind = KKey, Key = e });
+        void AddInfo(string name, string hint) => Add(new Setting { Name = name, Hint = hint, Kind = KInfo });
     }
 }

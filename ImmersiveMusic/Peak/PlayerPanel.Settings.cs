@@ -43,7 +43,7 @@ namespace ImmersiveMusic.Peak
             {
                 Name = T("随音乐律动", "Pulse with music"),
                 Hint = T("正在唱的那句随低音起伏（只对游戏内播放有效）", "The sung line swells with the bass (in-game playback only)"),
-                Kind = 2,
+                Kind = KChoice,
                 Labels = new[] { T("关", "off"), T("标准", "normal"), T("强", "strong") },
                 GetI = () => Plugin.MusicPulse.Value <= 0f ? 0 : (Plugin.MusicPulse.Value > 1.4f ? 2 : 1),
                 SetI = i => Plugin.MusicPulse.Value = i == 1 ? 1f : (i == 0 ? 0f : 2f),
@@ -82,7 +82,7 @@ namespace ImmersiveMusic.Peak
             {
                 Name = T("播放模式", "Play mode"),
                 Hint = T("也可以在底栏点图标选", "Also from the icon in the footer"),
-                Kind = 2,
+                Kind = KChoice,
                 Labels = new[] { T("列表循环", "Repeat all"), T("单曲循环", "Repeat one"), T("随机播放", "Shuffle"), T("顺序播放", "In order") },
                 GetI = () => (int)Plugin.Repeat.Value,
                 SetI = i => Plugin.Repeat.Value = (UnityLayer.RepeatMode)i,
@@ -110,7 +110,7 @@ namespace ImmersiveMusic.Peak
             {
                 Name = T("所有播放器一起提前", "All apps earlier"),
                 Hint = T("和下面每个播放器自己的叠加；只在跟随电脑上的播放器时有用", "Adds to each app's own; only used while following a PC player"),
-                Kind = 3,
+                Kind = KNum,
                 GetF = () => Plugin.FollowOffset.Value,
                 SetF = v => Plugin.FollowOffset.Value = v,
                 Min = -5f, Max = 5f, Step = 0.1f,
@@ -137,7 +137,7 @@ namespace ImmersiveMusic.Peak
                 {
                     Name = SystemPlayer.AppName(id),
                     Hint = T("和「正在播放」页里调的是同一个", "The same as on the now-playing page"),
-                    Kind = 3,
+                    Kind = KNum,
                     GetF = () => Plugin.AppOffsetOf(id) / ListW,
                     SetF = v => Plugin.SetAppOffset(id, (long)Mathf.Round(v * ListW)),
                     Min = -5f, Max = 5f, Step = 0.1f,
@@ -300,12 +300,12 @@ namespace ImmersiveMusic.Peak
 
             switch (st.Kind)
             {
-                case 1:
+                case KToggle:
                     // Any nonzero value counts as on, and toggling writes 1 or 0.
                     Switch(listContent, cx - LineH, cy - 15, st.GetI() != 0, () => { st.SetI(st.GetI() == 0 ? 1 : 0); ShowSettings(true); });
                     break;
 
-                case 2:   // everything on screen in one pill group: no dropdown
+                case KChoice:   // everything on screen in one pill group: no dropdown
                     int cur = st.GetI();
                     float seg = cx;
                     // Laid out right to left so the last pill ends at cx. Each takes its label
@@ -319,7 +319,7 @@ namespace ImmersiveMusic.Peak
                     }
                     break;
 
-                case 3:   // − value +
+                case KNum:   // − value +
                     float bx = cx - 184;
                     Rounded(listContent, "Step", bx, cy - 18, 184, 36, Chip);
                     // Snaps to the Step grid before clamping, so a value off the grid lands on it.
@@ -329,12 +329,12 @@ namespace ImmersiveMusic.Peak
                     IconBtn(listContent, "plus", bx + 150, cy - 16, 32, Cream, () => { st.SetF(Mathf.Min(st.Max, Mathf.Round((st.GetF() + st.Step) / st.Step) * st.Step)); ShowSettings(true); }, null, 0.5f);
                     break;
 
-                case 4:
+                case KButton:
                     // No rebuild here. The click changes the page itself.
                     Pill(listContent, st.ButtonText, cx - 150, cy - 20, 150, 40, true, () => st.Click(), 15);
                     break;
 
-                case 5:
+                case KKey:
                     // Compared by reference to the bound setting. The pill stays highlighted until
                     // KeyCapture stores a key or Escape cancels.
                     bool waiting = keyWait == st.Key;
@@ -345,7 +345,7 @@ namespace ImmersiveMusic.Peak
                     break;
 
                 // Without State, a kind-0 setting draws no control.
-                case 0:   // plain pill button; State refreshes its own text
+                case KLegacy:   // plain pill button; State refreshes its own text
                     if (st.State != null)
                         Pill(listContent, st.State(), cx - 160, cy - 18, 160, 36, false,
                              () => { st.Click?.Invoke(); ShowSettings(true); }, 15);
@@ -358,15 +358,15 @@ namespace ImmersiveMusic.Peak
         {
             switch (st.Kind)
             {
-                case 1: return 60;   // switch
-                case 2:              // pill groups
+                case KToggle: return 60;   // switch
+                case KChoice:              // pill groups
                     float w = 0;
                     // Must match the widths SettingRow gives the pills, or the label width will
                     // overlap the group.
                     foreach (var t in st.Labels) w += Mathf.Max(LineH, 26 + t.Length * 15);
                     return w;
-                case 3: return LiveBoxH;   // stepper box
-                case 0: case 4: case 5: return 165;
+                case KNum: return LiveBoxH;   // stepper box
+                case KLegacy: case KButton: case KKey: return 165;
                 default: return 0;
             }
         }
