@@ -270,7 +270,7 @@ internal partial class PlayerPanel : MonoBehaviour
         }
 
         // —— 封面 + 信息（左栏）
-        var cov = Cell(nowRoot, "Cover", 0, 0, 300, 300);
+        var cov = Cell(nowRoot, "Cover", 0, 0, CoverS, CoverS);
         nowCover = cov.gameObject.AddComponent<RawImage>(); nowCover.raycastTarget = false;
         Fit(Label(nowRoot, track.Name, 0, 314, 300, 26, White, TextAlignmentOptions.MidlineLeft), 18);
         Label(nowRoot, track.Artists + (track.Album.Length > 0 ? " · " + track.Album : ""),

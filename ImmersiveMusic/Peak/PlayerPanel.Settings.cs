@@ -180,7 +180,7 @@ namespace ImmersiveMusic.Peak
             input.gameObject.SetActive(true);
             PlaceInput(true);
 
-            setNav = Cell(panel, "SetNav", 256, 98, 176, 574);
+            setNav = Cell(panel, "SetNav", 256, 98, SetNavW, 574);
             string q = setQuery.Trim();
             for (int i = 0; i < groups.Count; i++)
             {
