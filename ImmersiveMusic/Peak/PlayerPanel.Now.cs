@@ -180,7 +180,7 @@ internal partial class PlayerPanel : MonoBehaviour
         live.gameObject.SetActive(true);
         Frame(live, liveCam, 0.82f, 0.78f);
         var end  = DemoLyric.EndMs + 2200f;               // 停两秒再重来，让人看到退场
-        var t    = Mathf.Repeat((Time.unscaledTime - liveT0) * ListW, end) - 500f;   // 偏半秒的前导，看得到入场
+        var t    = Mathf.Repeat((Time.unscaledTime - liveT0) * 1000f, end) - 500f;   // 偏半秒的前导，看得到入场
         live.Animate((long)t);
     }
 

@@ -114,7 +114,7 @@ namespace ImmersiveMusic.Peak
                 GetF = () => Plugin.FollowOffset.Value,
                 SetF = v => Plugin.FollowOffset.Value = v,
                 Min = -5f, Max = 5f, Step = 0.1f,
-                Show = v => Shift((long)Mathf.Round(v * ListW)),
+                Show = v => Shift((long)Mathf.Round(v * 1000f)),
             });
             // Rows cover every detected app plus every app that already has a stored offset, each
             // id once. An app keeps its row after it stops being detected.
@@ -130,7 +130,7 @@ namespace ImmersiveMusic.Peak
                 if (c > 0 && !ids.Contains(pair.Substring(0, c))) ids.Add(pair.Substring(0, c));
             }
             // Per-app offsets are stored as whole numbers. The stepper works on that value divided
-            // by ListW and rounds back on write, so what this row shows matches the now-playing
+            // by 1000 and rounds back on write, so what this row shows matches the now-playing
             // page.
             foreach (var id in ids)
                 Add(new Setting
@@ -138,10 +138,10 @@ namespace ImmersiveMusic.Peak
                     Name = SystemPlayer.AppName(id),
                     Hint = T("和「正在播放」页里调的是同一个", "The same as on the now-playing page"),
                     Kind = KNum,
-                    GetF = () => Plugin.AppOffsetOf(id) / ListW,
-                    SetF = v => Plugin.SetAppOffset(id, (long)Mathf.Round(v * ListW)),
+                    GetF = () => Plugin.AppOffsetOf(id) / 1000f,
+                    SetF = v => Plugin.SetAppOffset(id, (long)Mathf.Round(v * 1000f)),
                     Min = -5f, Max = 5f, Step = 0.1f,
-                    Show = v => Shift((long)Mathf.Round(v * ListW)),
+                    Show = v => Shift((long)Mathf.Round(v * 1000f)),
                 });
             if (ids.Count == 0)
                 AddInfo(T("每个播放器自己的微调", "Each app's own timing"),
