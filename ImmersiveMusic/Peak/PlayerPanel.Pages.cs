@@ -36,9 +36,9 @@ namespace ImmersiveMusic.Peak
             loginStatus = Text(loginBox, "", Pad, Faded, TextAlignmentOptions.Center,
                 new Vector2(0.5f, 0), new Vector2(0, 150), new Vector2(900, 42));
             Banner(loginBox, T("换一个码", "New code"), BlueP, BlueB, new Vector2(0.5f, 0), new Vector2(-110, 80),
-                new Vector2(LiveBoxH, 52), 22, () => StartLogin(loginSource));
+                new Vector2(190, 52), 22, () => StartLogin(loginSource));
             Banner(loginBox, T("关闭", "Close"), GreyP, GreyB, new Vector2(0.5f, 0), new Vector2(110, 80),
-                new Vector2(LiveBoxH, 52), 22, CloseLogin);
+                new Vector2(190, 52), 22, CloseLogin);
             loginBox.gameObject.SetActive(false);
         }
 

@@ -365,7 +365,7 @@ namespace ImmersiveMusic.Peak
                     // overlap the group.
                     foreach (var t in st.Labels) w += Mathf.Max(LineH, 26 + t.Length * 15);
                     return w;
-                case KNum: return LiveBoxH;   // stepper box
+                case KNum: return 190;   // stepper box
                 case KLegacy: case KButton: case KKey: return 165;
                 default: return 0;
             }
