@@ -154,10 +154,10 @@ namespace ImmersiveMusic.Peak
             area.offsetMax = new Vector2(-16f, -4f);
             area.gameObject.AddComponent<RectMask2D>();
 
-            TextMeshProUGUI ph = Text(area, T("歌名 / 歌手…  回车搜索", "Song or artist…  Enter to search"), Pad, Faded, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
+            TextMeshProUGUI ph = Text(area, T("歌名 / 歌手…  回车搜索", "Song or artist…  Enter to search"), 24f, Faded, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
             Stretch(ph.rectTransform); ph.fontStyle = FontStyles.Italic;
 
-            TextMeshProUGUI ty = Text(area, "", Pad, White, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
+            TextMeshProUGUI ty = Text(area, "", 24f, White, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
             Stretch(ty.rectTransform);
             ty.overflowMode = TextOverflowModes.Overflow;       // the area mask handles the overlap
             ty.raycastTarget = true;                            // so clicking inside the text focuses the field
@@ -167,7 +167,7 @@ namespace ImmersiveMusic.Peak
             f.textComponent = ty;
             f.placeholder = ph;
             f.fontAsset = font;
-            f.pointSize = Pad;
+            f.pointSize = 24f;
             f.caretColor = Gold;
             f.customCaretColor = true;
             f.selectionColor = new Color(0.95f, 0.75f, 0f, 0.35f);
@@ -435,14 +435,14 @@ namespace ImmersiveMusic.Peak
             nextBtn = IconBtn(footer, "next", cx + 32f, 12f, 42f, Cream, () => mp.Next(false), null, 0.5f);
 
             npTime = Label(footer, "0:00", cx - 290f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Right);
-            seekBar = Bar(footer, new Vector2(0f, 1f), new Vector2(cx, -82f), new Vector2(460f, Pad), 4f, out npFill, out npKnob);
+            seekBar = Bar(footer, new Vector2(0f, 1f), new Vector2(cx, -82f), new Vector2(460f, 24f), 4f, out npFill, out npKnob);
             // Seeks only once the duration is known. v runs 0 to 1, so 0.25 on a 200000 ms track
             // seeks to 50000 ms.
             seekBar.Released = (float v) => { if (mp.DurationMs > 0) mp.Seek((long)(v * mp.DurationMs)); };
             npDur = Label(footer, "0:00", cx + 236f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Left);
             // The button mutes when there is any volume, and otherwise comes back at 0.7.
             volBtn = IconBtn(footer, "vol", 826f, 34f, 40f, Cream, () => SetVolume(Plugin.Volume.Value > 0f ? 0f : 0.7f), null, 0.5f);
-            volBar = Bar(footer, new Vector2(0f, 1f), new Vector2(928f, -54f), new Vector2(110f, Pad), 4f, out volFill, out volKnob);
+            volBar = Bar(footer, new Vector2(0f, 1f), new Vector2(928f, -54f), new Vector2(110f, 24f), 4f, out volFill, out volKnob);
             volBar.Changed = (float v) => SetVolume(v);
             volLabel = Label(footer, "", 988f, 42f, RowH, 13f, Faded, TextAlignmentOptions.Left);
         }

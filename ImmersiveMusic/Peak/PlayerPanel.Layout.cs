@@ -149,7 +149,7 @@ namespace ImmersiveMusic.Peak
                 float sq = 76f * s; mediaH = sq + 2f * pad;
                 At(cSquare, pad, pad, sq, sq);
                 cSquareArt.texture = asset;
-                cSquare.GetComponent<Image>().pixelsPerUnitMultiplier = Pad / (9f * s);
+                cSquare.GetComponent<Image>().pixelsPerUnitMultiplier = 24f / (9f * s);
                 coverAt = pad + sq + 14f * s;
             }
             else if (look == CardLook.Pill)
@@ -283,7 +283,7 @@ namespace ImmersiveMusic.Peak
                          : Plugin.CardPlate.Value;
             cPlate.gameObject.SetActive(plateA > 0.01f);
             // For the pill, the corner scale follows half the media height so the ends stay round.
-            float scale = look == CardLook.Pill ? Pad / Mathf.Max(1f, mediaH * 0.5f) : Pad / (14f * s);
+            float scale = look == CardLook.Pill ? 24f / Mathf.Max(1f, mediaH * 0.5f) : 24f / (14f * s);
             if (plateA > 0.01f)
             {
                 // Disc and text styles get a plate that reaches a little past the band.

@@ -561,9 +561,9 @@ namespace ImmersiveMusic.Peak
             Image img = rt.gameObject.AddComponent<Image>();
             MakeShapes();
             img.sprite = sRound; img.type = Image.Type.Sliced;
-            // The corner radius is capped at 10 and at half the height. A 30-tall pill uses Pad /
+            // The corner radius is capped at 10 and at half the height. A 30-tall pill uses 24 /
             // 10.
-            img.pixelsPerUnitMultiplier = Pad / Mathf.Min(10f, h * 0.5f);
+            img.pixelsPerUnitMultiplier = 24f / Mathf.Min(10f, h * 0.5f);
             img.color = on ? ChipOn : Chip;
             Button b = rt.gameObject.AddComponent<Button>();
             b.targetGraphic = img; b.navigation = new Navigation { mode = Navigation.Mode.None };

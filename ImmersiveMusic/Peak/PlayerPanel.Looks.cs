@@ -18,7 +18,7 @@ internal partial class PlayerPanel : MonoBehaviour
     {
         // The slider needs a graphic to receive presses. A near-invisible Image on the slot makes
         // the whole row, not just the 5-pixel track, respond to clicks and drags.
-        var slot = Cell(parent, "Slider", x, y, w, Pad);
+        var slot = Cell(parent, "Slider", x, y, w, 24);
         var trackImg = Img(slot, "Track", sRound, SliderTrack);
         trackImg.pixelsPerUnitMultiplier = 12;
         var track = trackImg.rectTransform;
@@ -411,7 +411,7 @@ internal partial class PlayerPanel : MonoBehaviour
 
         {
             string[] bars = { T("外圈环", "Ring"), T("下方横线", "Line"), T("唱臂", "Tonearm"), T("只显示时间", "Time only"), T("不显示", "None") };
-            var ckw = (w - Pad) / 5;
+            var ckw = (w - 24) / 5;
             var prog = Cell(lookRoot, "progress", 0f, y, w, 60f);
             Label(prog, T("进度显示", "Progress"), 0, 0, CoverS, 17f, Cream);
             for (var i = 0; i < bars.Length; i++)

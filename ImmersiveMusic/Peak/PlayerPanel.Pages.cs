@@ -33,7 +33,7 @@ namespace ImmersiveMusic.Peak
                 new Vector2(0.5f, .5f), new Vector2(390, 10), new Vector2(320, 260));
             loginGain.textWrappingMode = TextWrappingModes.Normal;
             loginGain.lineSpacing = 18;
-            loginStatus = Text(loginBox, "", Pad, Faded, TextAlignmentOptions.Center,
+            loginStatus = Text(loginBox, "", 24, Faded, TextAlignmentOptions.Center,
                 new Vector2(0.5f, 0), new Vector2(0, 150), new Vector2(900, 42));
             Banner(loginBox, T("换一个码", "New code"), BlueP, BlueB, new Vector2(0.5f, 0), new Vector2(-110, 80),
                 new Vector2(190, 52), 22, () => StartLogin(loginSource));

@@ -505,7 +505,7 @@ namespace ImmersiveMusic.Peak
             i.type = Image.Type.Sliced;
             // A larger radius gives a smaller multiplier and so rounder corners. Radius is floored
             // at 1 so 0 cannot divide by zero.
-            i.pixelsPerUnitMultiplier = Pad / Mathf.Max(1, radius);
+            i.pixelsPerUnitMultiplier = 24f / Mathf.Max(1, radius);
             i.color = c;
             i.raycastTarget = false;
             return i;
