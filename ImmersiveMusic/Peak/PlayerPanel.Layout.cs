@@ -180,7 +180,7 @@ namespace ImmersiveMusic.Peak
             }
 
             // text box & rows, beside the media
-            float budget = look == CardLook.Text ? 360f : look == CardLook.Pill ? 240f : CoverS;
+            float budget = look == CardLook.Text ? 360f : look == CardLook.Pill ? 240f : 300f;
             // The text box narrows to 78% of its budget when collapsed.
             float textW = budget * size * Mathf.Lerp(0.78f, 1f, k);
             // Text is rebuilt at most every 0.2 s.

@@ -104,7 +104,7 @@ internal partial class PlayerPanel : MonoBehaviour
         heading.gameObject.SetActive(false);
         input.gameObject.SetActive(false);
         listView.gameObject.SetActive(false);
-        var topY = lookMode == 1 ? CoverS : 100f;
+        var topY = lookMode == 1 ? 300f : 100f;
         lookRoot = Cell(panel, "Look", 256f, topY, ListW, H - topY - 16f);
         if (lookMode == 1) BuildLyricLook(); else BuildCardLook();
         // Just rebuilt, so no rebuild is pending.
@@ -413,7 +413,7 @@ internal partial class PlayerPanel : MonoBehaviour
             string[] bars = { T("外圈环", "Ring"), T("下方横线", "Line"), T("唱臂", "Tonearm"), T("只显示时间", "Time only"), T("不显示", "None") };
             var ckw = (w - 24) / 5;
             var prog = Cell(lookRoot, "progress", 0f, y, w, 60f);
-            Label(prog, T("进度显示", "Progress"), 0, 0, CoverS, 17f, Cream);
+            Label(prog, T("进度显示", "Progress"), 0, 0, 300f, 17f, Cream);
             for (var i = 0; i < bars.Length; i++)
             {
                 var st = (CardProgress)i;
@@ -428,7 +428,7 @@ internal partial class PlayerPanel : MonoBehaviour
         if (circ || Plugin.CardStyle.Value == CardLook.Pill) slider(T("转速", "Spin"), Plugin.CardSpin, 0f, 3f, v => v <= .01f ? T("不转", "still") : v.ToString("0.0") + "×");
         slider(T("底板", "Backing"), Plugin.CardPlate, 0f, .9f, v => v <= .01f ? T("无", "none") : Pct(v));
         var ac = Cell(lookRoot, "accent", nextX(), nextY(), colW, RowStep - 8f);
-        Label(ac, T("强调色", "Accent"), 0, 0, CoverS, 17f, Cream);
+        Label(ac, T("强调色", "Accent"), 0, 0, 300f, 17f, Cream);
         string[] accNames = { T("封面取色", "Cover"), T("白", "White"), T("金", "Gold") };
         var accw = (colW - 12f) / 3;
         for (var i = 0; i < accNames.Length; i++)

@@ -391,7 +391,7 @@ internal partial class PlayerPanel : MonoBehaviour
     /// <summary>右上：哪边在放歌、用哪个程序听，都放在这里说清楚。游戏内没有菜单，右侧是空的。</summary>
     private void NowHeader()
     {
-        float x = 1024 - CoverS;
+        float x = 1024 - 300f;
         Pill(headRight, T("游戏内", "In game"), x, 22, 120, 40, !follow, () => SetFollow(false), 16);
         Pill(headRight, T("电脑上的播放器", "PC player"), x + 124, 22, 176, 40, follow, () => SetFollow(true), 16);
         Label(headRight, T("谁来放歌", "Who plays"), x - HeadH, 26, 76, 14, Faded, TextAlignmentOptions.MidlineRight);

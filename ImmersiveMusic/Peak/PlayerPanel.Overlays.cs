@@ -318,7 +318,7 @@ namespace ImmersiveMusic.Peak
                 bool expired = Plugin.Instance.Sources.Expired(id);
                 Pill(nowRoot, expired ? T("登录过期了，重新扫码", "Expired — scan again") : T("扫码登录", "Log in"), x + 20, y + 194, cardW - 40, 40, true, () => StartLogin(id), 16);
             }
-            Pill(nowRoot, T("先不登录，直接去搜歌（免费歌能听）  ›", "Skip — search now (free songs play)  ›"), CoverS, 70 + CoverS, 400, 40, false, () => SetTab(TabSearch), 15);
+            Pill(nowRoot, T("先不登录，直接去搜歌（免费歌能听）  ›", "Skip — search now (free songs play)  ›"), 300, 70 + 300, 400, 40, false, () => SetTab(TabSearch), 15);
         }
 
         string GainsText(string id)

@@ -25,7 +25,7 @@ namespace ImmersiveMusic.Peak
                 // The source prefix appears only when a current song has a non-empty source.
                 var src = mp.Current != null && mp.Current.Source.Length > 0 ? Sources.Name(mp.Current.Source, Chinese) + " · " : "";
                 Label(nowRoot, T("歌词  ", "Lyrics  ") + "<color=#FDF8F2>" + src + lyricsTip + "</color>",
-                    LyrX + 16f, y + 10f, CoverS, 14f, Faded, TextAlignmentOptions.Left);
+                    LyrX + 16f, y + 10f, 300f, 14f, Faded, TextAlignmentOptions.Left);
                 Label(nowRoot, T("游戏内放歌，歌词和声音本来就对齐", "In-game songs are already in time"),
                     LyrX + w - 336f, y + 12f, 320f, 12f, A(Faded, 0.8f), TextAlignmentOptions.Right);
                 return 48f;
@@ -50,11 +50,11 @@ namespace ImmersiveMusic.Peak
                 // example, with 4 versions at pick 2, three steps give pick 1.
                 IconBtn(nowRoot, "left", x + 74f, ty, 34f, Cream, () => { for (int k = 0; k < n - 1; k++) mp.NextFollowVersion(); }, Chip, 0.45f);
                 Label(nowRoot, LyricsSearch.SourceName(hit.Source, Chinese) + " · " + hit.Track.Name + " — " + hit.Track.Artists + "  <color=#9E9A88>" + (mp.FollowPick + 1) + "/" + n + "</color>",
-                    x + 114f, ty + 4f, w - CoverS, 14f, Gold, TextAlignmentOptions.Left);
+                    x + 114f, ty + 4f, w - 300f, 14f, Gold, TextAlignmentOptions.Left);
                 IconBtn(nowRoot, "right", x + w - 220f, ty, 34f, Cream, () => mp.NextFollowVersion(), Chip, 0.45f);
             }
             else
-                Label(nowRoot, T("没找到歌词", "No lyrics found"), x + 76f, ty + 4f, CoverS, 14f, Faded, TextAlignmentOptions.Left);
+                Label(nowRoot, T("没找到歌词", "No lyrics found"), x + 76f, ty + 4f, 300f, 14f, Faded, TextAlignmentOptions.Left);
             Pill(nowRoot, T("重新匹配", "Match again"), LyrX + w - 124f, ty, 108f, 34f, false, () => mp.Rematch(), 14f);
 
             ty += 48f;

@@ -216,7 +216,7 @@ namespace ImmersiveMusic.Peak
                 // settings being added together, or the same header would appear twice.
                 if (q.Length > 0 && st.Group != shownGroup)
                 {
-                    Label(listContent, st.Group, 6, y + 6, CoverS, 14, Gold, Mid);
+                    Label(listContent, st.Group, 6, y + 6, 300, 14, Gold, Mid);
                     y += 34;
                     shownGroup = st.Group;
                 }

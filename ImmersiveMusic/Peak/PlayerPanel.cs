@@ -735,12 +735,12 @@ namespace ImmersiveMusic.Peak
             cTitleView.gameObject.AddComponent<RectMask2D>();
             cTitle = Text(
                 cTitleView, "", 23f, White, TextAlignmentOptions.MidlineLeft, new Vector2(0f, 0.5f), Vector2.zero,
-                new Vector2(CoverS, 40f));
+                new Vector2(300f, 40f));
             cTitle.rectTransform.pivot = new Vector2(0f, 0.5f);
             cTitle.fontStyle = FontStyles.Bold;
             cArtist = Text(
                 cTextBox, "", 17f, Cream, TextAlignmentOptions.MidlineLeft, new Vector2(0f, 1f), Vector2.zero,
-                new Vector2(CoverS, 30f));
+                new Vector2(300f, 30f));
             cArtist.rectTransform.pivot = new Vector2(0f, 0.5f);
             cTime = Text(
                 cTextBox, "", 15f, Faded, TextAlignmentOptions.MidlineLeft, new Vector2(0f, 1f), Vector2.zero,
