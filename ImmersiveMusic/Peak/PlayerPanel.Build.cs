@@ -444,7 +444,7 @@ namespace ImmersiveMusic.Peak
             volBtn = IconBtn(footer, "vol", 826f, 34f, 40f, Cream, () => SetVolume(Plugin.Volume.Value > 0f ? 0f : 0.7f), null, 0.5f);
             volBar = Bar(footer, new Vector2(0f, 1f), new Vector2(928f, -54f), new Vector2(110f, 24f), 4f, out volFill, out volKnob);
             volBar.Changed = (float v) => SetVolume(v);
-            volLabel = Label(footer, "", 988f, 42f, RowH, 13f, Faded, TextAlignmentOptions.Left);
+            volLabel = Label(footer, "", 988f, 42f, 50f, 13f, Faded, TextAlignmentOptions.Left);
         }
 
         /// <summary>The play mode: four states, one button, one pop-up.</summary>

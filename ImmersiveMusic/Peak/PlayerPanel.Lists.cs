@@ -100,7 +100,7 @@ namespace ImmersiveMusic.Peak
                 RowRef r = Row(y, (i + 1).ToString(), title, sub,
                               t.DurationMs > 0 ? Clock(t.DurationMs) : "",
                               () => play(),
-                              () => TrackMenu(t, queue ? k : -1), 330f, ThumbH, ActW);
+                              () => TrackMenu(t, queue ? k : -1), 330f, 64f, ActW);
                 r.Id = t.Uid;
                 RowActions(r, t, k, queue);
                 if (queue) QueueGrip(r, k);

@@ -364,7 +364,7 @@ internal partial class PlayerPanel : MonoBehaviour
         else
         {
             Label(nowRoot, T("接下来", "Up next"), LyrX, fy + 6, 60, 13, Faded, TextAlignmentOptions.MidlineLeft);
-            float cx = 398, fy2 = ListBottom;
+            float cx = 398, pillW = 172;
             // Shows up to three upcoming tracks, wrapping past the end of the queue. Nothing is
             // shown for a queue of one.
             for (int k = 1; k <= 3 && mp.Queue.Count > 1; k++)
@@ -375,12 +375,12 @@ internal partial class PlayerPanel : MonoBehaviour
                 if (qi == mp.Index) break;
                 var tr = mp.Queue[qi];
                 // qi is declared inside the loop, so each pill's callback keeps its own index.
-                var pill = Pill(nowRoot, "", cx, fy, fy2, 40, false, () => mp.PlayIndex(qi), 14);
+                var pill = Pill(nowRoot, "", cx, fy, pillW, 40, false, () => mp.PlayIndex(qi), 14);
                 var label = pill.GetComponentInChildren<TextMeshProUGUI>();
                 label.alignment = TextAlignmentOptions.MidlineLeft;
                 label.text = tr.Name + "  <size=75%><color=#9E9A88>" + tr.Artists + "</color></size>";
                 label.rectTransform.offsetMin = new Vector2(14, 0);
-                cx += fy2 + 8;
+                cx += pillW + 8;
             }
             Pill(nowRoot, T("队列 ›", "Queue ›"), LyrX + 666 - 70, fy, 70, 40, false, () => SetTab(TabQueue), 14);
         }
@@ -394,18 +394,18 @@ internal partial class PlayerPanel : MonoBehaviour
         float x = 1024 - 300f;
         Pill(headRight, T("游戏内", "In game"), x, 22, 120, 40, !follow, () => SetFollow(false), 16);
         Pill(headRight, T("电脑上的播放器", "PC player"), x + 124, 22, 176, 40, follow, () => SetFollow(true), 16);
-        Label(headRight, T("谁来放歌", "Who plays"), x - HeadH, 26, 76, 14, Faded, TextAlignmentOptions.MidlineRight);
+        Label(headRight, T("谁来放歌", "Who plays"), x - 84, 26, 76, 14, Faded, TextAlignmentOptions.MidlineRight);
         // The app picker exists only in follow mode.
         if (!follow) return;
         var mp = Plugin.Instance.Player;
         var pref = Plugin.PreferredApp.Value ?? "";
         var label = mp.Following ? SystemPlayer.AppName(mp.FollowApp)
             : pref.Length > 0 ? SystemPlayer.AppName(pref) : T("等待播放器", "waiting");
-        var d = Pill(headRight, label + (pref.Length == 0 ? T(" · 自动", " · auto") : "") + "  ›", x - 330, 22, WheelR, 40, false,
+        var d = Pill(headRight, label + (pref.Length == 0 ? T(" · 自动", " · auto") : "") + "  ›", x - 330, 22, 230, 40, false,
             null, 15);
         // The click handler is attached after creation because Pill got a null callback.
         d.onClick.AddListener(() =>
-            ShowPop(SideW + x - 330, SetRowH, 380, false, r => AppMenu(r)));
+            ShowPop(SideW + x - 330, 66, 380, false, r => AppMenu(r)));
     }
 
     private float AppMenu(RectTransform r)
@@ -454,7 +454,7 @@ internal partial class PlayerPanel : MonoBehaviour
             lb.alignment = TextAlignmentOptions.MidlineLeft;
             lb.rectTransform.offsetMin = new Vector2(18, 0);
             lb.text = name + "   <size=75%><color=#9E9A88>" + hint + "</color></size>";
-            Label(p.transform as RectTransform, state, w - 130, 12, FootH, 13, on ? Gold : Faded, TextAlignmentOptions.MidlineRight);
+            Label(p.transform as RectTransform, state, w - 130, 12, 112, 13, on ? Gold : Faded, TextAlignmentOptions.MidlineRight);
             y += LineH;
         };
         row(T("自动", "Auto"), T("谁在播放就听谁", "whoever is playing"), pref.Length == 0 ? "✓" : "", pref.Length == 0, () => Plugin.PreferredApp.Value = "");

@@ -52,7 +52,7 @@ namespace ImmersiveMusic.Peak
                     if (ok)
                     {
                         bool armed = logoutArmed == id;
-                        Pill(root, armed ? T("确认退出？", "Sure?") : T("退出", "Log out"), WheelR, y + 6, 94, 36, armed, () =>
+                        Pill(root, armed ? T("确认退出？", "Sure?") : T("退出", "Log out"), 230, y + 6, 94, 36, armed, () =>
                         {
                             // The first click arms this account and rebuilds the menu so the pill
                             // reads "Sure?". Only a second click on the same account logs out.
@@ -61,7 +61,7 @@ namespace ImmersiveMusic.Peak
                             logoutArmed = null; ClosePop(); Logout(id);
                         }, 15);
                     }
-                    else Pill(root, expired ? T("重新扫码", "Scan again") : T("扫码登录", "Log in"), WheelR, y + 6, 94, 36, true, () => { ClosePop(); StartLogin(id); }, 15);
+                    else Pill(root, expired ? T("重新扫码", "Scan again") : T("扫码登录", "Log in"), 230, y + 6, 94, 36, true, () => { ClosePop(); StartLogin(id); }, 15);
                     y += 58;
                 }
                 // The returned height is the popup height: 8 + 3 × 58 + 4 = 186.
@@ -163,7 +163,7 @@ namespace ImmersiveMusic.Peak
             toastBtn.gameObject.SetActive(hasBtn);
             // Text width is capped at 560, whatever the message length.
             float tw = Mathf.Min(560, toastText.GetPreferredValues(s).x + 4);
-            float bw = hasBtn ? Mathf.Max(ThumbH, toastBtnText.GetPreferredValues(actionLabel).x + 28) : 0;
+            float bw = hasBtn ? Mathf.Max(64, toastBtnText.GetPreferredValues(actionLabel).x + 28) : 0;
             if (hasBtn)
             {
                 toastBtnText.text = actionLabel;
@@ -308,10 +308,10 @@ namespace ImmersiveMusic.Peak
                     // rest is the text, so every entry needs at least one character.
                     bool plus = g[0] == '+';
                     IconImg(nowRoot, plus ? "check" : "x", x + 20, gy + 4, 16, plus ? Hex("7BD86B") : Faded);
-                    var gt = Label(nowRoot, g.Substring(1), x + 44, gy, cardW - ThumbH, 14, plus ? Cream : Faded);
+                    var gt = Label(nowRoot, g.Substring(1), x + 44, gy, cardW - 64, 14, plus ? Cream : Faded);
                     gt.textWrappingMode = TextWrappingModes.Normal;
                     // 两行字：把块撑到 44 高，否则换行后会压到下一条上
-                    gt.rectTransform.sizeDelta = new Vector2(cardW - ThumbH, 44);
+                    gt.rectTransform.sizeDelta = new Vector2(cardW - 64, 44);
                     gt.alignment = TextAlignmentOptions.TopLeft;   // 靠上（默认垂直居中，短行会浮在格子当中）
                     gy += 44;
                 }

@@ -250,7 +250,7 @@ namespace ImmersiveMusic.Peak
                 Toast(T("已设为下一首：晴天", "Up next: Sunny"), T("撤销", "Undo"), () => { });
                 return;
             }
-            if (which == 3) ShowPop(626, SetRowH, 380, false, r => AppMenu(r));
+            if (which == 3) ShowPop(626, 66, 380, false, r => AppMenu(r));
         }
 
         internal void AccountChanged()
@@ -359,7 +359,7 @@ namespace ImmersiveMusic.Peak
                 var dead = Plugin.Instance.Sources.Expired(from);
                 Row(top, "", "<color=#F1C100>" + (dead ? SourceName + T(" 的登录过期了，点这里重新扫码", " login expired — click to scan again")
                     : T("登录 ", "Log in to ") + SourceName + T("，解锁每日推荐和你的歌单", " for daily picks and your playlists")) + "</color>",
-                    T("扫码 10 秒", "takes 10 s"), "", () => StartLogin(from), null, 400, HeadH, 0);
+                    T("扫码 10 秒", "takes 10 s"), "", () => StartLogin(from), null, 400, 84, 0);
                 top += RowH;
             }
             Plugin.PreloadGlyphs(font, glyphs.ToString());
@@ -368,7 +368,7 @@ namespace ImmersiveMusic.Peak
                 var p = lists[i];
                 // An empty count shows nothing instead of "0 songs".
                 var count = p.Count > 0 ? p.Count + T(" 首", " songs") : "";
-                Row(top, (i + 1).ToString(), ListName(p), ListNote(p), count, () => OpenPlaylist(p), null, 400, HeadH, 0);
+                Row(top, (i + 1).ToString(), ListName(p), ListNote(p), count, () => OpenPlaylist(p), null, 400, 84, 0);
                 top += RowH;
             }
             // Content height is the sum of the rows; the scroll goes back to the top.

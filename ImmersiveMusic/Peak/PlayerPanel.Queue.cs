@@ -66,7 +66,7 @@ namespace ImmersiveMusic.Peak
             tx = Stepper(nowRoot, tx, ty, app, one, ms => Plugin.SetAppOffset(app, ms));
             tx = Stepper(nowRoot, tx + 14f, ty, T("所有播放器", "All apps"), all, ms => Plugin.FollowOffset.Value = ms / 1000f);
             if (one != 0 || all != 0)
-                Pill(nowRoot, T("归零", "Reset"), tx + 10f, ty + 2f, ThumbH, 32f, false,
+                Pill(nowRoot, T("归零", "Reset"), tx + 10f, ty + 2f, 64f, 32f, false,
                     () => { Plugin.SetAppOffset(app, 0); Plugin.FollowOffset.Value = 0f; }, 13f);
 
             if (stamped)
