@@ -293,7 +293,7 @@ namespace ImmersiveMusic.Peak
             // Three cards share the list width with two 18 px gaps; for example, ListW 900 gives
             // cards 288 wide.
             float cardW = (ListW - 36f) / 3f;
-            Label(nowRoot, T("先登录一个音乐平台？", "Log in to a music service first?"), 0, 70 - LineH, ListW, 30, Cream, TextAlignmentOptions.Center);
+            Label(nowRoot, T("先登录一个音乐平台？", "Log in to a music service first?"), 0, 70 - 56, ListW, 30, Cream, TextAlignmentOptions.Center);
             Label(nowRoot, T("三家可以都登。搜歌时会自动挑能听完整版的那一家。登录只存在你这台电脑上。", "You can log in to all three; search picks the one that plays the full song. Logins stay on this PC."), 0, 70 - 14, ListW, 15, Faded, TextAlignmentOptions.Center);
             for (int i = 0; i < 3; i++)
             {

@@ -17,7 +17,7 @@ namespace ImmersiveMusic.Peak
             Stretch(loginBox);
             loginBox.gameObject.AddComponent<Image>().color = new Color(0.07f, 0.065f, 0.055f, 1);
             loginTitle = Text(loginBox, T("用网易云音乐 App 扫码登录", "Scan with the NetEase Cloud Music app"), 32,
-                Cream, TextAlignmentOptions.Center, new Vector2(0.5f, 1), new Vector2(0, -80), new Vector2(900, LineH));
+                Cream, TextAlignmentOptions.Center, new Vector2(0.5f, 1), new Vector2(0, -80), new Vector2(900, 56));
             var qr = Node(loginBox, "QR");
             Place(qr, new Vector2(0.5f, .5f), new Vector2(0, 20), new Vector2(380, 380));
             qrImage = qr.gameObject.AddComponent<RawImage>();

@@ -302,18 +302,18 @@ namespace ImmersiveMusic.Peak
             {
                 case KToggle:
                     // Any nonzero value counts as on, and toggling writes 1 or 0.
-                    Switch(listContent, cx - LineH, cy - 15, st.GetI() != 0, () => { st.SetI(st.GetI() == 0 ? 1 : 0); ShowSettings(true); });
+                    Switch(listContent, cx - 56, cy - 15, st.GetI() != 0, () => { st.SetI(st.GetI() == 0 ? 1 : 0); ShowSettings(true); });
                     break;
 
                 case KChoice:   // everything on screen in one pill group: no dropdown
                     int cur = st.GetI();
                     float seg = cx;
                     // Laid out right to left so the last pill ends at cx. Each takes its label
-                    // width with LineH as the minimum and is drawn 4 narrower to leave a gap.
+                    // width with 56 as the minimum and is drawn 4 narrower to leave a gap.
                     for (int i = st.Labels.Length - 1; i >= 0; i--)   // right to left
                     {
                         int idx = i;   // <- without this all options set the LAST index
-                        float pw = Mathf.Max(LineH, 26 + st.Labels[i].Length * 15);
+                        float pw = Mathf.Max(56f, 26 + st.Labels[i].Length * 15);
                         seg -= pw;
                         Pill(listContent, st.Labels[i], seg, cy - 18, pw - 4, 36, i == cur, () => { st.SetI(idx); ShowSettings(true); }, 15);
                     }
@@ -363,7 +363,7 @@ namespace ImmersiveMusic.Peak
                     float w = 0;
                     // Must match the widths SettingRow gives the pills, or the label width will
                     // overlap the group.
-                    foreach (var t in st.Labels) w += Mathf.Max(LineH, 26 + t.Length * 15);
+                    foreach (var t in st.Labels) w += Mathf.Max(56f, 26 + t.Length * 15);
                     return w;
                 case KNum: return 190;   // stepper box
                 case KLegacy: case KButton: case KKey: return 165;
@@ -374,7 +374,7 @@ namespace ImmersiveMusic.Peak
         private void Switch(Transform parent, float x, float y, bool on, Action toggle)
         {
             MakeShapes();
-            var g = Cell(parent, "Switch", x, y, LineH, 30);
+            var g = Cell(parent, "Switch", x, y, 56, 30);
             var bg = g.gameObject.AddComponent<Image>();
             bg.sprite = sRound; bg.type = Image.Type.Sliced; bg.pixelsPerUnitMultiplier = 1.6f;
             bg.color = on ? Hex("4BA33A") : A(Cream, 0.18f);
@@ -523,9 +523,9 @@ namespace ImmersiveMusic.Peak
             for (int i = 0; i < TabOrder.Length; i++)
             {
                 int tab = TabOrder[i];
-                // Rows are LineH apart, and Settings gets an extra 14 so it sits apart from the
+                // Rows are 56 apart, and Settings gets an extra 14 so it sits apart from the
                 // others.
-                float ry = 92 + i * LineH + (tab == TabSettings ? 14 : 0);   // gap before Settings
+                float ry = 92 + i * 56 + (tab == TabSettings ? 14 : 0);   // gap before Settings
 
                 var g = Cell(side, "Nav", 0, ry, SideW, 52);
                 var bg = g.gameObject.AddComponent<Image>();
