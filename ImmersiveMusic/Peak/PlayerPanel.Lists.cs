@@ -331,10 +331,10 @@ namespace ImmersiveMusic.Peak
         {
             if (!built) return;
             RefreshAccounts();
-            Sources ss = Plugin.Instance.Sources;
+            Sources sources = Plugin.Instance.Sources;
             foreach (string id in Sources.Ids)
             {
-                bool exp = ss.Expired(id);
+                bool exp = sources.Expired(id);
                 string sid = id;
                 // Toast once per expiry. Once the login is valid again the mark is cleared, so a
                 // later expiry toasts again.
