@@ -25,23 +25,23 @@ namespace ImmersiveMusic.Peak
             track.anchorMax = new Vector2(1f, 0.5f);
             track.anchoredPosition = Vector2.zero;
             track.sizeDelta = new Vector2(0f, thickness);
-            Image trackDot = track.gameObject.AddComponent<Image>();
-            trackDot.color = A(Cream, 0.2f);
-            trackDot.raycastTarget = false;
-            RectTransform keep = Node(track, "Fill");
-            keep.anchorMin = Vector2.zero;
-            keep.anchorMax = new Vector2(0f, 1f);
-            keep.offsetMin = keep.offsetMax = Vector2.zero;
-            fill = keep.gameObject.AddComponent<Image>();
+            Image trackImg = track.gameObject.AddComponent<Image>();
+            trackImg.color = A(Cream, 0.2f);
+            trackImg.raycastTarget = false;
+            RectTransform fillRt = Node(track, "Fill");
+            fillRt.anchorMin = Vector2.zero;
+            fillRt.anchorMax = new Vector2(0f, 1f);
+            fillRt.offsetMin = fillRt.offsetMax = Vector2.zero;
+            fill = fillRt.gameObject.AddComponent<Image>();
             fill.color = Gold;
             fill.raycastTarget = false;
             knob = Node(bar, "Knob");
             knob.anchorMin = knob.anchorMax = new Vector2(0f, 0.5f);
             // The knob stands 12 units taller than the track, so it is easy to grab.
             knob.sizeDelta = new Vector2(6f, thickness + 12f);
-            Image knobDot = knob.gameObject.AddComponent<Image>();
-            knobDot.color = White;
-            knobDot.raycastTarget = false;
+            Image knobImg = knob.gameObject.AddComponent<Image>();
+            knobImg.color = White;
+            knobImg.raycastTarget = false;
             return bar.gameObject.AddComponent<DragBar>();
         }
 
@@ -83,7 +83,7 @@ namespace ImmersiveMusic.Peak
             {
                 // While a question is up, Enter answers it instead of searching.
                 if (asking != null) Answer();
-                else if (tab == 0) DoSearch();
+                else if (tab == TabSearch) DoSearch();
                 dropSelection = true;
             });
             input.onValueChanged.AddListener(OnInputChanged);
@@ -135,7 +135,7 @@ namespace ImmersiveMusic.Peak
             BuildLogin();
             BuildToast();
             built = true;
-            SetTab(5);
+            SetTab(TabNow);
             RefreshHeader();
         }
 
@@ -154,10 +154,10 @@ namespace ImmersiveMusic.Peak
             area.offsetMax = new Vector2(-16f, -4f);
             area.gameObject.AddComponent<RectMask2D>();
 
-            TextMeshProUGUI ph = Text(area, T("歌名 / 歌手…  回车搜索", "Song or artist…  Enter to search"), Pad, Faded, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
+            TextMeshProUGUI ph = Text(area, T("歌名 / 歌手…  回车搜索", "Song or artist…  Enter to search"), 24f, Faded, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
             Stretch(ph.rectTransform); ph.fontStyle = FontStyles.Italic;
 
-            TextMeshProUGUI ty = Text(area, "", Pad, White, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
+            TextMeshProUGUI ty = Text(area, "", 24f, White, TextAlignmentOptions.Left, new Vector2(0.5f, 0.5f), Vector2.zero, size);
             Stretch(ty.rectTransform);
             ty.overflowMode = TextOverflowModes.Overflow;       // the area mask handles the overlap
             ty.raycastTarget = true;                            // so clicking inside the text focuses the field
@@ -167,7 +167,7 @@ namespace ImmersiveMusic.Peak
             f.textComponent = ty;
             f.placeholder = ph;
             f.fontAsset = font;
-            f.pointSize = Pad;
+            f.pointSize = 24f;
             f.caretColor = Gold;
             f.customCaretColor = true;
             f.selectionColor = new Color(0.95f, 0.75f, 0f, 0.35f);
@@ -182,12 +182,12 @@ namespace ImmersiveMusic.Peak
         /// the click did is otherwise invisible.</summary>
         private void EditStyle(Action<StyleProfile> change)
         {
-            Plugin Player = Plugin.Instance;
+            Plugin plugin = Plugin.Instance;
             // forked is non-null only when a built-in style had to be copied to take the edit. It
             // holds the copy's name.
-            StyleProfile p = Player.EditableStyle(out string forked);
+            StyleProfile p = plugin.EditableStyle(out string forked);
             change(p);
-            Player.StyleChanged();
+            plugin.StyleChanged();
             if (forked != null) Toast(T("内置风格不能改，已另存为「", "Built-in styles stay as they are: saved as \"") + forked + T("」", "\""));
         }
 
@@ -235,17 +235,17 @@ namespace ImmersiveMusic.Peak
         /// row per field the current style shows.</summary>
         private void AddStyleRows()
         {
-            Plugin Player = Plugin.Instance;
-            string id = Player.CurrentStyleId();
+            Plugin plugin = Plugin.Instance;
+            string id = plugin.CurrentStyleId();
             StylePreset preset = StylePresets.Find(id);
-            StyleProfile cur = Player.CurrentStyle();
+            StyleProfile cur = plugin.CurrentStyle();
 
             AddHeader(T("歌词风格", "Lyric style"));
             settings.Add(new Setting { Name = T("当前风格", "Style"), Hint = preset != null ? T(preset.HintZh, preset.HintEn) + T("（左键下一个，右键上一个）", " (click: next, right-click: back)") : T("你自己的风格，改动立即保存（左键下一个，右键上一个）", "Your own style; changes are kept at once (click: next, right-click: back)"),
                 State = () => Yel(Plugin.StyleName(Plugin.Instance.CurrentStyleId())), Click = () => StepStyle(1), Right = () => StepStyle(-1) });
             settings.Add(new Setting { Name = T("另存为我的风格", "Save as my style"), Hint = T("复制一份当前风格并切过去，之后随意改", "Copy this style and switch to the copy"),
                 State = () => Yel(T("复制", "copy")), Click = () => {
-                    StyleProfile c = Player.CopyStyle(Plugin.StyleName(Plugin.Instance.CurrentStyleId()));
+                    StyleProfile c = plugin.CopyStyle(Plugin.StyleName(Plugin.Instance.CurrentStyleId()));
                     Toast(T("已另存为「", "Saved as \"") + c.Name + T("」", "\""));
                 } });
             if (preset == null)
@@ -255,9 +255,9 @@ namespace ImmersiveMusic.Peak
                         // A name that cleans down to nothing is dropped. The question still closes
                         // and the style keeps its name.
                         if (StyleCode.CleanText(text, 24).Length == 0) return;
-                        Player.Styles.Rename(cur, text);
+                        plugin.Styles.Rename(cur, text);
                         // Reselects by the name the style has after renaming.
-                        Player.SelectStyle(cur.Name);
+                        plugin.SelectStyle(cur.Name);
                     }) });
             settings.Add(new Setting { Name = T("复制分享码", "Copy share code"), Hint = T("一行文字，发给别人；对方点「粘贴导入」就得到同样的风格", "One line of text: whoever pastes it gets the same style"),
                 State = () => Yel(T("复制", "copy")), Click = CopyShareCode });
@@ -347,9 +347,9 @@ namespace ImmersiveMusic.Peak
             if (input.isFocused) input.DeactivateInputField();
             // Visibility goes back by tab. The box shows on tab 0 when not listening. The heading
             // shows elsewhere, except on tab 4, which shows lookBar.
-            input.gameObject.SetActive(tab == 0 && !Listening);
-            heading.gameObject.SetActive((tab != 0 || Listening) && tab != 4);
-            if (lookBar != null) lookBar.gameObject.SetActive(tab == 4);
+            input.gameObject.SetActive(tab == TabSearch && !Listening);
+            heading.gameObject.SetActive((tab != TabSearch || Listening) && tab != TabSettings);
+            if (lookBar != null) lookBar.gameObject.SetActive(tab == TabSettings);
         }
 
         /// <summary>Takes the answer, then redraws the page that asked.</summary>
@@ -362,7 +362,7 @@ namespace ImmersiveMusic.Peak
             EndAsk();
             done(text);
             // The redraw runs after done, so the rows show the value it just set.
-            if (tab == 4) ShowSettings(true);
+            if (tab == TabSettings) ShowSettings(true);
             else if (Listening && listenShown) ShowListen(true);
         }
 
@@ -415,36 +415,36 @@ namespace ImmersiveMusic.Peak
         /// <summary>The transport footer: cover, track text, playback buttons, seek bar and volume.</summary>
         private void BuildFooter()
         {
-            RectTransform ss = Cell(panel, "Footer", SideW, 688f, MainW, FootH);
-            ss.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.22f);
-            Box(ss, Line, new Vector2(0.5f, 1f), Vector2.zero, new Vector2(MainW, 1f));
+            RectTransform footer = Cell(panel, "Footer", SideW, 688f, MainW, FootH);
+            footer.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.22f);
+            Box(footer, Line, new Vector2(0.5f, 1f), Vector2.zero, new Vector2(MainW, 1f));
             // Album art tile; faint until a cover arrives.
-            RectTransform ssc = Cell(ss, "Cover", 26f, 18f, 76f, 76f);
-            npCover = ssc.gameObject.AddComponent<RawImage>();
+            RectTransform cover = Cell(footer, "Cover", 26f, 18f, 76f, 76f);
+            npCover = cover.gameObject.AddComponent<RawImage>();
             npCover.color = new Color(1f, 1f, 1f, 0.12f);
             npCover.raycastTarget = false;
-            npTitle = Label(ss, "", 118f, 18f, 280f, 22f, White, TextAlignmentOptions.Left);
-            npArtist = Label(ss, "", 118f, 48f, 280f, 14f, Faded, TextAlignmentOptions.Left);
-            npMsg = Label(ss, "", 118f, 70f, 280f, 13f, Gold, TextAlignmentOptions.Left);
+            npTitle = Label(footer, "", 118f, 18f, 280f, 22f, White, TextAlignmentOptions.Left);
+            npArtist = Label(footer, "", 118f, 48f, 280f, 14f, Faded, TextAlignmentOptions.Left);
+            npMsg = Label(footer, "", 118f, 70f, 280f, 13f, Gold, TextAlignmentOptions.Left);
 
             ImmersiveMusic.UnityLayer.MusicPlayer mp = Plugin.Instance.Player;
             float cx = 640f;
-            repeatBtn = IconBtn(ss, "repeat", cx - 124f, 12f, 42f, Cream, ModeMenu, null, 0.5f);
-            prevBtn = IconBtn(ss, "prev", cx - 74f, 12f, 42f, Cream, () => mp.Previous(), null, 0.5f);
-            playBtn = IconBtn(ss, "play", cx - 27f, 6f, 54f, Hex("2A261F"), PlayOrStart, Hex("F4E9D0"), 0.42f);
-            nextBtn = IconBtn(ss, "next", cx + 32f, 12f, 42f, Cream, () => mp.Next(false), null, 0.5f);
+            repeatBtn = IconBtn(footer, "repeat", cx - 124f, 12f, 42f, Cream, ModeMenu, null, 0.5f);
+            prevBtn = IconBtn(footer, "prev", cx - 74f, 12f, 42f, Cream, () => mp.Previous(), null, 0.5f);
+            playBtn = IconBtn(footer, "play", cx - 27f, 6f, 54f, Hex("2A261F"), PlayOrStart, Hex("F4E9D0"), 0.42f);
+            nextBtn = IconBtn(footer, "next", cx + 32f, 12f, 42f, Cream, () => mp.Next(false), null, 0.5f);
 
-            npTime = Label(ss, "0:00", cx - 290f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Right);
-            seekBar = Bar(ss, new Vector2(0f, 1f), new Vector2(cx, -82f), new Vector2(460f, Pad), 4f, out npFill, out npKnob);
+            npTime = Label(footer, "0:00", cx - 290f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Right);
+            seekBar = Bar(footer, new Vector2(0f, 1f), new Vector2(cx, -82f), new Vector2(460f, 24f), 4f, out npFill, out npKnob);
             // Seeks only once the duration is known. v runs 0 to 1, so 0.25 on a 200000 ms track
             // seeks to 50000 ms.
             seekBar.Released = (float v) => { if (mp.DurationMs > 0) mp.Seek((long)(v * mp.DurationMs)); };
-            npDur = Label(ss, "0:00", cx + 236f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Left);
+            npDur = Label(footer, "0:00", cx + 236f, 70f, 54f, 13f, Faded, TextAlignmentOptions.Left);
             // The button mutes when there is any volume, and otherwise comes back at 0.7.
-            volBtn = IconBtn(ss, "vol", 826f, 34f, 40f, Cream, () => SetVolume(Plugin.Volume.Value > 0f ? 0f : 0.7f), null, 0.5f);
-            volBar = Bar(ss, new Vector2(0f, 1f), new Vector2(928f, -54f), new Vector2(110f, Pad), 4f, out volFill, out volKnob);
+            volBtn = IconBtn(footer, "vol", 826f, 34f, 40f, Cream, () => SetVolume(Plugin.Volume.Value > 0f ? 0f : 0.7f), null, 0.5f);
+            volBar = Bar(footer, new Vector2(0f, 1f), new Vector2(928f, -54f), new Vector2(110f, 24f), 4f, out volFill, out volKnob);
             volBar.Changed = (float v) => SetVolume(v);
-            volLabel = Label(ss, "", 988f, 42f, RowH, 13f, Faded, TextAlignmentOptions.Left);
+            volLabel = Label(footer, "", 988f, 42f, 50f, 13f, Faded, TextAlignmentOptions.Left);
         }
 
         /// <summary>The play mode: four states, one button, one pop-up.</summary>

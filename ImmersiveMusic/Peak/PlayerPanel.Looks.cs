@@ -18,8 +18,8 @@ internal partial class PlayerPanel : MonoBehaviour
     {
         // The slider needs a graphic to receive presses. A near-invisible Image on the slot makes
         // the whole row, not just the 5-pixel track, respond to clicks and drags.
-        var slot = Cell(parent, "Slider", x, y, w, Pad);
-        var trackImg = Img(slot, "Track", sRound, Track_);
+        var slot = Cell(parent, "Slider", x, y, w, 24);
+        var trackImg = Img(slot, "Track", sRound, SliderTrack);
         trackImg.pixelsPerUnitMultiplier = 12;
         var track = trackImg.rectTransform;
         track.anchorMin = new Vector2(0, .5f); track.anchorMax = new Vector2(1, .5f);
@@ -33,12 +33,12 @@ internal partial class PlayerPanel : MonoBehaviour
         fillImg.rectTransform.anchorMin = Vector2.zero;
         fillImg.rectTransform.anchorMax = new Vector2(0, 1);
         fillImg.rectTransform.sizeDelta = Vector2.zero;
-        var area2 = Node(slot, "HandleArea");
-        area2.anchorMin = Vector2.zero; area2.anchorMax = Vector2.one;
+        var handleArea = Node(slot, "HandleArea");
+        handleArea.anchorMin = Vector2.zero; handleArea.anchorMax = Vector2.one;
         // The handle area is inset by 8, half the 18-pixel handle, so the handle's centre stays
         // within the ends of the track.
-        area2.offsetMin = new Vector2(8, 0); area2.offsetMax = new Vector2(-8, 0);
-        var handle = Img(area2, "Handle", sCircle, new Color(1f, .93f, .70f));
+        handleArea.offsetMin = new Vector2(8, 0); handleArea.offsetMax = new Vector2(-8, 0);
+        var handle = Img(handleArea, "Handle", sCircle, new Color(1f, .93f, .70f));
         handle.rectTransform.sizeDelta = new Vector2(18, 18);
         handle.raycastTarget = true;
         var slider = slot.gameObject.AddComponent<UnityEngine.UI.Slider>();
@@ -80,7 +80,7 @@ internal partial class PlayerPanel : MonoBehaviour
             var t = lookModeBtn[i].GetComponentInChildren<TextMeshProUGUI>();
             if (t != null) t.color = i == m ? Gold : Cream;
         }
-        if (tab != 4) SetTab(4); else ShowSettings(false);
+        if (tab != TabSettings) SetTab(TabSettings); else ShowSettings(false);
     }
 
     private bool ShowLook()
@@ -104,7 +104,7 @@ internal partial class PlayerPanel : MonoBehaviour
         heading.gameObject.SetActive(false);
         input.gameObject.SetActive(false);
         listView.gameObject.SetActive(false);
-        var topY = lookMode == 1 ? CoverS : 100f;
+        var topY = lookMode == 1 ? 300f : 100f;
         lookRoot = Cell(panel, "Look", 256f, topY, ListW, H - topY - 16f);
         if (lookMode == 1) BuildLyricLook(); else BuildCardLook();
         // Just rebuilt, so no rebuild is pending.
@@ -263,8 +263,8 @@ internal partial class PlayerPanel : MonoBehaviour
         var trackY = 30f;
         if (f.IsNumber)
         {
-            var min = f.Min; var max = f.Max; var step = f.Step;
-            Bar(cell, 0, trackY, w, min, max, Convert.ToSingle(f.Get(p)), v =>
+            var step = f.Step;
+            Bar(cell, 0, trackY, w, f.Min, f.Max, Convert.ToSingle(f.Get(p)), v =>
             {
                 // Snaps to the field's step, e.g. step .05 and v .537 give Round(10.74) = 11, so
                 // .55.
@@ -292,13 +292,13 @@ internal partial class PlayerPanel : MonoBehaviour
             if (names != null && names.Length <= 5)
             {
                 val.gameObject.SetActive(false);
-                var tg = (w - (names.Length - 1) * 6) / names.Length;
+                var pillW = (w - (names.Length - 1) * 6) / names.Length;
                 for (var i = 0; i < names.Length; i++)
                 {
                     var v = i;
                     // The pill index is used as the enum value, so label order must match the
                     // enum's 0-based values.
-                    Pill(cell, names[i], i * (tg + 6), trackY, tg, 30f, i == cur, () => { EditStyle(sp => f.Set(sp, System.Enum.ToObject(f.Type, v))); ShowSettings(true); });
+                    Pill(cell, names[i], i * (pillW + 6), trackY, pillW, 30f, i == cur, () => { EditStyle(sp => f.Set(sp, System.Enum.ToObject(f.Type, v))); ShowSettings(true); });
                 }
             }
             else
@@ -411,9 +411,9 @@ internal partial class PlayerPanel : MonoBehaviour
 
         {
             string[] bars = { T("外圈环", "Ring"), T("下方横线", "Line"), T("唱臂", "Tonearm"), T("只显示时间", "Time only"), T("不显示", "None") };
-            var ckw = (w - Pad) / 5;
+            var ckw = (w - 24) / 5;
             var prog = Cell(lookRoot, "progress", 0f, y, w, 60f);
-            Label(prog, T("进度显示", "Progress"), 0, 0, CoverS, 17f, Cream);
+            Label(prog, T("进度显示", "Progress"), 0, 0, 300f, 17f, Cream);
             for (var i = 0; i < bars.Length; i++)
             {
                 var st = (CardProgress)i;
@@ -428,7 +428,7 @@ internal partial class PlayerPanel : MonoBehaviour
         if (circ || Plugin.CardStyle.Value == CardLook.Pill) slider(T("转速", "Spin"), Plugin.CardSpin, 0f, 3f, v => v <= .01f ? T("不转", "still") : v.ToString("0.0") + "×");
         slider(T("底板", "Backing"), Plugin.CardPlate, 0f, .9f, v => v <= .01f ? T("无", "none") : Pct(v));
         var ac = Cell(lookRoot, "accent", nextX(), nextY(), colW, RowStep - 8f);
-        Label(ac, T("强调色", "Accent"), 0, 0, CoverS, 17f, Cream);
+        Label(ac, T("强调色", "Accent"), 0, 0, 300f, 17f, Cream);
         string[] accNames = { T("封面取色", "Cover"), T("白", "White"), T("金", "Gold") };
         var accw = (colW - 12f) / 3;
         for (var i = 0; i < accNames.Length; i++)

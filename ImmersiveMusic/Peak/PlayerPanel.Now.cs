@@ -180,7 +180,7 @@ internal partial class PlayerPanel : MonoBehaviour
         live.gameObject.SetActive(true);
         Frame(live, liveCam, 0.82f, 0.78f);
         var end  = DemoLyric.EndMs + 2200f;               // 停两秒再重来，让人看到退场
-        var t    = Mathf.Repeat((Time.unscaledTime - liveT0) * ListW, end) - 500f;   // 偏半秒的前导，看得到入场
+        var t    = Mathf.Repeat((Time.unscaledTime - liveT0) * 1000f, end) - 500f;   // 偏半秒的前导，看得到入场
         live.Animate((long)t);
     }
 
@@ -265,12 +265,12 @@ internal partial class PlayerPanel : MonoBehaviour
         {
             Center(nowRoot, "disc", T("还没有在放歌", "Nothing playing"),
                 T("去「发现」挑个歌单，或者搜一首", "Pick a playlist in Discover, or search for a song"), 0);
-            Pill(nowRoot, T("去搜一首", "Search"), 430, NowH / 2 + 60, 140, 42, true, () => SetTab(0), 16);
+            Pill(nowRoot, T("去搜一首", "Search"), 430, NowH / 2 + 60, 140, 42, true, () => SetTab(TabSearch), 16);
             return;
         }
 
         // —— 封面 + 信息（左栏）
-        var cov = Cell(nowRoot, "Cover", 0, 0, 300, 300);
+        var cov = Cell(nowRoot, "Cover", 0, 0, CoverS, CoverS);
         nowCover = cov.gameObject.AddComponent<RawImage>(); nowCover.raycastTarget = false;
         Fit(Label(nowRoot, track.Name, 0, 314, 300, 26, White, TextAlignmentOptions.MidlineLeft), 18);
         Label(nowRoot, track.Artists + (track.Album.Length > 0 ? " · " + track.Album : ""),
@@ -292,20 +292,20 @@ internal partial class PlayerPanel : MonoBehaviour
         // capped at 170: a 3-character name gives 100.
         var artist = artists.Length > 0 ? artists[0].Trim() : "";
         float ax = 0;
-        var sA = Pill(nowRoot, artist, ax, 406, Mathf.Min(170, 52 + artist.Length * 16), 36, false,
+        var artistPill = Pill(nowRoot, artist, ax, 406, Mathf.Min(170, 52 + artist.Length * 16), 36, false,
             () => Search(artist), 15);
         // The next pill starts after the artist pill's actual width plus an 8 px gap.
-        ax += ((RectTransform)sA.transform).sizeDelta.x + 8;
+        ax += ((RectTransform)artistPill.transform).sizeDelta.x + 8;
         Pill(nowRoot, T("歌词样式", "Lyric style"), ax, 406, 116, 36, false,
-            () => { SetTab(4); SetLookMode(1); }, 15);
+            () => { SetTab(TabSettings); SetLookMode(1); }, 15);
 
         // —— 歌词（中间）：当前行放大发光，点一句就跳到那里
-        var lty = NowTool(mp, sys, false, 0);
-        var looksAligned = mp.Following;
+        var toolH = NowTool(mp, sys, false, 0);
+        var following = mp.Following;
         // When following, the footer is only a one-line note, so it takes less height than a full
         // row of queue pills.
-        var endBtn = looksAligned ? 30f : RowH;
-        var viewH = NowH - lty - endBtn - 16;
+        var bottomH = following ? 30f : RowH;
+        var viewH = NowH - toolH - bottomH - 16;
         nowLyrView = Cell(nowRoot, "Lyrics", LyrX, 0, 666, viewH);
         // Clips rows that are scrolled outside the lyric view.
         nowLyrView.gameObject.AddComponent<RectMask2D>();
@@ -356,15 +356,15 @@ internal partial class PlayerPanel : MonoBehaviour
         NowTool(mp, sys, true, viewH + 8);
 
         // —— 脚栏
-        var fy = NowH - endBtn + 6;
-        if (looksAligned)
+        var fy = NowH - bottomH + 6;
+        if (following)
             Label(nowRoot, T("下一首由 ", "The next song is up to ") + SystemPlayer.AppName(mp.FollowApp)
                     + T(" 决定 · 在别的页点任何一首歌就回到游戏内播放", " · click any song elsewhere to play in the game"),
                 LyrX, fy, 666, 13, Faded, TextAlignmentOptions.MidlineLeft);
         else
         {
             Label(nowRoot, T("接下来", "Up next"), LyrX, fy + 6, 60, 13, Faded, TextAlignmentOptions.MidlineLeft);
-            float cx = 398, fy2 = ListBottom;
+            float cx = 398, pillW = 172;
             // Shows up to three upcoming tracks, wrapping past the end of the queue. Nothing is
             // shown for a queue of one.
             for (int k = 1; k <= 3 && mp.Queue.Count > 1; k++)
@@ -375,14 +375,14 @@ internal partial class PlayerPanel : MonoBehaviour
                 if (qi == mp.Index) break;
                 var tr = mp.Queue[qi];
                 // qi is declared inside the loop, so each pill's callback keeps its own index.
-                var pill = Pill(nowRoot, "", cx, fy, fy2, 40, false, () => mp.PlayIndex(qi), 14);
+                var pill = Pill(nowRoot, "", cx, fy, pillW, 40, false, () => mp.PlayIndex(qi), 14);
                 var label = pill.GetComponentInChildren<TextMeshProUGUI>();
                 label.alignment = TextAlignmentOptions.MidlineLeft;
                 label.text = tr.Name + "  <size=75%><color=#9E9A88>" + tr.Artists + "</color></size>";
                 label.rectTransform.offsetMin = new Vector2(14, 0);
-                cx += fy2 + 8;
+                cx += pillW + 8;
             }
-            Pill(nowRoot, T("队列 ›", "Queue ›"), LyrX + 666 - 70, fy, 70, 40, false, () => SetTab(3), 14);
+            Pill(nowRoot, T("队列 ›", "Queue ›"), LyrX + 666 - 70, fy, 70, 40, false, () => SetTab(TabQueue), 14);
         }
         nowScroll = -1;
         UpdateNow(0);
@@ -391,21 +391,21 @@ internal partial class PlayerPanel : MonoBehaviour
     /// <summary>右上：哪边在放歌、用哪个程序听，都放在这里说清楚。游戏内没有菜单，右侧是空的。</summary>
     private void NowHeader()
     {
-        float x = 1024 - CoverS;
+        float x = 1024 - 300f;
         Pill(headRight, T("游戏内", "In game"), x, 22, 120, 40, !follow, () => SetFollow(false), 16);
         Pill(headRight, T("电脑上的播放器", "PC player"), x + 124, 22, 176, 40, follow, () => SetFollow(true), 16);
-        Label(headRight, T("谁来放歌", "Who plays"), x - HeadH, 26, 76, 14, Faded, TextAlignmentOptions.MidlineRight);
+        Label(headRight, T("谁来放歌", "Who plays"), x - 84, 26, 76, 14, Faded, TextAlignmentOptions.MidlineRight);
         // The app picker exists only in follow mode.
         if (!follow) return;
         var mp = Plugin.Instance.Player;
         var pref = Plugin.PreferredApp.Value ?? "";
         var label = mp.Following ? SystemPlayer.AppName(mp.FollowApp)
             : pref.Length > 0 ? SystemPlayer.AppName(pref) : T("等待播放器", "waiting");
-        var d = Pill(headRight, label + (pref.Length == 0 ? T(" · 自动", " · auto") : "") + "  ›", x - 330, 22, WheelR, 40, false,
+        var d = Pill(headRight, label + (pref.Length == 0 ? T(" · 自动", " · auto") : "") + "  ›", x - 330, 22, 230, 40, false,
             null, 15);
         // The click handler is attached after creation because Pill got a null callback.
         d.onClick.AddListener(() =>
-            ShowPop(SideW + x - 330, SetRowH, 380, false, r => AppMenu(r)));
+            ShowPop(SideW + x - 330, 66, 380, false, r => AppMenu(r)));
     }
 
     private float AppMenu(RectTransform r)
@@ -454,7 +454,7 @@ internal partial class PlayerPanel : MonoBehaviour
             lb.alignment = TextAlignmentOptions.MidlineLeft;
             lb.rectTransform.offsetMin = new Vector2(18, 0);
             lb.text = name + "   <size=75%><color=#9E9A88>" + hint + "</color></size>";
-            Label(p.transform as RectTransform, state, w - 130, 12, FootH, 13, on ? Gold : Faded, TextAlignmentOptions.MidlineRight);
+            Label(p.transform as RectTransform, state, w - 130, 12, 112, 13, on ? Gold : Faded, TextAlignmentOptions.MidlineRight);
             y += LineH;
         };
         row(T("自动", "Auto"), T("谁在播放就听谁", "whoever is playing"), pref.Length == 0 ? "✓" : "", pref.Length == 0, () => Plugin.PreferredApp.Value = "");

@@ -52,7 +52,7 @@ namespace ImmersiveMusic.Peak
                     if (ok)
                     {
                         bool armed = logoutArmed == id;
-                        Pill(root, armed ? T("确认退出？", "Sure?") : T("退出", "Log out"), WheelR, y + 6, 94, 36, armed, () =>
+                        Pill(root, armed ? T("确认退出？", "Sure?") : T("退出", "Log out"), 230, y + 6, 94, 36, armed, () =>
                         {
                             // The first click arms this account and rebuilds the menu so the pill
                             // reads "Sure?". Only a second click on the same account logs out.
@@ -61,7 +61,7 @@ namespace ImmersiveMusic.Peak
                             logoutArmed = null; ClosePop(); Logout(id);
                         }, 15);
                     }
-                    else Pill(root, expired ? T("重新扫码", "Scan again") : T("扫码登录", "Log in"), WheelR, y + 6, 94, 36, true, () => { ClosePop(); StartLogin(id); }, 15);
+                    else Pill(root, expired ? T("重新扫码", "Scan again") : T("扫码登录", "Log in"), 230, y + 6, 94, 36, true, () => { ClosePop(); StartLogin(id); }, 15);
                     y += 58;
                 }
                 // The returned height is the popup height: 8 + 3 × 58 + 4 = 186.
@@ -76,7 +76,7 @@ namespace ImmersiveMusic.Peak
             if (id == "") Plugin.Instance.Me = null;
             mineCache.Remove(id); homeCache.Remove(id);   // 退掉的账号数据别再显示
             RefreshHeader();
-            if (tab == 1 || tab == 2) SetTab(tab);        // 列表里还挂着上一个人的数据，切一下重建
+            if (tab == TabMine || tab == TabHome) SetTab(tab);        // 列表里还挂着上一个人的数据，切一下重建
             Toast(T("已退出 ", "Logged out of ") + Sources.Name(id, Chinese));
         }
 
@@ -163,7 +163,7 @@ namespace ImmersiveMusic.Peak
             toastBtn.gameObject.SetActive(hasBtn);
             // Text width is capped at 560, whatever the message length.
             float tw = Mathf.Min(560, toastText.GetPreferredValues(s).x + 4);
-            float bw = hasBtn ? Mathf.Max(ThumbH, toastBtnText.GetPreferredValues(actionLabel).x + 28) : 0;
+            float bw = hasBtn ? Mathf.Max(64, toastBtnText.GetPreferredValues(actionLabel).x + 28) : 0;
             if (hasBtn)
             {
                 toastBtnText.text = actionLabel;
@@ -177,7 +177,7 @@ namespace ImmersiveMusic.Peak
             toastText.rectTransform.sizeDelta = new Vector2(tw, toastText.rectTransform.sizeDelta.y);
             if (hasBtn) toastBtn.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(22 + tw + 14, -6);
             toastRoot.sizeDelta = new Vector2(w, 46); toastBg.rectTransform.sizeDelta = new Vector2(w, 46);
-            bool wide = tab == 4 && lookMode != 0;
+            bool wide = tab == TabSettings && lookMode != 0;
             // The toast is centred over the main area right of the sidebar. It sits 70 from the
             // bottom in tab 4's wide look mode and 170 otherwise.
             toastRoot.anchoredPosition = new Vector2(SideW + (MainW - w) / 2, -(H - (wide ? 70 : 170)));
@@ -293,7 +293,7 @@ namespace ImmersiveMusic.Peak
             // Three cards share the list width with two 18 px gaps; for example, ListW 900 gives
             // cards 288 wide.
             float cardW = (ListW - 36f) / 3f;
-            Label(nowRoot, T("先登录一个音乐平台？", "Log in to a music service first?"), 0, 70 - LineH, ListW, 30, Cream, TextAlignmentOptions.Center);
+            Label(nowRoot, T("先登录一个音乐平台？", "Log in to a music service first?"), 0, 70 - 56, ListW, 30, Cream, TextAlignmentOptions.Center);
             Label(nowRoot, T("三家可以都登。搜歌时会自动挑能听完整版的那一家。登录只存在你这台电脑上。", "You can log in to all three; search picks the one that plays the full song. Logins stay on this PC."), 0, 70 - 14, ListW, 15, Faded, TextAlignmentOptions.Center);
             for (int i = 0; i < 3; i++)
             {
@@ -308,17 +308,17 @@ namespace ImmersiveMusic.Peak
                     // rest is the text, so every entry needs at least one character.
                     bool plus = g[0] == '+';
                     IconImg(nowRoot, plus ? "check" : "x", x + 20, gy + 4, 16, plus ? Hex("7BD86B") : Faded);
-                    var gt = Label(nowRoot, g.Substring(1), x + 44, gy, cardW - ThumbH, 14, plus ? Cream : Faded);
+                    var gt = Label(nowRoot, g.Substring(1), x + 44, gy, cardW - 64, 14, plus ? Cream : Faded);
                     gt.textWrappingMode = TextWrappingModes.Normal;
                     // 两行字：把块撑到 44 高，否则换行后会压到下一条上
-                    gt.rectTransform.sizeDelta = new Vector2(cardW - ThumbH, 44);
+                    gt.rectTransform.sizeDelta = new Vector2(cardW - 64, 44);
                     gt.alignment = TextAlignmentOptions.TopLeft;   // 靠上（默认垂直居中，短行会浮在格子当中）
                     gy += 44;
                 }
                 bool expired = Plugin.Instance.Sources.Expired(id);
                 Pill(nowRoot, expired ? T("登录过期了，重新扫码", "Expired — scan again") : T("扫码登录", "Log in"), x + 20, y + 194, cardW - 40, 40, true, () => StartLogin(id), 16);
             }
-            Pill(nowRoot, T("先不登录，直接去搜歌（免费歌能听）  ›", "Skip — search now (free songs play)  ›"), CoverS, 70 + CoverS, 400, 40, false, () => SetTab(0), 15);
+            Pill(nowRoot, T("先不登录，直接去搜歌（免费歌能听）  ›", "Skip — search now (free songs play)  ›"), 300, 70 + 300, 400, 40, false, () => SetTab(TabSearch), 15);
         }
 
         string GainsText(string id)

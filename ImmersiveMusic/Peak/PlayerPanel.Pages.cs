@@ -17,7 +17,7 @@ namespace ImmersiveMusic.Peak
             Stretch(loginBox);
             loginBox.gameObject.AddComponent<Image>().color = new Color(0.07f, 0.065f, 0.055f, 1);
             loginTitle = Text(loginBox, T("用网易云音乐 App 扫码登录", "Scan with the NetEase Cloud Music app"), 32,
-                Cream, TextAlignmentOptions.Center, new Vector2(0.5f, 1), new Vector2(0, -80), new Vector2(900, LineH));
+                Cream, TextAlignmentOptions.Center, new Vector2(0.5f, 1), new Vector2(0, -80), new Vector2(900, 56));
             var qr = Node(loginBox, "QR");
             Place(qr, new Vector2(0.5f, .5f), new Vector2(0, 20), new Vector2(380, 380));
             qrImage = qr.gameObject.AddComponent<RawImage>();
@@ -26,20 +26,19 @@ namespace ImmersiveMusic.Peak
                 // Copied into a local because the lambda would otherwise capture the shared loop
                 // variable i and every tab would read it as 3 after the loop.
                 var id = Sources.Ids[i];
-                var button = Banner(loginBox, Sources.Name(id, Chinese), GreyP, GreyB, new Vector2(0.5f, 1),
+                loginTabs[i] = Banner(loginBox, Sources.Name(id, Chinese), GreyP, GreyB, new Vector2(0.5f, 1),
                     new Vector2((i - 1) * 140f, -150), new Vector2(130, 46), 20, () => StartLogin(id));
-                loginTabs[i] = button;
             }
             loginGain = Text(loginBox, "", 18, Cream, TextAlignmentOptions.TopLeft,
                 new Vector2(0.5f, .5f), new Vector2(390, 10), new Vector2(320, 260));
             loginGain.textWrappingMode = TextWrappingModes.Normal;
             loginGain.lineSpacing = 18;
-            loginStatus = Text(loginBox, "", Pad, Faded, TextAlignmentOptions.Center,
+            loginStatus = Text(loginBox, "", 24, Faded, TextAlignmentOptions.Center,
                 new Vector2(0.5f, 0), new Vector2(0, 150), new Vector2(900, 42));
             Banner(loginBox, T("换一个码", "New code"), BlueP, BlueB, new Vector2(0.5f, 0), new Vector2(-110, 80),
-                new Vector2(LiveBoxH, 52), 22, () => StartLogin(loginSource));
+                new Vector2(190, 52), 22, () => StartLogin(loginSource));
             Banner(loginBox, T("关闭", "Close"), GreyP, GreyB, new Vector2(0.5f, 0), new Vector2(110, 80),
-                new Vector2(LiveBoxH, 52), 22, CloseLogin);
+                new Vector2(190, 52), 22, CloseLogin);
             loginBox.gameObject.SetActive(false);
         }
 
@@ -79,11 +78,11 @@ namespace ImmersiveMusic.Peak
                     // reopening.
                     lastCurrentId = null;
                     // The queue may have changed while closed, so its page is redrawn.
-                    if (tab == 3) SetTab(3);
+                    if (tab == TabQueue) SetTab(TabQueue);
                     // Typing is the whole point, so put the caret in the search
                     // box as soon as it is shown. Only when nothing has been
                     // searched yet and nothing is playing.
-                    if (tab == 0 && shownSearch == null && Plugin.Instance.Player.Current == null) focusFrame = Time.frameCount + 2;
+                    if (tab == TabSearch && shownSearch == null && Plugin.Instance.Player.Current == null) focusFrame = Time.frameCount + 2;
                 }
                 if (!Open)
                 {
@@ -109,18 +108,18 @@ namespace ImmersiveMusic.Peak
             // version and drop their results.
             listVersion++;
             MarkNav();
-            var showChips = t == 0 || t == 1 || t == 2;
-            input.gameObject.SetActive(t == 0);
+            var showChips = t == TabSearch || t == TabMine || t == TabHome;
+            input.gameObject.SetActive(t == TabSearch);
             PlaceInput(false);
             HideSetNav();
             keyWait = null;
             chipRow.gameObject.SetActive(showChips);
             MarkSource();
-            heading.gameObject.SetActive(t != 0);
+            heading.gameObject.SetActive(t != TabSearch);
             PlaceHeading(false);
             backButton.gameObject.SetActive(false);
             Clear(headRight);
-            var now = t == 5;
+            var now = t == TabNow;
             nowRoot.gameObject.SetActive(now);
             listView.gameObject.SetActive(!now);
             // The previous page's rows are cleared before the new page draws.
@@ -128,18 +127,18 @@ namespace ImmersiveMusic.Peak
             listenShown = false;
             switch (t)
             {
-                case 5:
+                case TabNow:
                     heading.text = T("正在播放", "Now playing");
                     ShowNow();
                     break;
-                case 0:
+                case TabSearch:
                     if (shownSearch != null) Fill(shownSearch, T("没有找到", "Nothing found"));
                     else status.text = T("搜一首歌开始吧", "Search for a song to start");
                     break;
-                case 1: ShowMine(); break;
-                case 2: ShowHome(); break;
-                case 3: ShowQueue(false); break;
-                case 4: ShowSettings(false); break;
+                case TabMine: ShowMine(); break;
+                case TabHome: ShowHome(); break;
+                case TabQueue: ShowQueue(false); break;
+                case TabSettings: ShowSettings(false); break;
             }
         }
 
@@ -148,7 +147,7 @@ namespace ImmersiveMusic.Peak
         {
             var r = (RectTransform)heading.transform;
             var left = SideW + (back ? 128f : 30f);
-            r.sizeDelta = new Vector2(tab == 2 || tab == 1 ? 440 : 640, RowH);
+            r.sizeDelta = new Vector2(tab == TabHome || tab == TabMine ? 440 : 640, RowH);
             // Anchored by its centre: on tab 2 with a back button the centre sits at SideW + 128 +
             // 220.
             r.anchoredPosition = new Vector2(left + r.sizeDelta.x / 2, -42);
@@ -159,7 +158,7 @@ namespace ImmersiveMusic.Peak
             // Picking the listening source switches to follow mode instead of changing a music
             // source.
             if (id == ListenId) { SetFollow(true); return; }
-            if (tab == 0)
+            if (tab == TabSearch)
             {
                 // On the search page only the search source changes, and the search reruns when
                 // there is text.
@@ -175,7 +174,7 @@ namespace ImmersiveMusic.Peak
             MarkSource();
             RefreshHeader();
             // The home and playlist pages are rebuilt for the new source.
-            if (tab == 2 || tab == 1) SetTab(tab);
+            if (tab == TabHome || tab == TabMine) SetTab(tab);
         }
 
         internal void SetFollow(bool on)
@@ -198,7 +197,7 @@ namespace ImmersiveMusic.Peak
             Plugin.Instance.System.Enabled = Plugin.Instance.ListeningWanted();
             if (!on && mp.Following) mp.StopFollowing();
             RefreshHeader();
-            if (tab == 5) ShowNow();
+            if (tab == TabNow) ShowNow();
         }
 
         private string SourceName { get { return Sources.Name(source, Chinese); } }
@@ -251,7 +250,7 @@ namespace ImmersiveMusic.Peak
                 Toast(T("已设为下一首：晴天", "Up next: Sunny"), T("撤销", "Undo"), () => { });
                 return;
             }
-            if (which == 3) ShowPop(626, SetRowH, 380, false, r => AppMenu(r));
+            if (which == 3) ShowPop(626, 66, 380, false, r => AppMenu(r));
         }
 
         internal void AccountChanged()
@@ -259,7 +258,7 @@ namespace ImmersiveMusic.Peak
             RefreshHeader();
             // Only the empty source id is refreshed, and only on a list page with no playlist
             // open.
-            if (built && source == "" && (tab == 1 || tab == 2) && openList == null)
+            if (built && source == "" && (tab == TabMine || tab == TabHome) && openList == null)
             {
                 homeCache.Remove(""); mineCache.Remove("");
                 SetTab(tab);
@@ -282,7 +281,7 @@ namespace ImmersiveMusic.Peak
                     if (lists.Count > 2) homeCache[from] = lists;
                     // The result is shown only if the version, tab and source captured at start
                     // still match; otherwise it only fills the cache.
-                    if (v == listVersion && tab == 2 && source == from) ShowLists(lists, T("这里暂时没有内容", "Nothing here right now"));
+                    if (v == listVersion && tab == TabHome && source == from) ShowLists(lists, T("这里暂时没有内容", "Nothing here right now"));
                 },
                 e => { if (v == listVersion) Error(e); });
         }
@@ -315,7 +314,7 @@ namespace ImmersiveMusic.Peak
                     // Stored even when empty, so an account with no playlists is not fetched again
                     // until the cache entry is removed.
                     mineCache[from] = lists;
-                    if (v == listVersion && tab == 1 && source == from) ShowLists(lists, T("没有歌单", "No playlists"));
+                    if (v == listVersion && tab == TabMine && source == from) ShowLists(lists, T("没有歌单", "No playlists"));
                 },
                 e => { if (v == listVersion) Error(e); });
         }
@@ -354,13 +353,13 @@ namespace ImmersiveMusic.Peak
             foreach (var p in lists) glyphs.Append(ListName(p)).Append(ListNote(p)).Append(T(" 首", " songs"));
             // Logged out or expired on the home page, a sign-in prompt takes the first row and pushes
             // the lists down one row.
-            if (tab == 2 && (!Plugin.Instance.Sources.LoggedIn(source) || Plugin.Instance.Sources.Expired(source)))
+            if (tab == TabHome && (!Plugin.Instance.Sources.LoggedIn(source) || Plugin.Instance.Sources.Expired(source)))
             {
                 var from = source;
                 var dead = Plugin.Instance.Sources.Expired(from);
                 Row(top, "", "<color=#F1C100>" + (dead ? SourceName + T(" 的登录过期了，点这里重新扫码", " login expired — click to scan again")
                     : T("登录 ", "Log in to ") + SourceName + T("，解锁每日推荐和你的歌单", " for daily picks and your playlists")) + "</color>",
-                    T("扫码 10 秒", "takes 10 s"), "", () => StartLogin(from), null, 400, HeadH, 0);
+                    T("扫码 10 秒", "takes 10 s"), "", () => StartLogin(from), null, 400, 84, 0);
                 top += RowH;
             }
             Plugin.PreloadGlyphs(font, glyphs.ToString());
@@ -369,7 +368,7 @@ namespace ImmersiveMusic.Peak
                 var p = lists[i];
                 // An empty count shows nothing instead of "0 songs".
                 var count = p.Count > 0 ? p.Count + T(" 首", " songs") : "";
-                Row(top, (i + 1).ToString(), ListName(p), ListNote(p), count, () => OpenPlaylist(p), null, 400, HeadH, 0);
+                Row(top, (i + 1).ToString(), ListName(p), ListNote(p), count, () => OpenPlaylist(p), null, 400, 84, 0);
                 top += RowH;
             }
             // Content height is the sum of the rows; the scroll goes back to the top.
@@ -426,7 +425,7 @@ namespace ImmersiveMusic.Peak
                     // Kept even when the page has moved on, so coming back to search shows the
                     // last results, unless a newer search has been started since.
                     if (sv == searchVersion) shownSearch = list;
-                    if (v == listVersion && tab == 0) Fill(list, T("没有找到", "Nothing found"));
+                    if (v == listVersion && tab == TabSearch) Fill(list, T("没有找到", "Nothing found"));
                 },
                 e => { if (v == listVersion) Error(e); });
         }
@@ -439,7 +438,7 @@ namespace ImmersiveMusic.Peak
             if (id == ListenId)
             {
                 SetFollow(true);
-                if (tab != 5) SetTab(5);
+                if (tab != TabNow) SetTab(TabNow);
                 return;
             }
             SetFollow(false);
@@ -456,14 +455,14 @@ namespace ImmersiveMusic.Peak
                 source = id;
                 MarkSource();
                 RefreshHeader();
-                if (tab == 2 || tab == 1) SetTab(tab);
+                if (tab == TabHome || tab == TabMine) SetTab(tab);
             }
             else MarkSource();
         }
 
         private void MarkSource()
         {
-            var searching = tab == 0;
+            var searching = tab == TabSearch;
             // The first chip is shown only on the search page.
             if (chipBtn[0] != null) chipBtn[0].gameObject.SetActive(searching);
             for (var i = 0; i < 4; i++)
@@ -482,7 +481,7 @@ namespace ImmersiveMusic.Peak
         {
             // Does nothing before the panel is built.
             if (!built) return;
-            SetTab(0);
+            SetTab(TabSearch);
             input.text = q;
             DoSearch();
         }
@@ -560,12 +559,12 @@ namespace ImmersiveMusic.Peak
                     // kept within five seconds either way.
                     var off = Plugin.AppOffsetOf(app);
                     var def = Plugin.DefaultAppOffset(app);
-                    var math = Yel(Secs(off));
-                    addRow(app + T(" 歌词提前", " lyrics earlier"), T("点击直接输入秒数（只对 ", "Click and type the seconds (") + app + T(" 生效，会记住）", " only, remembered)") + (def != 0 ? T("；默认 ", "; default ") + Secs(def) : ""), math + T("  输入", "  type"), () => AskAppOffset(app));
+                    var offText = Yel(Secs(off));
+                    addRow(app + T(" 歌词提前", " lyrics earlier"), T("点击直接输入秒数（只对 ", "Click and type the seconds (") + app + T(" 生效，会记住）", " only, remembered)") + (def != 0 ? T("；默认 ", "; default ") + Secs(def) : ""), offText + T("  输入", "  type"), () => AskAppOffset(app));
                     // Each step moves 100 ms; the result is kept at 5000 ms or less.
-                    addRow(T("　提前 0.1 秒", "  0.1 s earlier"), T("歌词比声音慢就点", "When the lyrics lag the sound"), math, () => Plugin.SetAppOffset(app, Math.Min(5000, off + 100)));
+                    addRow(T("　提前 0.1 秒", "  0.1 s earlier"), T("歌词比声音慢就点", "When the lyrics lag the sound"), offText, () => Plugin.SetAppOffset(app, Math.Min(5000, off + 100)));
                     // The result is kept at -5000 ms or more.
-                    addRow(T("　延后 0.1 秒", "  0.1 s later"), T("歌词比声音快就点", "When the lyrics run ahead of the sound"), math, () => Plugin.SetAppOffset(app, Math.Max(-5000, off - 100)));
+                    addRow(T("　延后 0.1 秒", "  0.1 s later"), T("歌词比声音快就点", "When the lyrics run ahead of the sound"), offText, () => Plugin.SetAppOffset(app, Math.Max(-5000, off - 100)));
                     if (off != 0) addRow(T("　恢复默认", "  Back to default"), app + T(" 回到 ", " back to ") + Secs(def), "", () => Plugin.SetAppOffset(app, 0));
                     var every = (long)(Plugin.FollowOffset.Value * 1000f);
                     addRow(T("所有播放器一起提前", "All apps earlier"), T("点击输入秒数；和上面的叠加，实际提前 ", "Click to type; adds to the above, in total ") + Secs(every + off), Yel(Secs(every)) + T("  输入", "  type"), AskAllOffset);

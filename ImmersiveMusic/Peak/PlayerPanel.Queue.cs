@@ -25,7 +25,7 @@ namespace ImmersiveMusic.Peak
                 // The source prefix appears only when a current song has a non-empty source.
                 var src = mp.Current != null && mp.Current.Source.Length > 0 ? Sources.Name(mp.Current.Source, Chinese) + " · " : "";
                 Label(nowRoot, T("歌词  ", "Lyrics  ") + "<color=#FDF8F2>" + src + lyricsTip + "</color>",
-                    LyrX + 16f, y + 10f, CoverS, 14f, Faded, TextAlignmentOptions.Left);
+                    LyrX + 16f, y + 10f, 300f, 14f, Faded, TextAlignmentOptions.Left);
                 Label(nowRoot, T("游戏内放歌，歌词和声音本来就对齐", "In-game songs are already in time"),
                     LyrX + w - 336f, y + 12f, 320f, 12f, A(Faded, 0.8f), TextAlignmentOptions.Right);
                 return 48f;
@@ -50,11 +50,11 @@ namespace ImmersiveMusic.Peak
                 // example, with 4 versions at pick 2, three steps give pick 1.
                 IconBtn(nowRoot, "left", x + 74f, ty, 34f, Cream, () => { for (int k = 0; k < n - 1; k++) mp.NextFollowVersion(); }, Chip, 0.45f);
                 Label(nowRoot, LyricsSearch.SourceName(hit.Source, Chinese) + " · " + hit.Track.Name + " — " + hit.Track.Artists + "  <color=#9E9A88>" + (mp.FollowPick + 1) + "/" + n + "</color>",
-                    x + 114f, ty + 4f, w - CoverS, 14f, Gold, TextAlignmentOptions.Left);
+                    x + 114f, ty + 4f, w - 300f, 14f, Gold, TextAlignmentOptions.Left);
                 IconBtn(nowRoot, "right", x + w - 220f, ty, 34f, Cream, () => mp.NextFollowVersion(), Chip, 0.45f);
             }
             else
-                Label(nowRoot, T("没找到歌词", "No lyrics found"), x + 76f, ty + 4f, CoverS, 14f, Faded, TextAlignmentOptions.Left);
+                Label(nowRoot, T("没找到歌词", "No lyrics found"), x + 76f, ty + 4f, 300f, 14f, Faded, TextAlignmentOptions.Left);
             Pill(nowRoot, T("重新匹配", "Match again"), LyrX + w - 124f, ty, 108f, 34f, false, () => mp.Rematch(), 14f);
 
             ty += 48f;
@@ -66,7 +66,7 @@ namespace ImmersiveMusic.Peak
             tx = Stepper(nowRoot, tx, ty, app, one, ms => Plugin.SetAppOffset(app, ms));
             tx = Stepper(nowRoot, tx + 14f, ty, T("所有播放器", "All apps"), all, ms => Plugin.FollowOffset.Value = ms / 1000f);
             if (one != 0 || all != 0)
-                Pill(nowRoot, T("归零", "Reset"), tx + 10f, ty + 2f, ThumbH, 32f, false,
+                Pill(nowRoot, T("归零", "Reset"), tx + 10f, ty + 2f, 64f, 32f, false,
                     () => { Plugin.SetAppOffset(app, 0); Plugin.FollowOffset.Value = 0f; }, 13f);
 
             if (stamped)
@@ -114,22 +114,22 @@ namespace ImmersiveMusic.Peak
 
         void UpdateNow(float dt)
         {
-            if (!Open || tab != 5 || nowRoot == null) return;
+            if (!Open || tab != TabNow || nowRoot == null) return;
             // The show/hide signature is checked every 10 frames, not every frame.
             if (Time.frameCount % 10 == 0 && NowStamp() != nowStamp) { ShowNow(); return; }
-            var inGame = Plugin.Instance;
-            var now = inGame.Player;
+            var plugin = Plugin.Instance;
+            var player = plugin.Player;
             if (nowCover != null)
             {
                 // Shows the loaded cover only when its key matches the current song's CoverUrl, so
                 // a cover left over from the previous song is not shown.
-                var cov = inGame.Cover != null && now.Current != null && inGame.CoverKey == now.Current.CoverUrl ? inGame.Cover : null;
+                var cov = plugin.Cover != null && player.Current != null && plugin.CoverKey == player.Current.CoverUrl ? plugin.Cover : null;
                 if (nowCover.texture != cov) nowCover.texture = cov;
                 // Without a cover, the frame stays as an 8% alpha placeholder.
                 nowCover.color = cov != null ? Color.white : new Color(1f, 1f, 1f, 0.08f);
             }
             if (nowLyrics == null || nowLines.Count == 0 || nowLyrView == null) return;
-            long p = now.PositionMs;
+            long p = player.PositionMs;
             int active = -1;
             // Picks the last line whose time has passed, so the lines must be sorted by time. It
             // stays -1 before the first line. The loop runs over nowLines but reads
@@ -224,12 +224,12 @@ namespace ImmersiveMusic.Peak
             // toast.
             bool solo = pl.Queue.Count == 0 || pl.Current == null || pl.Following;
             // The snapshot is taken before the edit so the toast's undo can restore it.
-            var snapPL = new List<Track>(pl.Queue); int idxPL = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             // Detach from following when this starts playback.
             if (follow && solo) SetFollow(false);
             pl.PlayNext(t);
-            if (!solo) Toast(T("下一首播放：", "Up next: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snapPL, idxPL));
-            if (tab == 3) ShowQueue(true);
+            if (!solo) Toast(T("下一首播放：", "Up next: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
+            if (tab == TabQueue) ShowQueue(true);
         }
         void AddEnd(Track t)
         {
@@ -237,20 +237,20 @@ namespace ImmersiveMusic.Peak
             // An idle or empty queue goes through PlayNext, so the song plays instead of waiting
             // at the end.
             if (pl.Queue.Count == 0 || pl.Current == null) { PlayNext(t); return; }   // an empty list becomes just this song
-            var snapAE = new List<Track>(pl.Queue); int idxAE = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             pl.Queue.Add(t);
-            Toast(T("已加到队列末尾：", "Added to the end: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snapAE, idxAE));
-            if (tab == 3) ShowQueue(true);
+            Toast(T("已加到队列末尾：", "Added to the end: ") + t.Name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
+            if (tab == TabQueue) ShowQueue(true);
         }
         void RemoveQ(int i)
         {
             var pl = Plugin.Instance.Player;
             if (i < 0 || i >= pl.Queue.Count) return;
-            var snapRQ = new List<Track>(pl.Queue); int idxRQ = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             string name = pl.Queue[i].Name;
             // RemoveAt refuses the playing song, and the queue is left untouched in that case.
             if (!pl.RemoveAt(i)) { Toast(T("正在放的这首不能删，先切到别的歌", "The song playing can't be removed")); return; }
-            Toast(T("已从队列删除：", "Removed: ") + name, T("撤销", "Undo"), () => UndoQueue(snapRQ, idxRQ));
+            Toast(T("已从队列删除：", "Removed: ") + name, T("撤销", "Undo"), () => UndoQueue(snap, idx));
             ShowQueue(true);
         }
         void ClearQueue()
@@ -259,9 +259,9 @@ namespace ImmersiveMusic.Peak
             // With one song or none there is nothing to clear, because the current song always
             // stays.
             if (pl.Queue.Count <= 1) return;
-            var snapCQ = new List<Track>(pl.Queue); int idxCQ = pl.Index;
+            var snap = new List<Track>(pl.Queue); int idx = pl.Index;
             pl.KeepOnlyCurrent();
-            Toast(T("已清空队列（正在放的留着）", "Queue cleared (the song playing stays)"), T("撤销", "Undo"), () => UndoQueue(snapCQ, idxCQ));
+            Toast(T("已清空队列（正在放的留着）", "Queue cleared (the song playing stays)"), T("撤销", "Undo"), () => UndoQueue(snap, idx));
             ShowQueue(true);
         }
 
@@ -275,7 +275,7 @@ namespace ImmersiveMusic.Peak
             if (pl.Current != null && idx >= 0 && idx < snap.Count && snap[idx].Uid == pl.Current.Uid) pl.RestoreQueue(snap, idx);
             else if (pl.Current == null) pl.RestoreQueue(snap, -1);
             else { Toast(T("已经换歌了，撤销不了", "The song has changed; can't undo")); return; }
-            if (tab == 3) ShowQueue(true);
+            if (tab == TabQueue) ShowQueue(true);
         }
 
         // ── queue reordering ─────────────────────────────────────────────────
@@ -368,14 +368,14 @@ namespace ImmersiveMusic.Peak
         void AddHeader(string name) => Group(name);
 
         void Add(Setting s) { s.Group = curGroup; settings.Add(s); }
-        void AddSetting(string name, string hint, ConfigEntry<bool> e) => Add(new Setting { Name = name, Hint = hint, Kind = 1, GetI = () => e.Value ? 1 : 0, SetI = v => e.Value = v != 0 });
+        void AddSetting(string name, string hint, ConfigEntry<bool> e) => Add(new Setting { Name = name, Hint = hint, Kind = KToggle, GetI = () => e.Value ? 1 : 0, SetI = v => e.Value = v != 0 });
         void AddCycle<TEnum>(string name, string hint, ConfigEntry<TEnum> e, params string[] labels) where TEnum : struct => AddChoice(name, hint, e, null, labels);
         /// <summary>
         /// The choice index is the enum's integer value, so labels must line up with those values
         /// in order.
         /// </summary>
         void AddChoice<TEnum>(string name, string hint, ConfigEntry<TEnum> e, Action after, params string[] labels) where TEnum : struct
-            => Add(new Setting { Name = name, Hint = hint, Kind = 2, Labels = labels, GetI = () => Convert.ToInt32(e.Value), SetI = i => { e.Value = (TEnum)Enum.ToObject(typeof(TEnum), i); after?.Invoke(); } });
+            => Add(new Setting { Name = name, Hint = hint, Kind = KChoice, Labels = labels, GetI = () => Convert.ToInt32(e.Value), SetI = i => { e.Value = (TEnum)Enum.ToObject(typeof(TEnum), i); after?.Invoke(); } });
         /// <summary>A value only on the listed grid points: a stepper over those,
         /// and an off-grid stored value lands on the nearest one.</summary>
         void AddSteps(string name, string hint, ConfigEntry<float> e, float[] values, string[] labels)
@@ -383,13 +383,13 @@ namespace ImmersiveMusic.Peak
             // Returns the nearest grid point, and ties keep the earlier one. For example, values
             // {0.5, 1, 2} with a stored 1.4 gives index 1.
             Func<int> idx = () => { int b = 0; for (int i = 1; i < values.Length; i++) if (Mathf.Abs(values[i] - e.Value) < Mathf.Abs(values[b] - e.Value)) b = i; return b; };
-            Add(new Setting { Name = name, Hint = hint, Kind = 2, Labels = labels, GetI = idx, SetI = i => e.Value = values[i] });
+            Add(new Setting { Name = name, Hint = hint, Kind = KChoice, Labels = labels, GetI = idx, SetI = i => e.Value = values[i] });
         }
         void AddNum(string name, string hint, ConfigEntry<float> e, float min, float max, float step, Func<float, string> show)
-            => Add(new Setting { Name = name, Hint = hint, Kind = 3, GetF = () => e.Value, SetF = v => e.Value = v, Min = min, Max = max, Step = step, Show = show });
+            => Add(new Setting { Name = name, Hint = hint, Kind = KNum, GetF = () => e.Value, SetF = v => e.Value = v, Min = min, Max = max, Step = step, Show = show });
         void AddButton(string name, string hint, string button, Action click)
-            => Add(new Setting { Name = name, Hint = hint, Kind = 4, ButtonText = button, Click = click });
-        void AddKey(string name, string hint, ConfigEntry<KeyCode> e) => Add(new Setting { Name = name, Hint = hint, Kind = 5, Key = e });
-        void AddInfo(string name, string hint) => Add(new Setting { Name = name, Hint = hint, Kind = 6 });
+            => Add(new Setting { Name = name, Hint = hint, Kind = KButton, ButtonText = button, Click = click });
+        void AddKey(string name, string hint, ConfigEntry<KeyCode> e) => Add(new Setting { Name = name, Hint = hint, Kind = KKey, Key = e });
+        void AddInfo(string name, string hint) => Add(new Setting { Name = name, Hint = hint, Kind = KInfo });
     }
 }

@@ -43,7 +43,7 @@ namespace ImmersiveMusic.Peak
             {
                 Name = T("随音乐律动", "Pulse with music"),
                 Hint = T("正在唱的那句随低音起伏（只对游戏内播放有效）", "The sung line swells with the bass (in-game playback only)"),
-                Kind = 2,
+                Kind = KChoice,
                 Labels = new[] { T("关", "off"), T("标准", "normal"), T("强", "strong") },
                 GetI = () => Plugin.MusicPulse.Value <= 0f ? 0 : (Plugin.MusicPulse.Value > 1.4f ? 2 : 1),
                 SetI = i => Plugin.MusicPulse.Value = i == 1 ? 1f : (i == 0 ? 0f : 2f),
@@ -82,7 +82,7 @@ namespace ImmersiveMusic.Peak
             {
                 Name = T("播放模式", "Play mode"),
                 Hint = T("也可以在底栏点图标选", "Also from the icon in the footer"),
-                Kind = 2,
+                Kind = KChoice,
                 Labels = new[] { T("列表循环", "Repeat all"), T("单曲循环", "Repeat one"), T("随机播放", "Shuffle"), T("顺序播放", "In order") },
                 GetI = () => (int)Plugin.Repeat.Value,
                 SetI = i => Plugin.Repeat.Value = (UnityLayer.RepeatMode)i,
@@ -110,11 +110,11 @@ namespace ImmersiveMusic.Peak
             {
                 Name = T("所有播放器一起提前", "All apps earlier"),
                 Hint = T("和下面每个播放器自己的叠加；只在跟随电脑上的播放器时有用", "Adds to each app's own; only used while following a PC player"),
-                Kind = 3,
+                Kind = KNum,
                 GetF = () => Plugin.FollowOffset.Value,
                 SetF = v => Plugin.FollowOffset.Value = v,
                 Min = -5f, Max = 5f, Step = 0.1f,
-                Show = v => Shift((long)Mathf.Round(v * ListW)),
+                Show = v => Shift((long)Mathf.Round(v * 1000f)),
             });
             // Rows cover every detected app plus every app that already has a stored offset, each
             // id once. An app keeps its row after it stops being detected.
@@ -130,18 +130,18 @@ namespace ImmersiveMusic.Peak
                 if (c > 0 && !ids.Contains(pair.Substring(0, c))) ids.Add(pair.Substring(0, c));
             }
             // Per-app offsets are stored as whole numbers. The stepper works on that value divided
-            // by ListW and rounds back on write, so what this row shows matches the now-playing
+            // by 1000 and rounds back on write, so what this row shows matches the now-playing
             // page.
             foreach (var id in ids)
                 Add(new Setting
                 {
                     Name = SystemPlayer.AppName(id),
                     Hint = T("和「正在播放」页里调的是同一个", "The same as on the now-playing page"),
-                    Kind = 3,
-                    GetF = () => Plugin.AppOffsetOf(id) / ListW,
-                    SetF = v => Plugin.SetAppOffset(id, (long)Mathf.Round(v * ListW)),
+                    Kind = KNum,
+                    GetF = () => Plugin.AppOffsetOf(id) / 1000f,
+                    SetF = v => Plugin.SetAppOffset(id, (long)Mathf.Round(v * 1000f)),
                     Min = -5f, Max = 5f, Step = 0.1f,
-                    Show = v => Shift((long)Mathf.Round(v * ListW)),
+                    Show = v => Shift((long)Mathf.Round(v * 1000f)),
                 });
             if (ids.Count == 0)
                 AddInfo(T("每个播放器自己的微调", "Each app's own timing"),
@@ -180,7 +180,7 @@ namespace ImmersiveMusic.Peak
             input.gameObject.SetActive(true);
             PlaceInput(true);
 
-            setNav = Cell(panel, "SetNav", 256, 98, 176, 574);
+            setNav = Cell(panel, "SetNav", 256, 98, SetNavW, 574);
             string q = setQuery.Trim();
             for (int i = 0; i < groups.Count; i++)
             {
@@ -216,7 +216,7 @@ namespace ImmersiveMusic.Peak
                 // settings being added together, or the same header would appear twice.
                 if (q.Length > 0 && st.Group != shownGroup)
                 {
-                    Label(listContent, st.Group, 6, y + 6, CoverS, 14, Gold, Mid);
+                    Label(listContent, st.Group, 6, y + 6, 300, 14, Gold, Mid);
                     y += 34;
                     shownGroup = st.Group;
                 }
@@ -279,8 +279,8 @@ namespace ImmersiveMusic.Peak
             if (asking != null) return;
             // On Settings, every keystroke rebuilds the list. On other pages, only the Online page
             // keeps the text.
-            if (tab == 4 && lookMode == 0) { setQuery = v; ShowSettings(false); return; }
-            if (tab == 0) songQuery = v;
+            if (tab == TabSettings && lookMode == 0) { setQuery = v; ShowSettings(false); return; }
+            if (tab == TabSearch) songQuery = v;
         }
 
         private void SettingRow(Setting st, float y, float w)
@@ -300,26 +300,26 @@ namespace ImmersiveMusic.Peak
 
             switch (st.Kind)
             {
-                case 1:
+                case KToggle:
                     // Any nonzero value counts as on, and toggling writes 1 or 0.
-                    Switch(listContent, cx - LineH, cy - 15, st.GetI() != 0, () => { st.SetI(st.GetI() == 0 ? 1 : 0); ShowSettings(true); });
+                    Switch(listContent, cx - 56, cy - 15, st.GetI() != 0, () => { st.SetI(st.GetI() == 0 ? 1 : 0); ShowSettings(true); });
                     break;
 
-                case 2:   // everything on screen in one pill group: no dropdown
+                case KChoice:   // everything on screen in one pill group: no dropdown
                     int cur = st.GetI();
                     float seg = cx;
                     // Laid out right to left so the last pill ends at cx. Each takes its label
-                    // width with LineH as the minimum and is drawn 4 narrower to leave a gap.
+                    // width with 56 as the minimum and is drawn 4 narrower to leave a gap.
                     for (int i = st.Labels.Length - 1; i >= 0; i--)   // right to left
                     {
                         int idx = i;   // <- without this all options set the LAST index
-                        float pw = Mathf.Max(LineH, 26 + st.Labels[i].Length * 15);
+                        float pw = Mathf.Max(56f, 26 + st.Labels[i].Length * 15);
                         seg -= pw;
                         Pill(listContent, st.Labels[i], seg, cy - 18, pw - 4, 36, i == cur, () => { st.SetI(idx); ShowSettings(true); }, 15);
                     }
                     break;
 
-                case 3:   // − value +
+                case KNum:   // − value +
                     float bx = cx - 184;
                     Rounded(listContent, "Step", bx, cy - 18, 184, 36, Chip);
                     // Snaps to the Step grid before clamping, so a value off the grid lands on it.
@@ -329,12 +329,12 @@ namespace ImmersiveMusic.Peak
                     IconBtn(listContent, "plus", bx + 150, cy - 16, 32, Cream, () => { st.SetF(Mathf.Min(st.Max, Mathf.Round((st.GetF() + st.Step) / st.Step) * st.Step)); ShowSettings(true); }, null, 0.5f);
                     break;
 
-                case 4:
+                case KButton:
                     // No rebuild here. The click changes the page itself.
                     Pill(listContent, st.ButtonText, cx - 150, cy - 20, 150, 40, true, () => st.Click(), 15);
                     break;
 
-                case 5:
+                case KKey:
                     // Compared by reference to the bound setting. The pill stays highlighted until
                     // KeyCapture stores a key or Escape cancels.
                     bool waiting = keyWait == st.Key;
@@ -345,7 +345,7 @@ namespace ImmersiveMusic.Peak
                     break;
 
                 // Without State, a kind-0 setting draws no control.
-                case 0:   // plain pill button; State refreshes its own text
+                case KLegacy:   // plain pill button; State refreshes its own text
                     if (st.State != null)
                         Pill(listContent, st.State(), cx - 160, cy - 18, 160, 36, false,
                              () => { st.Click?.Invoke(); ShowSettings(true); }, 15);
@@ -358,15 +358,15 @@ namespace ImmersiveMusic.Peak
         {
             switch (st.Kind)
             {
-                case 1: return 60;   // switch
-                case 2:              // pill groups
+                case KToggle: return 60;   // switch
+                case KChoice:              // pill groups
                     float w = 0;
                     // Must match the widths SettingRow gives the pills, or the label width will
                     // overlap the group.
-                    foreach (var t in st.Labels) w += Mathf.Max(LineH, 26 + t.Length * 15);
+                    foreach (var t in st.Labels) w += Mathf.Max(56f, 26 + t.Length * 15);
                     return w;
-                case 3: return LiveBoxH;   // stepper box
-                case 0: case 4: case 5: return 165;
+                case KNum: return 190;   // stepper box
+                case KLegacy: case KButton: case KKey: return 165;
                 default: return 0;
             }
         }
@@ -374,7 +374,7 @@ namespace ImmersiveMusic.Peak
         private void Switch(Transform parent, float x, float y, bool on, Action toggle)
         {
             MakeShapes();
-            var g = Cell(parent, "Switch", x, y, LineH, 30);
+            var g = Cell(parent, "Switch", x, y, 56, 30);
             var bg = g.gameObject.AddComponent<Image>();
             bg.sprite = sRound; bg.type = Image.Type.Sliced; bg.pixelsPerUnitMultiplier = 1.6f;
             bg.color = on ? Hex("4BA33A") : A(Cream, 0.18f);
@@ -505,7 +505,7 @@ namespace ImmersiveMusic.Peak
             i.type = Image.Type.Sliced;
             // A larger radius gives a smaller multiplier and so rounder corners. Radius is floored
             // at 1 so 0 cannot divide by zero.
-            i.pixelsPerUnitMultiplier = Pad / Mathf.Max(1, radius);
+            i.pixelsPerUnitMultiplier = 24f / Mathf.Max(1, radius);
             i.color = c;
             i.raycastTarget = false;
             return i;
@@ -523,9 +523,9 @@ namespace ImmersiveMusic.Peak
             for (int i = 0; i < TabOrder.Length; i++)
             {
                 int tab = TabOrder[i];
-                // Rows are LineH apart, and Settings gets an extra 14 so it sits apart from the
+                // Rows are 56 apart, and Settings gets an extra 14 so it sits apart from the
                 // others.
-                float ry = 92 + i * LineH + (tab == 4 ? 14 : 0);   // gap before Settings
+                float ry = 92 + i * 56 + (tab == TabSettings ? 14 : 0);   // gap before Settings
 
                 var g = Cell(side, "Nav", 0, ry, SideW, 52);
                 var bg = g.gameObject.AddComponent<Image>();
@@ -540,7 +540,7 @@ namespace ImmersiveMusic.Peak
                 navIcon[tab] = IconImg(g, NavIcons[tab], Pad, 15, 22, Faded);
                 navText[tab] = Label(g, names[tab], 60, 4, 130, 20, Faded, Mid);
                 // Shortcut number on the right; Settings has none.
-                if (tab != 4)
+                if (tab != TabSettings)
                     Label(g, (i + 1).ToString(), 192, 7, 20, 13, A(Faded, 0.6f), TextAlignmentOptions.MidlineRight);
             }
 
@@ -568,7 +568,7 @@ namespace ImmersiveMusic.Peak
 
         private void MarkNav()
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Tabs; i++)
             {
                 // Tabs not listed in TabOrder have no nav row and are skipped.
                 if (navBg[i] == null) continue;
