@@ -41,7 +41,7 @@ namespace ImmersiveMusic.Peak
         private void Error(Exception e)
         {
             status.text = T("出错了：", "Error: ") + e.Message;
-            Plugin.Instance.Logger_Info("panel: " + e);
+            Plugin.Instance.LogInfo("panel: " + e);
         }
 
         private void ClearRows()

@@ -907,8 +907,8 @@ namespace ImmersiveMusic.Peak
             }
             catch (Exception e) { FontReport += "; " + f + " failed: " + e.Message; made = null; }
             // Instance may be null here since this method is static.
-            if (made == null) Instance?.Logger_Info("lyric font " + f + " (" + path + ") could not be made: using the game font");
-            else Instance?.Logger_Info("lyric font " + f + ": " + path);
+            if (made == null) Instance?.LogInfo("lyric font " + f + " (" + path + ") could not be made: using the game font");
+            else Instance?.LogInfo("lyric font " + f + ": " + path);
             systemFonts[path] = made;
             return made;
         }
@@ -1011,7 +1011,7 @@ namespace ImmersiveMusic.Peak
                     seen.Clear();
                     if (stillMissing != null) foreach (var u in stillMissing) seen.Add(u);
                 }
-                catch (Exception e) { Instance?.Logger_Info("glyph preload on " + font.name + ": " + e.Message); }
+                catch (Exception e) { Instance?.LogInfo("glyph preload on " + font.name + ": " + e.Message); }
             }
         }
 
@@ -1104,7 +1104,7 @@ namespace ImmersiveMusic.Peak
         /// </summary>
         static bool Pressed(ConfigEntry<KeyCode> k) { return k.Value != KeyCode.None && Input.GetKeyDown(k.Value); }
 
-        internal void Logger_Info(string s) { Logger.LogInfo(s); }
+        internal void LogInfo(string s) { Logger.LogInfo(s); }
 
         // For test runs: written to Unity's own log.
         internal static void TestLog(string s) { Debug.Log("[IM-TEST] " + s); }
