@@ -100,28 +100,28 @@ namespace ImmersiveMusic.Peak
             float pad = look == CardLook.Cover ? 10f * s : look == CardLook.Pill ? 6f * s : 0f;
             if (rec)
             {
-                float base_ = 92f * s;
+                float disc = 92f * s;
                 float ring = bar == CardProgress.Ring ? 8f * s : 0f;
                 // The Ring progress adds 8*s on every side: 108 at s 1.
-                mediaH = base_ + 2f * ring;
-                At(cDisc, ring, ring, base_, base_);
-                float box = base_ + 2f * ring;
+                mediaH = disc + 2f * ring;
+                At(cDisc, ring, ring, disc, disc);
+                float box = disc + 2f * ring;
                 bool spinning = !paused && !loading;
                 cRing.gameObject.SetActive(ring > 0);
                 cRingBg.gameObject.SetActive(ring > 0);
-                cRing.sizeDelta = cRingBg.sizeDelta = new Vector2(base_ + 2f * ring, base_ + 2f * ring);
+                cRing.sizeDelta = cRingBg.sizeDelta = new Vector2(disc + 2f * ring, disc + 2f * ring);
                 cRingImg.fillAmount = frac;
                 cRingImg.color = A(accent, loading ? 0.5f : 1f);
-                cSpin.sizeDelta = new Vector2(base_, base_);
-                cDiscImg.rectTransform.sizeDelta = new Vector2(base_, base_);
+                cSpin.sizeDelta = new Vector2(disc, disc);
+                cDiscImg.rectTransform.sizeDelta = new Vector2(disc, disc);
                 cDiscImg.sprite = look == CardLook.Cd ? sCd : sVinyl;
                 float lab = Mathf.Clamp(Plugin.CardCover.Value, 0.2f, 1f);
-                cLabel.sizeDelta = new Vector2(base_ * lab, base_ * lab);
+                cLabel.sizeDelta = new Vector2(disc * lab, disc * lab);
                 cLabelArt.texture = Round(asset);
-                float hole = base_ * (look == CardLook.Cd ? 0.1f : 0.06f);
+                float hole = disc * (look == CardLook.Cd ? 0.1f : 0.06f);
                 cHole.sizeDelta = new Vector2(hole, hole);
                 cHoleImg.color = look == CardLook.Cd ? new Color(0.92f, 0.9f, 0.86f, lab > 0.95f ? 0.85f : 1f) : new Color(0.05f, 0.05f, 0.05f, 1f);
-                cDisc.Find("Sheen").GetComponent<RectTransform>().sizeDelta = new Vector2(base_, base_);
+                cDisc.Find("Sheen").GetComponent<RectTransform>().sizeDelta = new Vector2(disc, disc);
                 cDisc.Find("Sheen").gameObject.SetActive(look == CardLook.Cd);
                 // Turns 60*CardSpin degrees per second, negative for clockwise. The angle is
                 // shared with the pill dot, so switching style keeps the rotation.
@@ -133,8 +133,8 @@ namespace ImmersiveMusic.Peak
                 cArm.gameObject.SetActive(needsArm);
                 if (needsArm)
                 {
-                    cArm.anchoredPosition = new Vector2(base_ * 0.46f, base_ * 0.52f);
-                    cArm.sizeDelta = new Vector2(16f * s, base_ * 0.62f);
+                    cArm.anchoredPosition = new Vector2(disc * 0.46f, disc * 0.52f);
+                    cArm.sizeDelta = new Vector2(16f * s, disc * 0.62f);
                     // The arm parks at 25 degrees when paused or loading. Otherwise it sweeps from
                     // 0 to -20 with progress (half way is -10), easing toward the target at rate
                     // dt*4.
