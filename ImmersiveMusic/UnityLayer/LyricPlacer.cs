@@ -427,8 +427,8 @@ public class LyricPlacer
 			return p;
 		}
 
-		// The bottom margin reuses StayRadius (0.08), and 97% of the line must fall inside.
-		if (Fraction(p.Viewport, new Rect(0.03f, StayRadius, 0.94f, 0.84f)) < 0.97f)
+		// The bottom margin is 0.08, and 97% of the line must fall inside.
+		if (Fraction(p.Viewport, new Rect(0.03f, 0.08f, 0.94f, 0.84f)) < 0.97f)
 		{
 			p.Why = "off screen " + p.Viewport;
 			return p;
